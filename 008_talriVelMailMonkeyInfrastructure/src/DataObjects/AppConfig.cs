@@ -1,0 +1,23 @@
+namespace talriVel.MailMonkey.Infrastructure.Shared.DataObjects
+{
+    /// <summary>
+    /// Vertec connection and login settings read from application configuration.
+    /// </summary>
+    public class AppConfig
+    {
+        public string UrlXmlServer { get; set; }
+        public string UrlXmlAuthServer { get; set; }
+        public bool IgnoreXmlServerCertificate { get; set; }
+        public bool VertecIsUnicode { get; set; }
+        public string XmlServerCulture { get; set; }
+        public int VertecTimeOutInSecs { get; set; }
+        public string VertecVersion { get; set; }
+        /// <summary>
+        /// Selects the login flow for newer Vertec versions.
+        /// </summary>
+        public bool UsePost66Login { get; set; }
+        public bool UseTwoFactor { get; set; }
+        public string VertecApiToken { get; set; }
+        public MailMonkeyAuthenticationMode AuthenticationMode { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace talriVel.VertecXmlConnector
+{
+	public class VertecDeleteResult
+    {
+        public string DeleteResultText { get; set; }
+    }
+}

@@ -1,0 +1,472 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+using talriVel.ImapDropBox.Shared;
+using Newtonsoft.Json;
+using talriVel.VertecXmlConnector;
+using talriVel.MailConnector.SharedDTOs;
+using System.Net.Http;
+using System.Net.Http.Headers;
+
+namespace talriVel.ImapDropBox.VertecConnectionImpl
+{
+	public class VertecConnection : IVertecConnection
+	{
+		IDataStore _dataStore;
+		ILoggingService _loggingService;
+
+		const int pageSize = 1000;
+		private readonly HttpClient _httpClient;
+
+		public VertecConnection(IDataStore dataStore, ILoggingService loggingService, HttpClient httpClient)
+		{
+			_dataStore = dataStore;
+			_loggingService = loggingService;
+			_httpClient = httpClient;
+		}
+
+		private Connector GetVertecConnector(string username, string password, bool useApiToken)
+		{
+			var configData = _dataStore.RetrieveConfiguration();
+			Connector connector = null;
+
+			if (configData.VertecIsUnicode)
+            {
+				connector = new Connector(VertecVersion.VERTEC_620_OR_630_with_UTF8)
+					.UseVertecXmlServerUrl(configData.UrlXmlServer)
+					.UseVertecXmlServerAuthUrl(configData.UrlXmlAuthServer);
+			}
+			else // Vertec version 6.20 or earlier
+			{
+				connector = new Connector(VertecVersion.VERTEC_620_OR_EARLIER)
+					.ConvertRequestEncodingBeforeSendingToVertec(true)
+					.UseVertecXmlServerUrl(configData.UrlXmlServer)
+					.UseVertecXmlServerAuthUrl(configData.UrlXmlAuthServer);
+			}
+
+			if (!useApiToken)
+			{
+				connector = connector.AuthenticateWith(username, password);
+			}
+			else
+			{
+				connector = connector.UseApiToken(password);
+			}
+
+			if (configData.IgnoreXmlServerCertificate)
+			{
+				connector = connector.AcceptUnsafeSslCertificate();
+			}
+
+			connector.CreateNewSessionOnMoreThanLoadedObjects(40*1000);
+
+			if (!string.IsNullOrEmpty(configData.VertecCulture))
+			{
+				connector.SetXmlServerCultureInfo(new CultureInfo(configData.VertecCulture));
+			}
+
+			if (configData.VertecTimeoutSecs.HasValue)
+			{
+				connector.SetTimeOutInSecs(configData.VertecTimeoutSecs.Value);
+			}
+			else
+			{
+				connector.SetTimeOutInSecs(10 * 60); // default 600 seconds if none was set
+			}
+
+			return connector;
+		}
+		
+		public ContactResultPage GetContacts(
+			string username, string password, bool useApiToken, 
+			long folderId, List<AdditionalExpressionDto> additionalExpressionDtos,
+			int? pageNo, long? lastElementIdLastPage)
+		{
+			var connector = GetVertecConnector(username, password, useApiToken);
+			connector.UseLogger(new VertecConnectionLogger(_loggingService));
+			var res = new ContactResultPage { hasMorePages = false, Contacts = new List<Contact>() };
+
+			var ids = GetVertecObjectsFromFolder(connector, folderId);
+			if (pageNo == null)
+            {
+				pageNo = 1;
+            }
+			if (ids.Any())
+			{
+				if (pageNo > 1)
+                {
+					int offset = ((pageNo.Value - 1) * pageSize) - 1;
+					var lastId = ids.Skip(offset).Take(1).FirstOrDefault();
+					if (lastId != lastElementIdLastPage.Value)
+                    {
+						pageNo = 1;
+						res.restarted = true;
+					}
+                }
+
+				var offset2 = (pageNo.Value - 1) * pageSize;
+				var idsFirstPlusOne = ids.Skip(offset2).Take(pageSize + 1).ToList();
+				if (idsFirstPlusOne.Any())
+				{
+					StringBuilder boldIdInClause = GetBoldIdInClause(idsFirstPlusOne);
+
+					//Adresseintrag
+					VertecQuery query = connector.Query()
+						.SetOcl("Adresseintrag")
+						.UseSqlWhere(boldIdInClause.ToString())
+						.UseSqlOrderBy("bold_id")
+						.AcceptAllVertecTypesInResult()
+						.AddExpression("name_oc", VertecFieldType.String,
+							"if oclIsTypeOf(Person) then name else if oclIsTypeOf(Kontakt) then if oclAsType(Kontakt).person.notnull then oclAsType(Kontakt).person.name else oclAsType(Kontakt).name endif else name endif endif")
+						.AddExpression("vorname_oc", VertecFieldType.String,
+							"if oclIsTypeOf(Person) then oclAsType(Person).vorname else if oclIsTypeOf(Kontakt) then if oclAsType(Kontakt).person.notnull then oclAsType(Kontakt).person.vorname else oclAsType(Kontakt).vorname endif else '' endif endif")
+						.AddExpression("firmenname", VertecFieldType.String,
+							"if oclIsKindOf(Kontakt) then oclAsType(Kontakt).firma.asstring else '' endif")
+						.AddExpression("Emailadresse", VertecFieldType.String, "defaultEmail.zieladresse")
+						.AddExpression("Telefon", VertecFieldType.String, "defaultTelefon.zieladresse")
+						.AddExpression("Mobil", VertecFieldType.String, "defaultMobile.zieladresse")
+						.AddExpression("Fax", VertecFieldType.String, "defaultFax.zieladresse")
+						.AddExpression("Homepage", VertecFieldType.String, "defaultHomepage.zieladresse")
+						.AddExpression("Anschrift", VertecFieldType.String, "defaultAdresse.adressText")
+						.AddExpression("Street", VertecFieldType.String, "defaultAdresse.adresse.adresse")
+						.AddExpression("ZipCode", VertecFieldType.String, "defaultAdresse.adresse.plz")
+						.AddExpression("City", VertecFieldType.String, "defaultAdresse.adresse.ort")
+						.AddExpression("State", VertecFieldType.String, "defaultAdresse.adresse.kanton")
+						.AddExpression("Country", VertecFieldType.String, "defaultAdresse.adresse.land")
+						.AddExpression("isMale", VertecFieldType.Boolean, "isMale")
+						.AddExpression("Geburtsdatum", VertecFieldType.DateTime, "geburtsdatum")
+						.AddExpression("Stellung", VertecFieldType.String, "stellung");
+
+
+					var i = 1;
+					foreach (var additionalExpressionDto in additionalExpressionDtos)
+					{
+						query.AddExpression($"expression_{i}", VertecFieldType.String, additionalExpressionDto.Expression);
+						i++;
+					}
+
+					var result = query.Execute();
+
+					var j = 0;
+					foreach (VertecObject o in result.Results)
+					{
+						j++;
+						var c = new Contact
+						{
+							Address = o["Anschrift"],
+							CompanyName = o["firmenname"],
+							EmailAddress = o["Emailadresse"],
+							FaxNo = o["Fax"],
+							FirstName = o["vorname_oc"],
+							Homepage = o["Homepage"],
+							Id = o.ObjectId.Value,
+							isMale = o["isMale"],
+							MobileNo = o["Mobil"],
+							Name = o["name_oc"],
+							PhoneNo = o["Telefon"],
+							Position = o["Stellung"],
+							Birthday = o["Geburtsdatum"],
+
+							Street = o["Street"],
+							City = o["City"],
+							ZipCode = o["ZipCode"],
+							State = o["State"],
+							Country = o["Country"]
+						};
+
+						i = 1;
+						c.AdditionalExpressions = new List<string>();
+						foreach (var additionalExpressionDto in additionalExpressionDtos)
+						{
+							c.AdditionalExpressions.Add(o[$"expression_{i}"]);
+							i++;
+						}
+
+						if (j <= pageSize)
+						{
+							res.Contacts.Add(c);
+						}
+						else
+						{
+							res.hasMorePages = true;
+						}
+					}
+				}
+			}
+			return res;
+		}
+
+		List<long> GetVertecObjectsFromFolder(Connector connector, long folderId)
+		{
+			var folderQuery = connector.Query()
+				.SetOcl($"ExpressionOrdner.allInstances->select(boldid={folderId})->first")
+				.AddField("expression", VertecFieldType.String)
+				.AddField("classname", VertecFieldType.String)
+				.AddField("searchConfiguration", VertecFieldType.String)
+				.AcceptAllVertecTypesInResult()
+				.Execute();
+
+			if (folderQuery.Results.Any(x => x.VertecType == "sqlordner"))
+            {
+				//SQL Folder
+				VertecObject folder = folderQuery.Results.First(x => x.VertecType == "sqlordner");
+				dynamic searchConfiguration = folder["searchConfiguration"];
+				string entity = (string)folder["classname"];
+				VertecSearchConfiguration vertecSearchConfiguration =
+					JsonConvert.DeserializeObject<VertecSearchConfiguration>(searchConfiguration);
+				string sqlWhere = vertecSearchConfiguration.SearchDefinitions.First().Template;
+				sqlWhere = ReplaceHtmlSpecialChars(sqlWhere);
+
+				//get objIds from sql folder
+				return connector.Query()
+					.UseSqlWhere(sqlWhere)
+					.SetOcl(entity)
+					.AcceptAllVertecTypesInResult()
+					.Execute().Results.OrderBy(x => x.ObjectId).Select(x => x.ObjectId.Value).ToList();
+			}
+			else if (folderQuery.Results.Count > 0)
+            {
+				// ExpressionOrdner
+				var expression = (string)folderQuery.Results[0]["expression"];
+				expression = ReplaceHtmlSpecialChars(expression);
+
+				return connector.Query()
+					.SetOcl(expression)
+					.AcceptAllVertecTypesInResult()
+					.Execute().Results.OrderBy(x => x.ObjectId).Select(x => x.ObjectId.Value).ToList();
+			}
+
+			var normalFolder =  connector.Query()
+					.SetOcl($"Ordner.allInstances->select(boldid={folderId})->first.eintraege")
+					.AcceptAllVertecTypesInResult()
+					.Execute();
+			if (normalFolder.Results.Count > 0)
+			{
+				return normalFolder.Results.OrderBy(x => x.ObjectId).Select(x => x.ObjectId.Value).ToList();
+			}
+
+			throw new GeneralVertecException("Unknown folder type supplied.");
+		}
+
+		private string ReplaceHtmlSpecialChars(string input)
+		{
+			return input;
+		}
+
+		public bool TestLogin(string username, string password, bool useApiToken)
+		{
+			try
+			{
+				var l = GetVertecConnector(username, password, useApiToken)
+					.Query()
+					.SetOcl("TimSession.allInstances->first")
+					.AddField("licUsercount", VertecFieldType.Int)
+					.AddExpression("objid", VertecFieldType.Int, "boldid")
+					.AcceptAllVertecTypesInResult()
+					.Execute().Results[0]["licUsercount"];
+				return true;
+			}
+			catch(Exception e)
+            {
+				_loggingService.Log(LogSeverity.Error, $"TestLogin: could not login into Vertec, because of Exception: {e}.");
+				return false;
+			}
+		}
+
+		public List<Absence> GetAbsences(string username, string password, bool useApiToken, long folderId, List<AdditionalExpressionDto> additionalExpressionDtos)
+		{
+			var connector = GetVertecConnector(username, password, useApiToken);
+
+			//get id from folder
+			var ids = GetVertecObjectsFromFolder(connector, folderId);
+
+			var result = new List<Absence>();
+			if (ids.Any())
+			{
+				while (ids.Count > 0)
+				{
+					//Paging
+					var idsPage = ids.Take(pageSize).ToList();
+					ids = ids.Skip(pageSize).ToList();
+
+					StringBuilder boldIdInClause = GetBoldIdInClause(idsPage);
+
+					//Absence
+					VertecQuery query2 = connector.Query()
+						.SetOcl("Abwesenheit")
+						.UseSqlWhere(boldIdInClause.ToString())
+						.UseSqlOrderBy("bold_id")
+						.AcceptAllVertecTypesInResult()
+						.AddExpression("Aktiv", VertecFieldType.Boolean, "aktiv")
+						.AddExpression("Beschreibung", VertecFieldType.String, "beschreibung")
+						.AddExpression("BisDatum", VertecFieldType.DateTime, "bisDatum")
+						.AddExpression("Datum", VertecFieldType.DateTime, "datum")
+						.AddExpression("MinutenAbwesend", VertecFieldType.String, "minutenabwesend")
+						.AddExpression("TypExpr", VertecFieldType.String, "typ.asstring");
+
+					var i = 1;
+					foreach (var additionalExpressionDto in additionalExpressionDtos)
+					{
+						query2.AddExpression($"expression_{i}", VertecFieldType.String, additionalExpressionDto.Expression);
+						i++;
+					}
+
+					var result2 = query2.Execute();
+
+					foreach (VertecObject o2 in result2.Results)
+					{
+						var c2 = new Absence
+						{
+							Id = o2.ObjectId.Value,
+							Aktiv = o2["Aktiv"],
+							Beschreibung = o2["Beschreibung"],
+							BisDatum = o2["BisDatum"],
+							Datum = o2["Datum"]
+						};
+
+						var minutenAbwesend = o2["MinutenAbwesend"];
+						if (string.IsNullOrEmpty(minutenAbwesend))
+						{
+							c2.MinutenAbwesend = null;
+						}
+						else if (int.TryParse(minutenAbwesend, out int minuten))
+						{
+							c2.MinutenAbwesend = minuten;
+						}
+						c2.Typ = o2["TypExpr"];
+
+						i = 1;
+						c2.AdditionalExpressions = new List<string>();
+						foreach (var additionalExpressionDto in additionalExpressionDtos)
+						{
+							c2.AdditionalExpressions.Add(o2[$"expression_{i}"]);
+							i++;
+						}
+
+						result.Add(c2);
+					}
+				}
+			}
+			return result;
+		}
+
+		public List<Activity> GetActivities(string username, string password, bool useApiToken, long folderId, List<AdditionalExpressionDto> additionalExpressionDtos)
+		{
+			var connector = GetVertecConnector(username, password, useApiToken);
+
+			//get id from folder
+			var ids = GetVertecObjectsFromFolder(connector, folderId);
+
+			var result = new List<Activity>();
+			if (ids.Any())
+			{
+				while (ids.Count > 0)
+				{
+					//Paging
+					List<long> idsPage = ids.Take(pageSize).ToList();
+					ids = ids.Skip(pageSize).ToList();
+
+					StringBuilder boldIdInClause = GetBoldIdInClause(idsPage);
+
+					//Activity
+					VertecQuery query2 = connector.Query()
+						.SetOcl("Aktivitaet")
+						.UseSqlWhere(boldIdInClause.ToString())
+						.UseSqlOrderBy("bold_id")
+						.AcceptAllVertecTypesInResult()
+						.AddExpression("Datum", VertecFieldType.DateTime, "datum")
+						.AddExpression("Erledigt", VertecFieldType.Boolean, "erledigt")
+						.AddExpression("ErledigtDatum", VertecFieldType.DateTime, "erledigtDatum")
+						.AddExpression("Pendent", VertecFieldType.Boolean, "pendent")
+						.AddExpression("Termin", VertecFieldType.DateTime, "termin")
+						.AddExpression("Titel", VertecFieldType.String, "titel")
+						.AddExpression("Text", VertecFieldType.String, "text")
+						.AddExpression("KalenderVon", VertecFieldType.String, "if kalendervon.notnull then kalendervon.formatdatetime('yyyy-mm-dd') + 'T' + kalendervon.formatdatetime('hh:nn:ss') else '' endif")
+						.AddExpression("KalenderDauer", VertecFieldType.String, "kalenderdauer");
+
+
+					var i = 1;
+					foreach (var additionalExpressionDto in additionalExpressionDtos)
+					{
+						query2.AddExpression($"expression_{i}", VertecFieldType.String, additionalExpressionDto.Expression);
+						i++;
+					}
+
+					var result2 = query2.Execute();
+
+					foreach (VertecObject o2 in result2.Results)
+					{
+						var c2 = new Activity
+						{
+							Datum = o2["Datum"],
+							Erledigt = o2["Erledigt"],
+							ErledigtDatum = o2["ErledigtDatum"],
+							Pendent = o2["Pendent"],
+							Termin = o2["Termin"],
+							Titel = o2["Titel"],
+							Id = o2.ObjectId.Value,
+							Text = o2["Text"],
+							KalenderVon = (!string.IsNullOrEmpty(o2["KalenderVon"])) ? DateTime.Parse(o2["KalenderVon"], null, DateTimeStyles.RoundtripKind) : (DateTime?)null
+						};
+
+						var kalenderDauer = o2["KalenderDauer"];
+						if (string.IsNullOrEmpty(kalenderDauer))
+						{
+							c2.KalenderDauer = null;
+						}
+						else if (int.TryParse(kalenderDauer, out int dauer))
+						{
+							c2.KalenderDauer = dauer;
+						}
+
+						i = 1;
+						c2.AdditionalExpressions = new List<string>();
+						foreach (var additionalExpressionDto in additionalExpressionDtos)
+						{
+							c2.AdditionalExpressions.Add(o2[$"expression_{i}"]);
+							i++;
+						}
+
+						result.Add(c2);
+					}
+				}
+			}
+			return result;
+		}
+
+		public (string fileName, string fileContent) GetActivityContent(string username, string password, bool useApiToken, long activityId, string restApiUrl, string fileNameExpression, string fileContentExpression)
+		{
+			var query = $@"{restApiUrl}/objects/activity/{activityId}?result_ocl:exp0={fileNameExpression}&result_ocl:exp1={fileContentExpression}";
+			_httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", password);
+			var response = _httpClient.GetAsync(query).GetAwaiter().GetResult();
+			response.EnsureSuccessStatusCode();
+			dynamic json = JsonConvert.DeserializeObject(response.Content.ReadAsStringAsync().GetAwaiter().GetResult());
+			if (json == null)
+			{
+				return (string.Empty, string.Empty);
+			}
+			var fileName = (string)(json.exp0 ?? string.Empty);
+			var fileContent = (string)(json.exp1 ?? string.Empty);
+			return (fileContent, fileName);
+		}
+
+		private static StringBuilder GetBoldIdInClause(List<long> objectIds)
+		{
+			var boldIdInClause = new StringBuilder("BOLD_ID IN (");
+			var i = 0;
+			foreach (long id in objectIds)
+			{
+				if (i > 0)
+				{
+					boldIdInClause = boldIdInClause.Append(",");
+				}
+				boldIdInClause = boldIdInClause.Append(id.ToString("#"));
+				i++;
+			}
+			boldIdInClause = boldIdInClause.Append(")");
+			return boldIdInClause;
+		}
+    }
+}

@@ -1,0 +1,7 @@
+namespace talriVel.ImapDropBox.WebUI
+{
+    public class ValidationConstants
+    {
+        public static string ValidationConfigImapServerNameIsMissing = "ValidationConfigImapServerNameIsMissing";
+    }
+}

@@ -1,0 +1,6 @@
+namespace talriVel.ImapDropBox.WebUI.ViewModels
+{
+    public class DownloadFileViewModel : UploadDownloadFileViewModelBase
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using talriVel.MailConnector.SharedDTOs;
+
+namespace talriVel.ImapDropBox.WebUI.ViewModels
+{
+    public class GetActivitiesViewModel : GetActivityFolderRequest
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace talriVel.ImapDropBox.WebUI.ViewModels
+{
+    public class MainViewModel
+    {
+        public string Logtext { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace talriVel.ImapDropBox.WebUI.ViewModels
+{
+    public class UploadFileViewModel : UploadDownloadFileViewModelBase
+    {
+        public string ContentB64 { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace talriVel.ImapDropBox.WebUI.ViewModels
+{
+    public class UsageViewModel
+    {
+        public List< UsageInfoViewModel > UsageInfos  { get; set; }
+    }
+
+}
