@@ -18,6 +18,16 @@ namespace talriVel.VertecXmlConnector
         ObjectReference,
         ObjectReferenceList,
         KeyValue,
-        Tag
+        Tag,
+        Keys,
+        Durations
+    }
+
+    /// <summary>
+    /// The value type of a Keys field (VertecCreateOrUpdate.AddField with subTypeForKeys).
+    /// </summary>
+    public static class VertecFieldSubtype
+    {
+        public const VertecFieldType Uint = VertecFieldType.Integer;
     }
 }

@@ -92,7 +92,7 @@ namespace talriVel.VertecXmlConnector
         /// </summary>
         /// <param name="fieldName">Name of the field to query.</param>
         /// <returns>An object.</returns>
-        public object this[string fieldName]
+        public dynamic this[string fieldName]
         {
             get
             {

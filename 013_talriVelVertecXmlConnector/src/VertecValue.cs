@@ -43,7 +43,7 @@ namespace talriVel.VertecXmlConnector {
         /// Gets the value. This value could be of basically any type up to a 
         ///     generic-list. Note that the value of vcVertecFieldList are a string-builder value, which stores all values from a input-list, seperated with ASCII-Character 30.
         /// </summary>
-        public object Value {
+        public dynamic Value {
             get { return _value; }
         }
 
