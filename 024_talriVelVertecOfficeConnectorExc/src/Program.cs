@@ -73,7 +73,9 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync
                     case "--runinteractive":
                         // Outside an interactive session this switch does nothing and returns, so
                         // it never falls through to ServiceBase.Run.
-                        if (Environment.UserInteractive)
+                        // Mono reports no user-interactive session at all, so a console that is not redirected
+                        // counts as interactive too.
+                        if (Environment.UserInteractive || !Console.IsInputRedirected)
                         {
                             Console.WriteLine("=====================================================================");
                             Console.WriteLine("Running in interactive mode.");

@@ -87,5 +87,11 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.Dtos
         public string TenantId;
 
         public string AuthenticationMethod;
+
+        /// <summary>
+        /// Exchange Online only: the Microsoft Graph service root and the sign-in host; today's hosts when absent.
+        /// </summary>
+        public string GraphApiUrl;
+        public string AuthorityHost;
     }
 }

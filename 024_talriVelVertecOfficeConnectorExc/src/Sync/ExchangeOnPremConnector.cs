@@ -831,7 +831,7 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.Sync
 
                         AdditionalExpression additionalExpression = syncConfig.AdditionalExpressions[currentIndex];
 
-                        if (additionalExpression.ExchangeFieldTypeId == (int)OutlookField.FreeBusyStatus)
+                        if (additionalExpression.ExchangeFieldTypeId == (int)OutlookField.FreeBusyVertec)
                         {
                             LegacyFreeBusyStatus? legacyFreeBusyStatus = null;
 
@@ -941,7 +941,7 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.Sync
                             }
                         }
 
-                        if (additionalExpression.ExchangeFieldTypeId == (int)OutlookField.Location)
+                        if (additionalExpression.ExchangeFieldTypeId == (int)OutlookField.EventLocation)
                         {
                             if (isNewAppointment || appointment.Location != exp)
                             {
@@ -1142,7 +1142,7 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.Sync
 
                         AdditionalExpression additionalExpression = syncConfig.AdditionalExpressions[currentIndex];
 
-                        if (additionalExpression.ExchangeFieldTypeId == (int)OutlookField.Photo)
+                        if (additionalExpression.ExchangeFieldTypeId == (int)OutlookField.Picture)
                         {
                             // The photo bytes go to a temporary file, but nothing attaches it to
                             // the contact and the file is not deleted here.
@@ -1296,7 +1296,7 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.Sync
                             isContactInExchangeChanged = true;
                         }
 
-                        if (additionalExpression.ExchangeFieldTypeId == (int)OutlookField.AssistantName)
+                        if (additionalExpression.ExchangeFieldTypeId == (int)OutlookField.AssistentName)
                         {
                             if (isNew || exchangeContact.AssistantName != exp)
                             {
@@ -1660,7 +1660,7 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.Sync
                             }
                         }
 
-                        if (additionalExpression.ExchangeFieldTypeId == (int)OutlookField.FreeBusyStatus)
+                        if (additionalExpression.ExchangeFieldTypeId == (int)OutlookField.FreeBusyVertec)
                         {
                             LegacyFreeBusyStatus? legacyFreeBusyStatus = null;
 

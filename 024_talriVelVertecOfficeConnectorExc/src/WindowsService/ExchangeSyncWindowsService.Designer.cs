@@ -16,7 +16,7 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.WindowsService
         private void InitializeComponent()
         {
             this.components = new System.ComponentModel.Container();
-            this.ServiceName = "ExchangeSyncWindowsService";
+            this.ServiceName = GlobalConstants.WindowsServiceName;
         }
     }
 }
