@@ -118,6 +118,7 @@ namespace Microsoft.Exchange.WebServices.Data
         [JsonProperty] public MessageBody Body { get; set; }
         [JsonProperty] public StringList Categories { get; set; }
         [JsonProperty] public ExtendedPropertyCollection ExtendedProperties { get; private set; } = new ExtendedPropertyCollection();
+        [JsonProperty] public DateTime LastModifiedTime { get; private set; }
 
         public void SetExtendedProperty(ExtendedPropertyDefinition extendedPropertyDefinition, object value)
         {
@@ -140,6 +141,7 @@ namespace Microsoft.Exchange.WebServices.Data
         {
             var mailbox = Service.Read("CreateItem in " + folder);
             Id = new ItemId(Guid.NewGuid().ToString("N"));
+            LastModifiedTime = DateTime.UtcNow;
             mailbox[folder.ToString()].Add(this);
             Service.Write(mailbox);
         }
@@ -148,6 +150,7 @@ namespace Microsoft.Exchange.WebServices.Data
         {
             var mailbox = Service.Read("UpdateItem " + Id);
             var items = mailbox.FolderOf(Id);
+            LastModifiedTime = DateTime.UtcNow;
             items[items.FindIndex(i => i.Id.UniqueId == Id.UniqueId)] = this;
             Service.Write(mailbox);
         }

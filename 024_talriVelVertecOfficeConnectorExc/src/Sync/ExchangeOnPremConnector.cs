@@ -337,7 +337,7 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.Sync
             // The machine's local zone is the source zone. It goes from Windows to IANA and back
             // again so that it uses the same lookup path as the other conversions.
             vertecTimeZoneIana = TimeZoneInfo.Local.Id;
-            vertecTimeZoneIana = TZConvert.WindowsToIana(vertecTimeZoneIana);
+            vertecTimeZoneIana = TZConvert.TryWindowsToIana(vertecTimeZoneIana, out var localTimeZoneIana) ? localTimeZoneIana : vertecTimeZoneIana;
 
             if (targetTimeZoneIana != null && vertecTimeZoneIana != null)
             {
@@ -346,11 +346,9 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.Sync
 
                 ReadOnlyCollection<TimeZoneInfo> tziCollection = TimeZoneInfo.GetSystemTimeZones();
 
-                TimeZoneInfo vertecTimeZoneInfo = tziCollection
-                    .FirstOrDefault(x => x.Id.ToLower() == vertecTimeZoneIdWindows.ToLower());
+                TimeZoneInfo vertecTimeZoneInfo = TZConvert.TryGetTimeZoneInfo(vertecTimeZoneIdWindows, out var vertecTimeZoneFound) ? vertecTimeZoneFound : null;
 
-                targetTimeZone = tziCollection
-                    .FirstOrDefault(x => x.Id.ToLower() == targetTimeZoneIdWindows.ToLower());
+                targetTimeZone = TZConvert.TryGetTimeZoneInfo(targetTimeZoneIdWindows, out var targetTimeZoneFound) ? targetTimeZoneFound : null;
 
 
                 if (vertecTimeZoneInfo == null)
@@ -659,13 +657,13 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.Sync
             if (targetTimeZoneIana == null)
             {
                 targetTimeZoneIana = TimeZoneInfo.Local.Id;
-                targetTimeZoneIana = TimeZoneConverter.TZConvert.WindowsToIana(targetTimeZoneIana);
+                targetTimeZoneIana = TimeZoneConverter.TZConvert.TryWindowsToIana(targetTimeZoneIana, out var localTimeZoneIana) ? localTimeZoneIana : targetTimeZoneIana;
             }
 
             if (vertecTimeZoneIana == null)
             {
                 vertecTimeZoneIana = TimeZoneInfo.Local.Id;
-                vertecTimeZoneIana = TimeZoneConverter.TZConvert.WindowsToIana(vertecTimeZoneIana);
+                vertecTimeZoneIana = TimeZoneConverter.TZConvert.TryWindowsToIana(vertecTimeZoneIana, out var localTimeZoneIana) ? localTimeZoneIana : vertecTimeZoneIana;
             }
 
             if (targetTimeZoneIana != null && vertecTimeZoneIana != null)
@@ -675,11 +673,9 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.Sync
 
                 ReadOnlyCollection<TimeZoneInfo> tziCollection = TimeZoneInfo.GetSystemTimeZones();
 
-                TimeZoneInfo vertecTimeZoneInfo = tziCollection
-                    .FirstOrDefault(x => x.Id.ToLower() == vertecTimeZoneIdWindows.ToLower());
+                TimeZoneInfo vertecTimeZoneInfo = TZConvert.TryGetTimeZoneInfo(vertecTimeZoneIdWindows, out var vertecTimeZoneFound) ? vertecTimeZoneFound : null;
 
-                targetTimeZone = tziCollection
-                    .FirstOrDefault(x => x.Id.ToLower() == targetTimeZoneIdWindows.ToLower());
+                targetTimeZone = TZConvert.TryGetTimeZoneInfo(targetTimeZoneIdWindows, out var targetTimeZoneFound) ? targetTimeZoneFound : null;
 
                 var isValidTimeZone = true;
 
@@ -1449,9 +1445,9 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.Sync
             {
                 if (vertecAbsence.MinutenAbwesend != null)
                 {
-                    // This takes the remainder of the hours divided by 8; e.g. 20 hours gives 4,
-                    // so the end is BisDatum 08:00 + 4 h = 12:00.
-                    int wholeDaysOfAbsence = durationInHours % 8; // 8 h per day are a day
+                    // These are the hours of the last day, 8 h per day; e.g. 20 hours give 4, so the
+                    // end is BisDatum 08:00 + 4 h = 12:00, and 24 hours a full last day until 16:00.
+                    int wholeDaysOfAbsence = (durationInHours - 1) % 8 + 1; // 8 h per day are a day
                     absenceEndTimeVertec = ((DateTime)vertecAbsence.BisDatum).AddHours(8).AddHours(wholeDaysOfAbsence);
                 }
                 else
@@ -1502,13 +1498,13 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.Sync
             if (targetTimeZoneIana == null)
             {
                 targetTimeZoneIana = TimeZoneInfo.Local.Id;
-                targetTimeZoneIana = TimeZoneConverter.TZConvert.WindowsToIana(targetTimeZoneIana);
+                targetTimeZoneIana = TimeZoneConverter.TZConvert.TryWindowsToIana(targetTimeZoneIana, out var localTimeZoneIana) ? localTimeZoneIana : targetTimeZoneIana;
             }
 
             if (vertecTimeZoneIana == null)
             {
                 vertecTimeZoneIana = TimeZoneInfo.Local.Id;
-                vertecTimeZoneIana = TimeZoneConverter.TZConvert.WindowsToIana(vertecTimeZoneIana);
+                vertecTimeZoneIana = TimeZoneConverter.TZConvert.TryWindowsToIana(vertecTimeZoneIana, out var localTimeZoneIana) ? localTimeZoneIana : vertecTimeZoneIana;
             }
 
             if (targetTimeZoneIana != null && vertecTimeZoneIana != null)
@@ -1518,11 +1514,9 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.Sync
 
                 ReadOnlyCollection<TimeZoneInfo> tziCollection = TimeZoneInfo.GetSystemTimeZones();
 
-                TimeZoneInfo vertecTimeZoneInfo = tziCollection
-                    .FirstOrDefault(x => x.Id.ToLower() == vertecTimeZoneIdWindows.ToLower());
+                TimeZoneInfo vertecTimeZoneInfo = TZConvert.TryGetTimeZoneInfo(vertecTimeZoneIdWindows, out var vertecTimeZoneFound) ? vertecTimeZoneFound : null;
 
-                targetTimeZone = tziCollection
-                    .FirstOrDefault(x => x.Id.ToLower() == targetTimeZoneIdWindows.ToLower());
+                targetTimeZone = TZConvert.TryGetTimeZoneInfo(targetTimeZoneIdWindows, out var targetTimeZoneFound) ? targetTimeZoneFound : null;
 
                 var isValidTimeZone = true;
 
