@@ -9,8 +9,9 @@ using Newtonsoft.Json.Linq;
 namespace ExchangeSync.Tests
 {
     /// <summary>
-    /// Runs the Exchange sync program under Mono as its own process, for a user of its own: a fresh home folder
-    /// holds the config, the credential store and the EWS mailboxes (ExchangeEwsApiUrl is a file: URL into it).
+    /// Runs the Exchange sync program under Mono as its own process, with a data folder of its own
+    /// (LocalApplicationData): a fresh folder holds the config, the credential store and the EWS mailboxes
+    /// (ExchangeEwsApiUrl is a file: URL into it).
     /// </summary>
     public sealed class SyncProgram : IDisposable
     {
@@ -48,7 +49,6 @@ namespace ExchangeSync.Tests
                 : new ProcessStartInfo("script", $"-qfec \"{command}\" /dev/null");
             start.UseShellExecute = false;
             start.RedirectStandardInput = start.RedirectStandardOutput = start.RedirectStandardError = true;
-            start.EnvironmentVariables["HOME"] = Home;
             start.EnvironmentVariables["XDG_DATA_HOME"] = DataFolder;
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             start.EnvironmentVariables["TERM"] = "xterm";

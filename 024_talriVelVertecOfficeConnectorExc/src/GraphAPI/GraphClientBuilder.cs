@@ -1,20 +1,17 @@
 using talriVel.VertecOfficeConnector.ExchangeSync.Dtos;
 using talriVel.VertecOfficeConnector.ExchangeSync.SecureCredentials;
+using Azure.Identity;
 using Microsoft.Graph;
-using Microsoft.Identity.Client;
-using Microsoft.Kiota.Abstractions.Authentication;
+using Microsoft.Kiota.Authentication.Azure;
 using System;
-using System.Collections.Generic;
 using System.Net.Http;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace talriVel.VertecOfficeConnector.ExchangeSync.GraphAPI
 {
     /// <summary>
     /// Builds the Graph client for Exchange Online with the client-credentials flow of the app registration:
     /// the tenant is TenantId, the app id and secret are Username and Password or, when configured, the stored
-    /// Exchange credentials (as for EWS OAuth).
+    /// Exchange credentials (as for EWS OAuth). GraphApiUrl and AuthorityHost default to today's Microsoft hosts.
     /// </summary>
     static class GraphClientBuilder
     {
@@ -30,31 +27,16 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.GraphAPI
                 secret = provider.Password;
             }
 
-            var app = ConfidentialClientApplicationBuilder.Create(appId)
-                .WithClientSecret(secret)
-                .WithAuthority(new Uri(new Uri(credentials.AuthorityHost ?? "https://login.microsoftonline.com/"), credentials.TenantId))
-                .Build();
+            var graphApiUrl = credentials.GraphApiUrl ?? "https://graph.microsoft.com/v1.0";
+            var credential = new ClientSecretCredential(credentials.TenantId, appId, secret, new ClientSecretCredentialOptions
+            {
+                AuthorityHost = credentials.AuthorityHost == null ? AzureAuthorityHosts.AzurePublicCloud : new Uri(credentials.AuthorityHost),
+                // Another sign-in host is not known to Microsoft's instance discovery.
+                DisableInstanceDiscovery = credentials.AuthorityHost != null
+            });
             // An own HttpClient: the Graph default handler needs winhttp.dll, which Mono lacks.
-            return new GraphServiceClient(new HttpClient(), new BaseBearerTokenAuthenticationProvider(new ClientCredentialsTokenProvider(app)),
-                credentials.GraphApiUrl ?? "https://graph.microsoft.com/v1.0");
-        }
-
-        private class ClientCredentialsTokenProvider : IAccessTokenProvider
-        {
-            private readonly IConfidentialClientApplication _app;
-
-            public ClientCredentialsTokenProvider(IConfidentialClientApplication app)
-            {
-                _app = app;
-            }
-
-            public AllowedHostsValidator AllowedHostsValidator { get; } = new AllowedHostsValidator();
-
-            public async Task<string> GetAuthorizationTokenAsync(Uri uri, Dictionary<string, object> additionalAuthenticationContext = null, CancellationToken cancellationToken = default)
-            {
-                var result = await _app.AcquireTokenForClient(new[] { "https://graph.microsoft.com/.default" }).ExecuteAsync(cancellationToken);
-                return result.AccessToken;
-            }
+            return new GraphServiceClient(new HttpClient(), new AzureIdentityAuthenticationProvider(credential,
+                new[] { new Uri(graphApiUrl).Host }, scopes: new[] { "https://graph.microsoft.com/.default" }), graphApiUrl);
         }
     }
 }
