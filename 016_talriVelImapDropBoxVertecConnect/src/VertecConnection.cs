@@ -34,13 +34,13 @@ namespace talriVel.ImapDropBox.VertecConnectionImpl
 
 			if (configData.VertecIsUnicode)
             {
-				connector = new Connector(VertecVersion.VERTEC_620_OR_630_with_UTF8)
+				connector = new Connector(VertecVersion.Unicode)
 					.UseVertecXmlServerUrl(configData.UrlXmlServer)
 					.UseVertecXmlServerAuthUrl(configData.UrlXmlAuthServer);
 			}
 			else // Vertec version 6.20 or earlier
 			{
-				connector = new Connector(VertecVersion.VERTEC_620_OR_EARLIER)
+				connector = new Connector(VertecVersion.NonUnicode)
 					.ConvertRequestEncodingBeforeSendingToVertec(true)
 					.UseVertecXmlServerUrl(configData.UrlXmlServer)
 					.UseVertecXmlServerAuthUrl(configData.UrlXmlAuthServer);
@@ -262,8 +262,8 @@ namespace talriVel.ImapDropBox.VertecConnectionImpl
 				var l = GetVertecConnector(username, password, useApiToken)
 					.Query()
 					.SetOcl("TimSession.allInstances->first")
-					.AddField("licUsercount", VertecFieldType.Int)
-					.AddExpression("objid", VertecFieldType.Int, "boldid")
+					.AddField("licUsercount", VertecFieldType.Integer)
+					.AddExpression("objid", VertecFieldType.Integer, "boldid")
 					.AcceptAllVertecTypesInResult()
 					.Execute().Results[0]["licUsercount"];
 				return true;
@@ -436,7 +436,7 @@ namespace talriVel.ImapDropBox.VertecConnectionImpl
 			return result;
 		}
 
-		public (string fileName, string fileContent) GetActivityContent(string username, string password, bool useApiToken, long activityId, string restApiUrl, string fileNameExpression, string fileContentExpression)
+		public (string fileName, string content) GetActivityContent(string username, string password, bool useApiToken, long activityId, string restApiUrl, string fileNameExpression, string fileContentExpression)
 		{
 			var query = $@"{restApiUrl}/objects/activity/{activityId}?result_ocl:exp0={fileNameExpression}&result_ocl:exp1={fileContentExpression}";
 			_httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", password);

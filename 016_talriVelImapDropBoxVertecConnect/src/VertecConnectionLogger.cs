@@ -22,12 +22,12 @@ namespace talriVel.ImapDropBox.VertecConnectionImpl
                     severity = Shared.LogSeverity.Error;
                     break;
 
-                case VertecXmlConnector.ConnectorLogLevel.Trace:
-                    severity = Shared.LogSeverity.Trace;
+                case VertecXmlConnector.ConnectorLogLevel.Debug:
+                    severity = Shared.LogSeverity.Debug;
                     break;
 
-                case VertecXmlConnector.ConnectorLogLevel.Verbose:
-                    severity = Shared.LogSeverity.Verbose;
+                case VertecXmlConnector.ConnectorLogLevel.Info:
+                    severity = Shared.LogSeverity.Information;
                     break;
 
                 case VertecXmlConnector.ConnectorLogLevel.Warning:

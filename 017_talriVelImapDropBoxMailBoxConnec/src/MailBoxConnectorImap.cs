@@ -53,7 +53,7 @@ namespace talriVel.ImapDropBox.MailBoxConnectorImpl
             }
             catch (Exception e)
             {
-                this._loggingService.Log(LogSeverity.ERROR, $"E-Mail mit der UniqueId '{uid}' konnte nicht als *.eml-Stream abgerufen werden.", e);
+                this._loggingService.Log(LogSeverity.Error, $"E-Mail mit der UniqueId '{uid}' konnte nicht als *.eml-Stream abgerufen werden.", e);
                 // The error is logged and then rethrown unchanged, so callers still see the
                 // original exception and stack.
                 throw;
@@ -78,23 +78,23 @@ namespace talriVel.ImapDropBox.MailBoxConnectorImpl
             {
                 var mailBoxMails = new List<MailBoxMail>();
 
-                _loggingService.Log(LogSeverity.DEBUG, "Connecting to IMAP-Host.");
+                _loggingService.Log(LogSeverity.Debug, "Connecting to IMAP-Host.");
                 client.Connect(emailConfig.ImapHost, emailConfig.ImapPort, emailConfig.UseSsl);
 
                 // entsprechenden alias.username mit entsprechenden users pw für das öffnen des 
                 // Postfaches angeben
-                _loggingService.Log(LogSeverity.DEBUG, "Authenticating at IMAP-Host.");
+                _loggingService.Log(LogSeverity.Debug, "Authenticating at IMAP-Host.");
                 client.Authenticate(emailConfig.ImapUsername, emailConfig.ImapPassword);
 
                 // EMails aus Inbox abrufen
-                _loggingService.Log(LogSeverity.DEBUG, "Opening IMAP-Postbox.");
+                _loggingService.Log(LogSeverity.Debug, "Opening IMAP-Postbox.");
                 // ReadOnly is enough here, since reading never changes flags or removes messages.
                 client.Inbox.Open(FolderAccess.ReadOnly);
                 // Fetch(0, -1) covers every message from the first index to the last, so an empty
                 // Inbox gives an empty list and the method returns no mails.
                 var mails = client.Inbox.Fetch(0, -1, MessageSummaryItems.Full | MessageSummaryItems.UniqueId).ToList();
 
-                _loggingService.Log(LogSeverity.DEBUG, $"Found {mails.Count} messages in IMAP-Postbox.");
+                _loggingService.Log(LogSeverity.Debug, $"Found {mails.Count} messages in IMAP-Postbox.");
 
                 foreach (var mail in mails)
                 {
@@ -119,7 +119,7 @@ namespace talriVel.ImapDropBox.MailBoxConnectorImpl
                     // example HTML-only mails; the text is then taken from the HTML part.
                     if (bodyText == null)
                     {
-                        _loggingService.Log(LogSeverity.INFO, $"Email Text Body was empty, fetching text from Html instead.");
+                        _loggingService.Log(LogSeverity.Information, $"Email Text Body was empty, fetching text from Html instead.");
                         bodyText = GetTextBodyFromHtmlBody(message);
                     }
                  
@@ -182,12 +182,12 @@ namespace talriVel.ImapDropBox.MailBoxConnectorImpl
                     imap.Inbox.AddFlags(id, MessageFlags.Deleted, true);
                     imap.Inbox.Expunge(uidList);
 
-                    this._loggingService.Log(LogSeverity.DEBUG, $"E-Mail mit der UniqueId '{uid}' und dem Betreff '{subject}' erfolgreich gelöscht.");
+                    this._loggingService.Log(LogSeverity.Debug, $"E-Mail mit der UniqueId '{uid}' und dem Betreff '{subject}' erfolgreich gelöscht.");
                 }
             }
             catch (Exception e)
             {
-                this._loggingService.Log(LogSeverity.ERROR, $"E-Mail mit der UniqueId '{uid}' und dem Betreff '{subject}' konnte nicht gelöscht werden.", e);
+                this._loggingService.Log(LogSeverity.Error, $"E-Mail mit der UniqueId '{uid}' und dem Betreff '{subject}' konnte nicht gelöscht werden.", e);
                 throw;
             }
         }
@@ -239,11 +239,11 @@ namespace talriVel.ImapDropBox.MailBoxConnectorImpl
                     // MoveTo needs the Inbox opened ReadWrite, as done above; a uid that no longer
                     // exists in the Inbox is not checked here.
                     imap.Inbox.MoveTo(uidList, destFolder);
-                    this._loggingService.Log(LogSeverity.DEBUG, $"E-Mail mit der UniqueId '{uid}' und dem Betreff '{subject}' in den Fehlerordner verschoben.");
+                    this._loggingService.Log(LogSeverity.Debug, $"E-Mail mit der UniqueId '{uid}' und dem Betreff '{subject}' in den Fehlerordner verschoben.");
                 }
                 else
                 {
-                    this._loggingService.Log(LogSeverity.ERROR, $"E-Mail mit der UniqueId '{uid}' und dem Betreff '{subject}' konnte nicht in den Fehlerordner verschoben werden.");
+                    this._loggingService.Log(LogSeverity.Error, $"E-Mail mit der UniqueId '{uid}' und dem Betreff '{subject}' konnte nicht in den Fehlerordner verschoben werden.");
                 }
 
             }
@@ -275,7 +275,7 @@ namespace talriVel.ImapDropBox.MailBoxConnectorImpl
             }
             catch (Exception e)
             {
-                this._loggingService.Log(LogSeverity.ERROR, $"Unbekannte Exception während des Sendens einer E-Mail-Nachricht aufgetreten.", e);
+                this._loggingService.Log(LogSeverity.Error, $"Unbekannte Exception während des Sendens einer E-Mail-Nachricht aufgetreten.", e);
                 throw;
             }
         }

@@ -125,13 +125,13 @@ namespace talriVel.ImapDropBox.DataStoreImpl
                                 ImapPollIntervallInMin = 5
                             };
 
-                            _logging.Log(LogSeverity.Info, "Konfiguration existiert nicht, lege neue Konfiguration an.");
+                            _logging.Log(LogSeverity.Information, "Konfiguration existiert nicht, lege neue Konfiguration an.");
                             // This runs while DbLock is already held and this method's database is
                             // still open. The lock is re-entrant for the same thread, so
                             // StoreConfiguration opens the file a second time inside this method's
                             // using block.
                             StoreConfiguration(newConfiguration);
-                            _logging.Log(LogSeverity.Info, "Neue Konfiguration erstellt.");
+                            _logging.Log(LogSeverity.Information, "Neue Konfiguration erstellt.");
 
                             return newConfiguration;
                         }
@@ -228,14 +228,14 @@ namespace talriVel.ImapDropBox.DataStoreImpl
                             // configuration document regardless of the Id the caller set.
                             configuration.Id = 1;
                             configurations.Update(configuration);
-                            _logging.Log(LogSeverity.Info, "Geänderte Konfiguration erfolgreich gespeichert.");
+                            _logging.Log(LogSeverity.Information, "Geänderte Konfiguration erfolgreich gespeichert.");
                         }
                         else
                         {
                             // The Id is inserted as given, so a caller passing an Id other than 1
                             // creates a document that RetrieveConfiguration never finds.
                             configurations.Insert(configuration);
-                            _logging.Log(LogSeverity.Info, "Neue Konfiguration erfolgreich gespeichert.");
+                            _logging.Log(LogSeverity.Information, "Neue Konfiguration erfolgreich gespeichert.");
                         }
                     }
                 }
@@ -300,7 +300,7 @@ namespace talriVel.ImapDropBox.DataStoreImpl
                             }
 
                             payPerUseInfos.Update(ppuInfo);
-                            _logging.Log(LogSeverity.Info, "PayPerUse-Info erfolgreich aktualisiert.");
+                            _logging.Log(LogSeverity.Information, "PayPerUse-Info erfolgreich aktualisiert.");
                         }
                         else
                         {
@@ -326,7 +326,7 @@ namespace talriVel.ImapDropBox.DataStoreImpl
                             }
 
                             payPerUseInfos.Insert(ppuInfo);
-                            _logging.Log(LogSeverity.Info, "Neue PayPerUse-Info erfolgreich gespeichert.");
+                            _logging.Log(LogSeverity.Information, "Neue PayPerUse-Info erfolgreich gespeichert.");
                         }
                     }
                 }
@@ -395,7 +395,7 @@ namespace talriVel.ImapDropBox.DataStoreImpl
                         // Upsert matches on the document Id, not on Type or Name, so saving a new
                         // object with an existing type and name adds a second document.
                         configurations.Upsert(configuration);
-                        _logging.Log(LogSeverity.Info, "Outlook-Konfiguration erfolgreich gespeichert.");
+                        _logging.Log(LogSeverity.Information, "Outlook-Konfiguration erfolgreich gespeichert.");
 
                     }
                 }

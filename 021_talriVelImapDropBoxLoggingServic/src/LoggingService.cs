@@ -77,10 +77,10 @@ namespace talriVel.ImapDropBox.LoggingServiceImpl
                 case LogSeverity.Debug:
                     _log.Debug(message);
                     break;
-                case LogSeverity.Info:
+                case LogSeverity.Information:
                     _log.Info(message);
                     break;
-                case LogSeverity.Warn:
+                case LogSeverity.Warning:
                     _log.Warn(message);
                     break;
                 case LogSeverity.Error:

@@ -32,7 +32,7 @@ namespace ImapPostmanImpl
 				this._mailBoxConnector = new MailBoxConnectorImap(this._dataStore, this._loggingService);
 			}
 
-			if (config.AccessMode == AccessMode.MicrosoftGraph)
+			if (config.AccessMode == AccessMode.GraphApi)
 			{
 				this._mailBoxConnector = new MailBoxConnectorGraph(this._dataStore, this._loggingService);
 			}
@@ -46,7 +46,7 @@ namespace ImapPostmanImpl
 			// evaluated lazily would be fetched twice.
 			IEnumerable<MailBoxMail> mails = this._mailBoxConnector.GetMails();
 
-			this._loggingService.Log(LogSeverity.Info, string.Format("{0} E-Mails im Postfach gefunden.", mails.Count()));
+			this._loggingService.Log(LogSeverity.Information, string.Format("{0} E-Mails im Postfach gefunden.", mails.Count()));
 
 			Connector vertecConnector = this.GetVertecConnection(config);
 
@@ -79,7 +79,7 @@ namespace ImapPostmanImpl
 							catch (Exception ex)
 							{
 								this._loggingService.Log(LogSeverity.Error, "Exception while processing message with the subject '" + mail.Subject + "'", ex);
-								if (config.ErrorMode == ErrorMode.DeleteMailAndBuildReport)
+								if (config.ErrorMode == ErrorMode.Delete)
 								{
 									this.DeleteMail(mail);
 								}
@@ -97,7 +97,7 @@ namespace ImapPostmanImpl
 						}
 						else
 						{
-							if (config.ErrorMode == ErrorMode.DeleteMailAndBuildReport)
+							if (config.ErrorMode == ErrorMode.Delete)
 							{
 								this.DeleteMail(mail);
 							}
@@ -130,7 +130,7 @@ namespace ImapPostmanImpl
 			}
 			else
 			{
-				vertecConnector = new Connector(VertecVersion.Ansi)
+				vertecConnector = new Connector(VertecVersion.NonUnicode)
 					.ConvertRequestEncodingBeforeSendingToVertec(true)
 					.UseVertecXmlServerUrl(config.UrlXmlServer)
 					.UseVertecXmlServerAuthUrl(config.UrlXmlAuthServer)
@@ -162,8 +162,8 @@ namespace ImapPostmanImpl
 
 			VertecQueryResult queryResult = vertecConnector.Query()
 				.SetOcl("TimSession.allInstances->first")
-				.AddField("licUsercount", VertecFieldType.Number)
-				.AddExpression("objid", VertecFieldType.Number, "boldid")
+				.AddField("licUsercount", VertecFieldType.Integer)
+				.AddExpression("objid", VertecFieldType.Integer, "boldid")
 				.AcceptAllVertecTypesInResult()
 				.Execute();
 
@@ -207,7 +207,7 @@ namespace ImapPostmanImpl
 				}
 
 				this._mailBoxConnector.SendMessage(PreparedActivity.ExtractEmail(mail.Sender), config.ImapEmailAddress, subject, message);
-				this._loggingService.Log(LogSeverity.Info, status + " Benachrichtigung über Ablage an den Ablage-Absender '" + mail.Sender + "' geschickt.");
+				this._loggingService.Log(LogSeverity.Information, status + " Benachrichtigung über Ablage an den Ablage-Absender '" + mail.Sender + "' geschickt.");
 			}
 			catch (Exception ex)
 			{
@@ -309,25 +309,25 @@ namespace ImapPostmanImpl
 			using (StreamReader reader = new StreamReader(emailAsEml))
 			{
 				VertecCreateOrUpdate createData = vertecConnector.Create()
-					.AddField("datum", VertecFieldType.Time)
-					.AddField("termin", VertecFieldType.Time)
-					.AddField("projekt", VertecFieldType.Object)
-					.AddField("phase", VertecFieldType.Object)
+					.AddField("datum", VertecFieldType.DateTime)
+					.AddField("termin", VertecFieldType.DateTime)
+					.AddField("projekt", VertecFieldType.ObjectReference)
+					.AddField("phase", VertecFieldType.ObjectReference)
 					.AddField("titel", VertecFieldType.String)
 					.AddField("text", VertecFieldType.String)
-					.AddField("kontaktart", VertecFieldType.Number)
-					.AddField("typ", VertecFieldType.Object)
-					.AddField("adresseintrag", VertecFieldType.Object)
+					.AddField("kontaktart", VertecFieldType.Integer)
+					.AddField("typ", VertecFieldType.ObjectReference)
+					.AddField("adresseintrag", VertecFieldType.ObjectReference)
 					.AddField("erledigt", VertecFieldType.Boolean)
 					.AddField("emailOutgoing", VertecFieldType.Boolean)
 					.AddField("emailRecipients", VertecFieldType.String)
 					.AddField("emailSender", VertecFieldType.String)
 					.AddField("dateandtime", VertecFieldType.String)
-					.AddField("erfasser", VertecFieldType.Object)
-					.AddField("zustaendig", VertecFieldType.Object)
-					.AddField("eintraege", VertecFieldType.Object)
-					.AddField("content", VertecFieldType.Document)
-					.AddField("documentSize", VertecFieldType.Number)
+					.AddField("erfasser", VertecFieldType.ObjectReference)
+					.AddField("zustaendig", VertecFieldType.ObjectReference)
+					.AddField("eintraege", VertecFieldType.ObjectReference)
+					.AddField("content", VertecFieldType.Text)
+					.AddField("documentSize", VertecFieldType.Integer)
 					.AddField("documentFullName", VertecFieldType.String)
 					.AddField("documentmodifiedon", VertecFieldType.String)
 					.AddField("messageid", VertecFieldType.String)
@@ -454,7 +454,7 @@ namespace ImapPostmanImpl
 						if (!IsPost66LoginUsed)
 						{
 							VertecCreateOrUpdate updateData = vertecConnector.Update()
-								.AddField("content", VertecFieldType.Document);
+								.AddField("content", VertecFieldType.Text);
 
 							VertecObject activityToUpdate = new VertecObject(vertecConnector, "Aktivitaet", boldid);
 							activityToUpdate.Values.Add(new VertecValue("content", emailAsEmlText, vertecConnector));
@@ -466,8 +466,8 @@ namespace ImapPostmanImpl
 						{
 
 							VertecCreateOrUpdate saveData = vertecConnector.Create()
-								.AddField("owningentry", VertecFieldType.Object)
-								.AddField("data", VertecFieldType.Document);
+								.AddField("owningentry", VertecFieldType.ObjectReference)
+								.AddField("data", VertecFieldType.Text);
 							VertecObject docData = new VertecObject(vertecConnector, "DocumentData");
 							docData.Values.Add(new VertecValue("owningentry", boldid, vertecConnector));
 							docData.Values.Add(new VertecValue("data", emailAsEmlText, vertecConnector));
@@ -545,7 +545,7 @@ namespace ImapPostmanImpl
 								this._loggingService.Log(LogSeverity.Warning, "The shell command had the following error output: " + stdErr + ".");
 							}
 
-							this._loggingService.Log(LogSeverity.Info, "The shell command the the following output: " + stdOut + ".");
+							this._loggingService.Log(LogSeverity.Information, "The shell command the the following output: " + stdOut + ".");
 						}
 					}
 				}

@@ -306,7 +306,7 @@ namespace ImapPostmanImpl
 
             switch (assocRecog.RecognizerField)
             {
-                case RecognizerField.Project_by_project_number:
+                case RecognizerField.ProjectNumber:
 
                     var projectByNumberId = GetProjectIdByProjectNumber(vertecConnector, toRecog,assocRecog.RecognizerFindMode);
                     if (projectByNumberId != null)
@@ -316,14 +316,14 @@ namespace ImapPostmanImpl
                         break;
                     }
 
-                    loggingService.Log(LogSeverity.DEBUG, "String '" + toRecog + "' not recognized as a known project number.");
+                    loggingService.Log(LogSeverity.Debug, "String '" + toRecog + "' not recognized as a known project number.");
 
                     if (assocRecog.ThrowErrorOnNotFound)
                         invalids.Add("Projekt per Projektnummer nicht erkannt.");
 
                     break;
 
-                case RecognizerField.Project_by_projectCode:
+                case RecognizerField.ProjectCode:
 
                     var projectByCodeId = GetProjectIdByProjectCode(vertecConnector, toRecog, assocRecog.RecognizerFindMode);
                     if (projectByCodeId != null)
@@ -333,14 +333,14 @@ namespace ImapPostmanImpl
                         break;
                     }
 
-                    loggingService.Log(LogSeverity.DEBUG, "String '" + toRecog + "' not recognized as a known project code.");
+                    loggingService.Log(LogSeverity.Debug, "String '" + toRecog + "' not recognized as a known project code.");
 
                     if (assocRecog.ThrowErrorOnNotFound)
                         invalids.Add("Projekt per Projektcode nicht erkannt.");
 
                     break;
 
-                case RecognizerField.ProjectPhase_by_PhaseCode:
+                case RecognizerField.PhaseCode:
 
                     var phaseByCodeId = GetPhaseIdByPhaseCode(vertecConnector, toRecog, assocRecog.RecognizerFindMode);
                     if (phaseByCodeId != null)
@@ -350,14 +350,14 @@ namespace ImapPostmanImpl
                         break;
                     }
 
-                    loggingService.Log(LogSeverity.DEBUG, "String '" + toRecog + "' not recognized as a known project phase code.");
+                    loggingService.Log(LogSeverity.Debug, "String '" + toRecog + "' not recognized as a known project phase code.");
 
                     if (assocRecog.ThrowErrorOnNotFound)
                         invalids.Add("Projektphase per Code nicht erkannt.");
 
                     break;
 
-                case RecognizerField.User_by_kuerzel:
+                case RecognizerField.ResponsibleUser:
 
                     var userByKuerzelId = GetUserByKuerzel(vertecConnector, toRecog);
                     if (userByKuerzelId != null)
@@ -367,14 +367,14 @@ namespace ImapPostmanImpl
                         break;
                     }
 
-                    loggingService.Log(LogSeverity.DEBUG, "String '" + toRecog + "' not recognized as a known user.");
+                    loggingService.Log(LogSeverity.Debug, "String '" + toRecog + "' not recognized as a known user.");
 
                     if (assocRecog.ThrowErrorOnNotFound)
                         invalids.Add("Bearbeiter per Kürzel nicht erkannt.");
 
                     break;
 
-                case RecognizerField.Duration_in_days:
+                case RecognizerField.DurationInMin:
 
                     long durationDays;
                     if (Int64.TryParse(toRecog, out durationDays))
@@ -384,7 +384,7 @@ namespace ImapPostmanImpl
                         break;
                     }
 
-                    loggingService.Log(LogSeverity.DEBUG, "String '" + toRecog + "' not recognized as a duration integer.");
+                    loggingService.Log(LogSeverity.Debug, "String '" + toRecog + "' not recognized as a duration integer.");
 
                     if (assocRecog.ThrowErrorOnNotFound)
                         invalids.Add("Dauer als Zahl nicht erkannt.");
@@ -449,12 +449,12 @@ namespace ImapPostmanImpl
             {
                 var address = email.Trim();
 
-                loggingService.Log(LogSeverity.DEBUG, "Trying to identify email '" + address + "'.");
+                loggingService.Log(LogSeverity.Debug, "Trying to identify email '" + address + "'.");
 
                 var vertecUser = GetUserByEmailAddress(vertecConnector, address);
                 if (vertecUser != null)
                 {
-                    loggingService.Log(LogSeverity.DEBUG, String.Format("Email '{0}' identified as user with id '{1}'.", address, vertecUser.ObjectId));
+                    loggingService.Log(LogSeverity.Debug, String.Format("Email '{0}' identified as user with id '{1}'.", address, vertecUser.ObjectId));
                     result.Add(new Recipient(address) { ObjectId = vertecUser.ObjectId, RecipientType = RecipientType.VertecUser, NameFromVertec = vertecUser.Name } );
                 }
 
@@ -463,13 +463,13 @@ namespace ImapPostmanImpl
                     var vertecContact = GetContactByEmailAddress(vertecConnector, address);
                     if (vertecContact != null)
                     {
-                        loggingService.Log(LogSeverity.DEBUG, String.Format("Email '{0}' identified as contact with id '{1}'.", address, vertecContact.ObjectId));
+                        loggingService.Log(LogSeverity.Debug, String.Format("Email '{0}' identified as contact with id '{1}'.", address, vertecContact.ObjectId));
                         var item = new Recipient(address) { ObjectId = vertecContact.ObjectId, RecipientType = RecipientType.VertecAddress, NameFromVertec = vertecContact.Name };
                         result.Add(item);
                     }
                     else
                     {
-                        loggingService.Log(LogSeverity.DEBUG, "Email '" + address + "' could not be identified.");
+                        loggingService.Log(LogSeverity.Debug, "Email '" + address + "' could not be identified.");
                     }
                 }
             }
@@ -578,7 +578,7 @@ namespace ImapPostmanImpl
             return null;
         }
 
-        private long? GetProjectIdByProjectNumber(Connector vertecConnector, String projectNumberString, RecognizerFindMode findMode = RecognizerFindMode.EXACT)
+        private long? GetProjectIdByProjectNumber(Connector vertecConnector, String projectNumberString, RecognizerFindMode findMode = RecognizerFindMode.IsEqual)
         {
             projectNumberString = projectNumberString.Replace("'", String.Empty);
 
@@ -589,10 +589,10 @@ namespace ImapPostmanImpl
 
             switch (findMode)
             {
-                case RecognizerFindMode.EXACT:
+                case RecognizerFindMode.IsEqual:
                     projectQuery = projectQuery.UseSqlWhere("upper(projektnummer)='" + projectNumberString.ToUpperInvariant() + "'");
                     break;
-                case RecognizerFindMode.CONTAINS:
+                case RecognizerFindMode.Contains:
                     projectQuery = projectQuery.UseSqlWhere("upper(projektnummer) like '%" + projectNumberString.ToUpperInvariant() + "%'");
                     break;
                 default:
@@ -609,7 +609,7 @@ namespace ImapPostmanImpl
             return null;
         }
 
-        private long? GetProjectIdByProjectCode(Connector vertecConnector, string projectCode, RecognizerFindMode findMode = RecognizerFindMode.EXACT)
+        private long? GetProjectIdByProjectCode(Connector vertecConnector, string projectCode, RecognizerFindMode findMode = RecognizerFindMode.IsEqual)
         {
             projectCode = projectCode.Replace("'", String.Empty);
 
@@ -620,10 +620,10 @@ namespace ImapPostmanImpl
 
             switch (findMode)
             {
-                case RecognizerFindMode.EXACT:
+                case RecognizerFindMode.IsEqual:
                     projectQuery = projectQuery.UseSqlWhere("upper(code)='" + projectCode.ToUpperInvariant() + "'");
                     break;
-                case RecognizerFindMode.CONTAINS:
+                case RecognizerFindMode.Contains:
                     projectQuery = projectQuery.UseSqlWhere("upper(code) like '%" + projectCode.ToUpperInvariant() + "%'");
                     break;
                 default:
@@ -640,7 +640,7 @@ namespace ImapPostmanImpl
             return null;
         }
 
-        private long? GetPhaseIdByPhaseCode(Connector vertecConnector, string projectCode, RecognizerFindMode findMode = RecognizerFindMode.EXACT)
+        private long? GetPhaseIdByPhaseCode(Connector vertecConnector, string projectCode, RecognizerFindMode findMode = RecognizerFindMode.IsEqual)
         {
             projectCode = projectCode.Replace("'", String.Empty);
 
@@ -651,7 +651,7 @@ namespace ImapPostmanImpl
 
             switch (findMode)
             {
-                case RecognizerFindMode.EXACT:
+                case RecognizerFindMode.IsEqual:
                     
                     if (this.ActivityProjectId == null)
                         projectQuery = projectQuery.UseSqlWhere("upper(code)='" + projectCode.ToUpperInvariant() + "'");
@@ -659,7 +659,7 @@ namespace ImapPostmanImpl
                         projectQuery = projectQuery.UseSqlWhere(String.Format("upper(code)='{0}' AND projekt={1}", projectCode.ToUpperInvariant(), this.ActivityProjectId));
                     break;
                 
-                case RecognizerFindMode.CONTAINS:
+                case RecognizerFindMode.Contains:
                     
                     if (this.ActivityProjectId == null)
                         projectQuery = projectQuery.UseSqlWhere("upper(code) like '%" + projectCode.ToUpperInvariant() + "%' or upper(code)='" + projectCode.ToUpperInvariant() + "'");
@@ -692,7 +692,7 @@ namespace ImapPostmanImpl
             VertecQueryResult adresseEintragQueryResult = vertecConnector.Query()
                 .SetOcl(String.Format("Kontakt.allInstances->select(boldid={0})->first", contactId))
                 .AcceptAllVertecTypesInResult()
-                .AddExpression("asString", VertecFieldType.STRING, "asString")
+                .AddExpression("asString", VertecFieldType.String, "asString")
                 .Execute();
 
             if (adresseEintragQueryResult.Results.Count > 0)
@@ -703,7 +703,7 @@ namespace ImapPostmanImpl
             VertecQueryResult adresseEintragQueryResult2 = vertecConnector.Query()
                 .SetOcl(String.Format("Firma.allInstances->select(boldid={0})->first", contactId))
                 .AcceptAllVertecTypesInResult()
-                .AddExpression("asString", VertecFieldType.STRING, "asString")
+                .AddExpression("asString", VertecFieldType.String, "asString")
                 .Execute();
 
             if (adresseEintragQueryResult2.Results.Count > 0)
@@ -721,7 +721,7 @@ namespace ImapPostmanImpl
 
             VertecQueryResult queryResult = vertecConnector.Query()
                 .UseBaseObjectId(activityUserId.Value)
-                .AddField("name", VertecFieldType.STRING)
+                .AddField("name", VertecFieldType.String)
                 .AcceptAllVertecTypesInResult()
                 .Execute();
 
@@ -743,7 +743,7 @@ namespace ImapPostmanImpl
                 .UseSqlOrderBy("bold_id")
                 .UseSqlWhere(String.Format("bold_id={0}", activityProjectId))
                 .AcceptAllVertecTypesInResult()
-                .AddField("code", VertecFieldType.STRING)
+                .AddField("code", VertecFieldType.String)
                 .Execute();
 
             if (queryResult.Results.Count > 0)
@@ -763,7 +763,7 @@ namespace ImapPostmanImpl
                 .UseSqlOrderBy("bold_id")
                 .UseSqlWhere("upper(briefEMail)='" + address.ToUpperInvariant() + "'")
                 .AcceptAllVertecTypesInResult()
-                .AddExpression("asString", VertecFieldType.STRING, "asString")
+                .AddExpression("asString", VertecFieldType.String, "asString")
                 .Execute();
 
             if (emailSearchquery.Results.Count > 0)
@@ -787,9 +787,9 @@ namespace ImapPostmanImpl
                 .UseSqlWhere("upper(zieladresse)='" + address.ToUpperInvariant() + "' and typ in (select bold_id FROM KOMMMITTELTYP WHERE INTERNERTYP='E')")
                 .UseSqlOrderBy("bold_id")
                 .AcceptAllVertecTypesInResult()
-                .AddExpression("asString", VertecFieldType.STRING, "eintrag.asString")
-                .AddExpression("adresseintrag", VertecFieldType.ULONG, "eintrag.oclAsType(Adresseintrag).boldid")
-                .AddExpression("ispersonorkontakt", VertecFieldType.BOOL, "(eintrag.oclIsTypeOf(Person)) or (eintrag.oclIsTypeOf(Kontakt))")
+                .AddExpression("asString", VertecFieldType.String, "eintrag.asString")
+                .AddExpression("adresseintrag", VertecFieldType.Integer, "eintrag.oclAsType(Adresseintrag).boldid")
+                .AddExpression("ispersonorkontakt", VertecFieldType.Boolean, "(eintrag.oclIsTypeOf(Person)) or (eintrag.oclIsTypeOf(Kontakt))")
                 .Execute();
 
             if (result.Results.Count > 0)

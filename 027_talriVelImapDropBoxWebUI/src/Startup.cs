@@ -44,13 +44,13 @@ namespace talriVel.ImapDropBox.WebUI
                 opt.Urls.Add(address);
             }
             _webApp = WebApp.Start<Startup>(opt);
-            _loggingService.Log(LogSeverity.Info, $"Eingebauten Webserver auf {string.Join(" ,", addresses)} gestartet.");
+            _loggingService.Log(LogSeverity.Information, $"Eingebauten Webserver auf {string.Join(" ,", addresses)} gestartet.");
             _containerFromWindowsService = containerFromWindowsService;
         }
         public void StopWebServer()
         {
             _webApp?.Dispose();
-            _loggingService.Log(LogSeverity.Info, $"Eingebauten Webserver beendet.");
+            _loggingService.Log(LogSeverity.Information, $"Eingebauten Webserver beendet.");
         }
     }
 }

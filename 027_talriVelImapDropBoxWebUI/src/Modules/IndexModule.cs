@@ -40,7 +40,7 @@ namespace talriVel.ImapDropBox.WebUI.Modules
                 }
                 catch (System.Exception e)
                 {                    
-                    _loggingService.Log(LogSeverity.ApplicationError, e);
+                    _loggingService.Log(LogSeverity.Error, e);
                     throw;
                 }
             });
@@ -53,7 +53,7 @@ namespace talriVel.ImapDropBox.WebUI.Modules
                 }
                 catch (System.Exception e)
                 {
-                    _loggingService.Log(LogSeverity.ApplicationError, e);
+                    _loggingService.Log(LogSeverity.Error, e);
                     throw;
                 }                
             });
@@ -70,7 +70,7 @@ namespace talriVel.ImapDropBox.WebUI.Modules
                 }
                 catch (System.Exception e)
                 {
-                    _loggingService.Log(LogSeverity.ApplicationError, e);
+                    _loggingService.Log(LogSeverity.Error, e);
                     throw;
                 }                
             });
@@ -83,7 +83,7 @@ namespace talriVel.ImapDropBox.WebUI.Modules
                 }
                 catch (System.Exception e)
                 {
-                    _loggingService.Log(LogSeverity.ApplicationError, e);
+                    _loggingService.Log(LogSeverity.Error, e);
                     throw;
                 }                
             });
@@ -109,7 +109,7 @@ namespace talriVel.ImapDropBox.WebUI.Modules
                 }
                 catch (System.Exception e)
                 {
-                    _loggingService.Log(LogSeverity.ApplicationError, e);
+                    _loggingService.Log(LogSeverity.Error, e);
                     throw;
                 }
             });
@@ -123,7 +123,7 @@ namespace talriVel.ImapDropBox.WebUI.Modules
                 }
                 catch (System.Exception e)
                 {
-                    _loggingService.Log(LogSeverity.ApplicationError, e);
+                    _loggingService.Log(LogSeverity.Error, e);
                     throw;
                 }
             });
@@ -150,7 +150,7 @@ namespace talriVel.ImapDropBox.WebUI.Modules
             }
             catch (DataStoreException ex)
             {
-                _loggingService.Log(LogSeverity.ApplicationError, "Could not load usage information.", ex);
+                _loggingService.Log(LogSeverity.Error, "Could not load usage information.", ex);
                 // A failed read shows an empty usage block instead of an error page; other
                 // exception types still propagate to the route handler.
                 usageInfo = new UsageInfoBlock();

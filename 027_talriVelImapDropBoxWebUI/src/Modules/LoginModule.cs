@@ -27,7 +27,7 @@ namespace talriVel.ImapDropBox.WebUI.Modules
                 }
                 catch (Exception e)
                 {
-                    _loggingService.Log(LogSeverity.ApplicationError, e);
+                    _loggingService.Log(LogSeverity.Error, e);
                     throw;
                 }
             });
@@ -61,7 +61,7 @@ namespace talriVel.ImapDropBox.WebUI.Modules
                     }
                     catch (Exception e)
                     {
-                        _loggingService.Log(LogSeverity.ApplicationError, e);
+                        _loggingService.Log(LogSeverity.Error, e);
                         throw;
                     }
                 }

@@ -39,7 +39,7 @@ namespace talriVel.ImapDropBox.WebUI.Modules
                 }
                 catch (Exception ex)
                 {
-                    _loggingService.Log(LogSeverity.Fatal, ex);
+                    _loggingService.Log(LogSeverity.Error, ex);
                     throw;
                 }
             });
@@ -86,7 +86,7 @@ namespace talriVel.ImapDropBox.WebUI.Modules
                 }
                 catch (Exception ex)
                 {
-                    _loggingService.Log(LogSeverity.Fatal, ex);
+                    _loggingService.Log(LogSeverity.Error, ex);
                     throw;
                 }
             });
@@ -146,7 +146,7 @@ namespace talriVel.ImapDropBox.WebUI.Modules
                 }
                 catch (Exception ex)
                 {
-                    _loggingService.Log(LogSeverity.Fatal, ex);
+                    _loggingService.Log(LogSeverity.Error, ex);
                     throw;
                 }
             });
@@ -185,7 +185,7 @@ namespace talriVel.ImapDropBox.WebUI.Modules
                 }
                 catch (Exception ex)
                 {
-                    _loggingService.Log(LogSeverity.Fatal, ex);
+                    _loggingService.Log(LogSeverity.Error, ex);
                     throw;
                 }
             });
@@ -235,7 +235,7 @@ namespace talriVel.ImapDropBox.WebUI.Modules
                 }
                 catch (Exception ex)
                 {
-                    _loggingService.Log(LogSeverity.Fatal, ex);
+                    _loggingService.Log(LogSeverity.Error, ex);
                     throw;
                 }
             });
@@ -281,7 +281,7 @@ namespace talriVel.ImapDropBox.WebUI.Modules
                 }
                 catch (Exception ex)
                 {
-                    _loggingService.Log(LogSeverity.Fatal, ex);
+                    _loggingService.Log(LogSeverity.Error, ex);
                     throw;
                 }
             });
@@ -329,7 +329,7 @@ namespace talriVel.ImapDropBox.WebUI.Modules
                 }
                 catch (Exception ex)
                 {
-                    _loggingService.Log(LogSeverity.Fatal, ex);
+                    _loggingService.Log(LogSeverity.Error, ex);
                     throw;
                 }
             });
@@ -374,7 +374,7 @@ namespace talriVel.ImapDropBox.WebUI.Modules
                 }
                 catch (Exception ex)
                 {
-                    _loggingService.Log(LogSeverity.Fatal, ex);
+                    _loggingService.Log(LogSeverity.Error, ex);
                     throw;
                 }
             });

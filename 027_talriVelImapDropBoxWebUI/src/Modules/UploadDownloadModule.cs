@@ -46,7 +46,7 @@ namespace talriVel.ImapDropBox.WebUI.Modules
                 }
                 catch (Exception ex)
                 {
-                    _loggingService.Log(LogSeverity.Fatal, ex);
+                    _loggingService.Log(LogSeverity.Error, ex);
                     throw;
                 }
             });
@@ -71,7 +71,7 @@ namespace talriVel.ImapDropBox.WebUI.Modules
                 }
                 catch (Exception ex)
                 {
-                    _loggingService.Log(LogSeverity.Fatal, ex);
+                    _loggingService.Log(LogSeverity.Error, ex);
                     throw;
                 }
             });
