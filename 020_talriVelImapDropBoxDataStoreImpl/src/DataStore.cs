@@ -126,11 +126,9 @@ namespace talriVel.ImapDropBox.DataStoreImpl
                             };
 
                             _logging.Log(LogSeverity.Information, "Konfiguration existiert nicht, lege neue Konfiguration an.");
-                            // This runs while DbLock is already held and this method's database is
-                            // still open. The lock is re-entrant for the same thread, so
-                            // StoreConfiguration opens the file a second time inside this method's
-                            // using block.
-                            StoreConfiguration(newConfiguration);
+                            // Inserted through this method's open database: a second
+                            // LiteDatabase on the same file is refused while this one is open.
+                            configurations.Insert(newConfiguration);
                             _logging.Log(LogSeverity.Information, "Neue Konfiguration erstellt.");
 
                             return newConfiguration;

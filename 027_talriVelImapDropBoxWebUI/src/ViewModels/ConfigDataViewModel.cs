@@ -186,7 +186,7 @@ namespace talriVel.ImapDropBox.WebUI.ViewModels
 
             if (ActivateImapPolling)
             {
-                if (AccessMode == AccessMode.ImapOutSmtp)
+                if (AccessMode == AccessMode.Imap)
                 {
                     if (string.IsNullOrEmpty(ImapEmailAddress))
                     {
@@ -234,7 +234,7 @@ namespace talriVel.ImapDropBox.WebUI.ViewModels
                         configValidationInfo.SmtpPasswordIsInvalid = true;
                     }
                 }
-                if (AccessMode == AccessMode.ImapOutSmtpOAuth2)
+                if (AccessMode == AccessMode.GraphApi)
                 {
                     if (string.IsNullOrEmpty(ImapEmailAddress))
                     {
