@@ -1,0 +1,133 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Web;
+using Autofac;
+using log4net.Config;
+using talriVel.ImapDropBox.Shared;
+using talriVel.ImapDropBox.WebUI;
+using VertecStandIn = VertecServer.VertecStandIn;
+using Xunit;
+
+namespace MailConnector.Tests
+{
+    /// <summary>
+    /// The service as its start joins it (Program.BuildContainer, Program.Start), with its data store in a
+    /// fresh folder, against the Vertec stand-in and the local mail servers.
+    /// </summary>
+    public class Service : IDisposable
+    {
+        public static readonly string Files = "/tmp/MailConnector.Tests/files/";
+        public readonly VertecStandIn Vertec;
+        public readonly IContainer Container;
+        public readonly Program Program;
+        public readonly string Url;
+
+        public Service()
+        {
+            // Mono's System.Web puts its own configuration system in place on the first HtmlEncode, and
+            // in a test's AppDomain that one reads no appSettings: encode once, then put the first back.
+            var configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
+            var clientConfigSystem = configSystem.GetValue(null);
+            HttpUtility.HtmlEncode("");
+            configSystem.SetValue(null, clientConfigSystem);
+            var data = Path.Combine(Path.GetTempPath(), "MailConnector.Tests", Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+            Directory.CreateDirectory(Files);
+            XmlConfigurator.Configure();
+            Vertec = VertecStandIn.Start();
+            Container = Program.BuildContainer();
+            Configure(c => { });
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+            probe.Stop();
+            Program = new Program(Container);
+            Program.Start(Url);
+        }
+
+        /// <summary>Stores the test configuration, changed by the action.</summary>
+        public ConfigData Configure(Action<ConfigData> change)
+        {
+            var config = new ConfigData
+            {
+                Id = 1,
+                ImapPollIntervallInMin = 60,
+                ImapEmailAddress = "connector@mail.test",
+                ImapHost = "127.0.0.1",
+                ImapPort = 10143,
+                ImapUsername = "connector@mail.test",
+                ImapPassword = "secret",
+                SmtpHost = "127.0.0.1",
+                SmtpPort = 10025,
+                SmtpUsername = "connector@mail.test",
+                SmtpPassword = "secret",
+                ErrorMode = ErrorMode.MoveToErrorFolder,
+                SendMailOnError = true,
+                SendMailOnSuccess = true,
+                ActivityType = "E-Mail",
+                RecognizePrefixMarkerChars = "[[",
+                RecognizePrefixSplitChar = "/",
+                RecognizeSuffixMarkerChars = "]]",
+                Recognizer = new List<Recognizer>(),
+                UrlXmlServer = Vertec.XmlUrl,
+                UrlXmlAuthServer = Vertec.LoginUrl,
+                VertecUserName = "admin",
+                VertecUserPassword = "secret",
+                VertecIsUnicode = true,
+                VertecVersion = "6.6",
+            };
+            change(config);
+            using (var scope = Container.BeginLifetimeScope())
+            {
+                scope.Resolve<IDataStore>().StoreConfiguration(config);
+            }
+            return config;
+        }
+
+        public T Resolve<T>()
+        {
+            return Container.Resolve<T>();
+        }
+
+        /// <summary>A client of the web admin that keeps its cookies and does not follow redirects.</summary>
+        public HttpClient Client()
+        {
+            return new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = false }) { BaseAddress = new Uri(Url) };
+        }
+
+        public HttpClient Admin()
+        {
+            var client = Client();
+            var response = client.PostAsync("Login/", Form("Username", "admin", "Password", "secret")).Result;
+            Assert.Equal(HttpStatusCode.SeeOther, response.StatusCode);
+            return client;
+        }
+
+        public static FormUrlEncodedContent Form(params string[] pairs)
+        {
+            var fields = new List<KeyValuePair<string, string>>();
+            for (int i = 0; i < pairs.Length; i += 2)
+            {
+                fields.Add(new KeyValuePair<string, string>(pairs[i], pairs[i + 1]));
+            }
+            return new FormUrlEncodedContent(fields);
+        }
+
+        public void Dispose()
+        {
+            Program.Stop();
+            Vertec.Stop();
+        }
+    }
+
+    [CollectionDefinition("service")]
+    public class ServiceCollection : ICollectionFixture<Service>
+    {
+    }
+}
