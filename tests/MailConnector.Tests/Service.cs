@@ -27,6 +27,8 @@ namespace MailConnector.Tests
         public readonly IContainer Container;
         public readonly Program Program;
         public readonly string Url;
+        /// <summary>In the subject of the mail that the start's first delivery run files.</summary>
+        public readonly string PolledToken = Mail.NewToken();
 
         public Service()
         {
@@ -42,13 +44,17 @@ namespace MailConnector.Tests
             XmlConfigurator.Configure();
             Vertec = VertecStandIn.Start();
             Container = Program.BuildContainer();
-            Configure(c => { });
+            Mail.Send("alice@mail.test", Mail.Connector, "Angebot " + PolledToken, "Weitergeleitet, von bob@mail.test:\nBitte um ein Angebot.");
+            Mail.WaitFor(Mail.Connector, "INBOX", PolledToken);
+            Configure(c => c.ActivateImapPolling = true);
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
             probe.Stop();
             Program = new Program(Container);
             Program.Start(Url);
+            Mail.WaitFor("alice@mail.test", "INBOX", PolledToken);
+            Configure(c => { });
         }
 
         /// <summary>Stores the test configuration, changed by the action.</summary>
