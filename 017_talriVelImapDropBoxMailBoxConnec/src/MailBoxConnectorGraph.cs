@@ -10,6 +10,7 @@ using global::Microsoft.Kiota.Abstractions.Serialization;
 using MimeKit;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -45,9 +46,14 @@ public class MailBoxConnectorGraph : MailBoxConnectorBase
                 // (client-credentials flow), not delegated user scopes.
                 var scopes = new[] { "https://graph.microsoft.com/.default" };
 
-                var options = new Azure.Identity.TokenCredentialOptions
+                // AppSettings GraphAuthorityHost and GraphBaseUrl point sign-in and Graph at other hosts
+                // than the public cloud's.
+                var authorityHost = ConfigurationManager.AppSettings["GraphAuthorityHost"];
+                var graphBaseUrl = ConfigurationManager.AppSettings["GraphBaseUrl"];
+                var options = new Azure.Identity.ClientSecretCredentialOptions
                 {
-                    AuthorityHost = Azure.Identity.AzureAuthorityHosts.AzurePublicCloud
+                    AuthorityHost = authorityHost != null ? new Uri(authorityHost) : Azure.Identity.AzureAuthorityHosts.AzurePublicCloud,
+                    DisableInstanceDiscovery = authorityHost != null
                 };
 
                 // Values from app registration
@@ -62,7 +68,10 @@ public class MailBoxConnectorGraph : MailBoxConnectorBase
                     config.ImapHost, clientId, clientSecret, options);
 
 
-                var client = new GraphServiceClient(clientSecretCredential, scopes);
+                // An own HttpClient: Graph's default handler needs winhttp.dll, which Mono lacks.
+                var authenticationProvider = new global::Microsoft.Graph.Authentication.AzureIdentityAuthenticationProvider(
+                    clientSecretCredential, graphBaseUrl != null ? new[] { new Uri(graphBaseUrl).Host } : null, null, true, scopes);
+                var client = new GraphServiceClient(new HttpClient(), authenticationProvider, graphBaseUrl);
                 _client = client;               
             }
 

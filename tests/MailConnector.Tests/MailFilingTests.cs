@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Threading;
 using Autofac;
+using MimeKit;
 using talriVel.ImapDropBox.Shared;
 using VertecServer;
 using Xunit;
@@ -73,6 +76,43 @@ namespace MailConnector.Tests
             var notification = Mail.WaitFor("bob@mail.test", "INBOX", token).Single();
             Assert.Contains("konnte leider nicht erfolgreich", notification.Subject);
             Assert.Contains("Es konnte kein Benutzer zu den mitgelieferten Emailadressen in Vertec gefunden werden.", notification.HtmlBody);
+        }
+
+        [Fact]
+        public void Through_Graph_a_mail_is_filed_and_the_sender_notified_and_one_that_cannot_be_filed_is_moved()
+        {
+            string Folder(string user, string folder) => Path.Combine(_service.CloudState, "mailboxes", user, folder);
+            var filed = Mail.NewToken();
+            var refused = Mail.NewToken();
+            foreach (var (from, subject) in new[] { ("alice@mail.test", "Angebot " + filed), ("bob@mail.test", "Frage " + refused) })
+            {
+                var message = new MimeMessage(new[] { MailboxAddress.Parse(from) }, new[] { MailboxAddress.Parse(Mail.Connector) }, subject, new TextPart("plain") { Text = "Von bob@mail.test" });
+                Directory.CreateDirectory(Folder(Mail.Connector, "Inbox"));
+                message.WriteTo(Path.Combine(Folder(Mail.Connector, "Inbox"), subject.Split(' ')[1] + ".eml"));
+            }
+            _service.Configure(c => { c.AccessMode = AccessMode.GraphApi; c.ImapHost = "talrivel.onmicrosoft.com"; c.ImapUsername = "connector-graph"; });
+
+            using (var scope = _service.Container.BeginLifetimeScope())
+            {
+                scope.Resolve<IImapPostman>().DeliverMailsToVertec();
+            }
+
+            var activity = Activity(filed);
+            Assert.Equal(31L, activity.Values["adresseintrag"]);
+            Assert.Equal(10L, activity.Values["zustaendig"]);
+            Assert.Empty(Directory.GetFiles(Folder(Mail.Connector, "Inbox")));
+            Assert.True(System.IO.File.Exists(Path.Combine(Folder(Mail.Connector, "Fehlerhaft"), refused + ".eml")));
+            string Notification(string user, string token)
+            {
+                for (var i = 0; i < 100; i++, Thread.Sleep(100))
+                {
+                    var found = Directory.Exists(Folder(user, "Inbox")) ? Directory.GetFiles(Folder(user, "Inbox")).Select(f => MimeMessage.Load(f)).FirstOrDefault(m => m.HtmlBody.Contains(token)) : null;
+                    if (found != null) return found.Subject;
+                }
+                return null;
+            }
+            Assert.Contains("erfolgreich als Aktivität abgelegt", Notification("alice@mail.test", filed));
+            Assert.Contains("konnte leider nicht erfolgreich", Notification("bob@mail.test", refused));
         }
 
         [Fact]

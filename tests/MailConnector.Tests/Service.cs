@@ -24,6 +24,9 @@ namespace MailConnector.Tests
     {
         public static readonly string Files = "/tmp/MailConnector.Tests/files/";
         public readonly VertecStandIn Vertec;
+        /// <summary>Graph, sign-in and licence server on the ports of App.config; its mailboxes below CloudState.</summary>
+        public readonly CloudServices.CloudServer Cloud;
+        public readonly string CloudState;
         public readonly IContainer Container;
         public readonly Program Program;
         public readonly string Url;
@@ -39,6 +42,8 @@ namespace MailConnector.Tests
             HttpUtility.HtmlEncode("");
             configSystem.SetValue(null, clientConfigSystem);
             var data = Path.Combine(Path.GetTempPath(), "MailConnector.Tests", Guid.NewGuid().ToString("N"));
+            CloudState = Path.Combine(data, "cloud");
+            Cloud = new CloudServices.CloudServer(CloudState).Start(10180, 10543);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
             Directory.CreateDirectory(Files);
             XmlConfigurator.Configure();
@@ -129,6 +134,7 @@ namespace MailConnector.Tests
         {
             Program.Stop();
             Vertec.Stop();
+            Cloud.Dispose();
         }
     }
 
