@@ -4,6 +4,7 @@ using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Web;
@@ -41,6 +42,10 @@ namespace MailConnector.Tests
             var clientConfigSystem = configSystem.GetValue(null);
             HttpUtility.HtmlEncode("");
             configSystem.SetValue(null, clientConfigSystem);
+            // The cloud stand-in's sign-in is https with its own certificate for 127.0.0.1: trusted here
+            // (the machine's trust store can hold another stand-in run's certificate).
+            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) =>
+                errors == SslPolicyErrors.None || certificate.Subject == "CN=127.0.0.1";
             var data = Path.Combine(Path.GetTempPath(), "MailConnector.Tests", Guid.NewGuid().ToString("N"));
             CloudState = Path.Combine(data, "cloud");
             Cloud = new CloudServices.CloudServer(CloudState).Start(10180, 10543);
