@@ -48,6 +48,7 @@ namespace MailConnector.Tests
                 errors == SslPolicyErrors.None || certificate.Subject == "CN=127.0.0.1";
             var data = Path.Combine(Path.GetTempPath(), "MailConnector.Tests", Guid.NewGuid().ToString("N"));
             CloudState = Path.Combine(data, "cloud");
+            // Started before XDG_DATA_HOME moves: its certificate stays the user's one.
             Cloud = new CloudServices.CloudServer(CloudState).Start(10180, 10543);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
             Directory.CreateDirectory(Files);
