@@ -317,12 +317,12 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.ExchangeOnlineSync
         }
 
         /// <summary>
-        /// The document fetched for an activity (file name and content expressions) replaces the appointment's
-        /// attachments.
+        /// The document fetched for an activity (file name and content expressions), if any, replaces the
+        /// appointment's attachments.
         /// </summary>
         private async Task AttachContentAsync(string appointmentId, Activity vtcActivity, SyncConfig syncConfig)
         {
-            if (vtcActivity.Content == null)
+            if (vtcActivity.Content == null || vtcActivity.Content.Length == 0)
                 return;
             var attachments = GraphClient.Users[syncConfig.SmtpMailTargetExchangePostbox].Events[appointmentId].Attachments;
             foreach (var attachment in (await attachments.GetAsync()).Value)
