@@ -35,6 +35,21 @@ namespace mineTia
         private StringBuilder _sessionProtocol = new StringBuilder();
         private object missing = System.Type.Missing;
 
+        internal string Username { get; set; }
+        internal string Password { get; set; }
+        internal string MailConnectorUrl { get; set; }
+        internal int SyncIntervallInMins { get; set; }
+        internal bool SyncActive { get; set; }
+        internal bool AcceptSelfSignedCerts { get; set; }
+        internal bool AddInEnabled { get; set; }
+        internal bool SyncEnabled { get; set; }
+
+        private static OfficeConnectorRibbon _ourRibbon;
+        private System.Timers.Timer _timer;
+        private bool _contactSyncIsRunning;
+        private bool _tasksSyncIsRunning;
+        private bool _calendarSyncIsRunning;
+
         private void ThisAddIn_Startup(object sender, EventArgs e)
         {
             //Setting up a references in the ribbon
