@@ -302,6 +302,7 @@ namespace mineTia
                             if (!targetFolderFound)
                             {
                                 config.ErrorState = ErrorState.Error;
+                                ConfigPersister.UpdateSpecifiedConfigEntryWithErrorFields(config);
                                 Logger.Log(LogLevel.Error, "Target Outlook-Folder '" + config.OutlookFolderName + "' is not accessable.");
                                 string message = "Eine ihrer konfigurierten Synchronisationen kann nicht ausgeführt werden, da der zugehörige Outlook-Ordner '" +
                                                  config.OutlookFolderName + "' nicht existiert.";

@@ -9,7 +9,7 @@ using System.Windows.Forms;
 
 namespace OutlookStandIn
 {
-    public sealed class Screen : IDisposable
+    public sealed class User : IDisposable
     {
         private readonly Action<Form> _answer;
         private readonly HashSet<Form> _answered = new HashSet<Form>();
@@ -17,7 +17,7 @@ namespace OutlookStandIn
         private readonly Thread _thread;
         private volatile bool _stop;
 
-        public Screen(Action<Form> answer)
+        public User(Action<Form> answer)
         {
             _answer = answer;
             _thread = new Thread(Watch) { IsBackground = true };
