@@ -10,9 +10,9 @@ using System.Text.RegularExpressions;
 namespace Microsoft.Office.Interop.Outlook
 {
     public enum OlItemType { olAppointmentItem = 1, olContactItem = 2, olTaskItem = 3 }
-    public enum OlUserPropertyType { olText = 1, olInteger = 20 }
+    public enum OlUserPropertyType { olInteger = 20 }
     public enum OlGender { olUnspecified = 0, olFemale = 1, olMale = 2 }
-    public enum OlBusyStatus { olFree = 0, olBusy = 2, olOutOfOffice = 3 }
+    public enum OlBusyStatus { olBusy = 2, olOutOfOffice = 3 }
 
     public class Application
     {
@@ -73,7 +73,6 @@ namespace Microsoft.Office.Interop.Outlook
     public class UserDefinedProperties
     {
         private readonly List<UserDefinedProperty> _properties = new List<UserDefinedProperty>();
-        public int Count => _properties.Count;
         public UserDefinedProperty Find(string Name) => _properties.FirstOrDefault(p => p.Name == Name);
 
         public UserDefinedProperty Add(string Name, OlUserPropertyType Type)
@@ -143,7 +142,7 @@ namespace Microsoft.Office.Interop.Outlook
         public dynamic Value
         {
             get => _value;
-            set => _value = Type == OlUserPropertyType.olInteger ? Convert.ToInt32(value) : (object)Convert.ToString(value);
+            set => _value = Type == OlUserPropertyType.olInteger ? Convert.ToInt32(value) : value;
         }
     }
 
@@ -152,7 +151,6 @@ namespace Microsoft.Office.Interop.Outlook
         private readonly List<UserProperty> _properties = new List<UserProperty>();
         private readonly MAPIFolder _folder;
         internal UserProperties(MAPIFolder folder) { _folder = folder; }
-        public int Count => _properties.Count;
         public UserProperty Find(string Name) => _properties.FirstOrDefault(p => p.Name == Name);
 
         public UserProperty Add(string Name, OlUserPropertyType Type, bool AddToFolderFields)
