@@ -1,11 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using mineTia;
 using OutlookStandIn;
+using talriVel.ImapDropBox.WebUI;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -83,6 +87,36 @@ namespace OutlookAddIn.Tests
             Assert.Contains("WebException", states[1].LogMessage);
             Assert.Equal((ErrorState.Successful, null), (states[2].ErrorState, states[2].LogMessage));
             Assert.Contains("Unbekannter Fehler", addIn.GetSessionProtocol());
+        }
+
+        [Fact]
+        public void LoadingAJobSetFromTheServerReportsTheLicenceRefusal()
+        {
+            ClearRegistry();
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "OutlookAddIn.Tests", Guid.NewGuid().ToString("N")));
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+            probe.Stop();
+            var service = new Program(Program.BuildContainer());
+            service.Start(url);
+            try
+            {
+                var (host, _) = Start(url);
+                var user = new User(form =>
+                {
+                    if (!(form is ConfigForm)) form.Close();
+                    else foreach (var button in new[] { "btLoadFromServer", "btCancel" }) ((Button)form.Controls.Find(button, true)[0]).PerformClick();
+                });
+                using (user)
+                    host.Click("btnConfig");
+                Assert.Contains(user.Messages, m => m.Contains("Ihre VertecOfficeConnector-Lizenz konnte nicht erfolgreich geprüft werden."));
+                Assert.Empty(ConfigPersister.LoadConfig());
+            }
+            finally
+            {
+                service.Stop();
+            }
         }
 
         internal static ConfigObjectHumanReadable Job(SyncObjectType type, string folderId, string storeId, long vertecFolderId = 1)
