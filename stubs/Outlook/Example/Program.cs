@@ -1,6 +1,6 @@
 // The short example of the Outlook add-in (stand-in for Outlook starting it, not a product program): Outlook loads the
 // add-in, the user logs in through its dialog, has one contact job in the profile and clicks "Synchronisieren", then
-// opens the sync protocol. Run under Xvfb; the argument is the mail-connector service's URL.
+// opens the sync protocol. Run under Xvfb; arguments: the mail-connector service's URL, login, password.
 using System;
 using System.Linq;
 using System.Threading;
@@ -16,12 +16,12 @@ namespace OutlookStandIn
         [STAThread]
         private static void Main(string[] args)
         {
-            var url = args.Length > 0 ? args[0] : "http://127.0.0.1:8080/";
+            var url = args.Length > 0 ? args[0] : "http://127.0.0.1:9001/";
             var host = new Host();
             var contacts = host.Application.Session.AddFolder("Kontakte");
             var job = new ConfigObjectHumanReadable
             {
-                Id = Guid.NewGuid(), SyncObjectType = SyncObjectType.VertecAddress_OutlookContact, VertecFolderId = 1,
+                Id = Guid.NewGuid(), SyncObjectType = SyncObjectType.VertecAddress_OutlookContact, VertecFolderId = 100,
                 OutlookFolderName = contacts.Name, OutlookFolderId = contacts.EntryID, OutlookFolderStoreId = contacts.StoreID
             };
             Registry.CurrentUser.CreateSubKey(Constants.RegistryFolderName)
