@@ -1,6 +1,7 @@
 // Graph v1.0 routes of the cloud stand-in (see CloudServer.cs): mail folders and messages of a mailbox kept as
 // .eml files (mailboxes/<address>/<folder>/<id>.eml), sendMail, events and contacts (calendars/ and contacts/
-// <address>/<id>.json), and SharePoint drive items (drives/<library>/<path>).
+// <address>/<id>.json; an event's attachments in calendars/<address>/<id>.attachments/), and SharePoint drive
+// items (drives/<library>/<path>).
 using MimeKit;
 using Newtonsoft.Json.Linq;
 using System;
@@ -38,6 +39,8 @@ namespace CloudServices
                     return List(r, Messages(user, m.Groups[1].Success ? m.Groups[1].Value : null));
                 if ((m = Regex.Match(rest, @"^(?:/mailFolders/[^/]+)?/messages/([^/]+)(/\$value|/move)?$")).Success)
                     return Message(r, user, m.Groups[1].Value, m.Groups[2].Value);
+                if ((m = Regex.Match(rest, "^/(?:calendar/)?events/([^/]+)/attachments(?:/([^/]+))?$")).Success)
+                    return Items(r, Path.Combine(_state, "calendars", user, m.Groups[1].Value + ".attachments"), m.Groups[2].Success ? m.Groups[2].Value : null);
                 if ((m = Regex.Match(rest, "^/(?:calendar/)?(events|contacts)(?:/([^/]+))?$")).Success)
                     return Items(r, Path.Combine(_state, m.Groups[1].Value == "events" ? "calendars" : "contacts", user), m.Groups[2].Success ? m.Groups[2].Value : null);
             }

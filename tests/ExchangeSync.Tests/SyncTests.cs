@@ -98,6 +98,8 @@ namespace ExchangeSync.Tests
                     .ToDictionary(i => long.Parse((string)i["singleValueExtendedProperties"][0]["value"]), i => (string)i["lastModifiedDateTime"]));
 
                 AssertOnlyChangedThenAllWritten(runs);
+                var attachments = Directory.GetDirectories(Path.Combine(state, "calendars", "alice@mail.test"), "*.attachments").SelectMany(Directory.GetFiles);
+                Assert.Equal("#microsoft.graph.fileAttachment", (string)JObject.Parse(File.ReadAllText(attachments.Single()))["@odata.type"]);
             }
         }
     }
