@@ -5,6 +5,7 @@ using Microsoft.Office.Interop.Outlook;
 using mineTia;
 using mineTia.Synchronizers;
 using talriVel.MailConnector.SharedDTOs;
+using talriVel.VertecOfficeConnector.ExchangeSync;
 using Xunit;
 
 namespace OutlookAddIn.Tests
