@@ -18,7 +18,7 @@ public class BounceRecognizer : IBounceRecognizer
 
         public List<BounceResult> RecognizeBounces(Guid SendConfigId, Guid orderId, Guid orderLogId, Guid? userId)
         {
-                _LoggingService.Log(LogSeverity.Info, $"Bounce-Erkennung für Auftrag '{orderId}' / Lauf '{orderLogId}' gestartet.");
+                _LoggingService.Log(LogSeverity.Information, $"Bounce-Erkennung für Auftrag '{orderId}' / Lauf '{orderLogId}' gestartet.");
                 try
                 {
                         SendConfig sendConfig = _DataStore.GetSendConfig(SendConfigId);
@@ -75,7 +75,7 @@ public class BounceRecognizer : IBounceRecognizer
                                                                 OrderLogLogId = mailsAssumable.First().Id,
                                                                 BounceAction = action
                                                         });
-                                                        _LoggingService.Log(LogSeverity.Info, "E-Mail mit der MessageId '" + originalMessageId + "' ist bounced.");
+                                                        _LoggingService.Log(LogSeverity.Information, "E-Mail mit der MessageId '" + originalMessageId + "' ist bounced.");
                                                 }
                                         }
 
@@ -92,7 +92,7 @@ public class BounceRecognizer : IBounceRecognizer
                                         if (lastProgress != progress)
                                         {
                                                 lastProgress = progress;
-                                                _LoggingService.Log(LogSeverity.Info, $"Bounce-Erkennung: {progress}%");
+                                                _LoggingService.Log(LogSeverity.Information, $"Bounce-Erkennung: {progress}%");
                                                 _DataStore.SetOrderLogStatus(orderId, orderLogId, userId, new BounceStatus
                                                 {
                                                         BounceRecognitionProgress = progress,
@@ -122,7 +122,7 @@ public class BounceRecognizer : IBounceRecognizer
                                 BounceRecognitionProgress = 0,
                                 BounceRecognitionIsRunning = false
                         });
-                        _LoggingService.Log(LogSeverity.Info, $"Bounce-Erkennung für Auftrag '{orderId}' / Lauf '{orderLogId}' beendet.");
+                        _LoggingService.Log(LogSeverity.Information, $"Bounce-Erkennung für Auftrag '{orderId}' / Lauf '{orderLogId}' beendet.");
                 }
         }
 
@@ -140,7 +140,7 @@ public class BounceRecognizer : IBounceRecognizer
                         result = new SmtpSendEngine(_LoggingService, _DataStore);
                 }
 
-                if (sendMode == SendMode.MicrosoftGraph)
+                if (sendMode == SendMode.SendEmailWithGraph)
                 {
                         result = new EmailGraphSendEngine(_LoggingService, _DataStore);
                 }

@@ -60,17 +60,17 @@ namespace talriVel.MailMonkey.Core.ExecutingEngine
                 sendEngine = new SmtpSendEngine(this._loggingService, this._dataStore);
             }
 
-            if (sendMode == SendMode.SendGrid)
+            if (sendMode == SendMode.Sendgrid)
             {
                 sendEngine = new SendGridSendEngine(_loggingService, _dataStore);
             }
 
-            if (sendMode == SendMode.GraphEMail)
+            if (sendMode == SendMode.SendEmailWithGraph)
             {
                 sendEngine = new EmailGraphSendEngine(_loggingService, _dataStore);
             }
 
-            if (sendMode == SendMode.GraphSharePointDocument)
+            if (sendMode == SendMode.SendChatToTeamsChannel)
             {
                 sendEngine = new GraphToChannelSendEngine(_loggingService, _dataStore);
             }
@@ -107,7 +107,7 @@ namespace talriVel.MailMonkey.Core.ExecutingEngine
             {
                 orderLog.OrderId = order.Id;
                 orderLog.OrderStartedAt = DateTime.Now;
-                orderLog.OrderStatus = OrderStatus.inprogress;
+                orderLog.OrderStatus = OrderStatus.Running;
                 orderLog.TestMode = testMode;
                 _dataStore.UpsertOrderLog(orderLog);
                 if (order.SendMsgToUserOnJobStart)
@@ -121,14 +121,14 @@ namespace talriVel.MailMonkey.Core.ExecutingEngine
                 if (!LicenseIsValid(order, vertecConnection))
                 {
                     _loggingService.Log(LogSeverity.Warning, "License is not valid. Executing of order stopped.");
-                    SetOrderStatus(id, OrderStatus.terminated);
-                    order.OrderStatus = OrderStatus.terminated;
+                    SetOrderStatus(id, OrderStatus.Error);
+                    order.OrderStatus = OrderStatus.Error;
                     result.Body = "License is invalid";
                     return result;
                 }
 
-                SetOrderStatus(id, OrderStatus.inprogress, 0, 0);
-                order.OrderStatus = OrderStatus.inprogress;
+                SetOrderStatus(id, OrderStatus.Running, 0, 0);
+                order.OrderStatus = OrderStatus.Running;
                 // Shell commands from the Vertec config run before any data is read. Their
                 // failures are only logged and never stop the order.
                 ExecuteShellCommand();
@@ -148,15 +148,15 @@ namespace talriVel.MailMonkey.Core.ExecutingEngine
 
                 if (RecipientEmailForTest != null && WhichEmailToTest.HasValue)
                 {
-                    if (testMode == TestMode.TestWithOldRecipientsOnly)
+                    if (testMode == TestMode.SingleTestEmail)
                     {
                         _loggingService.Log(LogSeverity.Information, $"in test mode to Email-Recipient '{RecipientEmailForTest}' for rendered E-Mail number '{WhichEmailToTest}'.");
                     }
-                    if (testMode == TestMode.AlwaysToTestEmailAddress)
+                    if (testMode == TestMode.AllTestEmails)
                     {
                         _loggingService.Log(LogSeverity.Information, $"in test mode to Email-Recipient '{RecipientEmailForTest}' for ALL rendered E-Mails.");
                     }
-                    if (testMode == TestMode.ListOfAllRecipientsToTestemailAddress)
+                    if (testMode == TestMode.OnlyListOfRecipients)
                     {
                         _loggingService.Log(LogSeverity.Information, $"in test mode to Email-Recipient '{RecipientEmailForTest}' for a list of ALL Recipients.");
                     }
@@ -201,8 +201,8 @@ namespace talriVel.MailMonkey.Core.ExecutingEngine
                     {
                         _loggingService.Log(LogSeverity.Information, $"The OCL-Condition for Order with the Id '{id} and Name '{order.Name}' returned 'False'.");
                         OrderLog(order, startdate, isTest, $"Order with the Id '{id} and Name '{order.Name}' has an OCL-Condition which is not fulfilled.");
-                        SetOrderStatus(id, OrderStatus.finished);
-                        order.OrderStatus = OrderStatus.finished;
+                        SetOrderStatus(id, OrderStatus.Pending);
+                        order.OrderStatus = OrderStatus.Pending;
                         return result;
                     }
 
@@ -249,7 +249,7 @@ namespace talriVel.MailMonkey.Core.ExecutingEngine
                         _loggingService.Log(LogSeverity.Warning, $"Testemail with number '{WhichEmailToTest}' does not exist, because DataSource has only '{objectsToSend.Count}' entries. Selecting first one as fallback.");
                     }
 
-                    if (objectsToSend.Count != 0 && testMode == TestMode.TestWithOldRecipientsOnly)
+                    if (objectsToSend.Count != 0 && testMode == TestMode.SingleTestEmail)
                     {
                         // Only TestWithOldRecipientsOnly narrows the run to one object.
                         // WhichEmailToTest is 1-based, so test number 3 picks objectsToSend[2].
@@ -260,7 +260,7 @@ namespace talriVel.MailMonkey.Core.ExecutingEngine
                 }
 
                 var totalCountOfmessagesToSend = objectsToSend.Count;
-                var orderstatus = OrderStatus.finished;
+                var orderstatus = OrderStatus.Pending;
                 int warningVsErrorCounter = 0;
                 List<OrderRecipient> allRecipients = new List<OrderRecipient>();
                 var recipientsList = new HashSet<string>();
@@ -350,7 +350,7 @@ namespace talriVel.MailMonkey.Core.ExecutingEngine
 
                             #region send Email
                             bool shallToSend = true;
-                            if (testMode == TestMode.ListOfAllRecipientsToTestemailAddress || renderOnly)
+                            if (testMode == TestMode.OnlyListOfRecipients || renderOnly)
                             {
                                 shallToSend = false;
                             }
@@ -435,7 +435,7 @@ namespace talriVel.MailMonkey.Core.ExecutingEngine
                                 }
                             }
 
-                            SetOrderStatus(id, OrderStatus.inprogress, SentMsgsCount, totalCountOfmessagesToSend);
+                            SetOrderStatus(id, OrderStatus.Running, SentMsgsCount, totalCountOfmessagesToSend);
                             #endregion
 
 
@@ -449,7 +449,7 @@ namespace talriVel.MailMonkey.Core.ExecutingEngine
                         // Each failed object is counted and marks the order finishedwitherrors.
                         // The loop then goes on with the next object.
                         warningVsErrorCounter = warningVsErrorCounter + 1;
-                        orderstatus = OrderStatus.finishedwitherrors;
+                        orderstatus = OrderStatus.Warning;
                         OrderLog(order, startdate, isTest, $"Exception: {ex}'");
 
                         // A row exists only if the failure happened after the recipient was added
@@ -497,14 +497,14 @@ namespace talriVel.MailMonkey.Core.ExecutingEngine
 
                 if (!renderOnly)
                 {
-                    if (testMode == TestMode.ListOfAllRecipientsToTestemailAddress)
+                    if (testMode == TestMode.OnlyListOfRecipients)
                     {
                         SendListOfEmailRecipientsToTester(order, allRecipients, totalCountOfmessagesToSend, SentMsgsCount, RecipientEmailForTest, path, startdate, false);
                     }
 
                     // This report adds success and error columns and goes to the order owner. In
                     // list mode the list mail to the tester replaces it.
-                    if (order.SendOrderReportWhenJobFinished && testMode != TestMode.ListOfAllRecipientsToTestemailAddress)
+                    if (order.SendOrderReportWhenJobFinished && testMode != TestMode.OnlyListOfRecipients)
                     {
                         SendListOfEmailRecipientsToTester(order, allRecipients, totalCountOfmessagesToSend, SentMsgsCount, null, path, startdate, true);
                     }
@@ -524,7 +524,7 @@ namespace talriVel.MailMonkey.Core.ExecutingEngine
             {
                 string message = $"Exception while executing Order with Id '{id}': {ex}";
                 _loggingService.Log(LogSeverity.Error, message);
-                SetOrderStatus(id, OrderStatus.terminated);
+                SetOrderStatus(id, OrderStatus.Error);
 
                 if (order != null && order.SendMsgToUserOnJobFailure)
                 {

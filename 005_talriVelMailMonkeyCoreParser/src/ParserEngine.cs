@@ -255,7 +255,7 @@ namespace talriVel.MailMonkey.Core.Parser
                         List<AttachedFile> fileList = new List<AttachedFile>();
                         foreach (var folder in folders)
                         {
-                            _loggingService.Log(LogSeverity.Trace, "Searching for files in Folder '" + folder + "' with SearchPattern '" + searchPattern + "'.");
+                            _loggingService.Log(LogSeverity.Debug, "Searching for files in Folder '" + folder + "' with SearchPattern '" + searchPattern + "'.");
                             // The folder prefix chooses the source: "sharepoint:\" and "anzen:\"
                             // go to the document stores, and anything else is read from the file
                             // system.
@@ -276,7 +276,7 @@ namespace talriVel.MailMonkey.Core.Parser
                                 }
                                 var res = _sharePointDocStore.SearchDocuments(folder, searchPattern);
                                 fileList.AddRange(res);
-                                _loggingService.Log(LogSeverity.Trace, String.Format("Found '{0}' files in SharePoint Online folder '{1}'.", res.Count(), folder));
+                                _loggingService.Log(LogSeverity.Debug, String.Format("Found '{0}' files in SharePoint Online folder '{1}'.", res.Count(), folder));
                             }
                             if (isAnzenFolder)
                             {
@@ -291,7 +291,7 @@ namespace talriVel.MailMonkey.Core.Parser
                                 }
                                 var res = _anzenDocumentStore.SearchDocuments(folder, searchPattern);
                                 fileList.AddRange(res);
-                                _loggingService.Log(LogSeverity.Trace, String.Format("Found '{0}' files in Anzen folder '{1}'.", res.Count(), folder));
+                                _loggingService.Log(LogSeverity.Debug, String.Format("Found '{0}' files in Anzen folder '{1}'.", res.Count(), folder));
                             }
                             if (isNormalFolder)
                             {
@@ -311,7 +311,7 @@ namespace talriVel.MailMonkey.Core.Parser
                                 }
                                 // Calling Count() enumerates the directory once here, and the
                                 // foreach below enumerates it again.
-                                _loggingService.Log(LogSeverity.Trace, String.Format("EnumerateFiles found '{0}' files (absolute filename).", localRes.Count()));
+                                _loggingService.Log(LogSeverity.Debug, String.Format("EnumerateFiles found '{0}' files (absolute filename).", localRes.Count()));
                                 foreach (var filename in localRes)
                                 {
                                     AttachedFile attFile = new AttachedFile();

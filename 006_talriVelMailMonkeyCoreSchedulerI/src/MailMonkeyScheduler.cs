@@ -63,13 +63,13 @@ namespace talriVel.MailMonkey.Core.SchedulerImpl
         public void Reload()
         {
             // Clear everything
-            _loggingService.Log(LogSeverity.Info, $"Scheduler: clearing all orders.");
+            _loggingService.Log(LogSeverity.Information, $"Scheduler: clearing all orders.");
             // Clear is not awaited, so its removals may still be running while new jobs are added
             // below.
             _scheduler.Clear();
 
             // Reload all orders
-            _loggingService.Log(LogSeverity.Info, $"Scheduler: reloading orders.");
+            _loggingService.Log(LogSeverity.Information, $"Scheduler: reloading orders.");
             List<talriVel.MailMonkey.Infrastructure.Shared.DataObjects.Order> orderList = _dataStore.GetScheduledOrders();
 
             int scheduled = 0;
@@ -94,7 +94,7 @@ namespace talriVel.MailMonkey.Core.SchedulerImpl
                     // Minute, hour and day intervals use simple schedules, which use fixed elapsed
                     // time. Weeks, months and years use calendar schedules, so a monthly order
                     // started on 31 January follows calendar months rather than a fixed day count.
-                    if (order.SchedulerType == talriVel.MailMonkey.Infrastructure.Shared.DataObjects.SchedulerType.IntervalBased)
+                    if (order.SchedulerType == talriVel.MailMonkey.Infrastructure.Shared.DataObjects.SchedulerType.SimpleIntervall)
                     {
                         if (order.SchedulerIntervalType == SchedulerIntervalType.Minutes)
                         {
@@ -144,7 +144,7 @@ namespace talriVel.MailMonkey.Core.SchedulerImpl
                     // order to the outer catch.
                     bool scheduleJob = true;
 
-                    if (order.SchedulerType == talriVel.MailMonkey.Infrastructure.Shared.DataObjects.SchedulerType.CronBased)
+                    if (order.SchedulerType == talriVel.MailMonkey.Infrastructure.Shared.DataObjects.SchedulerType.Cron)
                     {
                         try
                         {
@@ -181,7 +181,7 @@ namespace talriVel.MailMonkey.Core.SchedulerImpl
                 }
             }
 
-            _loggingService.Log(LogSeverity.Info, $"Added {scheduled} of {orderList.Count} orders to the scheduler. ");
+            _loggingService.Log(LogSeverity.Information, $"Added {scheduled} of {orderList.Count} orders to the scheduler. ");
         }
 
         /// <summary>

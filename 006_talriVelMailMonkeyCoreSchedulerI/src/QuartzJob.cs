@@ -27,7 +27,7 @@ namespace talriVel.MailMonkey.Core.SchedulerImpl
 
             try
             {
-                _loggingService.Log(LogSeverity.Info, $"Job gestartet.");
+                _loggingService.Log(LogSeverity.Information, $"Job gestartet.");
 
                 IExecutingEngine _executingEngine = _componentContext.Resolve<IExecutingEngine>();
                 // The order id travels as a string under "Id" in the job data map, written by

@@ -254,7 +254,7 @@ namespace talriVel.MailMonkey.Data.DataStoreImpl
                 }
                 else
                 {
-                    result = dbCollection.Find(Query.Contains("idx_Login", searchtext.ToLowerInvariant()));
+                    result = dbCollection.Find(Query.Contains("LOWER($.Login)", searchtext.ToLowerInvariant()));
 
                 }
                 result = result.ToList();
@@ -556,7 +556,7 @@ namespace talriVel.MailMonkey.Data.DataStoreImpl
                 string authenticationMode = System.Configuration.ConfigurationManager.AppSettings["AuthenticationMode"];
                 if (!Enum.TryParse(authenticationMode, out MailMonkeyAuthenticationMode authenticationModeResult))
                 {
-                    authenticationModeResult = MailMonkeyAuthenticationMode.AuthToken;
+                    authenticationModeResult = MailMonkeyAuthenticationMode.Vertec;
                 }
 
                 appConfig.IgnoreXmlServerCertificate = ignoreXmlServerCertificate;
@@ -570,6 +570,9 @@ namespace talriVel.MailMonkey.Data.DataStoreImpl
                 appConfig.UseTwoFactor = twoFactorUse;
                 appConfig.VertecApiToken = System.Configuration.ConfigurationManager.AppSettings["VertecApiToken"];
                 appConfig.AuthenticationMode = authenticationModeResult;
+                appConfig.SignInAuthority = System.Configuration.ConfigurationManager.AppSettings[Constants.AppConfigSignInAuthority];
+                appConfig.GraphBaseUrl = System.Configuration.ConfigurationManager.AppSettings[Constants.AppConfigGraphBaseUrl];
+                appConfig.SendGridHost = System.Configuration.ConfigurationManager.AppSettings[Constants.AppConfigSendGridHost];
 
 
                 return appConfig;
@@ -1517,7 +1520,7 @@ namespace talriVel.MailMonkey.Data.DataStoreImpl
                     {
                         anyWorkDone = true;
 
-                        var migration = new Migrate_0001_Initialize(this, this._liteDatabase);
+                        var migration = new Migrate_0001_Initialize(this, _liteDatabase);
                         migration.Up();
 
                         this._logging.Log(LogSeverity.Information, $"Database Schema Migration: migrated to version 0000 (initialized schema migrations).");
@@ -1534,7 +1537,7 @@ namespace talriVel.MailMonkey.Data.DataStoreImpl
                         {
                             anyWorkDone = true;
 
-                            var migration = new Migrate_0002_Migrate_to_Sendconfigs(this, this._liteDatabase);
+                            var migration = new Migrate_0002_Migrate_to_Sendconfigs(this, _liteDatabase);
                             migration.Up();
 
                             versionEntity.VersionNo = 1;

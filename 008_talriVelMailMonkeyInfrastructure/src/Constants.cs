@@ -27,6 +27,9 @@ namespace talriVel.MailMonkey.Infrastructure.Shared
         public const string AppConfigUseTwoFactor = "UseTwoFactor";
         public const string AppConfigVertecApiToken = "VertecApiToken";
         public const string AppConfigAuthenticationMode = "AuthenticationMode";
+        public const string AppConfigSignInAuthority = "SignInAuthority";
+        public const string AppConfigGraphBaseUrl = "GraphBaseUrl";
+        public const string AppConfigSendGridHost = "SendGridHost";
 
         public static string CloudPanelLicenseUpdateUrl = "https://licensing.example/api/license/currentcontent";
         /// <summary>

@@ -12,8 +12,8 @@ namespace talriVel.MailMonkey.Infrastructure.Shared
         /// True when this store handles paths with the given prefix.
         /// </summary>
         bool isCorrectDocumentStore(string prefix);
-        IEnumerable<string> EnumerateDocuments(string folder);
-        IEnumerable<string> SearchDocuments(string folder, string searchPattern);
+        IEnumerable<AttachedFile> EnumerateDocuments(string folder);
+        IEnumerable<AttachedFile> SearchDocuments(string folder, string searchPattern);
         string GetMimeType(string documentPath);
         Stream GetDocumentAsStream(string documentPath);
         void UploadDocument(string targetPath, string targetFileName, string sourcePathAndName);

@@ -22,16 +22,13 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
             LogSeverity severity = LogSeverity.Error;
             switch(level)
             {
-                case talriVel.VertecXmlConnector.ConnectorLogLevel.TRACE:
-                    severity = LogSeverity.Trace;
-                    break;
-                case talriVel.VertecXmlConnector.ConnectorLogLevel.DEBUG:
+                case talriVel.VertecXmlConnector.ConnectorLogLevel.Debug:
                     severity = LogSeverity.Debug;
                     break;
-                case talriVel.VertecXmlConnector.ConnectorLogLevel.INFO:
-                    severity = LogSeverity.Info;
+                case talriVel.VertecXmlConnector.ConnectorLogLevel.Info:
+                    severity = LogSeverity.Information;
                     break;
-                case talriVel.VertecXmlConnector.ConnectorLogLevel.ERROR:
+                case talriVel.VertecXmlConnector.ConnectorLogLevel.Error:
                     severity = LogSeverity.Error;
                     break;
                 default:

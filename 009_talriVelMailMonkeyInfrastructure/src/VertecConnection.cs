@@ -42,7 +42,7 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
 
             // Chooses the encoding the connector uses for the XML server. The default is without
             // Unicode.
-            var vertecVersion = VertecVersion.WithoutUnicode;
+            var vertecVersion = VertecVersion.NonUnicode;
             if (useUnicode)
             {
                 vertecVersion = VertecVersion.Unicode;
@@ -136,7 +136,7 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
                 var vertecResults = _connector.Query()
                     .SetOcl("TimSession.allInstances->first.login")
                     .AcceptAllVertecTypesInResult()
-                    .AddExpression("mailMonkeyCondExpr", VertecFieldType.Int, conditionExpression)
+                    .AddExpression("mailMonkeyCondExpr", VertecFieldType.Integer, conditionExpression)
                     .Execute();
                 
                 if (vertecResults.Results.Count > 0)
@@ -226,8 +226,8 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
             var gridFields = _connector.Query()
                 .SetOcl("Gridcoldef")
                 .UseSqlWhere($"griddef in (select bold_id from Griddef where ordner={folderId})")
-                .AddField("orderidx", VertecFieldType.Int)
-                .AddField("sortorder", VertecFieldType.Int)
+                .AddField("orderidx", VertecFieldType.Integer)
+                .AddField("sortorder", VertecFieldType.Integer)
                 .AddField("titel", VertecFieldType.String)
                 .AddField("expression", VertecFieldType.String)
                 .AcceptAllVertecTypesInResult()
@@ -267,11 +267,8 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
 
                 switch (type)
                 {
-                    case VertecConnectionDataType.Datetime:
-                        gridResultType = VertecFieldType.Datetime;
-                        break;
-                    case VertecConnectionDataType.Time:
-                        gridResultType = VertecFieldType.Time;
+                    case VertecConnectionDataType.DateTime:
+                        gridResultType = VertecFieldType.DateTime;
                         break;
                 }
                 var vertecResults = _connector.Query()
@@ -329,7 +326,7 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
                     .UseSqlWhere(sqlClause)
                     .AddField("briefEmail", VertecFieldType.String)
                     //HINT: bold_id should be field, not works in Linux!
-                    .AddExpression("boldid", VertecFieldType.Int, "boldid")
+                    .AddExpression("boldid", VertecFieldType.Integer, "boldid")
                     .ExpectResultType("Projektbearbeiter")
                     .Execute();
 
@@ -621,7 +618,7 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
                     .SetOcl("TimSession.allInstances->first.login")
                     .AddField("briefEmail", VertecFieldType.String)
                     //HINT: bold_id should be field, not works in Linux!
-                    .AddExpression("boldid", VertecFieldType.Int, "boldid")
+                    .AddExpression("boldid", VertecFieldType.Integer, "boldid")
                     .ExpectResultType("Projektbearbeiter")
                     .Execute();
 
@@ -668,7 +665,7 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
                     .UseSqlWhere(sqlClause)
                     .AddField("briefEmail", VertecFieldType.String)
                     //HINT: bold_id should be field, not works in Linux!
-                    .AddExpression("boldid", VertecFieldType.Int, "boldid")
+                    .AddExpression("boldid", VertecFieldType.Integer, "boldid")
                     .ExpectResultType("Projektbearbeiter")
                     .Execute();
 
@@ -779,7 +776,7 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
                 var vertecResults = _connector.Query()
                     .SetOcl($@"Scripteintrag.allInstances->select(freeReference->sqllike('talriVelVertecMailMonkey%'))")
                     //HINT: bold_id should be field, not works in Linux!
-                    .AddExpression("boldid", VertecFieldType.Int, "boldid")
+                    .AddExpression("boldid", VertecFieldType.Integer, "boldid")
                     .ExpectResultType("Scripteintrag")
                     .Execute();
 
@@ -815,7 +812,7 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
                     .AddField("klassen", VertecFieldType.String)
                     .AddField("objectScript", VertecFieldType.Boolean)
                     .AddField("containerScript", VertecFieldType.Boolean)
-                    .AddField("scriptText", VertecFieldType.Memo)
+                    .AddField("scriptText", VertecFieldType.Text)
                     .AddObject(
                         new VertecObject(_connector,"ScriptEintrag")
                             .SetValue("bezeichnung", "talriVel MailMonkey: neuen Auftrag erstellen")
@@ -881,7 +878,7 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
                 .SetOcl($"AbstractOrdner")
                 .UseSqlWhere($"bold_id={dataSourceFolderId}")
                 .UseSqlOrderBy("bold_id")
-                .AddField("bemerkung", VertecFieldType.Memo)
+                .AddField("bemerkung", VertecFieldType.Text)
                 .AcceptAllVertecTypesInResult()
                 .Execute();
 

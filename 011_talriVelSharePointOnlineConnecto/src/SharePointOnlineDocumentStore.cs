@@ -1,11 +1,17 @@
 using Microsoft.Graph;
+using Microsoft.Graph.Drives.Item.Items.Item.CreateUploadSession;
+using Microsoft.Graph.Models;
+using Microsoft.Kiota.Abstractions;
+using Microsoft.Kiota.Abstractions.Authentication;
 using Microsoft.Identity.Client;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Net.Http.Headers;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Web;
 
 namespace talriVel.SharePointOnlineConnector
@@ -23,6 +29,23 @@ namespace talriVel.SharePointOnlineConnector
     Error,
   }
   
+  /// <summary>
+  /// Runs the given delegate to authenticate each Graph request.
+  /// </summary>
+  internal class DelegateAuthenticationProvider : IAuthenticationProvider
+  {
+    private readonly Func<RequestInformation, Task> _authenticateRequest;
+
+    public DelegateAuthenticationProvider(Func<RequestInformation, Task> authenticateRequest)
+    {
+      _authenticateRequest = authenticateRequest;
+    }
+
+    public Task AuthenticateRequestAsync(RequestInformation request, Dictionary<string, object> additionalAuthenticationContext = null, CancellationToken cancellationToken = default)
+    {
+      return _authenticateRequest(request);
+    }
+  }
 
   /// <summary>
   /// Wraps one document library reached through Microsoft Graph with app-only sign-in.
@@ -56,7 +79,7 @@ namespace talriVel.SharePointOnlineConnector
       Uri uri = new Uri(dmsSharePointDocumentLibraryUrl);
       string hostName = uri.Host.Split('.')[0];
 
-      return $"https://login.windows.net/{hostName}.onmicrosoft.com";
+      return $"{ConfigurationManager.AppSettings["SignInAuthority"] ?? "https://login.windows.net"}/{hostName}.onmicrosoft.com";
     }
 
     /// <summary>
@@ -73,7 +96,7 @@ namespace talriVel.SharePointOnlineConnector
               .WithClientId(_dmsSharePointApplicationId)
               .WithClientSecret(_dmsSharePointApplicationSecret)
               .WithLogging(Log)
-              .WithAuthority(authority: _authorityUrl, true)
+              .WithAuthority(_authorityUrl, true)
               .Build();
 
               // The ".default" scope asks for all application permissions granted to the app, as
@@ -85,14 +108,14 @@ namespace talriVel.SharePointOnlineConnector
               string accessToken = authResult.AccessToken;
 
               // Add the access token in the Authorization header of the API request.
-              requestMessage.Headers.Authorization = new AuthenticationHeaderValue("Bearer", authResult.AccessToken);
+              requestMessage.Headers.Add("Authorization", "Bearer " + authResult.AccessToken);
 
 
               return;
             });
 
 
-      GraphServiceClient graphClient = new GraphServiceClient(delegatedAuthenticationProvider);
+      GraphServiceClient graphClient = new GraphServiceClient(new HttpClient(), delegatedAuthenticationProvider, ConfigurationManager.AppSettings["GraphBaseUrl"]);
 
       return graphClient;
     }
@@ -139,7 +162,7 @@ namespace talriVel.SharePointOnlineConnector
       var driveItem = GetBaseDrive(graphClient);
 
       
-      var driveItemCollection = graphClient.Drives[driveItem.Id].Root.ItemWithPath(folder).Children.Request().GetAsync().Result;
+      var driveItemCollection = graphClient.Drives[driveItem.Id].Root.ItemWithPath(folder).Children.GetAsync().Result.Value;
 
       List<SharePointDocument> res = new List<SharePointDocument>();
 
@@ -164,7 +187,7 @@ namespace talriVel.SharePointOnlineConnector
     {
       if (_baseDrive == null)
       { 
-        var drive = graphClient.Sites[GetHostName() + ":"].Sites[GetDocumentLibraryName() + ":"].Drive.Request().GetAsync().Result;
+        var drive = new Microsoft.Graph.Sites.Item.Drive.DriveRequestBuilder($"{graphClient.RequestAdapter.BaseUrl}/sites/{GetHostName()}:/sites/{GetDocumentLibraryName()}:/drive", graphClient.RequestAdapter).GetAsync().Result;
 
         _baseDrive = drive;
       }
@@ -198,7 +221,7 @@ namespace talriVel.SharePointOnlineConnector
       var driveItem = GetBaseDrive(graphClient);
 
 
-      var documentStream = graphClient.Drives[driveItem.Id].Root.ItemWithPath(documentPath).Content.Request().GetAsync().Result;
+      var documentStream = graphClient.Drives[driveItem.Id].Root.ItemWithPath(documentPath).Content.GetAsync().Result;
 
       return documentStream;
     }
@@ -209,7 +232,7 @@ namespace talriVel.SharePointOnlineConnector
       var graphClient = GetGraphClient(); 
       var driveItem = GetBaseDrive(graphClient);
 
-      var documentStream = graphClient.Drives[driveItem.Id].Items[id].Content.Request().GetAsync().Result;
+      var documentStream = graphClient.Drives[driveItem.Id].Items[id].Content.GetAsync().Result;
 
       return documentStream;
     }
@@ -267,7 +290,7 @@ namespace talriVel.SharePointOnlineConnector
 
       // The pattern goes through the same character replacement as stored names so it matches
       // them.
-      var driveItemCollection = graphClient.Drives[driveItem.Id].Root.ItemWithPath(folder).Children.Request().Filter("name eq '" + ReplaceSpecialCharactersLikeVertec(searchPattern) + "'").GetAsync().Result;
+      var driveItemCollection = graphClient.Drives[driveItem.Id].Root.ItemWithPath(folder).Children.GetAsync(r => r.QueryParameters.Filter = "name eq '" + ReplaceSpecialCharactersLikeVertec(searchPattern) + "'").Result.Value;
 
       List<SharePointDocument> res = new List<SharePointDocument>();
 
@@ -339,9 +362,8 @@ namespace talriVel.SharePointOnlineConnector
 
 
         var uploadSession = graphClient.Drives[driveItem.Id].Root.ItemWithPath(targetPath + "/" + targetFileName)
-            .CreateUploadSession()
-            .Request()
-            .PostAsync().Result;
+            .CreateUploadSession
+            .PostAsync(new CreateUploadSessionPostRequestBody()).Result;
 
 
               // This is the maximum chunk size that we will support. 
@@ -349,25 +371,15 @@ namespace talriVel.SharePointOnlineConnector
         
 
 
-        var chunkedUploadProvider = new ChunkedUploadProvider(uploadSession, graphClient, fileStream, maxChunkSize);
-
-        // Setup the chunk request necessities
-        var chunkRequests = chunkedUploadProvider.GetUploadChunkRequests();
-        // One buffer is reused for every chunk and must be at least the chunk size.
-        var readBuffer = new byte[maxChunkSize];
-        var trackedExceptions = new List<Exception>();
+        var largeFileUploadTask = new LargeFileUploadTask<DriveItem>(uploadSession, fileStream, maxChunkSize, graphClient.RequestAdapter);
         DriveItem itemResult = null;
 
         //upload the chunks
-        foreach (var request in chunkRequests)
-        {
-          // Send chunk request
-          var result = chunkedUploadProvider.GetChunkRequestResponseAsync(request, readBuffer, trackedExceptions).Result;
+        var result = largeFileUploadTask.UploadAsync().Result;
 
-          if (result.UploadSucceeded)
-          {
-            itemResult = result.ItemResponse;
-          }
+        if (result.UploadSucceeded)
+        {
+          itemResult = result.ItemResponse;
         }
       }
     }
@@ -388,9 +400,8 @@ namespace talriVel.SharePointOnlineConnector
 
 
       var uploadSession = graphClient.Drives[driveItem.Id].Root.ItemWithPath(targetPath + "/" + targetFileName)
-          .CreateUploadSession()
-          .Request()
-          .PostAsync().Result;
+          .CreateUploadSession
+          .PostAsync(new CreateUploadSessionPostRequestBody()).Result;
 
 
       // This is the maximum chunk size that we will support. 
@@ -398,24 +409,15 @@ namespace talriVel.SharePointOnlineConnector
 
 
 
-      var chunkedUploadProvider = new ChunkedUploadProvider(uploadSession, graphClient, streamToUpload, maxChunkSize);
-
-      // Setup the chunk request necessities
-      var chunkRequests = chunkedUploadProvider.GetUploadChunkRequests();
-      var readBuffer = new byte[maxChunkSize];
-      var trackedExceptions = new List<Exception>();
+      var largeFileUploadTask = new LargeFileUploadTask<DriveItem>(uploadSession, streamToUpload, maxChunkSize, graphClient.RequestAdapter);
       DriveItem itemResult = null;
 
       //upload the chunks
-      foreach (var request in chunkRequests)
-      {
-        // Send chunk request
-        var result = chunkedUploadProvider.GetChunkRequestResponseAsync(request, readBuffer, trackedExceptions).Result;
+      var result = largeFileUploadTask.UploadAsync().Result;
 
-        if (result.UploadSucceeded)
-        {
-          itemResult = result.ItemResponse;
-        }
+      if (result.UploadSucceeded)
+      {
+        itemResult = result.ItemResponse;
       }
     }
 
@@ -429,7 +431,7 @@ namespace talriVel.SharePointOnlineConnector
       var graphClient = GetGraphClient();
       var driveItem = GetBaseDrive(graphClient);
 
-      var docInfo = graphClient.Drives[driveItem.Id].Root.ItemWithPath(documentPath).Request().GetAsync().Result;
+      var docInfo = graphClient.Drives[driveItem.Id].Root.ItemWithPath(documentPath).GetAsync().Result;
 
       string mimeType = docInfo.File.MimeType;
 

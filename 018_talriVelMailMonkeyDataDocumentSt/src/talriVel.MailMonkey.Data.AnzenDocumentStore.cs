@@ -10,7 +10,7 @@ namespace talriVel.MailMonkey.Data.DocumentStoreExtensions
     /// Holds access details for one Anzen store and builds its client lazily, sharing one client
     /// per instance under a lock.
     /// </summary>
-    public class AnzenDocumentStore
+    public class AnzenDocumentStore : IDocumentStore
     {
         bool _credentialsAreSet = false;
         const string _anzenPrefixLowerCase = "anzen:\\";
@@ -93,6 +93,16 @@ namespace talriVel.MailMonkey.Data.DocumentStoreExtensions
         }
 
         public IEnumerable<AttachedFile> EnumerateDocuments(string folder)
+        {
+            throw new NotImplementedException();
+        }
+
+        public System.IO.Stream GetDocumentAsStream(string documentPath)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void UploadDocument(string targetPath, string targetFileName, string sourcePathAndName)
         {
             throw new NotImplementedException();
         }

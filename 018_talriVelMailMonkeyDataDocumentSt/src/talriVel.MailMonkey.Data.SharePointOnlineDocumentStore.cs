@@ -10,7 +10,7 @@ namespace talriVel.MailMonkey.Data.DocumentStoreExtensions
     /// Thin wrapper that forwards to the SharePoint Online connector and turns its documents into
     /// in-memory attachments.
     /// </summary>
-    public class SharePointOnlineDocumentStore
+    public class SharePointOnlineDocumentStore : IDocumentStore
     {
         bool _credentialsAreSet = false;
         const string _SharePointPrefixLowerCase = "sharepoint:\\";

@@ -3,6 +3,8 @@ using talriVel.MailMonkey.Infrastructure.Shared.DataObjects;
 using Azure.Core;
 using Azure.Identity;
 using Microsoft.Graph;
+using Microsoft.Graph.Models;
+using Microsoft.Graph.Users.Item.SendMail;
 using MimeKit;
 using System;
 using System.Collections.Generic;
@@ -50,11 +52,13 @@ namespace talriVel.MailMonkey.Data.SendEngines
                     var clientSecret = sendConfig.SmtpPassword;
                     var userName = sendConfig.SmtpUsername;
 
-                    var tokenOptions = new TokenCredentialOptions { AuthorityHost = AzureAuthorityHosts.AzurePublicCloud };
+                    var appConfig = _dataStore.GetAppConfig();
+                    var tokenOptions = new TokenCredentialOptions { AuthorityHost = appConfig.SignInAuthority != null ? new Uri(appConfig.SignInAuthority) : AzureAuthorityHosts.AzurePublicCloud };
+                    var httpClient = new HttpClient();
 
                     // Client-credential flow with the .default scope, so permissions come from the
                     // app registration rather than from a signed-in user.
-                    var GraphClient = new GraphServiceClient(new ClientSecretCredential(clientId, userName, clientSecret, tokenOptions), scopes);
+                    var GraphClient = new GraphServiceClient(httpClient, new ClientSecretCredential(clientId, userName, clientSecret, tokenOptions), scopes, appConfig.GraphBaseUrl);
 
                     MemoryStream stream = new MemoryStream();
                     message.WriteTo(stream);
@@ -66,12 +70,12 @@ namespace talriVel.MailMonkey.Data.SendEngines
 
                     // The SDK is used only to build the sendMail URL and headers. The empty
                     // Message is thrown away when the content is replaced below.
-                    HttpRequestMessage myGraphMessage = GraphClient.Users[senderEmail].SendMail(encodedMessage, true).Request().GetHttpRequestMessage();
+                    HttpRequestMessage myGraphMessage = GraphClient.RequestAdapter.ConvertToNativeRequestAsync<HttpRequestMessage>(GraphClient.Users[senderEmail].SendMail.ToPostRequestInformation(new SendMailPostRequestBody { Message = encodedMessage, SaveToSentItems = true })).Result;
                     myGraphMessage.Content = content;
                     myGraphMessage.Method = HttpMethod.Post;
                     
                     // Blocks on the async send. Any non-2xx status is treated as failure.
-                    HttpResponseMessage srm = GraphClient.HttpProvider.SendAsync(myGraphMessage).Result;
+                    HttpResponseMessage srm = httpClient.SendAsync(myGraphMessage).Result;
 
                     if (!srm.IsSuccessStatusCode)
                     {
@@ -91,12 +95,12 @@ namespace talriVel.MailMonkey.Data.SendEngines
             }
             catch (MimeKit.ParseException mpe)
             {
-                _loggingService.Log(LogSeverity.Critical, "ParseException: invalid Emailaddressformat.", mpe);
+                _loggingService.Log(LogSeverity.Error, "ParseException: invalid Emailaddressformat.", mpe);
                 throw new MailMonkeyException("Invalid Emailaddress format.", mpe);
             }
             catch (Exception ex)
             {
-                _loggingService.Log(LogSeverity.Critical, "Unknown Exception while sending a E-Mail-Message with Graph API.", ex);
+                _loggingService.Log(LogSeverity.Error, "Unknown Exception while sending a E-Mail-Message with Graph API.", ex);
                 throw;
             }
         }

@@ -65,12 +65,12 @@ namespace talriVel.MailMonkey.Data.SendEngines
             }
             catch (MimeKit.ParseException mpe)
             {
-                _loggingService.Log(LogSeverity.Critical, "ParseException: invalid Emailaddressformat.", mpe);
+                _loggingService.Log(LogSeverity.Error, "ParseException: invalid Emailaddressformat.", mpe);
                 throw new MailMonkeyException("Invalid Emailaddress format.", mpe);
             }
             catch (Exception ex)
             {
-                _loggingService.Log(LogSeverity.Critical, "Unknown Exception while sending a E-Mail-Message with Graph API.", ex);
+                _loggingService.Log(LogSeverity.Error, "Unknown Exception while sending a E-Mail-Message with Graph API.", ex);
                 throw;
             }
         }

@@ -49,7 +49,7 @@ namespace talriVel.MailMonkey.Data.SendEngines
                 var sendConfig = _dataStore.GetSendConfig(sendConfigId.Value);
                 var apiKey = sendConfig.SendGridKey;
 
-                var client = new SendGridClient(apiKey);
+                var client = new SendGridClient(apiKey, _dataStore.GetAppConfig().SendGridHost);
                 var from = new EmailAddress(senderEmail, senderName);
 
                 var to = new List<EmailAddress>();
@@ -129,7 +129,7 @@ namespace talriVel.MailMonkey.Data.SendEngines
 
             catch (Exception ex)
             {
-                _loggingService.Log(LogSeverity.Critical, "Unknown Exception while sending a E-Mail-Message.", ex);
+                _loggingService.Log(LogSeverity.Error, "Unknown Exception while sending a E-Mail-Message.", ex);
                 throw;
             }
         }

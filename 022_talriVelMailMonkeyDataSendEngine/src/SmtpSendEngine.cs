@@ -67,12 +67,12 @@ namespace talriVel.MailMonkey.Data.SendEngines
             {
                 // Address errors that surface here, not in GetMimeMessage, are reported
                 // generically without naming the address.
-                _loggingService.Log(LogSeverity.Critical, "ParseException: invalid Emailaddressformat.", mpe);
+                _loggingService.Log(LogSeverity.Error, "ParseException: invalid Emailaddressformat.", mpe);
                 throw new MailMonkeyException("Invalid Emailaddress format.", mpe);
             }
             catch (Exception ex)
             {
-                _loggingService.Log(LogSeverity.Critical, "Unknown Exception while sending a E-Mail-Message.", ex);
+                _loggingService.Log(LogSeverity.Error, "Unknown Exception while sending a E-Mail-Message.", ex);
                 throw;
             }
         }

@@ -19,5 +19,11 @@ namespace talriVel.MailMonkey.Infrastructure.Shared.DataObjects
         public bool UseTwoFactor { get; set; }
         public string VertecApiToken { get; set; }
         public MailMonkeyAuthenticationMode AuthenticationMode { get; set; }
+        /// <summary>
+        /// Sign-in authority, Graph base URL and SendGrid host; null keeps the public services.
+        /// </summary>
+        public string SignInAuthority { get; set; }
+        public string GraphBaseUrl { get; set; }
+        public string SendGridHost { get; set; }
     }
 }
