@@ -1,0 +1,58 @@
+using System;
+using System.IO;
+using System.Linq;
+using talriVel.MailMonkey.Infrastructure.Shared;
+using talriVel.MailMonkey.Infrastructure.Shared.DataObjects;
+using TemplateManagerImpl;
+using Xunit;
+
+namespace MailOrder.Tests
+{
+    [Collection("MailOrder")]
+    public class DataStoreAndTemplateTests
+    {
+        private readonly MailOrderFixture _f;
+
+        public DataStoreAndTemplateTests(MailOrderFixture fixture)
+        {
+            _f = fixture;
+        }
+
+        [Fact]
+        public void The_data_store_migrated_from_empty_holds_the_default_configs_once()
+        {
+            _f.DataStore.Migrate();
+
+            Assert.NotNull(_f.DataStore.GetVertecConfig());
+            var defaults = _f.DataStore.GetSendConfigs(Guid.Empty, "Default SMTP Connection", 1, 10);
+            Assert.Equal(1, defaults.RowsTotal);
+            Assert.Equal(SendMode.Smtp, defaults.SendConfigs.Single().SendMode);
+        }
+
+        [Fact]
+        public void Templates_are_added_from_the_examples_listed_saved_renamed_and_deleted()
+        {
+            var user = new User { Id = Guid.NewGuid(), Login = "alice", IsEnabled = true };
+            _f.DataStore.StoreUser(user);
+            var templates = new TemplateManager(_f.Logging, _f.DataStore);
+            var order = new Order { Id = Guid.NewGuid(), Name = "Template order", Template = Path.Combine(user.Id.ToString(), "neu.html") };
+            _f.DataStore.StoreOrder(order);
+
+            templates.AddExampleTemplates(user.Id);
+            var created = templates.SaveTemplateExtended(new TemplateExtended(new Template { FileName = order.Template, Name = "neu.html" }) { Content = "<p>{{name}}</p>" }, user.Id, true);
+            var edited = templates.GetTemplateExtended(created.FileName);
+            edited.Name = "umbenannt.html";
+            var renamed = templates.SaveTemplateExtended(edited, user.Id, false);
+
+            var listed = templates.GetTemplates(user.Id).Templates.Select(t => t.FileName).ToList();
+            Assert.Contains(Path.Combine(user.Id.ToString(), "Beispiel-Adresse.html"), listed);
+            Assert.Contains(renamed.FileName, listed);
+            Assert.DoesNotContain(order.Template, listed);
+            Assert.Equal("<p>{{name}}</p>", templates.GetTemplate(renamed.FileName));
+            Assert.Equal(renamed.FileName, _f.DataStore.GetOrder(order.Id).Template);
+
+            templates.DeleteTemplate(renamed.FileName, user.Id);
+            Assert.DoesNotContain(renamed.FileName, templates.GetTemplates(user.Id).Templates.Select(t => t.FileName));
+        }
+    }
+}
