@@ -963,6 +963,7 @@ namespace talriVel.MailMonkey.Core.Parser
             }
             else
             {
+                string cacheExpression = expression;
                 string format = null;
                 VertecConnectionDataType? retType = null;
                 // A trailing "[type:format]" sets the output type and format. Example:
@@ -995,10 +996,8 @@ namespace talriVel.MailMonkey.Core.Parser
                 }
 
                 string retString = _htmlParserInputBlock.Connection.GetVertecExpression(_htmlParserInputBlock.BaseObjectId, expression, retType, format);
-                // The store key is the expression without its format suffix, while the lookup used
-                // the full text. A formatted expression therefore never hits this cache entry, and
-                // it can supply a value to the same expression written without a format.
-                _cache.StoreExpression(_htmlParserInputBlock.BaseObjectId, expression, retString);
+                // Stored under the full text, format suffix included, as it is looked up.
+                _cache.StoreExpression(_htmlParserInputBlock.BaseObjectId, cacheExpression, retString);
                 return retString;
             }
         }

@@ -256,8 +256,8 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
         }
 
         /// <summary>
-        /// Only Datetime and Time change the requested type; null and every other value are read as
-        /// strings.
+        /// DateTime, Currency and Integer are read typed so that formatInfo applies; null is read as
+        /// a string.
         /// </summary>
         public string GetVertecExpression(long baseObjectId, string expression, VertecConnectionDataType? type = null, string formatInfo = null)
         {
@@ -269,6 +269,12 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
                 {
                     case VertecConnectionDataType.DateTime:
                         gridResultType = VertecFieldType.DateTime;
+                        break;
+                    case VertecConnectionDataType.Currency:
+                        gridResultType = VertecFieldType.Currency;
+                        break;
+                    case VertecConnectionDataType.Integer:
+                        gridResultType = VertecFieldType.Integer;
                         break;
                 }
                 var vertecResults = _connector.Query()

@@ -1,12 +1,15 @@
 using System;
 using System.Collections.Specialized;
 using System.Configuration;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using log4net.Appender;
 using log4net.Layout;
 using talriVel.MailMonkey.Data.DataStoreImpl;
 using talriVel.MailMonkey.Infrastructure.Shared;
+using talriVel.MailMonkey.Infrastructure.VertecConnectionImpl;
+using VertecServer;
 using Xunit;
 
 namespace MailOrder.Tests
@@ -20,10 +23,18 @@ namespace MailOrder.Tests
         public string Folder { get; } = Path.Combine(Path.GetTempPath(), "mailorder-tests-" + Guid.NewGuid().ToString("N"));
         public LoggingService Logging { get; }
         public DataStore DataStore { get; }
+        public VertecStandIn Vertec { get; } = VertecStandIn.Start();
 
         public MailOrderFixture()
         {
             Directory.CreateDirectory(Folder);
+            // In the test host's app domain the first use of System.Web (as by the stand-ins) puts its own
+            // configuration system in place, which reads no App.config: put the client one back.
+            var configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+            var clientConfigSystem = configSystem.GetValue(null);
+            System.Web.HttpUtility.ParseQueryString("a=%20");
+            configSystem.SetValue(null, clientConfigSystem);
+            Vertec.Store.DocumentRoot = Path.Combine(Folder, "dok");
             // LocalApplicationData (the data store's and the order logs' folder) under mono.
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Folder);
             var appender = new FileAppender { File = Path.Combine(Folder, "MailMonkey.log"), Layout = new PatternLayout("%date %level %message%newline") };
@@ -33,6 +44,14 @@ namespace MailOrder.Tests
             Logging = new LoggingService();
             DataStore = new DataStore(Logging);
             DataStore.Migrate();
+        }
+
+        /// <summary>
+        /// The Vertec connection as the engine builds it for an order of the user "admin".
+        /// </summary>
+        public VertecConnection Connection()
+        {
+            return new VertecConnection(Logging, "admin", "secret", Vertec.XmlUrl, Vertec.LoginUrl, false, CultureInfo.GetCultureInfo("de-CH"), 30);
         }
 
         /// <summary>
@@ -47,6 +66,8 @@ namespace MailOrder.Tests
 
         public void Dispose()
         {
+            Vertec.Stop();
+            Directory.Delete(Folder, true);
         }
     }
 

@@ -1,0 +1,77 @@
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using talriVel.MailMonkey.Core.Parser;
+using talriVel.MailMonkey.Data.DocumentStoreExtensions;
+using talriVel.MailMonkey.Infrastructure.Shared;
+using Xunit;
+
+namespace MailOrder.Tests
+{
+    [Collection("MailOrder")]
+    public class ParserTests
+    {
+        private readonly MailOrderFixture _f;
+
+        public ParserTests(MailOrderFixture fixture)
+        {
+            _f = fixture;
+            Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
+        }
+
+        private HtmlParserOutputBlock Render(long baseObjectId, string template)
+        {
+            var parser = new ParserEngine(_f.Logging, new SharePointOnlineDocumentStore(), new AnzenDocumentStore());
+            return parser.ParseHtml(new HtmlParserInputBlock(baseObjectId, _f.Connection(), template));
+        }
+
+        [Fact]
+        public void A_template_renders_values_formats_loops_folders_conditions_and_attaches_files()
+        {
+            var dokPfad = Path.Combine(_f.Vertec.Store.DocumentRoot, "Person", "31");
+            Directory.CreateDirectory(dokPfad);
+            File.WriteAllText(Path.Combine(dokPfad, "Vertrag.txt"), "Vertrag");
+
+            var output = Render(31, "<p>{{vorname}} {{name}}, {{geburtsdatum[datetime:dd.MM.yyyy]}}</p>"
+                + "{{@if(isMale)}}<b>Herr</b>{{@endif}}{{@if(name='Keller')}}<b>Frau</b>{{@endif}}"
+                + "<ul>{{@foreach(Projekt.allInstances->orderby(code))}}<li>{{code}}</li>{{@endforeach}}</ul>"
+                + "<ol>{{@foreach(sql:\"Projekt\",\"projektnummer='P-1001'\")}}<li>{{projektnummer}}</li>{{@endforeach}}</ol>"
+                + "{{@foreachfolderentry(102)}}<i>{{titel}} {{kalenderdauer[integer:000]}} {{kalenderdauer[currency:0.00]}}</i>{{@endforeachfolderentry}}"
+                + "{{@renderfolder(100)}}{{@attachfile(\"self\",\"'*.txt'\")}}");
+
+            Assert.Equal("<p>Bob Berger, 12.04.1975</p><b>Herr</b><ul><li>ERP</li><li>WEB</li></ul><ol><li>P-1001</li></ol>"
+                + "<i>Offerte besprochen 060 60.00</i><i>Projektstart ERP 090 90.00</i>"
+                + "<table><tr><th>Name</th><th>E-Mail</th><th>Bezeichnung</th></tr>"
+                + "<tr><td>Beispiel AG</td><td>info@beispiel.test</td><td>Beispiel AG</td></tr>"
+                + "<tr><td>Berger</td><td>bob@mail.test</td><td>Berger, Bob</td></tr>"
+                + "<tr><td>Berger</td><td>bob.berger@beispiel.test</td><td>Berger, Bob</td></tr>"
+                + "<tr><td>Keller</td><td>karin.keller@beispiel.test</td><td>Keller, Karin</td></tr></table>", output.ParsedHtml);
+            Assert.Equal("Vertrag.txt", output.AttachedFiles.Single().FileName);
+        }
+
+        [Fact]
+        public void A_formatted_expression_is_cached_apart_from_the_same_expression_unformatted()
+        {
+            var output = Render(31, "{{geburtsdatum[datetime:yyyy]}}|{{geburtsdatum}}|{{geburtsdatum[datetime:yyyy]}}");
+
+            Assert.Equal("1975|" + _f.Connection().GetVertecExpression(31, "geburtsdatum") + "|1975", output.ParsedHtml);
+        }
+
+        [Theory]
+        [InlineData(31, "a{{@foreach(Unbekannt.allInstances)}}x{{@endforeach}}b", "a!!! ERROR IN EXPRESSION !!!b")]
+        [InlineData(55, "{{@foreach(sql:\"ProjektPhase\",\"code='{code}'\",\"bold_id\")}}{{projekt.code}};{{@endforeach}}", "WEB;ERP;")]
+        [InlineData(31, "{{@foreach(Projekt.allInstances->orderby(code))}}{{code}}:{{@foreach(sql:\"ProjektPhase\",\"projekt={boldid}\")}}{{code}},{{@endforeach}};{{@endforeach}}", "ERP:KONZEPT,;WEB:KONZEPT,UMSETZUNG,;")]
+        public void Loops_show_expression_errors_fill_sql_parameters_from_the_object_and_nest(long baseObjectId, string template, string expected)
+        {
+            Assert.Equal(expected, Render(baseObjectId, template).ParsedHtml);
+        }
+
+        [Fact]
+        public void An_attachment_count_other_than_the_expected_one_stops_the_mail()
+        {
+            Directory.CreateDirectory(Path.Combine(_f.Vertec.Store.DocumentRoot, "Kontakt", "32"));
+            Assert.Throws<MailMonkeyParserException>(() => Render(32, "{{@attachfile(\"self\",\"'*.pdf'\",\"1\")}}"));
+        }
+    }
+}
