@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Specialized;
 using System.Configuration;
 using System.Globalization;
 using System.IO;
@@ -28,12 +27,7 @@ namespace MailOrder.Tests
         public MailOrderFixture()
         {
             Directory.CreateDirectory(Folder);
-            // In the test host's app domain the first use of System.Web (as by the stand-ins) puts its own
-            // configuration system in place, which reads no App.config: put the client one back.
-            var configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
-            var clientConfigSystem = configSystem.GetValue(null);
-            System.Web.HttpUtility.ParseQueryString("a=%20");
-            configSystem.SetValue(null, clientConfigSystem);
+            SetAppSettings("VertecXmlServer", Vertec.XmlUrl, "VertecXmlAuthServer", Vertec.LoginUrl);
             Vertec.Store.DocumentRoot = Path.Combine(Folder, "dok");
             // LocalApplicationData (the data store's and the order logs' folder) under mono.
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Folder);
@@ -55,13 +49,22 @@ namespace MailOrder.Tests
         }
 
         /// <summary>
-        /// Points an AppSettings key at this machine (the collection is read-only once loaded).
+        /// Points AppSettings at this machine: written to the test's config file and read anew by a
+        /// fresh client configuration system (under mono the first use of System.Web, as by the
+        /// stand-ins, puts its own in place, which reads no App.config in the test host's app domain).
         /// </summary>
-        public static void SetAppSetting(string key, string value)
+        public static void SetAppSettings(params string[] keysAndValues)
         {
-            NameValueCollection settings = ConfigurationManager.AppSettings;
-            typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(settings, false);
-            settings.Set(key, value);
+            System.Web.HttpUtility.ParseQueryString("a=%20");
+            var config = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile }, ConfigurationUserLevel.None);
+            for (int i = 0; i < keysAndValues.Length; i += 2)
+            {
+                config.AppSettings.Settings.Remove(keysAndValues[i]);
+                config.AppSettings.Settings.Add(keysAndValues[i], keysAndValues[i + 1]);
+            }
+            config.Save();
+            var clientConfigSystem = typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem");
+            typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, Activator.CreateInstance(clientConfigSystem, true));
         }
 
         public void Dispose()
