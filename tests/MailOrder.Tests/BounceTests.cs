@@ -1,5 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using MailKit.Net.Smtp;
+using MimeKit;
+using talriVel.MailMonkey.Core.Bounces;
+using talriVel.MailMonkey.Data.SendEngines;
+using talriVel.MailMonkey.Infrastructure.Shared;
 using Autofac;
 using talriVel.MailMonkey.Core.ExecutingEngine;
 using talriVel.MailMonkey.Core.Parser;
@@ -22,20 +28,53 @@ namespace MailOrder.Tests
         }
 
         [Fact]
-        public void A_bounced_address_is_deactivated_in_Vertec()
+        public void A_delivery_status_report_for_a_sent_mail_is_recognized_and_its_address_deactivated_in_Vertec()
         {
             var user = new User { Id = Guid.NewGuid(), Login = "admin", VertecApiToken = "vertec-test-api-token", IsEnabled = true };
             _f.DataStore.StoreUser(user);
             var order = new Order { Id = Guid.NewGuid(), Name = "Bounce order", CreatedBy = user.Id };
             _f.DataStore.StoreOrder(order);
+            var config = _f.StoreSendConfig(SendMode.Smtp);
+            var sent = new SmtpSendEngine(_f.Logging, _f.DataStore).SendMessage("mailorder@mail.test", "Mail Monkey", "Newsletter", new[] { "bob@mail.test" }, null, null, "<p>Hallo</p>", _f.Folder, new List<AttachedFile>(), config.Id);
+            var orderLog = new OrderLog { Id = Guid.NewGuid(), OrderId = order.Id, OrderStartedAt = DateTime.Now };
+            _f.DataStore.UpsertOrderLog(orderLog);
+            var mailLog = new OrderLogMail { Id = Guid.NewGuid(), OrderId = order.Id, OrderLogId = orderLog.Id, MessageId = sent.MessageId, VertecId = 32, MailSentAt = DateTime.Now };
+            _f.DataStore.UpsertOrderLogMail(mailLog);
+            var subject = "Undelivered Mail Returned to Sender " + Guid.NewGuid();
+            SendDeliveryStatusReport(sent.MessageId, subject);
+            MailOrderFixture.FetchMail("mailorder@mail.test", subject);
 
+            var bounces = new BounceRecognizer(_f.DataStore, _f.Logging).RecognizeBounces(config.Id, order.Id, orderLog.Id, null);
+
+            Assert.Equal(mailLog.Id, bounces.Single().OrderLogLogId);
+            Assert.Equal(BounceAction.Failed, bounces.Single().BounceAction);
+            var vertecIds = _f.DataStore.GetOrderLogFoundBounces(order.Id, orderLog.Id, user.Id).Select(x => x.VertecId).ToList();
             using (var scheduler = new MailMonkeyScheduler(_f.DataStore, _f.Logging, new ContainerBuilder().Build()))
             {
                 var engine = new Engine(_f.Logging, _f.DataStore, new TemplateManager(_f.Logging, _f.DataStore), new ParserEngine(_f.Logging, new SharePointOnlineDocumentStore(), new AnzenDocumentStore()), scheduler, new SharePointOnlineDocumentStore(), new AnzenDocumentStore());
-                engine.InactivateBouncedObjects(order.Id, new List<long> { 32 });
+                engine.InactivateBouncedObjects(order.Id, vertecIds);
             }
-
             Assert.Equal(false, _f.Vertec.Store.Get(32).Values["aktiv"]);
+        }
+
+        /// <summary>
+        /// The report a recipient's mail server sends back for an undeliverable mail.
+        /// </summary>
+        private static void SendDeliveryStatusReport(string messageId, string subject)
+        {
+            var status = new MessageDeliveryStatus();
+            status.StatusGroups.Add(new HeaderList { { "Reporting-MTA", "dns; mail.test" } });
+            status.StatusGroups.Add(new HeaderList { { "Final-Recipient", "rfc822; bob@mail.test" }, { "Action", "failed" }, { "Status", "5.1.1" } });
+            var report = new MimeMessage { Subject = subject, InReplyTo = messageId, Body = new MultipartReport("delivery-status") { new TextPart("plain") { Text = "Undeliverable" }, status } };
+            report.From.Add(new MailboxAddress("Mail Delivery System", "alice@mail.test"));
+            report.To.Add(new MailboxAddress("Mail Monkey", "mailorder@mail.test"));
+            using (var client = new SmtpClient())
+            {
+                client.Connect("127.0.0.1", 10025, false);
+                client.Authenticate("alice@mail.test", "secret");
+                client.Send(report);
+                client.Disconnect(true);
+            }
         }
     }
 }

@@ -3,6 +3,12 @@ using System.Configuration;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
+using System.Threading;
+using MailKit;
+using MailKit.Net.Imap;
+using MailKit.Search;
+using MimeKit;
+using talriVel.MailMonkey.Infrastructure.Shared.DataObjects;
 using log4net.Appender;
 using log4net.Layout;
 using talriVel.MailMonkey.Data.DataStoreImpl;
@@ -46,6 +52,39 @@ namespace MailOrder.Tests
         public VertecConnection Connection()
         {
             return new VertecConnection(Logging, "admin", "secret", Vertec.XmlUrl, Vertec.LoginUrl, false, CultureInfo.GetCultureInfo("de-CH"), 30);
+        }
+
+        /// <summary>
+        /// A send config stored for the local mail servers, the account mailorder@mail.test.
+        /// </summary>
+        public SendConfig StoreSendConfig(SendMode sendMode)
+        {
+            var config = new SendConfig { Id = Guid.NewGuid(), Name = sendMode + " " + Guid.NewGuid(), SendMode = sendMode, SmtpHost = "127.0.0.1", SmtpPort = 10025, SmtpUsername = "mailorder@mail.test", SmtpPassword = "secret", SmtpEmailAddress = "mailorder@mail.test", ImapHostname = "127.0.0.1", ImapPort = 10143, ImapUsername = "mailorder@mail.test", ImapPassword = "secret", ActivateImapForBounce = true };
+            DataStore.StoreSendConfig(config);
+            return config;
+        }
+
+        /// <summary>
+        /// The mail with this subject in the account's inbox, once the local servers delivered it.
+        /// </summary>
+        public static MimeMessage FetchMail(string account, string subject)
+        {
+            using (var client = new ImapClient())
+            {
+                client.Connect("127.0.0.1", 10143, false);
+                client.Authenticate(account, "secret");
+                for (int i = 0; i < 50; i++)
+                {
+                    client.Inbox.Open(FolderAccess.ReadOnly);
+                    var found = client.Inbox.Search(SearchQuery.SubjectContains(subject));
+                    if (found.Count > 0)
+                    {
+                        return client.Inbox.GetMessage(found[0]);
+                    }
+                    Thread.Sleep(200);
+                }
+                throw new TimeoutException($"No mail '{subject}' for {account}.");
+            }
         }
 
         /// <summary>

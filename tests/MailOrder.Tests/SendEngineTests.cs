@@ -1,0 +1,44 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using talriVel.MailMonkey.Data.SendEngines;
+using talriVel.MailMonkey.Infrastructure.Shared;
+using talriVel.MailMonkey.Infrastructure.Shared.DataObjects;
+using Xunit;
+
+namespace MailOrder.Tests
+{
+    [Collection("MailOrder")]
+    public class SendEngineTests
+    {
+        private readonly MailOrderFixture _f;
+
+        public SendEngineTests(MailOrderFixture fixture)
+        {
+            _f = fixture;
+        }
+
+        private static List<AttachedFile> Attachment()
+        {
+            return new List<AttachedFile> { new AttachedFile { FileName = "Vertrag.txt", Content = new MemoryStream(Encoding.UTF8.GetBytes("Vertrag")) } };
+        }
+
+        [Fact]
+        public void The_smtp_engine_delivers_the_mail_with_its_attachment_and_saves_it_as_eml()
+        {
+            var config = _f.StoreSendConfig(SendMode.Smtp);
+            var subject = "SMTP " + Guid.NewGuid();
+
+            var result = new SmtpSendEngine(_f.Logging, _f.DataStore).SendMessage("mailorder@mail.test", "Mail Monkey", subject, new[] { "alice@mail.test" }, new[] { "bob@mail.test" }, null, "<p>Hallo</p>", _f.Folder, Attachment(), config.Id, true);
+
+            var mail = MailOrderFixture.FetchMail("alice@mail.test", subject);
+            Assert.Equal("<" + result.MessageId + ">", mail.Headers["Message-Id"]);
+            Assert.Equal("<p>Hallo</p>", mail.HtmlBody);
+            Assert.Equal("Vertrag.txt", mail.Attachments.Single().ContentDisposition.FileName);
+            Assert.NotNull(MailOrderFixture.FetchMail("bob@mail.test", subject));
+            Assert.True(File.Exists(result.EmlFileName));
+        }
+    }
+}
