@@ -27,6 +27,25 @@ namespace MailOrder.Tests
             _f = fixture;
         }
 
+        /// <summary>
+        /// Sends a mail of an order run to bob@mail.test, lets a report with this action come back to
+        /// the send config's inbox and runs the bounce recognition over the run.
+        /// </summary>
+        private List<BounceResult> SendAndRecognize(Order order, OrderLogMail mailLog, string action)
+        {
+            var config = _f.StoreSendConfig(SendMode.Smtp);
+            var sent = new SmtpSendEngine(_f.Logging, _f.DataStore).SendMessage("mailorder@mail.test", "Mail Monkey", "Newsletter", new[] { "bob@mail.test" }, null, null, "<p>Hallo</p>", _f.Folder, new List<AttachedFile>(), config.Id);
+            _f.DataStore.UpsertOrderLog(new OrderLog { Id = mailLog.OrderLogId, OrderId = order.Id, OrderStartedAt = DateTime.Now });
+            mailLog.OrderId = order.Id;
+            mailLog.MessageId = sent.MessageId;
+            _f.DataStore.UpsertOrderLogMail(mailLog);
+            var subject = "Undelivered Mail Returned to Sender " + Guid.NewGuid();
+            SendDeliveryStatusReport(sent.MessageId, subject, action);
+            MailOrderFixture.FetchMail("mailorder@mail.test", subject);
+
+            return new BounceRecognizer(_f.DataStore, _f.Logging).RecognizeBounces(config.Id, order.Id, mailLog.OrderLogId, null);
+        }
+
         [Fact]
         public void A_delivery_status_report_for_a_sent_mail_is_recognized_and_its_address_deactivated_in_Vertec()
         {
@@ -34,21 +53,13 @@ namespace MailOrder.Tests
             _f.DataStore.StoreUser(user);
             var order = new Order { Id = Guid.NewGuid(), Name = "Bounce order", CreatedBy = user.Id };
             _f.DataStore.StoreOrder(order);
-            var config = _f.StoreSendConfig(SendMode.Smtp);
-            var sent = new SmtpSendEngine(_f.Logging, _f.DataStore).SendMessage("mailorder@mail.test", "Mail Monkey", "Newsletter", new[] { "bob@mail.test" }, null, null, "<p>Hallo</p>", _f.Folder, new List<AttachedFile>(), config.Id);
-            var orderLog = new OrderLog { Id = Guid.NewGuid(), OrderId = order.Id, OrderStartedAt = DateTime.Now };
-            _f.DataStore.UpsertOrderLog(orderLog);
-            var mailLog = new OrderLogMail { Id = Guid.NewGuid(), OrderId = order.Id, OrderLogId = orderLog.Id, MessageId = sent.MessageId, VertecId = 32, MailSentAt = DateTime.Now };
-            _f.DataStore.UpsertOrderLogMail(mailLog);
-            var subject = "Undelivered Mail Returned to Sender " + Guid.NewGuid();
-            SendDeliveryStatusReport(sent.MessageId, subject);
-            MailOrderFixture.FetchMail("mailorder@mail.test", subject);
+            var mailLog = new OrderLogMail { Id = Guid.NewGuid(), OrderLogId = Guid.NewGuid(), VertecId = 32, MailSentAt = DateTime.Now };
 
-            var bounces = new BounceRecognizer(_f.DataStore, _f.Logging).RecognizeBounces(config.Id, order.Id, orderLog.Id, null);
+            var bounces = SendAndRecognize(order, mailLog, "failed");
 
             Assert.Equal(mailLog.Id, bounces.Single().OrderLogLogId);
             Assert.Equal(BounceAction.Failed, bounces.Single().BounceAction);
-            var vertecIds = _f.DataStore.GetOrderLogFoundBounces(order.Id, orderLog.Id, user.Id).Select(x => x.VertecId).ToList();
+            var vertecIds = _f.DataStore.GetOrderLogFoundBounces(order.Id, mailLog.OrderLogId, user.Id).Select(x => x.VertecId).ToList();
             using (var scheduler = new MailMonkeyScheduler(_f.DataStore, _f.Logging, new ContainerBuilder().Build()))
             {
                 var engine = new Engine(_f.Logging, _f.DataStore, new TemplateManager(_f.Logging, _f.DataStore), new ParserEngine(_f.Logging, new SharePointOnlineDocumentStore(), new AnzenDocumentStore()), scheduler, new SharePointOnlineDocumentStore(), new AnzenDocumentStore());
@@ -57,14 +68,25 @@ namespace MailOrder.Tests
             Assert.Equal(false, _f.Vertec.Store.Get(32).Values["aktiv"]);
         }
 
+        [Theory]
+        [InlineData("delayed", 1)]
+        [InlineData("delivered", 0)]
+        public void A_delayed_delivery_counts_as_a_bounce_and_a_delivered_one_does_not(string action, int bounceCount)
+        {
+            var order = new Order { Id = Guid.NewGuid(), Name = "Report order" };
+            _f.DataStore.StoreOrder(order);
+
+            Assert.Equal(bounceCount, SendAndRecognize(order, new OrderLogMail { Id = Guid.NewGuid(), OrderLogId = Guid.NewGuid() }, action).Count);
+        }
+
         /// <summary>
         /// The report a recipient's mail server sends back for an undeliverable mail.
         /// </summary>
-        private static void SendDeliveryStatusReport(string messageId, string subject)
+        private static void SendDeliveryStatusReport(string messageId, string subject, string action)
         {
             var status = new MessageDeliveryStatus();
             status.StatusGroups.Add(new HeaderList { { "Reporting-MTA", "dns; mail.test" } });
-            status.StatusGroups.Add(new HeaderList { { "Final-Recipient", "rfc822; bob@mail.test" }, { "Action", "failed" }, { "Status", "5.1.1" } });
+            status.StatusGroups.Add(new HeaderList { { "Final-Recipient", "rfc822; bob@mail.test" }, { "Action", action }, { "Status", "5.1.1" } });
             var report = new MimeMessage { Subject = subject, InReplyTo = messageId, Body = new MultipartReport("delivery-status") { new TextPart("plain") { Text = "Undeliverable" }, status } };
             report.From.Add(new MailboxAddress("Mail Delivery System", "alice@mail.test"));
             report.To.Add(new MailboxAddress("Mail Monkey", "mailorder@mail.test"));
