@@ -54,5 +54,25 @@ namespace MailOrder.Tests
             templates.DeleteTemplate(renamed.FileName, user.Id);
             Assert.DoesNotContain(renamed.FileName, templates.GetTemplates(user.Id).Templates.Select(t => t.FileName));
         }
+
+        [Fact]
+        public void Users_are_found_by_part_of_their_login_ignoring_case()
+        {
+            _f.DataStore.StoreUser(new User { Id = Guid.NewGuid(), Login = "Carol.Clerk" });
+
+            Assert.Contains("Carol.Clerk", _f.DataStore.GetUsers("carol").Users.Select(u => u.Login));
+        }
+
+        [Theory]
+        [InlineData("neu.html")]
+        [InlineData("../neu.html")]
+        public void A_user_who_is_no_template_admin_writes_only_into_the_own_folder(string fileName)
+        {
+            var user = new User { Id = Guid.NewGuid(), Login = "dave" };
+            _f.DataStore.StoreUser(user);
+            var template = new TemplateExtended(new Template { FileName = fileName, Name = "neu.html" }) { Content = "x" };
+
+            Assert.Throws<DataStoreException>(() => new TemplateManager(_f.Logging, _f.DataStore).SaveTemplateExtended(template, user.Id, true));
+        }
     }
 }
