@@ -97,6 +97,7 @@ namespace talriVel.SharePointOnlineConnector
               .WithClientSecret(_dmsSharePointApplicationSecret)
               .WithLogging(Log)
               .WithAuthority(_authorityUrl, true)
+              .WithInstanceDiscovery(ConfigurationManager.AppSettings["SignInAuthority"] == null)
               .Build();
 
               // The ".default" scope asks for all application permissions granted to the app, as

@@ -3,6 +3,7 @@ using talriVel.MailMonkey.Infrastructure.Shared.DataObjects;
 using Azure.Core;
 using Azure.Identity;
 using Microsoft.Graph;
+using Microsoft.Graph.Authentication;
 using Microsoft.Graph.Models;
 using Microsoft.Graph.Users.Item.SendMail;
 using MimeKit;
@@ -52,13 +53,16 @@ namespace talriVel.MailMonkey.Data.SendEngines
                     var clientSecret = sendConfig.SmtpPassword;
                     var userName = sendConfig.SmtpUsername;
 
+                    // A sign-in authority of its own (SignInAuthority) is unknown to the public
+                    // cloud's instance discovery.
                     var appConfig = _dataStore.GetAppConfig();
-                    var tokenOptions = new TokenCredentialOptions { AuthorityHost = appConfig.SignInAuthority != null ? new Uri(appConfig.SignInAuthority) : AzureAuthorityHosts.AzurePublicCloud };
+                    var graphBaseUrl = appConfig.GraphBaseUrl ?? "https://graph.microsoft.com/v1.0";
+                    var tokenOptions = new ClientSecretCredentialOptions { AuthorityHost = appConfig.SignInAuthority != null ? new Uri(appConfig.SignInAuthority) : AzureAuthorityHosts.AzurePublicCloud, DisableInstanceDiscovery = appConfig.SignInAuthority != null };
                     var httpClient = new HttpClient();
 
                     // Client-credential flow with the .default scope, so permissions come from the
                     // app registration rather than from a signed-in user.
-                    var GraphClient = new GraphServiceClient(httpClient, new ClientSecretCredential(clientId, userName, clientSecret, tokenOptions), scopes, appConfig.GraphBaseUrl);
+                    var GraphClient = new GraphServiceClient(httpClient, new AzureIdentityAuthenticationProvider(new ClientSecretCredential(clientId, userName, clientSecret, tokenOptions), new[] { new Uri(graphBaseUrl).Host }, null, true, scopes), graphBaseUrl);
 
                     MemoryStream stream = new MemoryStream();
                     message.WriteTo(stream);

@@ -104,6 +104,11 @@ namespace talriVel.MailMonkey.Data.SendEngines
                     msg.AddBccs(bccTos);
                 }
 
+                foreach (AttachedFile attachedFile in attachFiles)
+                {
+                    msg.AddAttachment(attachedFile.FileName, Convert.ToBase64String(attachedFile.Content.ToArray()));
+                }
+
 
                 //Sending completely disabled in testMode.
                 if (!testMode)

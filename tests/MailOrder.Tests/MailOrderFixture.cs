@@ -2,6 +2,8 @@ using System;
 using System.Configuration;
 using System.Globalization;
 using System.IO;
+using System.Linq;
+using CloudServices;
 using System.Reflection;
 using System.Threading;
 using MailKit;
@@ -29,12 +31,21 @@ namespace MailOrder.Tests
         public LoggingService Logging { get; }
         public DataStore DataStore { get; }
         public VertecStandIn Vertec { get; } = VertecStandIn.Start();
+        public CloudServer Cloud { get; }
 
         public MailOrderFixture()
         {
             Directory.CreateDirectory(Folder);
-            SetAppSettings("VertecXmlServer", Vertec.XmlUrl, "VertecXmlAuthServer", Vertec.LoginUrl);
+            Cloud = new CloudServer(Path.Combine(Folder, "cloud")).Start();
+            SetAppSettings("VertecXmlServer", Vertec.XmlUrl, "VertecXmlAuthServer", Vertec.LoginUrl, "SignInAuthority", Cloud.HttpsUrl.TrimEnd('/'), "GraphBaseUrl", Cloud.GraphUrl, "SendGridHost", Cloud.Url.TrimEnd('/'));
+            Constants.CloudPanelLicenseUpdateUrl = Cloud.Url + "api/license/currentcontent";
             Vertec.Store.DocumentRoot = Path.Combine(Folder, "dok");
+            // The SharePoint and Anzen settings that Vertec holds (StringProperty 120-125).
+            var properties = new[] { "mailorder-sharepoint", "secret", "https://talrivel.sharepoint.com/sites/dms/Dokumente", "anzen", "secret", Cloud.Url.TrimEnd('/') };
+            for (int i = 0; i < properties.Length; i++)
+            {
+                Vertec.Store.Get(120 + i).Values["propertyvalue"] = properties[i];
+            }
             // LocalApplicationData (the data store's and the order logs' folder) under mono.
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Folder);
             var appender = new FileAppender { File = Path.Combine(Folder, "MailMonkey.log"), Layout = new PatternLayout("%date %level %message%newline") };
@@ -88,6 +99,15 @@ namespace MailOrder.Tests
         }
 
         /// <summary>
+        /// The mail with this subject that the cloud stand-in put into the account's mailbox.
+        /// </summary>
+        public MimeMessage CloudMail(string account, string subject)
+        {
+            return Directory.GetFiles(Path.Combine(Folder, "cloud", "mailboxes", account), "*.eml", SearchOption.AllDirectories)
+                .Select(f => MimeMessage.Load(f)).Single(m => m.Subject == subject);
+        }
+
+        /// <summary>
         /// Points AppSettings at this machine: written to the test's config file and read anew by a
         /// fresh client configuration system (under mono the first use of System.Web, as by the
         /// stand-ins, puts its own in place, which reads no App.config in the test host's app domain).
@@ -109,6 +129,7 @@ namespace MailOrder.Tests
         public void Dispose()
         {
             Vertec.Stop();
+            Cloud.Dispose();
             Directory.Delete(Folder, true);
         }
     }

@@ -40,5 +40,48 @@ namespace MailOrder.Tests
             Assert.NotNull(MailOrderFixture.FetchMail("bob@mail.test", subject));
             Assert.True(File.Exists(result.EmlFileName));
         }
+
+        [Fact]
+        public void The_sendgrid_engine_hands_the_mail_to_sendgrid()
+        {
+            var config = _f.StoreSendConfig(SendMode.Sendgrid);
+            config.SendGridKey = "SG.local-test-key";
+            _f.DataStore.StoreSendConfig(config);
+            var subject = "SendGrid " + Guid.NewGuid();
+
+            new SendGridSendEngine(_f.Logging, _f.DataStore).SendMessage("mailorder@mail.test", "Mail Monkey", subject, new[] { "alice@mail.test" }, null, null, "<p>Hallo</p>", _f.Folder, Attachment(), config.Id);
+
+            var mail = _f.CloudMail("alice@mail.test", subject);
+            Assert.Contains("<p>Hallo</p>", mail.HtmlBody);
+            Assert.Equal("Vertrag.txt", mail.Attachments.Single().ContentDisposition.FileName);
+        }
+
+        [Fact]
+        public void The_graph_engine_sends_the_mail_through_graph_after_signing_in()
+        {
+            var config = _f.StoreSendConfig(SendMode.SendEmailWithGraph);
+            config.SmtpHost = "talrivel.onmicrosoft.com";
+            config.SmtpUsername = "mailorder-graph";
+            _f.DataStore.StoreSendConfig(config);
+            var subject = "Graph " + Guid.NewGuid();
+
+            new EmailGraphSendEngine(_f.Logging, _f.DataStore).SendMessage("mailorder@mail.test", "Mail Monkey", subject, new[] { "alice@mail.test" }, null, null, "<p>Hallo</p>", _f.Folder, Attachment(), config.Id);
+
+            var mail = _f.CloudMail("alice@mail.test", subject);
+            Assert.Equal("<p>Hallo</p>", mail.HtmlBody);
+            Assert.Equal("Vertrag.txt", mail.Attachments.Single().ContentDisposition.FileName);
+        }
+
+        [Fact]
+        public void The_teams_engine_posts_the_card_to_the_channel_webhook()
+        {
+            var config = _f.StoreSendConfig(SendMode.SendChatToTeamsChannel);
+
+            new GraphToChannelSendEngine(_f.Logging, _f.DataStore).SendMessage("mailorder@mail.test", "Mail Monkey", "Auftrag", new[] { _f.Cloud.Url + "webhook/orders" }, null, null, "[{\"text\":\"Hallo\"}]", _f.Folder, new List<AttachedFile>(), config.Id);
+
+            var post = File.ReadAllText(Directory.GetFiles(Path.Combine(_f.Folder, "cloud", "webhook", "orders")).Single());
+            Assert.Contains("\"summary\":\"Auftrag\"", post);
+            Assert.Contains("\"sections\":[{\"text\":\"Hallo\"}]", post);
+        }
     }
 }
