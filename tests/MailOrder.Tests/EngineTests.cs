@@ -5,6 +5,7 @@ using talriVel.MailMonkey.Core.ExecutingEngine;
 using talriVel.MailMonkey.Core.Parser;
 using talriVel.MailMonkey.Core.SchedulerImpl;
 using talriVel.MailMonkey.Data.DocumentStoreExtensions;
+using talriVel.MailMonkey.Infrastructure.Shared;
 using talriVel.MailMonkey.Infrastructure.Shared.DataObjects;
 using TemplateManagerImpl;
 using Xunit;
@@ -29,6 +30,8 @@ namespace MailOrder.Tests
             var order = new Order { Id = Guid.NewGuid(), Name = "Licensed order", CreatedBy = user.Id, SendConfig = _f.DataStore.GetSendConfig().Id, DataSourceType = DataSourceType.OCL, DataSourceOcl = "Projektbearbeiter.allInstances" };
             _f.DataStore.StoreOrder(order);
 
+            Assert.False(new LicenseService(_f.DataStore, _f.Logging).CheckAndUpdateLicense());
+
             using (var scheduler = new MailMonkeyScheduler(_f.DataStore, _f.Logging, new ContainerBuilder().Build()))
             {
                 var engine = new Engine(_f.Logging, _f.DataStore, new TemplateManager(_f.Logging, _f.DataStore), new ParserEngine(_f.Logging, new SharePointOnlineDocumentStore(), new AnzenDocumentStore()), scheduler, new SharePointOnlineDocumentStore(), new AnzenDocumentStore());
@@ -38,6 +41,7 @@ namespace MailOrder.Tests
             }
             Assert.Equal(OrderStatus.Error, _f.DataStore.GetOrder(order.Id).OrderStatus);
             Assert.Equal(OrderStatus.Error, _f.DataStore.GetOrderLogs(order.Id).OrderLogs.Single().OrderStatus);
+            Assert.Null(_f.DataStore.GetLicenseConfig());
             Assert.Contains("License is not valid. Executing of order stopped.", _f.Logging.GetLatestLogs());
         }
     }

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using talriVel.MailMonkey.Core.Parser;
 using talriVel.MailMonkey.Data.DocumentStoreExtensions;
@@ -48,6 +49,24 @@ namespace MailOrder.Tests
                 + "<tr><td>Berger</td><td>bob.berger@beispiel.test</td><td>Berger, Bob</td></tr>"
                 + "<tr><td>Keller</td><td>karin.keller@beispiel.test</td><td>Keller, Karin</td></tr></table>", output.ParsedHtml);
             Assert.Equal("Vertrag.txt", output.AttachedFiles.Single().FileName);
+        }
+
+        [Fact]
+        public void Files_are_attached_from_sharepoint_and_anzen_folders()
+        {
+            var library = Path.Combine(_f.Folder, "cloud", "drives", "dms", "Kunden", "Berger");
+            Directory.CreateDirectory(library);
+            File.WriteAllText(Path.Combine(library, "Offerte.pdf"), "SharePoint");
+            var anzen = Path.Combine(_f.Folder, "cloud", "anzen", "Kunden", "Keller");
+            Directory.CreateDirectory(anzen);
+            File.WriteAllText(Path.Combine(anzen, "Offerte.pdf"), "Anzen");
+            _f.Vertec.Store.Get(33).Values["dokPfad"] = @"sharepoint:\Kunden\Berger";
+            _f.Vertec.Store.Get(32).Values["dokPfad"] = @"anzen:\Kunden\Keller";
+
+            var sharePoint = Render(33, "{{@attachfile(\"self\",\"'Offerte.pdf'\")}}").AttachedFiles.Single();
+            var anzenFile = Render(32, "{{@attachfile(\"self\",\"'Offerte.pdf'\")}}").AttachedFiles.Single();
+
+            Assert.Equal(new[] { "Offerte.pdf", "SharePoint", "Offerte.pdf", "Anzen" }, new[] { sharePoint.FileName, Encoding.UTF8.GetString(sharePoint.Content.ToArray()), anzenFile.FileName, Encoding.UTF8.GetString(anzenFile.Content.ToArray()) });
         }
 
         [Fact]
