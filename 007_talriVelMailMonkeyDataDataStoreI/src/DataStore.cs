@@ -570,7 +570,7 @@ namespace talriVel.MailMonkey.Data.DataStoreImpl
                 appConfig.UseTwoFactor = twoFactorUse;
                 appConfig.VertecApiToken = System.Configuration.ConfigurationManager.AppSettings["VertecApiToken"];
                 appConfig.AuthenticationMode = authenticationModeResult;
-                appConfig.SignInAuthority = System.Configuration.ConfigurationManager.AppSettings[Constants.AppConfigSignInAuthority];
+                appConfig.GraphAuthorityHost = System.Configuration.ConfigurationManager.AppSettings[Constants.AppConfigGraphAuthorityHost];
                 appConfig.GraphBaseUrl = System.Configuration.ConfigurationManager.AppSettings[Constants.AppConfigGraphBaseUrl];
                 appConfig.SendGridHost = System.Configuration.ConfigurationManager.AppSettings[Constants.AppConfigSendGridHost];
 

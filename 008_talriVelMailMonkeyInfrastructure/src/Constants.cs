@@ -27,7 +27,7 @@ namespace talriVel.MailMonkey.Infrastructure.Shared
         public const string AppConfigUseTwoFactor = "UseTwoFactor";
         public const string AppConfigVertecApiToken = "VertecApiToken";
         public const string AppConfigAuthenticationMode = "AuthenticationMode";
-        public const string AppConfigSignInAuthority = "SignInAuthority";
+        public const string AppConfigGraphAuthorityHost = "GraphAuthorityHost";
         public const string AppConfigGraphBaseUrl = "GraphBaseUrl";
         public const string AppConfigSendGridHost = "SendGridHost";
 

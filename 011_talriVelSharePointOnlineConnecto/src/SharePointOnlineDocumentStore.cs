@@ -79,7 +79,7 @@ namespace talriVel.SharePointOnlineConnector
       Uri uri = new Uri(dmsSharePointDocumentLibraryUrl);
       string hostName = uri.Host.Split('.')[0];
 
-      return $"{ConfigurationManager.AppSettings["SignInAuthority"] ?? "https://login.windows.net"}/{hostName}.onmicrosoft.com";
+      return $"{ConfigurationManager.AppSettings["GraphAuthorityHost"] ?? "https://login.windows.net"}/{hostName}.onmicrosoft.com";
     }
 
     /// <summary>
@@ -97,7 +97,7 @@ namespace talriVel.SharePointOnlineConnector
               .WithClientSecret(_dmsSharePointApplicationSecret)
               .WithLogging(Log)
               .WithAuthority(_authorityUrl, true)
-              .WithInstanceDiscovery(ConfigurationManager.AppSettings["SignInAuthority"] == null)
+              .WithInstanceDiscovery(ConfigurationManager.AppSettings["GraphAuthorityHost"] == null)
               .Build();
 
               // The ".default" scope asks for all application permissions granted to the app, as

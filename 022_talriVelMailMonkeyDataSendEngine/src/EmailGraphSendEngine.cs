@@ -53,11 +53,11 @@ namespace talriVel.MailMonkey.Data.SendEngines
                     var clientSecret = sendConfig.SmtpPassword;
                     var userName = sendConfig.SmtpUsername;
 
-                    // A sign-in authority of its own (SignInAuthority) is unknown to the public
+                    // A sign-in authority of its own (GraphAuthorityHost) is unknown to the public
                     // cloud's instance discovery.
                     var appConfig = _dataStore.GetAppConfig();
                     var graphBaseUrl = appConfig.GraphBaseUrl ?? "https://graph.microsoft.com/v1.0";
-                    var tokenOptions = new ClientSecretCredentialOptions { AuthorityHost = appConfig.SignInAuthority != null ? new Uri(appConfig.SignInAuthority) : AzureAuthorityHosts.AzurePublicCloud, DisableInstanceDiscovery = appConfig.SignInAuthority != null };
+                    var tokenOptions = new ClientSecretCredentialOptions { AuthorityHost = appConfig.GraphAuthorityHost != null ? new Uri(appConfig.GraphAuthorityHost) : AzureAuthorityHosts.AzurePublicCloud, DisableInstanceDiscovery = appConfig.GraphAuthorityHost != null };
                     var httpClient = new HttpClient();
 
                     // Client-credential flow with the .default scope, so permissions come from the

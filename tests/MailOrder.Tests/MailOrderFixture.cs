@@ -3,6 +3,8 @@ using System.Configuration;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Security;
 using CloudServices;
 using System.Reflection;
 using System.Threading;
@@ -36,8 +38,13 @@ namespace MailOrder.Tests
         public MailOrderFixture()
         {
             Directory.CreateDirectory(Folder);
+            // Started before LocalApplicationData moves: its https certificate is the user's one. The
+            // sign-in through Azure.Identity trusts it here too, whatever other runs left in the store.
             Cloud = new CloudServer(Path.Combine(Folder, "cloud")).Start();
-            SetAppSettings("VertecXmlServer", Vertec.XmlUrl, "VertecXmlAuthServer", Vertec.LoginUrl, "SignInAuthority", Cloud.HttpsUrl.TrimEnd('/'), "GraphBaseUrl", Cloud.GraphUrl, "SendGridHost", Cloud.Url.TrimEnd('/'));
+            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => errors == SslPolicyErrors.None || certificate.Subject == "CN=127.0.0.1";
+            // LocalApplicationData (the data store's and the order logs' folder) under mono.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Folder);
+            SetAppSettings("VertecXmlServer", Vertec.XmlUrl, "VertecXmlAuthServer", Vertec.LoginUrl, "GraphAuthorityHost", Cloud.HttpsUrl.TrimEnd('/'), "GraphBaseUrl", Cloud.GraphUrl, "SendGridHost", Cloud.Url.TrimEnd('/'));
             Constants.CloudPanelLicenseUpdateUrl = Cloud.Url + "api/license/currentcontent";
             Vertec.Store.DocumentRoot = Path.Combine(Folder, "dok");
             // The SharePoint and Anzen settings that Vertec holds (StringProperty 120-125).
@@ -46,8 +53,6 @@ namespace MailOrder.Tests
             {
                 Vertec.Store.Get(120 + i).Values["propertyvalue"] = properties[i];
             }
-            // LocalApplicationData (the data store's and the order logs' folder) under mono.
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Folder);
             var appender = new FileAppender { File = Path.Combine(Folder, "MailMonkey.log"), Layout = new PatternLayout("%date %level %message%newline") };
             appender.ActivateOptions();
             log4net.Config.BasicConfigurator.Configure(appender);

@@ -22,7 +22,7 @@ namespace talriVel.MailMonkey.Infrastructure.Shared.DataObjects
         /// <summary>
         /// Sign-in authority, Graph base URL and SendGrid host; null keeps the public services.
         /// </summary>
-        public string SignInAuthority { get; set; }
+        public string GraphAuthorityHost { get; set; }
         public string GraphBaseUrl { get; set; }
         public string SendGridHost { get; set; }
     }
