@@ -255,7 +255,7 @@ namespace talriVel.MailMonkey.Core.Parser
                         List<AttachedFile> fileList = new List<AttachedFile>();
                         foreach (var folder in folders)
                         {
-                            _loggingService.Log(LogSeverity.Trace, "Searching for files in Folder '" + folder + "' with SearchPattern '" + searchPattern + "'.");
+                            _loggingService.Log(LogSeverity.Debug, "Searching for files in Folder '" + folder + "' with SearchPattern '" + searchPattern + "'.");
                             // The folder prefix chooses the source: "sharepoint:\" and "anzen:\"
                             // go to the document stores, and anything else is read from the file
                             // system.
@@ -276,7 +276,7 @@ namespace talriVel.MailMonkey.Core.Parser
                                 }
                                 var res = _sharePointDocStore.SearchDocuments(folder, searchPattern);
                                 fileList.AddRange(res);
-                                _loggingService.Log(LogSeverity.Trace, String.Format("Found '{0}' files in SharePoint Online folder '{1}'.", res.Count(), folder));
+                                _loggingService.Log(LogSeverity.Debug, String.Format("Found '{0}' files in SharePoint Online folder '{1}'.", res.Count(), folder));
                             }
                             if (isAnzenFolder)
                             {
@@ -291,7 +291,7 @@ namespace talriVel.MailMonkey.Core.Parser
                                 }
                                 var res = _anzenDocumentStore.SearchDocuments(folder, searchPattern);
                                 fileList.AddRange(res);
-                                _loggingService.Log(LogSeverity.Trace, String.Format("Found '{0}' files in Anzen folder '{1}'.", res.Count(), folder));
+                                _loggingService.Log(LogSeverity.Debug, String.Format("Found '{0}' files in Anzen folder '{1}'.", res.Count(), folder));
                             }
                             if (isNormalFolder)
                             {
@@ -311,7 +311,7 @@ namespace talriVel.MailMonkey.Core.Parser
                                 }
                                 // Calling Count() enumerates the directory once here, and the
                                 // foreach below enumerates it again.
-                                _loggingService.Log(LogSeverity.Trace, String.Format("EnumerateFiles found '{0}' files (absolute filename).", localRes.Count()));
+                                _loggingService.Log(LogSeverity.Debug, String.Format("EnumerateFiles found '{0}' files (absolute filename).", localRes.Count()));
                                 foreach (var filename in localRes)
                                 {
                                     AttachedFile attFile = new AttachedFile();
@@ -963,6 +963,7 @@ namespace talriVel.MailMonkey.Core.Parser
             }
             else
             {
+                string cacheExpression = expression;
                 string format = null;
                 VertecConnectionDataType? retType = null;
                 // A trailing "[type:format]" sets the output type and format. Example:
@@ -995,10 +996,8 @@ namespace talriVel.MailMonkey.Core.Parser
                 }
 
                 string retString = _htmlParserInputBlock.Connection.GetVertecExpression(_htmlParserInputBlock.BaseObjectId, expression, retType, format);
-                // The store key is the expression without its format suffix, while the lookup used
-                // the full text. A formatted expression therefore never hits this cache entry, and
-                // it can supply a value to the same expression written without a format.
-                _cache.StoreExpression(_htmlParserInputBlock.BaseObjectId, expression, retString);
+                // Stored under the full text, format suffix included, as it is looked up.
+                _cache.StoreExpression(_htmlParserInputBlock.BaseObjectId, cacheExpression, retString);
                 return retString;
             }
         }

@@ -42,7 +42,7 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
 
             // Chooses the encoding the connector uses for the XML server. The default is without
             // Unicode.
-            var vertecVersion = VertecVersion.WithoutUnicode;
+            var vertecVersion = VertecVersion.NonUnicode;
             if (useUnicode)
             {
                 vertecVersion = VertecVersion.Unicode;
@@ -136,7 +136,7 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
                 var vertecResults = _connector.Query()
                     .SetOcl("TimSession.allInstances->first.login")
                     .AcceptAllVertecTypesInResult()
-                    .AddExpression("mailMonkeyCondExpr", VertecFieldType.Int, conditionExpression)
+                    .AddExpression("mailMonkeyCondExpr", VertecFieldType.Integer, conditionExpression)
                     .Execute();
                 
                 if (vertecResults.Results.Count > 0)
@@ -226,8 +226,8 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
             var gridFields = _connector.Query()
                 .SetOcl("Gridcoldef")
                 .UseSqlWhere($"griddef in (select bold_id from Griddef where ordner={folderId})")
-                .AddField("orderidx", VertecFieldType.Int)
-                .AddField("sortorder", VertecFieldType.Int)
+                .AddField("orderidx", VertecFieldType.Integer)
+                .AddField("sortorder", VertecFieldType.Integer)
                 .AddField("titel", VertecFieldType.String)
                 .AddField("expression", VertecFieldType.String)
                 .AcceptAllVertecTypesInResult()
@@ -256,8 +256,8 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
         }
 
         /// <summary>
-        /// Only Datetime and Time change the requested type; null and every other value are read as
-        /// strings.
+        /// DateTime, Currency and Integer are read typed so that formatInfo applies; null is read as
+        /// a string.
         /// </summary>
         public string GetVertecExpression(long baseObjectId, string expression, VertecConnectionDataType? type = null, string formatInfo = null)
         {
@@ -267,11 +267,14 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
 
                 switch (type)
                 {
-                    case VertecConnectionDataType.Datetime:
-                        gridResultType = VertecFieldType.Datetime;
+                    case VertecConnectionDataType.DateTime:
+                        gridResultType = VertecFieldType.DateTime;
                         break;
-                    case VertecConnectionDataType.Time:
-                        gridResultType = VertecFieldType.Time;
+                    case VertecConnectionDataType.Currency:
+                        gridResultType = VertecFieldType.Currency;
+                        break;
+                    case VertecConnectionDataType.Integer:
+                        gridResultType = VertecFieldType.Integer;
                         break;
                 }
                 var vertecResults = _connector.Query()
@@ -329,7 +332,7 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
                     .UseSqlWhere(sqlClause)
                     .AddField("briefEmail", VertecFieldType.String)
                     //HINT: bold_id should be field, not works in Linux!
-                    .AddExpression("boldid", VertecFieldType.Int, "boldid")
+                    .AddExpression("boldid", VertecFieldType.Integer, "boldid")
                     .ExpectResultType("Projektbearbeiter")
                     .Execute();
 
@@ -621,7 +624,7 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
                     .SetOcl("TimSession.allInstances->first.login")
                     .AddField("briefEmail", VertecFieldType.String)
                     //HINT: bold_id should be field, not works in Linux!
-                    .AddExpression("boldid", VertecFieldType.Int, "boldid")
+                    .AddExpression("boldid", VertecFieldType.Integer, "boldid")
                     .ExpectResultType("Projektbearbeiter")
                     .Execute();
 
@@ -668,7 +671,7 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
                     .UseSqlWhere(sqlClause)
                     .AddField("briefEmail", VertecFieldType.String)
                     //HINT: bold_id should be field, not works in Linux!
-                    .AddExpression("boldid", VertecFieldType.Int, "boldid")
+                    .AddExpression("boldid", VertecFieldType.Integer, "boldid")
                     .ExpectResultType("Projektbearbeiter")
                     .Execute();
 
@@ -779,7 +782,7 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
                 var vertecResults = _connector.Query()
                     .SetOcl($@"Scripteintrag.allInstances->select(freeReference->sqllike('talriVelVertecMailMonkey%'))")
                     //HINT: bold_id should be field, not works in Linux!
-                    .AddExpression("boldid", VertecFieldType.Int, "boldid")
+                    .AddExpression("boldid", VertecFieldType.Integer, "boldid")
                     .ExpectResultType("Scripteintrag")
                     .Execute();
 
@@ -815,7 +818,7 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
                     .AddField("klassen", VertecFieldType.String)
                     .AddField("objectScript", VertecFieldType.Boolean)
                     .AddField("containerScript", VertecFieldType.Boolean)
-                    .AddField("scriptText", VertecFieldType.Memo)
+                    .AddField("scriptText", VertecFieldType.Text)
                     .AddObject(
                         new VertecObject(_connector,"ScriptEintrag")
                             .SetValue("bezeichnung", "talriVel MailMonkey: neuen Auftrag erstellen")
@@ -881,7 +884,7 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
                 .SetOcl($"AbstractOrdner")
                 .UseSqlWhere($"bold_id={dataSourceFolderId}")
                 .UseSqlOrderBy("bold_id")
-                .AddField("bemerkung", VertecFieldType.Memo)
+                .AddField("bemerkung", VertecFieldType.Text)
                 .AcceptAllVertecTypesInResult()
                 .Execute();
 
