@@ -94,16 +94,35 @@ namespace CloudServices
         }
 
         /// <summary>
-        /// A self-signed certificate for 127.0.0.1, made once per user and put into Mono's user trust store with
-        /// cert-sync, so that every Mono process of this user (MSAL, Azure.Identity) accepts the https port.
+        /// A self-signed certificate for 127.0.0.1, made once per machine user in a fixed folder and put into Mono's user
+        /// trust store with cert-sync, so that every Mono process of this user (MSAL, Azure.Identity) accepts the https
+        /// port. A lock file (created exclusively) lets only one process make it, since a second certificate for the
+        /// same name would replace the first one's trust; the file appears once it is trusted.
         /// </summary>
         private static X509Certificate2 Certificate()
         {
-            var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "talriVel-CloudServices");
+            var dir = Path.Combine(Path.GetTempPath(), "talriVel-CloudServices-" + Environment.UserName);
             var pfx = Path.Combine(dir, "127.0.0.1.pfx");
-            if (!File.Exists(pfx))
+            Directory.CreateDirectory(dir);
+            while (!File.Exists(pfx))
             {
-                Directory.CreateDirectory(dir);
+                var lockFile = pfx + ".lock";
+                try
+                {
+                    new FileStream(lockFile, FileMode.CreateNew).Dispose();
+                }
+                catch (IOException)
+                {
+                    if (File.GetLastWriteTimeUtc(lockFile) < DateTime.UtcNow.AddMinutes(-1))
+                        File.Delete(lockFile);
+                    Thread.Sleep(100);
+                    continue;
+                }
+                if (File.Exists(pfx))
+                {
+                    File.Delete(lockFile);
+                    break;
+                }
                 var keys = new Org.BouncyCastle.Crypto.Generators.RsaKeyPairGenerator();
                 keys.Init(new Org.BouncyCastle.Crypto.KeyGenerationParameters(new Org.BouncyCastle.Security.SecureRandom(), 2048));
                 var pair = keys.GenerateKeyPair();
@@ -119,20 +138,19 @@ namespace CloudServices
                 var certificate = generator.Generate(new Org.BouncyCastle.Crypto.Operators.Asn1SignatureFactory("SHA256WITHRSA", pair.Private));
                 var store = new Org.BouncyCastle.Pkcs.Pkcs12StoreBuilder().Build();
                 store.SetKeyEntry("key", new Org.BouncyCastle.Pkcs.AsymmetricKeyEntry(pair.Private), new[] { new Org.BouncyCastle.Pkcs.X509CertificateEntry(certificate) });
-                var tmp = pfx + "." + Process.GetCurrentProcess().Id;
+                var tmp = pfx + ".tmp";
                 using (var file = File.Create(tmp))
                 {
                     store.Save(file, new char[0], new Org.BouncyCastle.Security.SecureRandom());
                 }
-                File.WriteAllText(tmp + ".pem", "-----BEGIN CERTIFICATE-----\n" + Convert.ToBase64String(certificate.GetEncoded(), Base64FormattingOptions.InsertLineBreaks) + "\n-----END CERTIFICATE-----\n");
-                using (var sync = Process.Start(new ProcessStartInfo("cert-sync", "--quiet --user " + tmp + ".pem") { UseShellExecute = false }))
+                File.WriteAllText(pfx + ".pem", "-----BEGIN CERTIFICATE-----\n" + Convert.ToBase64String(certificate.GetEncoded(), Base64FormattingOptions.InsertLineBreaks) + "\n-----END CERTIFICATE-----\n");
+                using (var sync = Process.Start(new ProcessStartInfo("cert-sync", "--quiet --user " + pfx + ".pem") { UseShellExecute = false }))
                 {
                     sync.WaitForExit();
                 }
-                File.Delete(tmp + ".pem");
-                // Another process may have made one at the same time: both are trusted, the first one stays.
-                try { File.Move(tmp, pfx); }
-                catch (IOException) { File.Delete(tmp); }
+                File.Delete(pfx + ".pem");
+                File.Move(tmp, pfx);
+                File.Delete(lockFile);
             }
             return new X509Certificate2(pfx, "", X509KeyStorageFlags.Exportable);
         }
