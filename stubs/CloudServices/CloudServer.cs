@@ -144,9 +144,14 @@ namespace CloudServices
                     store.Save(file, new char[0], new Org.BouncyCastle.Security.SecureRandom());
                 }
                 File.WriteAllText(pfx + ".pem", "-----BEGIN CERTIFICATE-----\n" + Convert.ToBase64String(certificate.GetEncoded(), Base64FormattingOptions.InsertLineBreaks) + "\n-----END CERTIFICATE-----\n");
-                using (var sync = Process.Start(new ProcessStartInfo("cert-sync", "--quiet --user " + pfx + ".pem") { UseShellExecute = false }))
+                // A trusted certificate of the same name from an earlier run is only dropped by the first sync: a
+                // second one adds this one.
+                for (int i = 0; i < 2; i++)
                 {
-                    sync.WaitForExit();
+                    using (var sync = Process.Start(new ProcessStartInfo("cert-sync", "--quiet --user " + pfx + ".pem") { UseShellExecute = false }))
+                    {
+                        sync.WaitForExit();
+                    }
                 }
                 File.Delete(pfx + ".pem");
                 File.Move(tmp, pfx);
