@@ -1,12 +1,20 @@
 using System;
-using System.Collections.Specialized;
 using System.Configuration;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
+using System.Threading;
+using MailKit;
+using MailKit.Net.Imap;
+using MailKit.Search;
+using MimeKit;
+using talriVel.MailMonkey.Infrastructure.Shared.DataObjects;
 using log4net.Appender;
 using log4net.Layout;
 using talriVel.MailMonkey.Data.DataStoreImpl;
 using talriVel.MailMonkey.Infrastructure.Shared;
+using talriVel.MailMonkey.Infrastructure.VertecConnectionImpl;
+using VertecServer;
 using Xunit;
 
 namespace MailOrder.Tests
@@ -20,10 +28,13 @@ namespace MailOrder.Tests
         public string Folder { get; } = Path.Combine(Path.GetTempPath(), "mailorder-tests-" + Guid.NewGuid().ToString("N"));
         public LoggingService Logging { get; }
         public DataStore DataStore { get; }
+        public VertecStandIn Vertec { get; } = VertecStandIn.Start();
 
         public MailOrderFixture()
         {
             Directory.CreateDirectory(Folder);
+            SetAppSettings("VertecXmlServer", Vertec.XmlUrl, "VertecXmlAuthServer", Vertec.LoginUrl);
+            Vertec.Store.DocumentRoot = Path.Combine(Folder, "dok");
             // LocalApplicationData (the data store's and the order logs' folder) under mono.
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Folder);
             var appender = new FileAppender { File = Path.Combine(Folder, "MailMonkey.log"), Layout = new PatternLayout("%date %level %message%newline") };
@@ -36,17 +47,69 @@ namespace MailOrder.Tests
         }
 
         /// <summary>
-        /// Points an AppSettings key at this machine (the collection is read-only once loaded).
+        /// The Vertec connection as the engine builds it for an order of the user "admin".
         /// </summary>
-        public static void SetAppSetting(string key, string value)
+        public VertecConnection Connection()
         {
-            NameValueCollection settings = ConfigurationManager.AppSettings;
-            typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(settings, false);
-            settings.Set(key, value);
+            return new VertecConnection(Logging, "admin", "secret", Vertec.XmlUrl, Vertec.LoginUrl, false, CultureInfo.GetCultureInfo("de-CH"), 30);
+        }
+
+        /// <summary>
+        /// A send config stored for the local mail servers, the account mailorder@mail.test.
+        /// </summary>
+        public SendConfig StoreSendConfig(SendMode sendMode)
+        {
+            var config = new SendConfig { Id = Guid.NewGuid(), Name = sendMode + " " + Guid.NewGuid(), SendMode = sendMode, SmtpHost = "127.0.0.1", SmtpPort = 10025, SmtpUsername = "mailorder@mail.test", SmtpPassword = "secret", SmtpEmailAddress = "mailorder@mail.test", ImapHostname = "127.0.0.1", ImapPort = 10143, ImapUsername = "mailorder@mail.test", ImapPassword = "secret", ActivateImapForBounce = true };
+            DataStore.StoreSendConfig(config);
+            return config;
+        }
+
+        /// <summary>
+        /// The mail with this subject in the account's inbox, once the local servers delivered it.
+        /// </summary>
+        public static MimeMessage FetchMail(string account, string subject)
+        {
+            using (var client = new ImapClient())
+            {
+                client.Connect("127.0.0.1", 10143, false);
+                client.Authenticate(account, "secret");
+                for (int i = 0; i < 50; i++)
+                {
+                    client.Inbox.Open(FolderAccess.ReadOnly);
+                    var found = client.Inbox.Search(SearchQuery.SubjectContains(subject));
+                    if (found.Count > 0)
+                    {
+                        return client.Inbox.GetMessage(found[0]);
+                    }
+                    Thread.Sleep(200);
+                }
+                throw new TimeoutException($"No mail '{subject}' for {account}.");
+            }
+        }
+
+        /// <summary>
+        /// Points AppSettings at this machine: written to the test's config file and read anew by a
+        /// fresh client configuration system (under mono the first use of System.Web, as by the
+        /// stand-ins, puts its own in place, which reads no App.config in the test host's app domain).
+        /// </summary>
+        public static void SetAppSettings(params string[] keysAndValues)
+        {
+            System.Web.HttpUtility.ParseQueryString("a=%20");
+            var config = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile }, ConfigurationUserLevel.None);
+            for (int i = 0; i < keysAndValues.Length; i += 2)
+            {
+                config.AppSettings.Settings.Remove(keysAndValues[i]);
+                config.AppSettings.Settings.Add(keysAndValues[i], keysAndValues[i + 1]);
+            }
+            config.Save();
+            var clientConfigSystem = typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem");
+            typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, Activator.CreateInstance(clientConfigSystem, true));
         }
 
         public void Dispose()
         {
+            Vertec.Stop();
+            Directory.Delete(Folder, true);
         }
     }
 
