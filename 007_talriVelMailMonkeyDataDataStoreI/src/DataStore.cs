@@ -134,7 +134,7 @@ namespace talriVel.MailMonkey.Data.DataStoreImpl
                 }
                 else
                 {
-                    result = dbCollection.Find(x => (x.Remark != null && x.Remark.ToLowerInvariant().Contains(searchtext.ToLowerInvariant())) | (x.Name != null && x.Name.ToLowerInvariant().Contains(searchtext.ToLowerInvariant())) | (x.DataSourceFolderId != null && x.DataSourceFolderId.ToString() == searchtext.ToLowerInvariant()));
+                    result = dbCollection.FindAll().Where(x => (x.Remark != null && x.Remark.ToLowerInvariant().Contains(searchtext.ToLowerInvariant())) | (x.Name != null && x.Name.ToLowerInvariant().Contains(searchtext.ToLowerInvariant())) | (x.DataSourceFolderId != null && x.DataSourceFolderId.ToString() == searchtext.ToLowerInvariant()));
 
                 }
 

@@ -62,7 +62,7 @@ namespace talriVel.MailMonkey.UI.WebInterface
                 startOptions.Urls.Add(address);
             }
             _webApp = WebApp.Start<Startup>(startOptions);
-            _loggingService.Log(LogSeverity.Info, $"Eingebauten Webserver auf {String.Join(" ,", split)} gestartet.");
+            _loggingService.Log(LogSeverity.Information, $"Eingebauten Webserver auf {String.Join(" ,", split)} gestartet.");
             _containerFromWindowsService = containerFromWindowsService;
         }
 
@@ -72,7 +72,7 @@ namespace talriVel.MailMonkey.UI.WebInterface
             {
                 _webApp.Dispose();
             }
-            _loggingService.Log(LogSeverity.Info, "Eingebauten Webserver beendet.");
+            _loggingService.Log(LogSeverity.Information, "Eingebauten Webserver beendet.");
         }
     }
 }

@@ -57,7 +57,7 @@ namespace talriVel.MailMonkey.UI.WebInterface
         {
             var config = _dataStore.GetAppConfig();
 
-            if (config.AuthenticationMode == MailMonkeyAuthenticationMode.Internal)
+            if (config.AuthenticationMode == MailMonkeyAuthenticationMode.Integrated)
             {
                 return LoginInternal(username, password);
             }

@@ -57,7 +57,7 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
                                            AppConfig appConfig = dataStore.GetAppConfig();
 
                                            model.InternalAuthentication =
-                                               appConfig.AuthenticationMode == MailMonkeyAuthenticationMode.Internal;
+                                               appConfig.AuthenticationMode == MailMonkeyAuthenticationMode.Integrated;
 
                                            return View["Main.html", model];
                                        });
@@ -446,7 +446,7 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
             }
             catch (Exception ex)
             {
-                _loggingService.Log(LogSeverity.ERROR, $"Error while uninstalling the Vertec-Integration: {ex}.");
+                _loggingService.Log(LogSeverity.Error, $"Error while uninstalling the Vertec-Integration: {ex}.");
                 return false;
             }
         }
@@ -466,7 +466,7 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
             }
             catch (Exception ex)
             {
-                _loggingService.Log(LogSeverity.ERROR, $"Error while installing the Vertec-Integration: {ex}.");
+                _loggingService.Log(LogSeverity.Error, $"Error while installing the Vertec-Integration: {ex}.");
                 return false;
             }
         }

@@ -32,7 +32,7 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
                 var appConfig = dataStore.GetAppConfig();
 
                 model.UseTwoFactor = appConfig.UseTwoFactor;
-                model.UseVertecAuth = appConfig.AuthenticationMode != MailMonkeyAuthenticationMode.UserNamePassword;
+                model.UseVertecAuth = appConfig.AuthenticationMode != MailMonkeyAuthenticationMode.Integrated;
 
                 return View["Login/Login.html", model];
             });
@@ -62,7 +62,7 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
                 var appConfig = dataStore.GetAppConfig();
 
                 viewModel.UseTwoFactor = appConfig.UseTwoFactor;
-                viewModel.UseVertecAuth = appConfig.AuthenticationMode != MailMonkeyAuthenticationMode.UserNamePassword;
+                viewModel.UseVertecAuth = appConfig.AuthenticationMode != MailMonkeyAuthenticationMode.Integrated;
 
                 return View["Login/Login.html", viewModel];
             });

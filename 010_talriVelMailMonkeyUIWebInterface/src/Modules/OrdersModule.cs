@@ -90,7 +90,7 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
 					{
 						CreatedAt = DateTime.UtcNow,
 						CreatedBy = currentUser,
-						DataSourceType = DataSourceType.Ocl,
+						DataSourceType = DataSourceType.OCL,
 						Name = string.Empty
 					};
 
@@ -363,7 +363,7 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
 				var data = this.Bind<GenerateTestHtmlViewModel>();
 				var container = Startup._containerFromWindowsService;
 				var executingEngine = container.Resolve<IExecutingEngine>();
-				var renderOrderResult = executingEngine.ExecuteOrder(data.Id, string.Empty, data.TestEmailNumber, Infrastructure.Shared.DataObjects.TestMode.Local, true);
+				var renderOrderResult = executingEngine.ExecuteOrder(data.Id, string.Empty, data.TestEmailNumber, Infrastructure.Shared.DataObjects.TestMode.SingleTestEmail, true);
 				
 				return JsonConvert.SerializeObject(renderOrderResult);
 			});

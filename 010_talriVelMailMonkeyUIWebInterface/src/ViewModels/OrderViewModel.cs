@@ -81,7 +81,7 @@ namespace talriVel.MailMonkey.UI.WebInterface.ViewModels
             {
                 if (OrderStatus == OrderStatus.Running)
                     return $"{OrderStatus}, Dateneintrag {RunningCurrentMessage} von {RunningMessageCount}.";
-                else if (OrderStatus == OrderStatus.Scheduled)
+                else if (OrderStatus == OrderStatus.Pending)
                     return $"{OrderStatus}.";
                 else if (OrderStatus == OrderStatus.Error)
                     return "--FEHLER--";
@@ -109,17 +109,17 @@ namespace talriVel.MailMonkey.UI.WebInterface.ViewModels
         {
             switch (schedulerIntervalType)
             {
-                case SchedulerIntervalType.Minute:
+                case SchedulerIntervalType.Minutes:
                     return "Minuten";
-                case SchedulerIntervalType.Day:
+                case SchedulerIntervalType.Days:
                     return "Tage";
-                case SchedulerIntervalType.Hour:
+                case SchedulerIntervalType.Hours:
                     return "Stunden";
-                case SchedulerIntervalType.Month:
+                case SchedulerIntervalType.Months:
                     return "Monate";
-                case SchedulerIntervalType.Week:
+                case SchedulerIntervalType.Weeks:
                     return "Wochen";
-                case SchedulerIntervalType.Year:
+                case SchedulerIntervalType.Years:
                     return "Jahre";
                 default:
                     return "unbekannt";

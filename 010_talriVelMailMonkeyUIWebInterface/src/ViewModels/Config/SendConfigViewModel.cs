@@ -116,7 +116,7 @@ namespace talriVel.MailMonkey.UI.WebInterface.ViewModels.Config
             }
 
             // SendGrid mode checks only the key. Host, port and credentials may stay empty.
-            if (SendMode == SendMode.SendGrid)
+            if (SendMode == SendMode.Sendgrid)
             {
                 if (string.IsNullOrEmpty(SendGridKey))
                 {
@@ -126,7 +126,7 @@ namespace talriVel.MailMonkey.UI.WebInterface.ViewModels.Config
             }
 
             // Office365Api needs host, username and password, but the port is not checked here.
-            if (SendMode == SendMode.Office365Api)
+            if (SendMode == SendMode.SendEmailWithGraph)
             {
                 // If this is used for system messages, ensure it has a valid email address
                 if (UseForSystemMessages)
@@ -163,7 +163,7 @@ namespace talriVel.MailMonkey.UI.WebInterface.ViewModels.Config
             }
 
             // GraphApi checks nothing beyond the sender address for system messages.
-            if (SendMode == SendMode.GraphApi)
+            if (SendMode == SendMode.SendChatToTeamsChannel)
             {
                 // If this is used for system messages, ensure it has a valid email address
                 if (UseForSystemMessages)

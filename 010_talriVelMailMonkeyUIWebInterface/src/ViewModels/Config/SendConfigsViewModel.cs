@@ -1,0 +1,23 @@
+using System.Collections.Generic;
+
+namespace talriVel.MailMonkey.UI.WebInterface.ViewModels.Config
+{
+    public class SendConfigsViewModel : MasterViewModel
+    {
+        public List<BreadCrumb> BreadCrumb { get; set; } = new List<BreadCrumb>()
+        {
+            new BreadCrumb() { Name = "Administration", Url = "/Config", IsActive = false},
+            new BreadCrumb() { Name = "Sendeeinstellungen", Url = "/Config/SendConfigs", IsActive = true},
+        };
+        public List<SendConfigViewModel> SendConfigs { get; set; }
+        public string SearchText { get; set; }
+        public bool ResetSearch { get; set; }
+        public bool IsPrevPageEnabled { get; set; }
+        public bool IsNextPageEnabled { get; set; }
+        public List<AvailablePage> AvailablePages { get; set; }
+        public int CurrentPage { get; set; }
+        public bool NextPage { get; set; }
+        public bool PrevPage { get; set; }
+        public int? Page { get; set; }
+    }
+}

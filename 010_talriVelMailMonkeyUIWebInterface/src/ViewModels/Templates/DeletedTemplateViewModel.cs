@@ -1,0 +1,6 @@
+namespace talriVel.MailMonkey.UI.WebInterface.ViewModels.Templates
+{
+    public class DeletedTemplateViewModel : MasterViewModel
+    {
+    }
+}

@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using System.Web;
+using talriVel.MailMonkey.Data.DataStoreImpl;
+using talriVel.MailMonkey.Infrastructure.Shared;
+using VertecServer;
+using Xunit;
+
+namespace MailOrder.Web.Tests
+{
+    /// <summary>
+    /// The mail-order service started by its own start code in this process, its settings pointed at a Vertec
+    /// stand-in on a free port, its data in a fresh folder; "admin" logs in first and so becomes administrator.
+    /// </summary>
+    public class ServiceFixture : IDisposable
+    {
+        public string Folder { get; } = Path.Combine(Path.GetTempPath(), "mailorder-web-tests-" + Guid.NewGuid().ToString("N"));
+        public VertecStandIn Vertec { get; } = VertecStandIn.Start();
+        public string Url { get; }
+        public Browser Admin { get; }
+        public DataStore DataStore { get; }
+        private readonly talriVel.MailMonkey.UI.WebInterface.Program _program = new talriVel.MailMonkey.UI.WebInterface.Program();
+
+        public ServiceFixture()
+        {
+            Directory.CreateDirectory(Folder);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Folder);
+            Vertec.Store.DocumentRoot = Path.Combine(Folder, "dok");
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
+            listener.Stop();
+            SetAppSetting("WebUIUrl", Url + "/");
+            SetAppSetting("VertecXmlServer", Vertec.XmlUrl);
+            SetAppSetting("VertecXmlAuthServer", Vertec.LoginUrl);
+            _program.Start();
+
+            DataStore = new DataStore(new LoggingService());
+            Admin = new Browser(Url);
+            Assert.Equal(HttpStatusCode.SeeOther, Admin.Login("admin", "secret").StatusCode);
+        }
+
+        /// <summary>
+        /// Points an AppSettings key at this machine. Mono builds AppSettings anew on every read from the cached
+        /// configuration, so the value is set there; and its System.Web, on first use, puts a configuration system
+        /// in place that finds no settings in a test's app domain, so the first one is put back.
+        /// </summary>
+        public static void SetAppSetting(string key, string value)
+        {
+            var configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+            var clientSystem = configSystem.GetValue(null);
+            HttpUtility.ParseQueryString("a=b");
+            configSystem.SetValue(null, clientSystem);
+            var configuration = (Configuration)clientSystem.GetType().GetProperty("Configuration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(clientSystem);
+            configuration.AppSettings.Settings[key].Value = value;
+        }
+
+        public void Dispose()
+        {
+            _program.Stop();
+            Vertec.Stop();
+        }
+    }
+
+    [CollectionDefinition("Service")]
+    public class ServiceCollection : ICollectionFixture<ServiceFixture>
+    {
+    }
+
+    /// <summary>
+    /// One browser session: its own login cookie, redirects not followed.
+    /// </summary>
+    public class Browser
+    {
+        private readonly HttpClient _client;
+        private readonly string _url;
+
+        public Browser(string url)
+        {
+            _url = url;
+            _client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = false });
+        }
+
+        public HttpResponseMessage Login(string username, string password) =>
+            Post("/Login/", ("Username", username), ("Password", password));
+
+        public HttpResponseMessage Get(string path) => _client.GetAsync(_url + path).Result;
+
+        public string Page(string path)
+        {
+            return Content(Get(path));
+        }
+
+        public HttpResponseMessage Post(string path, params (string Name, string Value)[] fields) =>
+            _client.PostAsync(_url + path, new FormUrlEncodedContent(fields.Select(f => new KeyValuePair<string, string>(f.Name, f.Value)))).Result;
+
+        public string Submit(string path, params (string Name, string Value)[] fields)
+        {
+            return Content(Post(path, fields));
+        }
+
+        private static string Content(HttpResponseMessage response)
+        {
+            var content = response.Content.ReadAsStringAsync().Result;
+            Assert.True(response.StatusCode == HttpStatusCode.OK, content);
+            return content;
+        }
+
+        /// <summary>
+        /// The value of the form field with this name.
+        /// </summary>
+        public static string Field(string html, string name) =>
+            Regex.Match(html, $"name=\"{name}\" value=\"([^\"]*)\"").Groups[1].Value;
+    }
+}
