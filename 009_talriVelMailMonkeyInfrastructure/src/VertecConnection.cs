@@ -822,7 +822,7 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
                     .AddObject(
                         new VertecObject(_connector,"ScriptEintrag")
                             .SetValue("bezeichnung", "talriVel MailMonkey: neuen Auftrag erstellen")
-                            .SetValue("freereference", "talriVel MailMonkey:2026-1")
+                            .SetValue("freereference", "talriVelVertecMailMonkey:2026-1")
                             .SetValue("klassen", "BusinessClassesRoot")
                             .SetValue("objectScript", false)
                             .SetValue("containerScript", true)

@@ -122,9 +122,8 @@ namespace TemplateManagerImpl
                 // Only one level of subfolders is scanned; deeper folders are not listed.
                 foreach (var folder in Directory.GetDirectories(filePath))
                 {
-                    // The folder path ends in a backslash, so cutting its length off leaves just
-                    // the subfolder name, which is the user id.
-                    var folderRelativeName = folder.Substring(filePath.Length);
+                    // The subfolder name is the user id.
+                    var folderRelativeName = Path.GetFileName(folder);
                     folders.Add(new KeyValuePair<string, string>(folder, folderRelativeName));
                 }
 

@@ -1,6 +1,6 @@
 // Stand-in for Nancy's view engine (Nancy is not served here): renders the plain .html views of the web UIs of
 // parts 010 and 027. View syntax:
-//   @Model.Prop.Sub         a value of the view model, HTML-encoded (a missing property or a null gives "")
+//   @Model.Prop.Sub         a value (property or field) of the view model, HTML-encoded (a missing one or a null gives "")
 //   @Raw.Model.Prop         the same, not encoded (for members that hold HTML)
 //   @Each.List ... @EndEach repeats its content for every item of the model's list Prop; inside,
 //   @Current.Prop           is a value of the item (@Current alone: the item itself; @Raw.Current.Prop raw)
@@ -110,7 +110,7 @@ namespace Nancy.Helpers
             var value = names[0] == "Current" ? current : model;
             foreach (var name in names.Skip(names[0] == "Current" || names[0] == "Model" ? 1 : 0))
             {
-                value = value?.GetType().GetProperty(name)?.GetValue(value);
+                value = value?.GetType().GetProperty(name)?.GetValue(value) ?? value?.GetType().GetField(name)?.GetValue(value);
             }
             return value;
         }

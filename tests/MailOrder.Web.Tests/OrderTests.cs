@@ -98,13 +98,13 @@ namespace MailOrder.Web.Tests
         public void The_owner_of_an_order_is_changed()
         {
             var order = StoreOrder("Besitzerwechsel");
-            var carol = new User { Id = Guid.NewGuid(), Login = "carol", IsEnabled = true };
-            _f.DataStore.StoreUser(carol);
+            var bob = new User { Id = Guid.NewGuid(), Login = "bob", IsEnabled = true };
+            _f.DataStore.StoreUser(bob);
 
-            Assert.Contains($"<option value=\"{carol.Id}\">carol</option>", _f.Admin.Page("/Orders/ChangeOwner?Id=" + order.Id));
-            Assert.Contains("geändert", _f.Admin.Submit("/Orders/ChangeOwner", ("Id", order.Id.ToString()), ("Owner", carol.Id.ToString())));
+            Assert.Contains($"<option value=\"{bob.Id}\">bob</option>", _f.Admin.Page("/Orders/ChangeOwner?Id=" + order.Id));
+            Assert.Contains("geändert", _f.Admin.Submit("/Orders/ChangeOwner", ("Id", order.Id.ToString()), ("Owner", bob.Id.ToString())));
 
-            Assert.Equal(carol.Id, _f.DataStore.GetOrder(order.Id).Owner);
+            Assert.Equal(bob.Id, _f.DataStore.GetOrder(order.Id).Owner);
         }
 
         [Fact]

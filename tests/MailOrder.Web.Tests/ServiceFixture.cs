@@ -32,6 +32,12 @@ namespace MailOrder.Web.Tests
         public ServiceFixture()
         {
             Directory.CreateDirectory(Folder);
+            // The templates beside the program belong to the users of its data store, which is new.
+            var templates = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HtmlTemplates");
+            if (Directory.Exists(templates))
+            {
+                Directory.Delete(templates, true);
+            }
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Folder);
             Vertec.Store.DocumentRoot = Path.Combine(Folder, "dok");
             var listener = new TcpListener(IPAddress.Loopback, 0);

@@ -250,6 +250,8 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
                                                   // This flag is set after any valid post, including
                                                   // one that only refreshed the licence.
                                                   vmToReturn.SuccessfulSaved = true;
+                                                  vmToReturn.SuccessfulUpdated = data.SuccessfulUpdated;
+                                                  vmToReturn.SuccessfulNotUpdated = data.SuccessfulNotUpdated;
                                                   vmToReturn.IsValid();
                                                   vmToReturn.FillUserProperties(Context);
                                                   return View["License.html", vmToReturn];
@@ -500,9 +502,9 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
 
         private static string GetRandomString(int minLength, int maxLength, int minAsciiCode, int maxAsciiCode)
         {
-            // Random.Next excludes its upper bound. GetRandomString(10, 20, 32, 126) therefore
-            // gives a length of 10 to 19 and character codes 32 to 125, which are printable ASCII
-            // from space up to '}'.
+            // Random.Next excludes its upper bound. GetRandomString(10, 20, 33, 126) therefore
+            // gives a length of 10 to 19 and character codes 33 to 125, which are printable ASCII
+            // from '!' up to '}'.
             int passwordLenght = _random.Next(minLength, maxLength);
             StringBuilder newChallengeString = new StringBuilder(passwordLenght);
             for (int ii = 0; ii < passwordLenght; ii++)
@@ -518,8 +520,9 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
             User user = this._dataStore.GetUser(userId);
             // A fresh salt is generated on every password change and stored on the user next to
             // the hash. Any check of the password has to append this same stored salt before
-            // verifying.
-            user.PasswordSalt = GetRandomString(10, 20, 32, 126);
+            // verifying. It holds no space: the data store trims strings, and a salt starting or
+            // ending with one would no longer match.
+            user.PasswordSalt = GetRandomString(10, 20, 33, 126);
 
             // The order is password first, then salt. For example, "secret" with salt "Ab#1x..."
             // is hashed as "secretAb#1x...". Reversing the order would stop existing hashes from

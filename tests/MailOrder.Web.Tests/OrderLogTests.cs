@@ -1,0 +1,120 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Threading;
+using MailKit;
+using MailKit.Net.Imap;
+using MailKit.Net.Smtp;
+using MailKit.Search;
+using MimeKit;
+using talriVel.MailMonkey.Infrastructure.Shared.DataObjects;
+using Xunit;
+
+namespace MailOrder.Web.Tests
+{
+    [Collection("Service")]
+    public class OrderLogTests
+    {
+        private readonly ServiceFixture _f;
+
+        public OrderLogTests(ServiceFixture fixture)
+        {
+            _f = fixture;
+        }
+
+        /// <summary>
+        /// An order with one run that sent one mail to bob@mail.test, as the engine records it.
+        /// </summary>
+        private (Order Order, OrderLog Log, OrderLogMail Mail) StoreRun(Guid? sendConfig = null)
+        {
+            var order = new Order { Id = Guid.NewGuid(), Name = "Protokollierter Auftrag", CreatedBy = _f.DataStore.GetUser("admin").Id, SendConfig = sendConfig ?? _f.DataStore.GetSendConfig().Id };
+            _f.DataStore.StoreOrder(order);
+            var log = new OrderLog { Id = Guid.NewGuid(), OrderId = order.Id, OrderStartedAt = DateTime.Now, SentMails = 1, PathToLogfile = Path.Combine(_f.Folder, order.Id + ".txt") };
+            File.WriteAllLines(log.PathToLogfile, new[] { "Order started.", "Mail sent to bob@mail.test." });
+            _f.DataStore.UpsertOrderLog(log);
+            var mail = new OrderLogMail { Id = Guid.NewGuid(), OrderId = order.Id, OrderLogId = log.Id, MailSentAt = DateTime.Now, Recipients = new List<string> { "bob@mail.test" }, VertecId = 31, MessageId = Guid.NewGuid() + "@mail.test", PathToEmailFile = Path.Combine(_f.Folder, order.Id + ".eml") };
+            File.WriteAllText(mail.PathToEmailFile, "Subject: Newsletter\r\n\r\nHallo Bob\r\n");
+            _f.DataStore.UpsertOrderLogMail(mail);
+            return (order, log, mail);
+        }
+
+        [Fact]
+        public void The_order_log_pages_show_a_run_its_log_and_its_mails_and_a_mail_downloads_as_eml()
+        {
+            var (order, log, mail) = StoreRun();
+
+            Assert.Contains($"/OrderLog/OrderLogContent?OrderId={order.Id}&amp;Id={log.Id}", _f.Admin.Page("/OrderLog/?OrderId=" + order.Id));
+            Assert.Contains("Order started.<br/>Mail sent to bob@mail.test.", _f.Admin.Page($"/OrderLog/OrderLogContent?OrderId={order.Id}&Id={log.Id}"));
+            var mails = _f.Admin.Page($"/OrderLog/OrderLogMails?OrderId={order.Id}&OrderLogId={log.Id}");
+            Assert.Contains("bob@mail.test", mails);
+
+            var download = _f.Admin.Get($"/OrderLog/DownloadOrderLogMail?OrderId={order.Id}&OrderLogId={log.Id}&Id={mail.Id}");
+            Assert.Equal("message/rfc822", download.Content.Headers.ContentType.MediaType);
+            Assert.Equal($"{order.Id}.eml", download.Content.Headers.ContentDisposition.FileName.Trim('"'));
+            Assert.Contains("Hallo Bob", download.Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
+        public void Bounce_recognition_is_started_its_status_page_shows_the_bounced_mail_and_the_address_is_deactivated()
+        {
+            var admin = _f.DataStore.GetUser("admin");
+            admin.VertecApiToken = "vertec-test-api-token";
+            _f.DataStore.StoreUser(admin);
+            var sendConfig = new SendConfig { Id = Guid.NewGuid(), Name = "Bounces", SendMode = SendMode.Smtp, SmtpHost = "127.0.0.1", SmtpPort = 10025, ActivateImapForBounce = true, ImapHostname = "127.0.0.1", ImapPort = 10143, ImapUsername = "mailorder@mail.test", ImapPassword = "secret" };
+            _f.DataStore.StoreSendConfig(sendConfig);
+            var (order, log, mail) = StoreRun(sendConfig.Id);
+            SendDeliveryStatusReport(mail.MessageId);
+
+            var query = $"?OrderId={order.Id}&OrderLogId={log.Id}";
+            Assert.Contains("Bounce-Erkennung starten", _f.Admin.Page("/OrderLog/OrderLogBounces" + query));
+            var started = _f.Admin.Post("/OrderLog/OrderLogBounces", ("OrderId", order.Id.ToString()), ("OrderLogId", log.Id.ToString()));
+            Assert.Equal("/OrderLog/OrderLogBouncesStatus" + query, started.Headers.Location.OriginalString);
+
+            string status = null;
+            for (var i = 0; i < 100 && !((status = _f.Admin.Page("/OrderLog/OrderLogBouncesStatus" + query)).Contains("<td>Failed</td>") && status.Contains("Beendet.")); i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.Contains("<td>bob@mail.test </td><td>31</td><td>Failed</td>", status);
+
+            Assert.Contains("<li>31</li>", _f.Admin.Page("/OrderLog/OrderLogInactivateBounces" + query));
+            Assert.Contains("inaktiviert", _f.Admin.Submit("/OrderLog/OrderLogInactivateBounces", ("OrderId", order.Id.ToString()), ("OrderLogId", log.Id.ToString())));
+            for (var i = 0; i < 100 && !false.Equals(_f.Vertec.Store.Get(31).Values["aktiv"]); i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.Equal(false, _f.Vertec.Store.Get(31).Values["aktiv"]);
+        }
+
+        /// <summary>
+        /// The report bob's mail server sends back for the mail with this id; returns once it is in the inbox.
+        /// </summary>
+        private static void SendDeliveryStatusReport(string messageId)
+        {
+            var status = new MessageDeliveryStatus();
+            status.StatusGroups.Add(new HeaderList { { "Reporting-MTA", "dns; mail.test" } });
+            status.StatusGroups.Add(new HeaderList { { "Final-Recipient", "rfc822; bob@mail.test" }, { "Action", "failed" }, { "Status", "5.1.1" } });
+            var report = new MimeMessage { Subject = "Undelivered Mail " + messageId, InReplyTo = messageId, Body = new MultipartReport("delivery-status") { new TextPart("plain") { Text = "Undeliverable" }, status } };
+            report.From.Add(new MailboxAddress("Mail Delivery System", "alice@mail.test"));
+            report.To.Add(new MailboxAddress("Mail Monkey", "mailorder@mail.test"));
+            using (var client = new SmtpClient())
+            {
+                client.Connect("127.0.0.1", 10025, false);
+                client.Authenticate("alice@mail.test", "secret");
+                client.Send(report);
+            }
+            using (var client = new ImapClient())
+            {
+                client.Connect("127.0.0.1", 10143, false);
+                client.Authenticate("mailorder@mail.test", "secret");
+                client.Inbox.Open(FolderAccess.ReadOnly);
+                for (var i = 0; i < 50 && client.Inbox.Search(SearchQuery.SubjectContains(messageId)).Count == 0; i++)
+                {
+                    Thread.Sleep(200);
+                    client.Inbox.Check();
+                }
+            }
+        }
+    }
+}
