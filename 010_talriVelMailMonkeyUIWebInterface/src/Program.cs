@@ -35,6 +35,7 @@ namespace talriVel.MailMonkey.UI.WebInterface
         public void Start()
         {
             XmlConfigurator.Configure();
+            Infrastructure.Shared.Constants.CloudPanelLicenseUpdateUrl = ConfigurationManager.AppSettings["LicenseUpdateUrl"] ?? Infrastructure.Shared.Constants.CloudPanelLicenseUpdateUrl;
 
             var builder = new ContainerBuilder();
             builder.RegisterType<LoggingService>().As<ILoggingService>().SingleInstance();

@@ -1,10 +1,7 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
-using CloudServices;
-using talriVel.MailMonkey.Infrastructure.Shared;
 using talriVel.MailMonkey.Infrastructure.Shared.DataObjects;
 using Xunit;
 
@@ -70,11 +67,7 @@ namespace MailOrder.Web.Tests
             Assert.Contains("Die Lizenz ist ungültig.", page);
             Assert.Equal("bm8gbGljZW5jZQ==", _f.DataStore.GetLicenseConfig().License);
 
-            using (var cloud = new CloudServer(Path.Combine(_f.Folder, "cloud")).Start())
-            {
-                Constants.CloudPanelLicenseUpdateUrl = cloud.Url + "api/license/currentcontent";
-                page = _f.Admin.Submit("/Config/License/", ("License", "bm8gbGljZW5jZQ=="), ("BtnRefreshClicked", "1"));
-            }
+            page = _f.Admin.Submit("/Config/License/", ("License", "bm8gbGljZW5jZQ=="), ("BtnRefreshClicked", "1"));
             Assert.Contains("Der Lizenzserver hat keine neue Lizenz geliefert.", page);
             Assert.Equal("bm8gbGljZW5jZQ==", _f.DataStore.GetLicenseConfig().License);
         }

@@ -11,19 +11,21 @@ using System.Text.RegularExpressions;
 using System.Web;
 using talriVel.MailMonkey.Data.DataStoreImpl;
 using talriVel.MailMonkey.Infrastructure.Shared;
+using CloudServices;
 using VertecServer;
 using Xunit;
 
 namespace MailOrder.Web.Tests
 {
     /// <summary>
-    /// The mail-order service started by its own start code in this process, its settings pointed at a Vertec
-    /// stand-in on a free port, its data in a fresh folder; "admin" logs in first and so becomes administrator.
+    /// The mail-order service started by its own start code in this process, its settings pointed at the Vertec
+    /// and cloud stand-ins on free ports, its data in a fresh folder; "admin" logs in first and so becomes administrator.
     /// </summary>
     public class ServiceFixture : IDisposable
     {
         public string Folder { get; } = Path.Combine(Path.GetTempPath(), "mailorder-web-tests-" + Guid.NewGuid().ToString("N"));
         public VertecStandIn Vertec { get; } = VertecStandIn.Start();
+        public CloudServer Cloud { get; }
         public string Url { get; }
         public Browser Admin { get; }
         public DataStore DataStore { get; }
@@ -40,6 +42,7 @@ namespace MailOrder.Web.Tests
             }
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Folder);
             Vertec.Store.DocumentRoot = Path.Combine(Folder, "dok");
+            Cloud = new CloudServer(Path.Combine(Folder, "cloud")).Start();
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             Url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
@@ -47,6 +50,7 @@ namespace MailOrder.Web.Tests
             SetAppSetting("WebUIUrl", Url + "/");
             SetAppSetting("VertecXmlServer", Vertec.XmlUrl);
             SetAppSetting("VertecXmlAuthServer", Vertec.LoginUrl);
+            SetAppSetting("LicenseUpdateUrl", Cloud.Url + "api/license/currentcontent");
             _program.Start();
 
             DataStore = new DataStore(new LoggingService());
@@ -73,6 +77,7 @@ namespace MailOrder.Web.Tests
         {
             _program.Stop();
             Vertec.Stop();
+            Cloud.Dispose();
         }
     }
 
