@@ -50,6 +50,12 @@ namespace MailOrder.Web.Tests
         }
 
         [Fact]
+        public void The_start_loads_the_scheduled_orders_into_the_scheduler()
+        {
+            Assert.Equal(_f.ScheduledOrder.SchedulerStartDateTime, _f.DataStore.GetOrder(_f.ScheduledOrder.Id).CalculatedNextRunDateTime);
+        }
+
+        [Fact]
         public void The_order_list_finds_orders_by_a_search()
         {
             StoreOrder("Alpha Rundbrief");

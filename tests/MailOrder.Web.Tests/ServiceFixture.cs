@@ -11,6 +11,7 @@ using System.Text.RegularExpressions;
 using System.Web;
 using talriVel.MailMonkey.Data.DataStoreImpl;
 using talriVel.MailMonkey.Infrastructure.Shared;
+using talriVel.MailMonkey.Infrastructure.Shared.DataObjects;
 using CloudServices;
 using VertecServer;
 using Xunit;
@@ -29,6 +30,10 @@ namespace MailOrder.Web.Tests
         public string Url { get; }
         public Browser Admin { get; }
         public DataStore DataStore { get; }
+        /// <summary>
+        /// Stored before the start, which loads it into the scheduler.
+        /// </summary>
+        public Order ScheduledOrder { get; } = new Order { Id = Guid.NewGuid(), Name = "Vor dem Start geplant", IsValid = true, IsScheduled = true, SchedulerType = SchedulerType.SimpleIntervall, SchedulerIntervalType = SchedulerIntervalType.Days, SchedulerIntervalValue = 1, SchedulerStartDateTime = DateTime.Today.AddDays(3) };
         private readonly talriVel.MailMonkey.UI.WebInterface.Program _program = new talriVel.MailMonkey.UI.WebInterface.Program();
 
         public ServiceFixture()
@@ -51,9 +56,10 @@ namespace MailOrder.Web.Tests
             SetAppSetting("VertecXmlServer", Vertec.XmlUrl);
             SetAppSetting("VertecXmlAuthServer", Vertec.LoginUrl);
             SetAppSetting("LicenseUpdateUrl", Cloud.Url + "api/license/currentcontent");
+            DataStore = new DataStore(new LoggingService());
+            DataStore.StoreOrder(ScheduledOrder);
             _program.Start();
 
-            DataStore = new DataStore(new LoggingService());
             Admin = new Browser(Url);
             Assert.Equal(HttpStatusCode.SeeOther, Admin.Login("admin", "secret").StatusCode);
         }
