@@ -125,7 +125,7 @@ namespace talriVel.MailMonkey.UI.WebInterface.ViewModels.Config
                 }
             }
 
-            // Office365Api needs host, username and password, but the port is not checked here.
+            // Graph mail needs host, username and password, but the port is not checked here.
             if (SendMode == SendMode.SendEmailWithGraph)
             {
                 // If this is used for system messages, ensure it has a valid email address
@@ -162,7 +162,7 @@ namespace talriVel.MailMonkey.UI.WebInterface.ViewModels.Config
                 }
             }
 
-            // GraphApi checks nothing beyond the sender address for system messages.
+            // The Teams channel checks nothing beyond the sender address for system messages.
             if (SendMode == SendMode.SendChatToTeamsChannel)
             {
                 // If this is used for system messages, ensure it has a valid email address
