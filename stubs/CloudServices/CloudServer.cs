@@ -94,58 +94,59 @@ namespace CloudServices
         }
 
         /// <summary>
-        /// A self-signed certificate for 127.0.0.1, made once per machine user in a fixed folder and put into Mono's user
-        /// trust store with cert-sync, so that every Mono process of this user (MSAL, Azure.Identity) accepts the https
-        /// port. A lock file (created exclusively) lets only one process make it, since a second certificate for the
-        /// same name would replace the first one's trust; the file appears once it is trusted.
+        /// A self-signed certificate for 127.0.0.1, made once per machine user in a fixed folder, and put into Mono's
+        /// user trust store with cert-sync at every start (another run may have trusted another one of the same name),
+        /// so that every Mono process of this user (MSAL, Azure.Identity) accepts the https port. A lock file (created
+        /// exclusively) lets one process at a time do this.
         /// </summary>
         private static X509Certificate2 Certificate()
         {
             var dir = Path.Combine(Path.GetTempPath(), "talriVel-CloudServices-" + Environment.UserName);
             var pfx = Path.Combine(dir, "127.0.0.1.pfx");
+            var lockFile = pfx + ".lock";
             Directory.CreateDirectory(dir);
-            while (!File.Exists(pfx))
+            while (true)
             {
-                var lockFile = pfx + ".lock";
                 try
                 {
                     new FileStream(lockFile, FileMode.CreateNew).Dispose();
+                    break;
                 }
                 catch (IOException)
                 {
                     if (File.GetLastWriteTimeUtc(lockFile) < DateTime.UtcNow.AddMinutes(-1))
                         File.Delete(lockFile);
                     Thread.Sleep(100);
-                    continue;
                 }
-                if (File.Exists(pfx))
+            }
+            try
+            {
+                if (!File.Exists(pfx))
                 {
-                    File.Delete(lockFile);
-                    break;
+                    var keys = new Org.BouncyCastle.Crypto.Generators.RsaKeyPairGenerator();
+                    keys.Init(new Org.BouncyCastle.Crypto.KeyGenerationParameters(new Org.BouncyCastle.Security.SecureRandom(), 2048));
+                    var pair = keys.GenerateKeyPair();
+                    var name = new Org.BouncyCastle.Asn1.X509.X509Name("CN=127.0.0.1");
+                    var generator = new Org.BouncyCastle.X509.X509V3CertificateGenerator();
+                    generator.SetSerialNumber(Org.BouncyCastle.Math.BigInteger.ValueOf(DateTime.UtcNow.Ticks));
+                    generator.SetIssuerDN(name);
+                    generator.SetSubjectDN(name);
+                    generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
+                    generator.SetNotAfter(DateTime.UtcNow.AddYears(10));
+                    generator.SetPublicKey(pair.Public);
+                    generator.AddExtension(Org.BouncyCastle.Asn1.X509.X509Extensions.BasicConstraints, true, new Org.BouncyCastle.Asn1.X509.BasicConstraints(true));
+                    var certificate = generator.Generate(new Org.BouncyCastle.Crypto.Operators.Asn1SignatureFactory("SHA256WITHRSA", pair.Private));
+                    var store = new Org.BouncyCastle.Pkcs.Pkcs12StoreBuilder().Build();
+                    store.SetKeyEntry("key", new Org.BouncyCastle.Pkcs.AsymmetricKeyEntry(pair.Private), new[] { new Org.BouncyCastle.Pkcs.X509CertificateEntry(certificate) });
+                    using (var file = File.Create(pfx))
+                    {
+                        store.Save(file, new char[0], new Org.BouncyCastle.Security.SecureRandom());
+                    }
                 }
-                var keys = new Org.BouncyCastle.Crypto.Generators.RsaKeyPairGenerator();
-                keys.Init(new Org.BouncyCastle.Crypto.KeyGenerationParameters(new Org.BouncyCastle.Security.SecureRandom(), 2048));
-                var pair = keys.GenerateKeyPair();
-                var name = new Org.BouncyCastle.Asn1.X509.X509Name("CN=127.0.0.1");
-                var generator = new Org.BouncyCastle.X509.X509V3CertificateGenerator();
-                generator.SetSerialNumber(Org.BouncyCastle.Math.BigInteger.ValueOf(DateTime.UtcNow.Ticks));
-                generator.SetIssuerDN(name);
-                generator.SetSubjectDN(name);
-                generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-                generator.SetNotAfter(DateTime.UtcNow.AddYears(10));
-                generator.SetPublicKey(pair.Public);
-                generator.AddExtension(Org.BouncyCastle.Asn1.X509.X509Extensions.BasicConstraints, true, new Org.BouncyCastle.Asn1.X509.BasicConstraints(true));
-                var certificate = generator.Generate(new Org.BouncyCastle.Crypto.Operators.Asn1SignatureFactory("SHA256WITHRSA", pair.Private));
-                var store = new Org.BouncyCastle.Pkcs.Pkcs12StoreBuilder().Build();
-                store.SetKeyEntry("key", new Org.BouncyCastle.Pkcs.AsymmetricKeyEntry(pair.Private), new[] { new Org.BouncyCastle.Pkcs.X509CertificateEntry(certificate) });
-                var tmp = pfx + ".tmp";
-                using (var file = File.Create(tmp))
-                {
-                    store.Save(file, new char[0], new Org.BouncyCastle.Security.SecureRandom());
-                }
-                File.WriteAllText(pfx + ".pem", "-----BEGIN CERTIFICATE-----\n" + Convert.ToBase64String(certificate.GetEncoded(), Base64FormattingOptions.InsertLineBreaks) + "\n-----END CERTIFICATE-----\n");
-                // A trusted certificate of the same name from an earlier run is only dropped by the first sync: a
-                // second one adds this one.
+                var trusted = new X509Certificate2(pfx, "", X509KeyStorageFlags.Exportable);
+                File.WriteAllText(pfx + ".pem", "-----BEGIN CERTIFICATE-----\n" + Convert.ToBase64String(trusted.RawData, Base64FormattingOptions.InsertLineBreaks) + "\n-----END CERTIFICATE-----\n");
+                // A trusted certificate of the same name from another run is only dropped by the first sync: a second
+                // one adds this one. Syncing one that is trusted already changes nothing.
                 for (int i = 0; i < 2; i++)
                 {
                     using (var sync = Process.Start(new ProcessStartInfo("cert-sync", "--quiet --user " + pfx + ".pem") { UseShellExecute = false }))
@@ -153,11 +154,12 @@ namespace CloudServices
                         sync.WaitForExit();
                     }
                 }
-                File.Delete(pfx + ".pem");
-                File.Move(tmp, pfx);
+                return trusted;
+            }
+            finally
+            {
                 File.Delete(lockFile);
             }
-            return new X509Certificate2(pfx, "", X509KeyStorageFlags.Exportable);
         }
 
         private class Request
