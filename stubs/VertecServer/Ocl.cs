@@ -1,5 +1,5 @@
 // Stand-in for the Vertec server: tokenizer, parser and evaluator of the small OCL and sqlwhere grammar
-// that the callers send (see ../../../shared/notes/vertec-server.md); anything outside it is a VertecFault.
+// that the callers send; anything outside it is a VertecFault.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
