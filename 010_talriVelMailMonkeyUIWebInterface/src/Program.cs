@@ -53,16 +53,16 @@ namespace talriVel.MailMonkey.UI.WebInterface
             var loggingService = _container.Resolve<ILoggingService>();
             _container.Resolve<IDataStore>().Migrate();
 
-            // The scheduler starts asynchronously; its jobs can be loaded once it is running.
+            // The scheduler starts asynchronously (until then Reload fails on it); its jobs are loaded once it runs.
             var scheduler = _container.Resolve<IMailMonkeyScheduler>();
-            while (true)
+            for (int attempt = 0; ; attempt++)
             {
                 try
                 {
                     scheduler.Reload();
                     break;
                 }
-                catch (NullReferenceException)
+                catch (NullReferenceException) when (attempt < 300)
                 {
                     Thread.Sleep(100);
                 }
