@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Security;
 using System.Net.Sockets;
-using System.Reflection;
-using System.Web;
 using Autofac;
 using log4net.Config;
 using talriVel.ImapDropBox.Shared;
@@ -36,12 +33,7 @@ namespace MailConnector.Tests
 
         public Service()
         {
-            // Mono's System.Web puts its own configuration system in place on the first HtmlEncode, and
-            // in a test's AppDomain that one reads no appSettings: encode once, then put the first back.
-            var configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
-            var clientConfigSystem = configSystem.GetValue(null);
-            HttpUtility.HtmlEncode("");
-            configSystem.SetValue(null, clientConfigSystem);
+            MonoTestHost.MonoAppSettings.KeepClientConfiguration();
             // The cloud stand-in's sign-in is https with its own certificate for 127.0.0.1: trusted here
             // (the machine's trust store can hold another stand-in run's certificate).
             ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) =>

@@ -1,12 +1,10 @@
 using System;
-using System.Configuration;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Security;
 using CloudServices;
-using System.Reflection;
 using System.Threading;
 using MailKit;
 using MailKit.Net.Imap;
@@ -112,23 +110,11 @@ namespace MailOrder.Tests
                 .Select(f => MimeMessage.Load(f)).Single(m => m.Subject == subject);
         }
 
-        /// <summary>
-        /// Points AppSettings at this machine: written to the test's config file and read anew by a
-        /// fresh client configuration system (under mono the first use of System.Web, as by the
-        /// stand-ins, puts its own in place, which reads no App.config in the test host's app domain).
-        /// </summary>
+        /// <summary>Points AppSettings at this machine.</summary>
         public static void SetAppSettings(params string[] keysAndValues)
         {
-            System.Web.HttpUtility.ParseQueryString("a=%20");
-            var config = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile }, ConfigurationUserLevel.None);
             for (int i = 0; i < keysAndValues.Length; i += 2)
-            {
-                config.AppSettings.Settings.Remove(keysAndValues[i]);
-                config.AppSettings.Settings.Add(keysAndValues[i], keysAndValues[i + 1]);
-            }
-            config.Save();
-            var clientConfigSystem = typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem");
-            typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, Activator.CreateInstance(clientConfigSystem, true));
+                MonoTestHost.MonoAppSettings.Set(keysAndValues[i], keysAndValues[i + 1]);
         }
 
         public void Dispose()

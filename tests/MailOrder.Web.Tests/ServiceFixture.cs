@@ -1,14 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text.RegularExpressions;
-using System.Web;
 using talriVel.MailMonkey.Data.DataStoreImpl;
 using talriVel.MailMonkey.Infrastructure.Shared;
 using talriVel.MailMonkey.Infrastructure.Shared.DataObjects;
@@ -64,20 +61,8 @@ namespace MailOrder.Web.Tests
             Assert.Equal(HttpStatusCode.SeeOther, Admin.Login("admin", "secret").StatusCode);
         }
 
-        /// <summary>
-        /// Points an AppSettings key at this machine. Mono builds AppSettings anew on every read from the cached
-        /// configuration, so the value is set there; and its System.Web, on first use, puts a configuration system
-        /// in place that finds no settings in a test's app domain, so the first one is put back.
-        /// </summary>
-        public static void SetAppSetting(string key, string value)
-        {
-            var configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
-            var clientSystem = configSystem.GetValue(null);
-            HttpUtility.ParseQueryString("a=b");
-            configSystem.SetValue(null, clientSystem);
-            var configuration = (Configuration)clientSystem.GetType().GetProperty("Configuration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(clientSystem);
-            configuration.AppSettings.Settings[key].Value = value;
-        }
+        /// <summary>Points an AppSettings key at this machine.</summary>
+        public static void SetAppSetting(string key, string value) => MonoTestHost.MonoAppSettings.Set(key, value);
 
         public void Dispose()
         {
