@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MailKit.Net.Smtp;
-using MimeKit;
 using talriVel.MailMonkey.Core.Bounces;
 using talriVel.MailMonkey.Data.SendEngines;
 using talriVel.MailMonkey.Infrastructure.Shared;
@@ -40,7 +38,7 @@ namespace MailOrder.Tests
             mailLog.MessageId = sent.MessageId;
             _f.DataStore.UpsertOrderLogMail(mailLog);
             var subject = "Undelivered Mail Returned to Sender " + Guid.NewGuid();
-            SendDeliveryStatusReport(sent.MessageId, subject, action);
+            MonoTestHost.DeliveryStatusReport.Send(sent.MessageId, subject, action);
             MailOrderFixture.FetchMail("mailorder@mail.test", subject);
 
             return new BounceRecognizer(_f.DataStore, _f.Logging).RecognizeBounces(config.Id, order.Id, mailLog.OrderLogId, null);
@@ -77,26 +75,6 @@ namespace MailOrder.Tests
             _f.DataStore.StoreOrder(order);
 
             Assert.Equal(bounceCount, SendAndRecognize(order, new OrderLogMail { Id = Guid.NewGuid(), OrderLogId = Guid.NewGuid() }, action).Count);
-        }
-
-        /// <summary>
-        /// The report a recipient's mail server sends back for an undeliverable mail.
-        /// </summary>
-        private static void SendDeliveryStatusReport(string messageId, string subject, string action)
-        {
-            var status = new MessageDeliveryStatus();
-            status.StatusGroups.Add(new HeaderList { { "Reporting-MTA", "dns; mail.test" } });
-            status.StatusGroups.Add(new HeaderList { { "Final-Recipient", "rfc822; bob@mail.test" }, { "Action", action }, { "Status", "5.1.1" } });
-            var report = new MimeMessage { Subject = subject, InReplyTo = messageId, Body = new MultipartReport("delivery-status") { new TextPart("plain") { Text = "Undeliverable" }, status } };
-            report.From.Add(new MailboxAddress("Mail Delivery System", "alice@mail.test"));
-            report.To.Add(new MailboxAddress("Mail Monkey", "mailorder@mail.test"));
-            using (var client = new SmtpClient())
-            {
-                client.Connect("127.0.0.1", 10025, false);
-                client.Authenticate("alice@mail.test", "secret");
-                client.Send(report);
-                client.Disconnect(true);
-            }
         }
     }
 }

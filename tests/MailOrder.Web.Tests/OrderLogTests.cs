@@ -5,9 +5,7 @@ using System.Net;
 using System.Threading;
 using MailKit;
 using MailKit.Net.Imap;
-using MailKit.Net.Smtp;
 using MailKit.Search;
-using MimeKit;
 using talriVel.MailMonkey.Infrastructure.Shared.DataObjects;
 using Xunit;
 
@@ -92,18 +90,7 @@ namespace MailOrder.Web.Tests
         /// </summary>
         private static void SendDeliveryStatusReport(string messageId)
         {
-            var status = new MessageDeliveryStatus();
-            status.StatusGroups.Add(new HeaderList { { "Reporting-MTA", "dns; mail.test" } });
-            status.StatusGroups.Add(new HeaderList { { "Final-Recipient", "rfc822; bob@mail.test" }, { "Action", "failed" }, { "Status", "5.1.1" } });
-            var report = new MimeMessage { Subject = "Undelivered Mail " + messageId, InReplyTo = messageId, Body = new MultipartReport("delivery-status") { new TextPart("plain") { Text = "Undeliverable" }, status } };
-            report.From.Add(new MailboxAddress("Mail Delivery System", "alice@mail.test"));
-            report.To.Add(new MailboxAddress("Mail Monkey", "mailorder@mail.test"));
-            using (var client = new SmtpClient())
-            {
-                client.Connect("127.0.0.1", 10025, false);
-                client.Authenticate("alice@mail.test", "secret");
-                client.Send(report);
-            }
+            MonoTestHost.DeliveryStatusReport.Send(messageId, "Undelivered Mail " + messageId, "failed");
             using (var client = new ImapClient())
             {
                 client.Connect("127.0.0.1", 10143, false);
