@@ -42,7 +42,17 @@ namespace MailOrder.Web.Tests
         {
             var (order, log, mail) = StoreRun();
 
-            Assert.Contains($"/OrderLog/OrderLogContent?OrderId={order.Id}&amp;Id={log.Id}", _f.Admin.Page("/OrderLog/?OrderId=" + order.Id));
+            var link = $"/OrderLog/OrderLogContent?OrderId={order.Id}&amp;Id={log.Id}";
+            var runs = _f.Admin.Page("/OrderLog/?OrderId=" + order.Id);
+            Assert.Contains(link, runs);
+            for (var i = 1; i <= 5; i++)
+            {
+                _f.DataStore.UpsertOrderLog(new OrderLog { Id = Guid.NewGuid(), OrderId = order.Id, OrderStartedAt = log.OrderStartedAt.AddMinutes(i), OrderStatus = OrderStatus.Error });
+            }
+            var orderId = ("OrderId", Browser.Field(runs, "OrderId"));
+            Assert.DoesNotContain(link, _f.Admin.Submit("/OrderLog/", orderId, ("SearchText", "Error")));
+            Assert.Contains(link, _f.Admin.Submit("/OrderLog/", orderId, ("SearchText", "Error"), ("CurrentPage", "1"), ("NextPage", "true")));
+            Assert.Contains(link, _f.Admin.Submit("/OrderLog/", orderId, ("ResetSearch", "true"), ("Page", "2")));
             Assert.Contains("Order started.<br/>Mail sent to bob@mail.test.", _f.Admin.Page($"/OrderLog/OrderLogContent?OrderId={order.Id}&Id={log.Id}"));
             var mails = _f.Admin.Page($"/OrderLog/OrderLogMails?OrderId={order.Id}&OrderLogId={log.Id}");
             Assert.Contains("bob@mail.test", mails);

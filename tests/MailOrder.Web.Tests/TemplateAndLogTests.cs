@@ -56,6 +56,9 @@ namespace MailOrder.Web.Tests
         [Fact]
         public void The_order_wizard_refuses_a_step_with_missing_fields()
         {
+            var folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HtmlTemplates", _f.DataStore.GetUser("admin").Id.ToString());
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "Schritt1.html"), "<p>Hallo</p>");
             var id = Browser.Field(_f.Admin.Page("/Orders/Create"), "Id");
 
             var page = _f.Admin.Submit("/Orders/Create", ("Id", id), ("EditMode", "Create"), ("Name", ""), ("DataSourceType", "1"));
@@ -63,6 +66,11 @@ namespace MailOrder.Web.Tests
             Assert.Contains("Bitte einen Namen angeben.", page);
             Assert.Contains("Bitte eine Sendeeinstellung wählen.", page);
             Assert.Contains("Bitte eine Vorlage wählen.", page);
+            var sendConfig = _f.DataStore.GetSendConfig();
+            Assert.Contains($"<option value=\"{sendConfig.Id}\">{sendConfig.Name}</option>", page);
+            Assert.Equal(2, Regex.Matches(page, "Schritt1.html\">admin").Count);
+            page = _f.Admin.Submit("/Orders/Create", ("Id", id), ("EditMode", "Create"), ("Name", "Korrigiert"), ("SendConfig", sendConfig.Id.ToString()), ("Template", "Beispiel-Adresse.html"), ("DataSourceType", "1"));
+            Assert.Contains("(2/5)", page);
 
             page = _f.Admin.Submit("/Orders/Create5", ("Id", id), ("EditMode", "Create"), ("SchedulerIntervalValue", "0"));
             Assert.Contains("(5/5)", page);

@@ -262,6 +262,7 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
             var model = new OrderLogsViewModel()
             {
                 SearchText = search,
+                OrderId = indexViewModel.OrderId,
                 OrderName = order.Name,
                 OrderLogs = orderLogs,
                 AvailablePages = availablePages,

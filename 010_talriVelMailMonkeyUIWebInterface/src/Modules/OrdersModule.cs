@@ -153,13 +153,18 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
 					var currentUser = NancyHelpers.GetLoggedInUserId(Context);
 					var user = _dataStore.GetUser(currentUser);
 					var templates = _templateManager.GetTemplates(user.IsTemplateAdmin, currentUser);
+					var sendConfigs = _dataStore.GetActiveSendConfigs();
+					data.SendConfigOptions = NancyHtmlStringOptions.FromArray(data.SendConfig.ToString(),
+																																		sendConfigs.Select(x => x.Id.ToString()).ToArray(),
+																																		sendConfigs.Select(x => x.Name).ToArray());
 
 					data.TemplateOptions = NancyHtmlStringOptions.FromArray(data.Template,
-																																	templates.Select(x => x.Value).ToArray());
+																																	templates.Select(x => x.Value).ToArray(),
+																																	templates.Select(x => x.Name).ToArray());
 
 					data.MasterTemplateOptions = NancyHtmlStringOptions.FromArray(data.MasterTemplate,
 																																				templates.Select(x => x.Value).ToArray(),
-																																				null,
+																																				templates.Select(x => x.Name).ToArray(),
 																																				true);
 					data.FillUserProperties(Context);
 					return View["Create.html", data];
