@@ -1,13 +1,19 @@
 using System;
 using System.Drawing;
+using System.IO;
+using System.Net;
+using System.Net.Security;
 using System.Windows.Forms;
 using Microsoft.Office.Interop.Outlook;
+using Newtonsoft.Json;
+using talriVel.MailConnector.SharedDTOs;
 
 namespace mineTia
 {
     /// <summary>
     /// Asks for the login to the mail-connector server and the sync settings at start-up. Shows the values kept in the
-    /// registry and keeps the confirmed ones there; the password is stored encrypted.
+    /// registry and keeps the confirmed ones there; the password is stored encrypted. Only a login that the server
+    /// confirms closes the dialog.
     /// </summary>
     public class LoginForm : Form
     {
@@ -49,12 +55,74 @@ namespace mineTia
 
         private void btOk_Click(object sender, EventArgs e)
         {
+            if (!this.TestLogin())
+            {
+                this.DialogResult = DialogResult.None;
+
+                return;
+            }
+
             ConfigPersister.PersistValue(GetUsername(), Constants.RegistryKeyUserName, false);
             ConfigPersister.PersistValue(GetPassword(), Constants.RegistryKeyPassword, true);
             ConfigPersister.PersistValue(GetOfficeConnectorUrl(), Constants.RegistryKeyMailConnectorServerUrl, false);
             ConfigPersister.PersistValue(GetSyncIntervallInMins().ToString(), Constants.RegistryKeySyncIntervallInMins, false);
             ConfigPersister.PersistValue(GetSyncActive().ToString(), Constants.RegistryKeySyncActive, false);
             ConfigPersister.PersistValue(GetAcceptSelfSignedCerts().ToString(), Constants.RegistryKeyAcceptSelfSignedCerts, false);
+        }
+
+        private bool TestLogin()
+        {
+            try
+            {
+                Uri loginUrl      = new Uri(GetOfficeConnectorUrl());
+                Uri requestUrl    = new Uri(loginUrl, "logintest");
+                var httpWebRequest = (HttpWebRequest) WebRequest.Create(requestUrl);
+
+                if (GetAcceptSelfSignedCerts() == true)
+                {
+                    httpWebRequest.ServerCertificateValidationCallback =
+                        (RemoteCertificateValidationCallback) ((sender, certificate, chain, errors) =>
+                                                               errors == SslPolicyErrors.None ||
+                                                               errors == SslPolicyErrors.RemoteCertificateChainErrors);
+                }
+
+                httpWebRequest.ContentType = "application/json";
+                httpWebRequest.Method      = "POST";
+
+                LoginDtoRequest loginRequest = new LoginDtoRequest()
+                {
+                    Username = GetUsername(),
+                    Password = GetPassword()
+                };
+
+                Logger.Log(LogLevel.Info, $"Testing the login of '{loginRequest.Username}' at the VertecOfficeConnector.");
+
+                using (var streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
+                {
+                    streamWriter.Write(JsonConvert.SerializeObject(loginRequest));
+                }
+
+                var httpResponse = (HttpWebResponse) httpWebRequest.GetResponse();
+
+                using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))
+                {
+                    LoginDtoResponse response = JsonConvert.DeserializeObject<LoginDtoResponse>(streamReader.ReadToEnd());
+
+                    if (response.LoginSuccessful == true)
+                    {
+                        return true;
+                    }
+                }
+
+                MessageBox.Show("Bitte prüfen Sie den eingegebenen Benutzernamen/Passwort.");
+            }
+            catch (System.Exception ex)
+            {
+                Logger.Log(LogLevel.Error, $"Login test at the VertecOfficeConnector failed: {ex}.");
+                MessageBox.Show("Der VertecOfficeConnector-Server konnte nicht erreicht werden: " + ex.Message);
+            }
+
+            return false;
         }
 
         private void InitializeComponent()

@@ -1,6 +1,8 @@
 // Stand-in for the Outlook object model (Microsoft.Office.Interop.Outlook, not served): the members the add-in calls,
-// kept in memory. One session with one store; folders, items, user properties and Restrict over them.
+// kept in memory. One session with one store (its root folder holds the folders); folders, items, user properties and
+// Restrict over them.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -23,15 +25,20 @@ namespace Microsoft.Office.Interop.Outlook
     public class NameSpace
     {
         private readonly List<MAPIFolder> _folders = new List<MAPIFolder>();
-        internal NameSpace(Application application) { Application = application; }
+        private readonly MAPIFolder _root;
+        internal NameSpace(Application application) { Application = application; _folders.Add(_root = new MAPIFolder(this, "Outlook")); }
         public Application Application { get; }
         public string StoreID { get; } = NewId();
+
+        /// <summary>The store's root folder.</summary>
+        public Folders Folders => new Folders(new[] { _root });
 
         /// <summary>Creates a folder in the store (what the user does in Outlook).</summary>
         public MAPIFolder AddFolder(string name)
         {
             var folder = new MAPIFolder(this, name);
             _folders.Add(folder);
+            _root.Children.Add(folder);
             return folder;
         }
 
@@ -54,6 +61,7 @@ namespace Microsoft.Office.Interop.Outlook
     public class MAPIFolder
     {
         internal readonly List<OutlookItem> Saved = new List<OutlookItem>();
+        internal readonly List<MAPIFolder> Children = new List<MAPIFolder>();
         internal MAPIFolder(NameSpace session, string name) { Session = session; Name = name; }
         internal NameSpace Session { get; }
         public string Name { get; set; }
@@ -61,7 +69,15 @@ namespace Microsoft.Office.Interop.Outlook
         public string StoreID => Session.StoreID;
         public Application Application => Session.Application;
         public Items Items => new Items(this, Saved);
+        public Folders Folders => new Folders(Children);
         public UserDefinedProperties UserDefinedProperties { get; } = new UserDefinedProperties();
+    }
+
+    public class Folders : IEnumerable
+    {
+        private readonly IEnumerable<MAPIFolder> _folders;
+        internal Folders(IEnumerable<MAPIFolder> folders) { _folders = folders; }
+        public IEnumerator GetEnumerator() => _folders.GetEnumerator();
     }
 
     public class UserDefinedProperty

@@ -1,5 +1,6 @@
 // Stand-in for the user at Outlook's screen (under Xvfb nobody sees it): reads and closes each message box the add-in
-// shows, and answers each other dialog once through the given action, on the dialog's own thread.
+// shows, and answers each other dialog once through the given action, on the dialog's own thread (an answer that fails
+// is noted as a message and closes the dialog).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -57,7 +58,15 @@ namespace OutlookStandIn
                         form.BeginInvoke((Action)form.Close);
                     }
                     else
-                        form.BeginInvoke((Action)(() => _answer(form)));
+                        form.BeginInvoke((Action)(() =>
+                        {
+                            try { _answer(form); }
+                            catch (Exception e)
+                            {
+                                lock (_messages) _messages.Add("Answer failed: " + e);
+                                form.Close();
+                            }
+                        }));
                 }
             }
         }

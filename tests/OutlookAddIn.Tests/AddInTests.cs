@@ -6,10 +6,13 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
+using Autofac;
 using Microsoft.Win32;
 using mineTia;
 using OutlookStandIn;
+using talriVel.ImapDropBox.Shared;
 using talriVel.ImapDropBox.WebUI;
+using VertecStandIn = VertecServer.VertecStandIn;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -18,12 +21,30 @@ namespace OutlookAddIn.Tests
 {
     public class AddInTests
     {
-        /// <summary>Outlook loads the add-in; the user answers its login dialog with these values.</summary>
-        internal static (Host host, ThisAddIn addIn) Start(string url, bool login = true)
+        /// <summary>The mail-connector service, asking the Vertec stand-in, for the whole run.</summary>
+        private static readonly Lazy<string> Service = new Lazy<string>(() =>
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "OutlookAddIn.Tests", Guid.NewGuid().ToString("N")));
+            var vertec = VertecStandIn.Start();
+            var container = Program.BuildContainer();
+            container.Resolve<IDataStore>().StoreConfiguration(new ConfigData
+            {
+                Id = 1, UrlXmlServer = vertec.XmlUrl, UrlXmlAuthServer = vertec.LoginUrl, VertecIsUnicode = true, VertecVersion = "6.6"
+            });
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+            probe.Stop();
+            new Program(container).Start(url);
+            return url;
+        });
+
+        /// <summary>Outlook loads the add-in; the user answers its login dialog with a login that the service confirms.</summary>
+        internal static (Host host, ThisAddIn addIn) Start(bool login = true)
         {
             var host = new Host();
             using (new User(form => Answer(form, login,
-                ("tbUsername", "alice"), ("tbPassword", "geheim"), ("tbOfficeConnectorUrl", url), ("nudSyncIntervallInMins", "15"))))
+                ("tbUsername", "admin"), ("tbPassword", "secret"), ("tbOfficeConnectorUrl", Service.Value), ("nudSyncIntervallInMins", "15"))))
                 host.Start(typeof(ThisAddIn).Assembly);
             var addIn = (ThisAddIn)host.AddIn;
             for (var i = 0; i < 50 && login && !addIn.AddInEnabled; i++) Thread.Sleep(100);
@@ -39,22 +60,42 @@ namespace OutlookAddIn.Tests
 
         internal static void ClearRegistry() => Registry.CurrentUser.DeleteSubKeyTree(Constants.RegistryFolderName, false);
 
+        internal static void Click(Form form, string button) => ((Button)form.Controls.Find(button, true)[0]).PerformClick();
+
         [Fact]
-        public void LoginDialogValuesReachTheAddInAndAreKept()
+        public void TheServerChecksTheLoginAndTheConfirmedValuesReachTheAddInAndAreKept()
         {
             ClearRegistry();
-            var (host, addIn) = Start("http://127.0.0.1:1/");
-            Assert.Equal(("alice", "geheim", "http://127.0.0.1:1/", 15, false, true),
+            var host = new Host();
+            var keptOpen = new List<bool>();
+            using (var user = new User(form =>
+            {
+                foreach (var (url, password) in new[] { ("http://127.0.0.1:1/", "secret"), (Service.Value, "falsch"), (Service.Value, "secret") })
+                {
+                    Answer(form, true, ("tbUsername", "admin"), ("tbPassword", password), ("tbOfficeConnectorUrl", url), ("nudSyncIntervallInMins", "15"));
+                    keptOpen.Add(form.DialogResult == DialogResult.None);
+                }
+            }))
+            {
+                host.Start(typeof(ThisAddIn).Assembly);
+                Assert.Equal(new[] { true, true, false }, keptOpen);
+                Assert.Equal(2, user.Messages.Length);
+                Assert.Contains("konnte nicht erreicht werden", user.Messages[0]);
+                Assert.Contains("Bitte prüfen Sie den eingegebenen Benutzernamen/Passwort.", user.Messages[1]);
+            }
+            var addIn = (ThisAddIn)host.AddIn;
+            for (var i = 0; i < 50 && !addIn.AddInEnabled; i++) Thread.Sleep(100);
+            Assert.Equal(("admin", "secret", Service.Value, 15, false, true),
                 (addIn.Username, addIn.Password, addIn.MailConnectorUrl, addIn.SyncIntervallInMins, addIn.SyncActive, addIn.AcceptSelfSignedCerts));
             Assert.True(addIn.AddInEnabled && addIn.SyncEnabled);
 
             using (var form = new LoginForm(host.Application.Session))
-                Assert.Equal(("alice", "geheim", "http://127.0.0.1:1/", 15, false, true),
+                Assert.Equal(("admin", "secret", Service.Value, 15, false, true),
                     (form.GetUsername(), form.GetPassword(), form.GetOfficeConnectorUrl(), form.GetSyncIntervallInMins(), form.GetSyncActive(), form.GetAcceptSelfSignedCerts()));
             Assert.IsType<byte[]>(Registry.CurrentUser.OpenSubKey(Constants.RegistryFolderName).GetValue(Constants.RegistryKeyPassword));
 
             // Cancel turns the add-in off.
-            (_, addIn) = Start("http://127.0.0.1:1/", login: false);
+            (_, addIn) = Start(login: false);
             Assert.False(addIn.AddInEnabled || addIn.SyncEnabled);
         }
 
@@ -62,7 +103,8 @@ namespace OutlookAddIn.Tests
         public void SyncRunStopsOnTheFirstFailingJobAndRecordsItsState()
         {
             ClearRegistry();
-            var (host, addIn) = Start("http://127.0.0.1:1/");
+            var (host, addIn) = Start();
+            addIn.MailConnectorUrl = "http://127.0.0.1:1/";
             var contacts = host.Application.Session.AddFolder("Kontakte");
             var tasks = host.Application.Session.AddFolder("Aufgaben");
             var jobs = new List<ConfigObjectHumanReadable>
@@ -93,30 +135,65 @@ namespace OutlookAddIn.Tests
         public void LoadingAJobSetFromTheServerReportsTheLicenceRefusal()
         {
             ClearRegistry();
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "OutlookAddIn.Tests", Guid.NewGuid().ToString("N")));
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-            probe.Stop();
-            var service = new Program(Program.BuildContainer());
-            service.Start(url);
-            try
+            var (host, _) = Start();
+            var user = new User(form =>
             {
-                var (host, _) = Start(url);
-                var user = new User(form =>
+                if (!(form is ConfigForm)) form.Close();
+                else foreach (var button in new[] { "btLoadFromServer", "btCancel" }) Click(form, button);
+            });
+            using (user)
+                host.Click("btnConfig");
+            Assert.Contains(user.Messages, m => m.Contains("Ihre VertecOfficeConnector-Lizenz konnte nicht erfolgreich geprüft werden."));
+            Assert.Empty(ConfigPersister.LoadConfig());
+        }
+
+        [Fact]
+        public void JobsAddedInTheConfigurationDialogAreKeptShownAgainAndSynchronized()
+        {
+            ClearRegistry();
+            var (host, addIn) = Start();
+            host.Application.Session.AddFolder("Kontakte");
+            host.Application.Session.AddFolder("Kalender");
+            using (new User(form =>
+            {
+                var jobs = (DataGridView)form.Controls.Find("dgvJobs", true)[0];
+                var folder = (ComboBox)form.Controls.Find("cbOutlookFolder", true)[0];
+                foreach (var (description, kind, vertecFolder, outlookFolder) in new[] { ("Adressen", ConfigTypes.ObjectTypesHumanReadable[0], 100L, "Kontakte"), ("Termine", ConfigTypes.ObjectTypesHumanReadable[1], 102L, "Kalender") })
                 {
-                    if (!(form is ConfigForm)) form.Close();
-                    else foreach (var button in new[] { "btLoadFromServer", "btCancel" }) ((Button)form.Controls.Find(button, true)[0]).PerformClick();
-                });
-                using (user)
-                    host.Click("btnConfig");
-                Assert.Contains(user.Messages, m => m.Contains("Ihre VertecOfficeConnector-Lizenz konnte nicht erfolgreich geprüft werden."));
-                Assert.Empty(ConfigPersister.LoadConfig());
-            }
-            finally
+                    Click(form, "btAddJob");
+                    var row = jobs.Rows[jobs.Rows.Count - 1];
+                    row.Cells["Description"].Value = description;
+                    row.Cells["SyncObjectTypeHumanReadable"].Value = kind;
+                    row.Cells["VertecFolderId"].Value = vertecFolder;
+                    folder.SelectedIndex = folder.FindStringExact(outlookFolder);
+                    if (row.Index == 0) Click(form, "btAddExampleExpression");
+                }
+                Click(form, "btOk");
+            }))
+                host.Click("btnConfig");
+
+            // Reopened: the jobs, and the expressions of the selected job.
+            var shown = new List<string>();
+            using (new User(form =>
             {
-                service.Stop();
-            }
+                var jobs = (DataGridView)form.Controls.Find("dgvJobs", true)[0];
+                var expressions = (DataGridView)form.Controls.Find("dgvExpressions", true)[0];
+                string Cells(IEnumerable<DataGridViewRow> rows, int count) => string.Join("|", rows.SelectMany(r => r.Cells.Cast<DataGridViewCell>().Take(count)).Select(c => c.FormattedValue));
+                foreach (DataGridViewRow row in jobs.Rows)
+                    shown.Add(Cells(new[] { row }, 5));
+                shown.Add(Cells(expressions.Rows.Cast<DataGridViewRow>(), 3));
+                jobs.CurrentCell = jobs.Rows[1].Cells[0];
+                shown.Add(Cells(expressions.Rows.Cast<DataGridViewRow>(), 3));
+                Click(form, "btCancel");
+            }))
+                host.Click("btnConfig");
+            Assert.Equal(new[] { "Adressen|Adresseinträge zu Outlook-Kontakte|Vertec nach Outlook|100|Kontakte", "Termine|Aktivitäten zu Outlook-Kalender|Vertec nach Outlook|102|Kalender", "zusatzfeldBlob('Bild')|Kontaktbild|", "" }, shown);
+
+            host.Click("btnSync");
+            for (var i = 0; i < 100 && !addIn.GetSessionProtocol().Contains("Synchronisationsblock beendet"); i++) Thread.Sleep(100);
+            var protocol = addIn.GetSessionProtocol();
+            Assert.Contains("Das Abholen der Vertec-Kontakte lieferte eine nicht erfolgreiche Antwort.", protocol);
+            Assert.Contains("Das Abholen der Vertec-Aktivitäten lieferte eine nicht erfolgreiche Antwort", protocol);
         }
 
         internal static ConfigObjectHumanReadable Job(SyncObjectType type, string folderId, string storeId, long vertecFolderId = 1)
