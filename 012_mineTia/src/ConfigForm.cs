@@ -79,14 +79,17 @@ namespace mineTia
             var job = CurrentJob;
             bsExpressions.DataSource = (object) job?.ExpressionMapsFromVertec ?? typeof(ExpressionMapFromVertec);
             cbOutlookFolder.SelectedItem = ((List<OutlookFolder>) cbOutlookFolder.DataSource)
-                .FirstOrDefault(x => job != null && x.FolderMAPIId == job.OutlookFolderId && x.FolderMAPIStoreId == job.OutlookFolderStoreId);
+                .FirstOrDefault(x => job != null && IsFolderOf(x, job));
         }
+
+        private static bool IsFolderOf(OutlookFolder folder, ConfigObjectHumanReadable job) =>
+            folder.FolderMAPIId == job.OutlookFolderId && folder.FolderMAPIStoreId == job.OutlookFolderStoreId;
 
         private void cbOutlookFolder_SelectedIndexChanged(object sender, EventArgs e)
         {
             var job = CurrentJob;
             var folder = cbOutlookFolder.SelectedItem as OutlookFolder;
-            if (job == null || folder == null || (folder.FolderMAPIId == job.OutlookFolderId && folder.FolderMAPIStoreId == job.OutlookFolderStoreId))
+            if (job == null || folder == null || IsFolderOf(folder, job))
                 return;
 
             job.OutlookFolderId = folder.FolderMAPIId;

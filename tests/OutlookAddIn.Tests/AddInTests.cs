@@ -55,7 +55,7 @@ namespace OutlookAddIn.Tests
         {
             foreach (var (control, text) in values) form.Controls.Find(control, true)[0].Text = text;
             ((CheckBox)form.Controls.Find("cbAcceptSelfSignedCerts", true)[0]).Checked = true;
-            ((Button)form.Controls.Find(ok ? "btOk" : "btCancel", true)[0]).PerformClick();
+            Click(form, ok ? "btOk" : "btCancel");
         }
 
         internal static void ClearRegistry() => Registry.CurrentUser.DeleteSubKeyTree(Constants.RegistryFolderName, false);
