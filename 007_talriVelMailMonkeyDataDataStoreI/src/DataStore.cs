@@ -49,6 +49,7 @@ namespace talriVel.MailMonkey.Data.DataStoreImpl
             if (_liteDatabase != null)
             {
                 _liteDatabase.Dispose();
+                _liteDatabase = null;
             }
         }
 
@@ -933,7 +934,7 @@ namespace talriVel.MailMonkey.Data.DataStoreImpl
                 {
                     var ownerId = this.GetOrder(orderId).CreatedBy;
 
-                    if (ownerId != userId)
+                    if (ownerId != userId && this.GetUser(userId.Value).IsOrderAdmin == false)
                     {
                         return null;
                     }

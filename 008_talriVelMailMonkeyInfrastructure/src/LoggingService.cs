@@ -30,9 +30,15 @@ namespace talriVel.MailMonkey.Infrastructure.Shared
         {
             var logFileLines = "";
 
+            var logfile = GetLogfile();
+            if (logfile == string.Empty)
+            {
+                return logFileLines;
+            }
+
             // ReadWrite sharing lets the file be read while log4net still holds it open for
             // writing.
-            using (var stream = new FileStream(GetLogfile(), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var stream = new FileStream(logfile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (var sr = new StreamReader(stream, Encoding.UTF8))
             {
                 logFileLines = sr.ReadToEnd();

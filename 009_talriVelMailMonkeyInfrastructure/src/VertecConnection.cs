@@ -805,7 +805,7 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
             {
                 // The script file is read from an Integration folder next to this assembly. It
                 // must be copied with the build, or ReadAllText throws.
-                var pathToScript = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),@"Integration\Integration.py");
+                var pathToScript = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Integration", "Integration.py");
                 var scriptAsPlainText = File.ReadAllText(pathToScript);
                 // Every {{monkeyUrl}} placeholder in the script is replaced with the given URL.
                 var script = scriptAsPlainText.Replace("{{monkeyUrl}}", monkeyUrl);

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using talriVel.MailMonkey.Data.DataStoreImpl;
 using talriVel.MailMonkey.Infrastructure.Shared;
 using talriVel.MailMonkey.Infrastructure.Shared.DataObjects;
 using TemplateManagerImpl;
@@ -27,6 +28,15 @@ namespace MailOrder.Tests
             var defaults = _f.DataStore.GetSendConfigs(Guid.Empty, "Default SMTP Connection", 1, 10);
             Assert.Equal(1, defaults.RowsTotal);
             Assert.Equal(SendMode.Smtp, defaults.SendConfigs.Single().SendMode);
+        }
+
+        [Fact]
+        public void A_data_store_made_after_one_was_disposed_opens_the_database_again()
+        {
+            new DataStore(_f.Logging).Dispose();
+
+            Assert.NotNull(new DataStore(_f.Logging).GetVertecConfig());
+            Assert.NotNull(_f.DataStore.GetVertecConfig());
         }
 
         [Fact]

@@ -14,7 +14,7 @@ namespace talriVel.MailMonkey.Data.DataStoreImpl.Migrations
             foreach (var sendconfig in sendconfigs.FindAll())
                 sendconfigs.Delete(sendconfig.Id);
 
-            var orders = _database.GetCollection<Order>(nameof(Order));
+            var orders = _database.GetCollection<Order>("Orders");
             foreach (var order in orders.FindAll().ToList())
             {
                 order.SendConfig = null;
