@@ -61,7 +61,7 @@ namespace talriVel.MailMonkey.UI.WebInterface
             {
                 startOptions.Urls.Add(address);
             }
-            _webApp = WebApp.Start<Startup>(startOptions);
+            _webApp = WebApp.Start(startOptions, Configuration);
             _loggingService.Log(LogSeverity.Information, $"Eingebauten Webserver auf {String.Join(" ,", split)} gestartet.");
             _containerFromWindowsService = containerFromWindowsService;
         }

@@ -108,6 +108,8 @@ namespace talriVel.MailMonkey.UI.WebInterface
                 user.IsOrderAdmin = true;
                 user.IsTemplateAdmin = true;
                 user.IsEnabled = true;
+                // The first login's password becomes the administrator's password.
+                user.PasswordHash = BCrypt.Net.BCrypt.HashPassword(password + user.PasswordSalt);
 
                 _dataStore.StoreUser(user);
             }
@@ -115,13 +117,16 @@ namespace talriVel.MailMonkey.UI.WebInterface
             var fromDb = _dataStore.GetUser(username);
             if (fromDb == null)
             {
-                if (string.IsNullOrEmpty(password))
+                if (!string.IsNullOrEmpty(password))
                 {
                     var vertecConnection = GetVertecConnection(username, password);
                     var vertecUser = vertecConnection.GetVertecUserByLoginname(username);
                     if (vertecUser != null)
                     {
-                        return CreateUser(username, password, vertecUser);
+                        var user = CreateUser(username, password, vertecUser);
+                        user.PasswordHash = BCrypt.Net.BCrypt.HashPassword(password + user.PasswordSalt);
+                        _dataStore.StoreUser(user);
+                        return user;
                     }
                 }
 
@@ -131,7 +136,7 @@ namespace talriVel.MailMonkey.UI.WebInterface
             {
                 if (string.IsNullOrEmpty(fromDb.PasswordHash))
                 {
-                    return fromDb;
+                    return null;
                 }
                 else
                 {

@@ -2,7 +2,8 @@
 // not served here): only the members that the web UIs of parts 010 and 027 call, serving over HttpListener.
 // WebApp.Start<TStartup>(options) builds TStartup with its constructor of fewest parameters, passing null (or the
 // default value) for each: both Startup classes take only an ILoggingService that Configuration doesn't use, so
-// the program's start needs no extra call. It then calls Configuration(IAppBuilder), where UseNancy() finds the
+// the program's start needs no extra call (WebApp.Start(options, startup) runs the given configuration instead, e.g.
+// the Configuration of a Startup already built). It then calls Configuration(IAppBuilder), where UseNancy() finds the
 // program's one AutofacNancyBootstrapper subclass in TStartup's assembly and sets up its container, and listens
 // on every URL of options.Urls. The routes are collected on the first request (each module built once in a scope
 // of its own), so nothing the start sets after WebApp.Start returns is needed before then.
@@ -266,6 +267,14 @@ namespace Microsoft.Owin.Hosting
             var constructor = typeof(TStartup).GetConstructors().OrderBy(c => c.GetParameters().Length).First();
             var startup = constructor.Invoke(constructor.GetParameters().Select(p => p.ParameterType.IsValueType ? Activator.CreateInstance(p.ParameterType) : null).ToArray());
             typeof(TStartup).GetMethod("Configuration").Invoke(startup, new object[] { app });
+            return new NancyHost(app.Handler, options.Urls);
+        }
+
+        /// <summary>Runs the given configuration (e.g. a Startup's own Configuration) and listens on options.Urls.</summary>
+        public static IDisposable Start(StartOptions options, Action<global::Owin.IAppBuilder> startup)
+        {
+            var app = new AppBuilder { StartupType = startup.Method.DeclaringType };
+            startup(app);
             return new NancyHost(app.Handler, options.Urls);
         }
     }

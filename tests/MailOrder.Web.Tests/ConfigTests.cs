@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using talriVel.MailMonkey.Infrastructure.Shared.DataObjects;
+using VertecServer;
 using Xunit;
 
 namespace MailOrder.Web.Tests
@@ -82,6 +83,7 @@ namespace MailOrder.Web.Tests
             Assert.False(user.IsEnabled);
 
             Assert.Contains($"/Config/EditUser/?Id={user.Id}", _f.Admin.Page("/Config/Users"));
+            Assert.Contains($"/Config/EditUser/?Id={user.Id}", _f.Admin.Submit("/Config/Users", ("SearchText", "carol"), ("CurrentPage", "2"), ("NextPage", "true")));
             Assert.Contains("Benutzer 'carol'", _f.Admin.Page("/Config/EditUser/?Id=" + user.Id));
             Assert.Contains("Gespeichert.", _f.Admin.Submit("/Config/EditUser/", ("Id", user.Id.ToString()), ("IsEnabled", "on"), ("IsTemplateAdmin", "on")));
             Assert.True(_f.DataStore.GetUser(user.Id).IsTemplateAdmin);
@@ -107,6 +109,13 @@ namespace MailOrder.Web.Tests
                 Assert.Contains("Anmeldung fehlgeschlagen", browser.Submit("/Login/", ("Username", "admin"), ("Password", "secret")));
                 Assert.Equal(HttpStatusCode.SeeOther, browser.Login("admin", "neu").StatusCode);
                 Assert.Contains("/Config/ChangePassword/", browser.Page("/Config/"));
+
+                // A stored user without a password, and a Vertec login unknown here with an empty password.
+                _f.DataStore.StoreUser(new User { Id = Guid.NewGuid(), Login = "dora", IsEnabled = true });
+                Assert.Contains("Anmeldung fehlgeschlagen", new Browser(_f.Url).Submit("/Login/", ("Username", "dora"), ("Password", "irgendwas")));
+                _f.Vertec.Store.Add(new VObject { Class = _f.Vertec.Store.GetClass("Projektbearbeiter"), Values = { ["loginname"] = "erwin", ["aktiv"] = true } });
+                Assert.Contains("Anmeldung fehlgeschlagen", new Browser(_f.Url).Submit("/Login/", ("Username", "erwin"), ("Password", "")));
+                Assert.Null(_f.DataStore.GetUser("erwin"));
             }
             finally
             {

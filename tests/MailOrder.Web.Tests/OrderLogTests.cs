@@ -29,9 +29,9 @@ namespace MailOrder.Web.Tests
             var order = new Order { Id = Guid.NewGuid(), Name = "Protokollierter Auftrag", CreatedBy = _f.DataStore.GetUser("admin").Id, SendConfig = sendConfig ?? _f.DataStore.GetSendConfig().Id };
             _f.DataStore.StoreOrder(order);
             var log = new OrderLog { Id = Guid.NewGuid(), OrderId = order.Id, OrderStartedAt = DateTime.Now, SentMails = 1, PathToLogfile = Path.Combine(_f.Folder, order.Id + ".txt") };
-            File.WriteAllLines(log.PathToLogfile, new[] { "Order started.", "Mail sent to bob@mail.test." });
+            File.WriteAllLines(log.PathToLogfile, new[] { "Order started.", "Mail sent to Bob <bob@mail.test>." });
             _f.DataStore.UpsertOrderLog(log);
-            var mail = new OrderLogMail { Id = Guid.NewGuid(), OrderId = order.Id, OrderLogId = log.Id, MailSentAt = DateTime.Now, Recipients = new List<string> { "bob@mail.test" }, VertecId = 31, MessageId = Guid.NewGuid() + "@mail.test", PathToEmailFile = Path.Combine(_f.Folder, order.Id + ".eml") };
+            var mail = new OrderLogMail { Id = Guid.NewGuid(), OrderId = order.Id, OrderLogId = log.Id, MailSentAt = DateTime.Now, Recipients = new List<string> { "bob@mail.test" }, CcRecipients = new List<string>(), BccRecipients = new List<string>(), VertecId = 31, MessageId = Guid.NewGuid() + "@mail.test", PathToEmailFile = Path.Combine(_f.Folder, order.Id + ".eml") };
             File.WriteAllText(mail.PathToEmailFile, "Subject: Newsletter\r\n\r\nHallo Bob\r\n");
             _f.DataStore.UpsertOrderLogMail(mail);
             return (order, log, mail);
@@ -53,14 +53,20 @@ namespace MailOrder.Web.Tests
             Assert.DoesNotContain(link, _f.Admin.Submit("/OrderLog/", orderId, ("SearchText", "Error")));
             Assert.Contains(link, _f.Admin.Submit("/OrderLog/", orderId, ("SearchText", "Error"), ("CurrentPage", "1"), ("NextPage", "true")));
             Assert.Contains(link, _f.Admin.Submit("/OrderLog/", orderId, ("ResetSearch", "true"), ("Page", "2")));
-            Assert.Contains("Order started.<br/>Mail sent to bob@mail.test.", _f.Admin.Page($"/OrderLog/OrderLogContent?OrderId={order.Id}&Id={log.Id}"));
+            Assert.Contains("Order started.<br/>Mail sent to Bob &lt;bob@mail.test&gt;.", _f.Admin.Page($"/OrderLog/OrderLogContent?OrderId={order.Id}&Id={log.Id}"));
             var mails = _f.Admin.Page($"/OrderLog/OrderLogMails?OrderId={order.Id}&OrderLogId={log.Id}");
             Assert.Contains("bob@mail.test", mails);
+            Assert.Contains("bob@mail.test", _f.Admin.Submit("/OrderLog/OrderLogMails", ("OrderId", Browser.Field(mails, "OrderId")), ("OrderLogId", Browser.Field(mails, "OrderLogId")), ("SearchText", "bob")));
 
             var download = _f.Admin.Get($"/OrderLog/DownloadOrderLogMail?OrderId={order.Id}&OrderLogId={log.Id}&Id={mail.Id}");
             Assert.Equal("message/rfc822", download.Content.Headers.ContentType.MediaType);
             Assert.Equal($"{order.Id}.eml", download.Content.Headers.ContentDisposition.FileName.Trim('"'));
             Assert.Contains("Hallo Bob", download.Content.ReadAsStringAsync().Result);
+
+            // An order administrator opens the bounce recognition of another user's order.
+            order.CreatedBy = Guid.NewGuid();
+            _f.DataStore.StoreOrder(order);
+            Assert.Contains("Bounce-Erkennung starten", _f.Admin.Page($"/OrderLog/OrderLogBounces?OrderId={order.Id}&OrderLogId={log.Id}"));
         }
 
         [Fact]

@@ -30,6 +30,7 @@ namespace MailOrder.Web.Tests
             Assert.Contains("Gespeichert.", saved);
             var fileName = Browser.Field(saved, "NewFileName");
             Assert.Contains(@"<td>admin\Rundbrief.html</td>", _f.Admin.Submit("/Templates/", ("SearchText", "rundbrief")));
+            Assert.Contains(@"<td>admin\Rundbrief.html</td>", _f.Admin.Submit("/Templates/", ("SearchText", "rundbrief"), ("CurrentPage", "2"), ("NextPage", "true")));
 
             Assert.Contains("Hallo {{name}}", _f.Admin.Page("/Templates/Edit?FileName=" + Uri.EscapeDataString(fileName)));
             Assert.Contains("Gespeichert.", _f.Admin.Submit("/Templates/Edit", ("FileName", fileName), ("NewFileNameB64", ""), ("Name", "Rundbrief.html"), ("IsPublic", "on"), ("Content", "<p>Guten Tag {{name}}</p>")));
@@ -45,8 +46,8 @@ namespace MailOrder.Web.Tests
         [Fact]
         public void The_latest_log_lines_and_the_monthly_statistics_are_shown()
         {
-            new LoggingService().Log(LogSeverity.Information, "Logzeile für die Seite.");
-            Assert.Contains("Logzeile für die Seite.<br>", _f.Admin.Page("/Logs/"));
+            new LoggingService().Log(LogSeverity.Information, "Logzeile für die Seite <b>fett</b>.");
+            Assert.Contains("Logzeile f&#252;r die Seite &lt;b&gt;fett&lt;/b&gt;.<br>", _f.Admin.Page("/Logs/"));
 
             _f.DataStore.UpdateSendStatistic(DateTime.Today, 7, false);
             _f.DataStore.UpdateSendStatistic(DateTime.Today, 2, true);

@@ -568,8 +568,8 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
             }
 
             int pageSize = 5;
-            // The query runs with the requested page. The clamp below only changes the page number
-            // shown in the pager.
+            // The query runs with the requested page, and again with the clamped one below when
+            // the requested page lies beyond the last.
             UserResult res = dataStore.GetUsers(searchText, viewModel.CurrentPage, pageSize);
             List<UserViewModel> users = Mapper.Instance.Map<List<UserViewModel>>(res.Users);
             // This is ceiling division. 11 rows with a page size of 5 gives (11 + 4) / 5 = 3
@@ -580,6 +580,7 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
             if (viewModel.CurrentPage > maxPages)
             {
                 viewModel.CurrentPage = maxPages;
+                users = Mapper.Instance.Map<List<UserViewModel>>(dataStore.GetUsers(searchText, viewModel.CurrentPage, pageSize).Users);
             }
 
             List<AvailablePage> availablePages = new List<AvailablePage>();
@@ -773,6 +774,7 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
                                                       if (viewModel.CurrentPage > maxPages)
                                                       {
                                                           viewModel.CurrentPage = maxPages;
+                                                          sendConfigs = Mapper.Instance.Map<List<SendConfigViewModel>>(_dataStore.GetSendConfigs(userID, searchText, viewModel.CurrentPage, pageSize).SendConfigs).ToList();
                                                       }
 
                                                       List<AvailablePage> availablePages =

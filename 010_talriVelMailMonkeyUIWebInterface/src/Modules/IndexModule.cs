@@ -101,6 +101,9 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
 
             // get orders
             var orderResult = dataStore.GetOrders(assignedTo, searchString, formModel.CurrentPage, 5);
+            // A page beyond the last (e.g. after a narrower search) is fetched as the last page.
+            if (formModel.CurrentPage > (orderResult.RowsTotal + 5 - 1) / 5)
+                orderResult = dataStore.GetOrders(assignedTo, searchString, (orderResult.RowsTotal + 5 - 1) / 5, 5);
 
             var orders = AutoMapper.Mapper.Instance.Map<List<ViewModels.OrderViewModel>>(orderResult.Orders);
 

@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel.DataAnnotations;
+using System.Net;
 using talriVel.MailMonkey.Infrastructure.Shared;
 using talriVel.MailMonkey.UI.WebInterface.Helpers;
 using talriVel.MailMonkey.UI.WebInterface.ViewModels.Logs;
@@ -28,6 +29,7 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
 
         private string ReplaceLineBreaksForHtml(string input)
         {
+            input = WebUtility.HtmlEncode(input);
             input = input.Replace("\n", "<br>");
             input = input.Replace("\r", string.Empty);
             return input;

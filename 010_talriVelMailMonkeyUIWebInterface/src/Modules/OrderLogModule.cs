@@ -184,7 +184,7 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
             }
 
             var logContent = dataStore.GetOrderLogLogContent(viewModel.OrderId, viewModel.Id, userName);
-            var logContentString = string.Join("<br/>", logContent);
+            var logContentString = string.Join("<br/>", logContent.Select(System.Net.WebUtility.HtmlEncode));
 
             var order = _dataStore.GetOrder(viewModel.OrderId);
             var orderLog = _dataStore.GetOrderLog(viewModel.OrderId, viewModel.Id, userName);
@@ -251,6 +251,7 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
             if (indexViewModel.CurrentPage > pages)
             {
                 indexViewModel.CurrentPage = pages;
+                orderLogs = Mapper.Map<List<OrderLogViewModel>>(dataStore.GetOrderLogs(indexViewModel.OrderId, userName, search, indexViewModel.CurrentPage, 5).OrderLogs);
             }
 
             var availablePages = PageHelper.GenerateAvailablePages(pages, indexViewModel.CurrentPage);
@@ -344,6 +345,7 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
             if (indexViewModel.CurrentPage > pages)
             {
                 indexViewModel.CurrentPage = pages;
+                orderLogMails = Mapper.Map<List<OrderLogMailViewModel>>(dataStore.GetOrderLogMails(indexViewModel.OrderId, indexViewModel.OrderLogId, userName, search, indexViewModel.CurrentPage, 5).OrderLogMails);
             }
 
             var availablePages = PageHelper.GenerateAvailablePages(pages, indexViewModel.CurrentPage);
@@ -356,6 +358,7 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
             {
                 SearchText = search,
                 OrderId = indexViewModel.OrderId,
+                OrderLogId = indexViewModel.OrderLogId,
                 OrderName = order.Name,
                 OrderStartedAt = result.OrderStartedAt,
                 OrderLogMails = orderLogMails,

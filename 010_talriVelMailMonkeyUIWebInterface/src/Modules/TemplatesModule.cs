@@ -207,6 +207,7 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
             if (model.CurrentPage > maxPages)
             {
                 model.CurrentPage = maxPages;
+                templates = Mapper.Instance.Map<List<TemplateViewModel>>(templateManager.GetTemplates(loggedInUserId, searchText, model.CurrentPage, 6).Templates).ToList();
             }
 
             var availablePages = PageHelper.GenerateAvailablePages(maxPages, model.CurrentPage);
