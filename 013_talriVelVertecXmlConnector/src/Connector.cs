@@ -36,6 +36,7 @@ namespace talriVel.VertecXmlConnector
 		private HashSet<long> _loadedVertecObjects = new HashSet<long>();
 		private CultureInfo _xmlServerCultureInfo = CultureInfo.GetCultureInfo("de-DE");
 		private readonly object _authenticateLock = new object();
+		private RemoteCertificateValidationCallback _certificateValidationCallback;
 
 		// Minimum retries is 1, as one retry equals one attempt.
 		private int _maxRetries = 10;
@@ -235,7 +236,7 @@ namespace talriVel.VertecXmlConnector
 		/// <summary>
 		/// Will force the Response to Unicode since Vertec Servers used to respond in ISO8859 for xml requests pre 7.x
 		/// </summary>
-		public Connector ConvertResponseToUnicode(bool yes = false)
+		public Connector ConvertResponseToUnicode(bool yes = true)
 		{
 			_convertResponseToUnicode = yes;
 			return this;
@@ -315,7 +316,7 @@ namespace talriVel.VertecXmlConnector
 					}
 
 					// We need a new authentication..
-					var client = new WebClient();
+					var client = new ConnectorWebClient(null, _certificateValidationCallback);
 					var data = new NameValueCollection
 					{
 						{"vertec_username", _authUsername },
@@ -399,13 +400,18 @@ namespace talriVel.VertecXmlConnector
 		}
 
 		/// <summary>
-		/// Accepts and trusts all server certificates, since Vertec servers use self-signed certificates only.
+		/// Accepts and trusts all server certificates in this connector's requests, since Vertec servers use self-signed certificates only.
 		/// </summary>
 		/// <returns>Connector</returns>
 		public Connector AcceptUnsafeSslCertificate()
 		{
-			ServicePointManager.ServerCertificateValidationCallback = delegate (object a, System.Security.Cryptography.X509Certificates.X509Certificate b, System.Security.Cryptography.X509Certificates.X509Chain c, SslPolicyErrors d) { return true; };
+			_certificateValidationCallback = delegate (object a, System.Security.Cryptography.X509Certificates.X509Certificate b, System.Security.Cryptography.X509Certificates.X509Chain c, SslPolicyErrors d) { return true; };
 			return this;
+		}
+
+		internal RemoteCertificateValidationCallback GetCertificateValidationCallback()
+		{
+			return _certificateValidationCallback;
 		}
 
 		internal bool GetSettingConvertResponseToUnicode()

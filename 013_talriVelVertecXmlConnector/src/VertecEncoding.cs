@@ -61,8 +61,8 @@ namespace talriVel.VertecXmlConnector
                 return null;
             }
 
-            // These UTF-16 bytes are only used in the encoding-1 branch below.
-            var sourceStringBuffer = System.Text.Encoding.Unicode.GetBytes(sourceString);
+            // These characters are only used in the encoding-1 branch below.
+            var sourceStringBuffer = sourceString.ToCharArray();
 
             if (connector.GetVertecEncoding() != 1)
             {
@@ -82,19 +82,17 @@ namespace talriVel.VertecXmlConnector
             }
             else
             {
-                // This works byte by byte on UTF-16LE, so each non-ASCII byte turns into a space;
-                // for example "é" (E9 00) becomes a space followed by NUL.
+                // This works character by character, so each non-ASCII character turns into a
+                // space; for example "é" becomes a single space.
                 for (var i = 0; i < sourceStringBuffer.Length; i++)
                 {
                     if (sourceStringBuffer[i] > 127) // Replacement for non Latin-1 Chars
                     {
-                        sourceStringBuffer[i] = 32;
+                        sourceStringBuffer[i] = ' ';
                     }
                 }
 
-                // The buffer is still UTF-16, so every 0x00 high byte is kept as a NUL character
-                // in the resulting string.
-                return System.Text.Encoding.ASCII.GetString(sourceStringBuffer);
+                return new string(sourceStringBuffer);
             }
         }
     }

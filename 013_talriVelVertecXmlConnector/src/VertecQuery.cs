@@ -569,9 +569,9 @@ namespace talriVel.VertecXmlConnector
             }
 
             var startPosition = lowerCaseBlock.IndexOf("<" + fieldName.ToLower() + ">");
-            // Uses "> 0" and not "> -1": a tag at position 0 is treated as missing. The first
-            // closing tag is taken, so nested elements with the same name cut the value short.
-            if (startPosition > 0)
+            // A tag at position 0 counts too. The first closing tag is taken, so nested elements
+            // with the same name cut the value short.
+            if (startPosition > -1)
             {
                 var endPosition = lowerCaseBlock.IndexOf("</" + fieldName.ToLower() + ">");
                 if (endPosition > 0)
@@ -596,9 +596,9 @@ namespace talriVel.VertecXmlConnector
                 {
                     var searchPosition = 0;
                     var singleResultBlockStartPosition = lowerCaseResult.IndexOf("<" + expectedType.ToLowerInvariant() + ">", searchPosition);
-                    // "> 0" skips a block sitting at position 0. A missing closing tag makes
-                    // Substring throw.
-                    while (singleResultBlockStartPosition > 0)
+                    // A block at position 0 counts too. A missing closing tag makes Substring
+                    // throw.
+                    while (singleResultBlockStartPosition > -1)
                     {
                         var singleResultBlockEndPosition = lowerCaseResult.IndexOf("</" + expectedType.ToLowerInvariant() + ">", singleResultBlockStartPosition);
                         var singleResultBlock = innerResponse.Substring(singleResultBlockStartPosition + 2 + expectedType.Length,
@@ -668,7 +668,7 @@ namespace talriVel.VertecXmlConnector
 
         private string GetResponseFromVertec(int _timeoutInSecs, string soapMessage)
         {
-            var webClient = new ConnectorWebClient(_timeoutInSecs);
+            var webClient = new ConnectorWebClient(_timeoutInSecs, _connector.GetCertificateValidationCallback());
 
             if (_connector.UseBearerTokenHeader())
             {
@@ -722,18 +722,21 @@ namespace talriVel.VertecXmlConnector
                 soapSelection.BaseObjectId = _baseVertecObjectId;
             }
 
-            // The converted values are written back into the fields, so every retry converts the
-            // text that was already converted.
+            // The converted values go into locals, so every retry converts the caller's text and
+            // not the text that was already converted.
+            var ocl = _ocl;
+            var sqlOrderBy = _sqlOrderBy;
+            var sqlWhereCondition = _sqlWhereCondition;
             if (_connector.ShouldConvertRequestToIso8859)
             {
-                _ocl = VertecEncoding.ChangeUtf8EncodingToVertecTargetEncoding(_connector, _ocl);
-                _sqlOrderBy = VertecEncoding.ChangeUtf8EncodingToVertecTargetEncoding(_connector, _sqlOrderBy);
-                _sqlWhereCondition = VertecEncoding.ChangeUtf8EncodingToVertecTargetEncoding(_connector, _sqlWhereCondition);
+                ocl = VertecEncoding.ChangeUtf8EncodingToVertecTargetEncoding(_connector, _ocl);
+                sqlOrderBy = VertecEncoding.ChangeUtf8EncodingToVertecTargetEncoding(_connector, _sqlOrderBy);
+                sqlWhereCondition = VertecEncoding.ChangeUtf8EncodingToVertecTargetEncoding(_connector, _sqlWhereCondition);
             }
 
-            soapSelection.Ocl = _ocl;
-            soapSelection.SqlOrder = _sqlOrderBy;
-            soapSelection.SqlWhere = _sqlWhereCondition;
+            soapSelection.Ocl = ocl;
+            soapSelection.SqlOrder = sqlOrderBy;
+            soapSelection.SqlWhere = sqlWhereCondition;
 
 
             soapQuery.Selection = soapSelection;

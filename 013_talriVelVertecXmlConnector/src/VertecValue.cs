@@ -90,14 +90,13 @@ namespace talriVel.VertecXmlConnector {
                     return ("<objref>" + _value.ToString("#") + "</objref>");
                 case VertecFieldType.KeyValue:
                     if (fieldDefinition.SubType == VertecFieldSubtype.Uint) {
-                        // Name and value are put into the markup as they are, without XML
-                        // escaping.
-                        return "<keyvalue><key>" + Name + "</key><value>" + _value.ToString() + "</value></keyvalue>";
+                        // Name and value are XML-escaped as element text.
+                        return "<keyvalue><key>" + new XText(Name).ToString() + "</key><value>" + new XText(_value.ToString()).ToString() + "</value></keyvalue>";
                     } else {
-                        return "<keyvalue><key>" + Name + "</key><value>" + _value.ToString() + "</value></keyvalue>";
+                        return "<keyvalue><key>" + new XText(Name).ToString() + "</key><value>" + new XText(_value.ToString()).ToString() + "</value></keyvalue>";
                     }
                 case VertecFieldType.Tag:
-                    return "<tag><add>" + _value.ToString() + "</add></tag>";
+                    return "<tag><add>" + new XText(_value.ToString()).ToString() + "</add></tag>";
                 case VertecFieldType.Boolean:
                     // The value must be a bool, because it is used directly as a condition.
                     if (_value) {

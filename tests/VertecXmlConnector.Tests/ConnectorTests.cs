@@ -1,6 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using System.Xml.Linq;
 using talriVel.VertecXmlConnector;
 using VertecServer;
 using Xunit;
@@ -66,6 +72,86 @@ namespace VertecXmlConnector.Tests
             var folder = WithApiToken().Query().UseBaseObjectId(100).AcceptAllVertecTypesInResult()
                 .AddField("bemerkung", VertecFieldType.Text).Execute().Results.Single();
             Assert.Equal("<p>Guten Tag {{asString}}</p>", (string)folder["bemerkung"]);
+        }
+
+        /// <summary>Runs the call against a server that answers every request with the given XML; gives the request bodies.</summary>
+        private static List<string> WithAnswer(string answer, Action<string> call)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/xml/";
+            probe.Stop();
+            var requests = new List<string>();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            Task.Run(() =>
+            {
+                while (listener.IsListening)
+                {
+                    var context = listener.GetContext();
+                    requests.Add(new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd());
+                    var bytes = Encoding.UTF8.GetBytes(answer);
+                    context.Response.ContentType = "text/xml; charset=utf-8";
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                }
+            });
+            try
+            {
+                call(url);
+            }
+            finally
+            {
+                listener.Close();
+            }
+            return requests;
+        }
+
+        [Fact]
+        public void QueryReadsAnAnswerWithoutWhitespaceAndSendsPlainText()
+        {
+            VertecQueryResult result = null;
+            WithAnswer("<Envelope><Body><QueryResponse><Projektbearbeiter><objid>10</objid><name>Admin Anna</name></Projektbearbeiter>"
+                + "<Projektbearbeiter><objid>11</objid><name>Clerk Carol</name></Projektbearbeiter></QueryResponse></Body></Envelope>",
+                url => result = new Connector(VertecVersion.Unicode).UseVertecXmlServerUrl(url).UseApiToken("t").SetMaxRetries(1)
+                    .Query("Projektbearbeiter").ExpectResultType("Projektbearbeiter").AddField("name", VertecFieldType.String).Execute());
+            Assert.Equal(new long?[] { 10, 11 }, result.Results.Select(o => o.ObjectId));
+            Assert.Equal(new object[] { "Admin Anna", "Clerk Carol" }, result.Results.Select(o => (object)o["name"]));
+
+            // A server before Unicode, its requests re-encoded with encoding 1 (ASCII).
+            var requests = WithAnswer("<Envelope><Body><QueryResponse/></Body></Envelope>",
+                url => new Connector(VertecVersion.NonUnicode).UseVertecEncoding(1).UseVertecXmlServerUrl(url).UseApiToken("t").SetMaxRetries(1)
+                    .Query("Projektbearbeiter").UseSqlWhere("aktiv=1").ExpectResultType("Projektbearbeiter").Execute());
+            var selection = XElement.Parse(requests.Single()).Descendants("Selection").Single();
+            Assert.Equal("Projektbearbeiter", selection.Element("ocl").Value);
+            Assert.Equal("aktiv=1", selection.Element("sqlwhere").Value);
+        }
+
+        [Fact]
+        public void CreateSendsKeyValueAndTagTextEscaped()
+        {
+            VertecQueryResult created = null;
+            var requests = WithAnswer("<Envelope><Body><CreateResponse>\n<Aktivitaet>\n<objid>1000</objid></Aktivitaet>\n</CreateResponse></Body></Envelope>", url =>
+            {
+                var connector = new Connector(VertecVersion.Unicode).UseVertecXmlServerUrl(url).UseApiToken("t").SetMaxRetries(1);
+                created = connector.Create().AddField("titel", VertecFieldType.KeyValue).AddField("stichwort", VertecFieldType.Tag)
+                    .AddObject(new VertecObject(connector, "Aktivitaet").AddValue("titel", "Anfrage <Shop> & Preise").AddValue("stichwort", "R&D"))
+                    .Execute();
+            });
+            Assert.Equal(1000L, created.Results.Single().ObjectId);
+            var activity = XElement.Parse(requests.Single()).Descendants("aktivitaet").Single();
+            Assert.Equal("titel", activity.Element("titel").Element("keyvalue").Element("key").Value);
+            Assert.Equal("Anfrage <Shop> & Preise", activity.Element("titel").Element("keyvalue").Element("value").Value);
+            Assert.Equal("R&D", activity.Element("stichwort").Element("tag").Element("add").Value);
+        }
+
+        [Fact]
+        public void AcceptingUnsafeCertificatesLeavesOtherConnectionsChecked()
+        {
+            var login = WithPassword().AcceptUnsafeSslCertificate().Query("TimSession.allInstances->first.login").AcceptAllVertecTypesInResult().Execute();
+            Assert.Equal(10L, login.Results.Single().ObjectId);
+            Assert.Null(ServicePointManager.ServerCertificateValidationCallback);
         }
 
         [Fact]
