@@ -153,7 +153,7 @@ namespace talriVel.VertecXmlConnector
 				if (!UseBearerTokenHeader())
 				{
 					// ReCreate AuthenticationTokenCache to force a new login.
-					CreateAuthenticationTokenCache();
+					ClearAuthenticationTokenCache();
 					_isAuthenticated = false;
 				}
 				else
@@ -179,7 +179,7 @@ namespace talriVel.VertecXmlConnector
 				if (!_useBearerTokenHeader)
 				{
 					// ReCreate AuthenticationTokenCache to force a new login.
-					CreateAuthenticationTokenCache();
+					ClearAuthenticationTokenCache();
 					_isAuthenticated = false;
 				}
 				else

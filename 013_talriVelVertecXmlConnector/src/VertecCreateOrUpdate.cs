@@ -70,11 +70,11 @@ namespace talriVel.VertecXmlConnector
 
 					soapMessage = GenerateSoapCreateRequest();
 					if (_connector._connectorLogLevel == ConnectorLogLevel.Debug)
-						_connector._logger.Log(ConnectorLogLevel.Error, $"SoapMessage: '{HideAuthToken(soapMessage)}'");
+						_connector._logger.Log(ConnectorLogLevel.Debug, $"SoapMessage: '{HideAuthToken(soapMessage)}'");
 
 					soapResult = VertecCommunication.GetResponseFromVertec(_connector, soapMessage);
 					if (_connector._connectorLogLevel == ConnectorLogLevel.Debug)
-						_connector._logger.Log(ConnectorLogLevel.Error, $"SoapResult: '{soapResult}'");
+						_connector._logger.Log(ConnectorLogLevel.Debug, $"SoapResult: '{soapResult}'");
 
 					var query = new VertecQuery(_connector, this);
 					var results = null as VertecQueryResult;

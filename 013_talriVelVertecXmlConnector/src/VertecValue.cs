@@ -78,7 +78,8 @@ namespace talriVel.VertecXmlConnector {
                     if (tmpArr.Length > 1) {
                         var tmpLst = new StringBuilder();
                         foreach (dynamic x in tmpArr) {
-                            tmpLst.Append(new XCData(x).ToString()).Append('\u001e');
+                            if (tmpLst.Length > 0) tmpLst.Append('\u001e');
+                            tmpLst.Append(new XCData(x).ToString());
                         }
                         return tmpLst.ToString();
                     } else {
