@@ -25,7 +25,12 @@ namespace talriVel.VertecXmlConnector
 			if (_timeOutInSec.HasValue)
 				wr.Timeout = _timeOutInSec.Value * 1000;
 			if (_certificateValidationCallback != null && wr is HttpWebRequest httpWr)
+			{
 				httpWr.ServerCertificateValidationCallback = _certificateValidationCallback;
+				// An own connection group keeps the connections checked by this callback from
+				// being reused by other requests to the same server.
+				httpWr.ConnectionGroupName = "talriVel.VertecXmlConnector.AcceptUnsafeSslCertificate";
+			}
 			return wr;
 		}
 	}
