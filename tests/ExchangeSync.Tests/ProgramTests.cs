@@ -1,4 +1,7 @@
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -58,6 +61,32 @@ namespace ExchangeSync.Tests
                 Assert.Contains("Exchange-Sync service stopped.", output);
                 Assert.Contains("All services stopped.", output);
             }
+        }
+
+        [Fact]
+        public void Runinteractive_stopped_while_the_first_sync_waits_for_the_connector_lets_that_sync_end_quietly()
+        {
+            var connector = new TcpListener(IPAddress.Loopback, 0);
+            connector.Start();
+            // Holds the sync's first request well past the key that stops the service, then drops it.
+            connector.BeginAcceptTcpClient(result => { var client = connector.EndAcceptTcpClient(result); Thread.Sleep(8000); client.Close(); }, null);
+            using (var program = new SyncProgram())
+            {
+                program.Config = JObject.FromObject(new
+                {
+                    SyncEveryMins = 5,
+                    VertecCredentials = new { VertecOfficeConnectorUrl = $"http://127.0.0.1:{((IPEndPoint)connector.LocalEndpoint).Port}/" },
+                    ExchangeCredentials = new { ExchangeEwsApiUrl = program.EwsUrl },
+                    SyncConfigs = new[] { new { SyncType = 0, SmtpMailTargetExchangePostbox = "alice@mail.test" } }
+                });
+
+                var output = program.Run("--runinteractive", ("Press any key", "x"));
+
+                var stopped = output.IndexOf("All services stopped.");
+                Assert.True(stopped >= 0 && stopped < output.IndexOf("Unknown exception while synchronising postbox 'alice@mail.test'"), output);
+                Assert.DoesNotContain("ObjectDisposedException", output);
+            }
+            connector.Stop();
         }
 
         [Fact]

@@ -11,6 +11,7 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.WindowsService
         private LoggingService _loggingService;
         private ConfigManager _configManager;
         private System.Timers.Timer _timer;
+        private bool _stopped;
 
         public ExchangeSyncWindowsService()
         {
@@ -42,6 +43,7 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.WindowsService
             if (config.SyncEveryMins >= 5)
             {
                 _timer = new System.Timers.Timer(1000 * 60 * config.SyncEveryMins);
+                _stopped = false;
                 // Without auto-reset the timer fires once per Start. Each next run is therefore
                 // scheduled only after the previous one finishes, and runs never overlap.
                 _timer.AutoReset = false;
@@ -64,7 +66,7 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.WindowsService
         /// <summary>
         /// Refreshes and reloads the configuration on every run, so settings other than the
         /// interval apply without a restart. Errors are logged, and the finally block restarts the
-        /// timer so a failed sync does not end the schedule.
+        /// timer so a failed sync does not end the schedule, unless the service was stopped meanwhile.
         /// </summary>
         private void TimerIsCalled()
         {
@@ -84,19 +86,27 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.WindowsService
             }
             finally
             {
-                _timer.Start();
+                lock (_timer)
+                {
+                    if (!_stopped)
+                        _timer.Start();
+                }
             }
         }
 
         /// <summary>
         /// Disposing the timer stops further Elapsed events. A sync already in progress is not
-        /// waited for.
+        /// waited for; it does not start the timer again when it ends.
         /// </summary>
         protected override void OnStop()
         {
             if (_timer != null)
             {
-                _timer.Dispose();
+                lock (_timer)
+                {
+                    _stopped = true;
+                    _timer.Dispose();
+                }
             }
 
             _loggingService.Log(LogSeverity.Information, "talriVel VertecOfficeConnector Exchange-Sync service stopped.");
