@@ -77,6 +77,66 @@ namespace ExchangeSync.Tests
             }
         }
 
+        /// <summary>Absences of folder 103 into alice@mail.test's calendar, on premises unless other credentials are given.</summary>
+        static JObject AbsenceConfig(VertecFeed feed, SyncProgram program, bool doNotSyncPast, params object[] additionalExpressions) =>
+            AbsenceConfig(feed, new { ExchangeEwsApiUrl = program.EwsUrl }, doNotSyncPast, additionalExpressions);
+
+        static JObject AbsenceConfig(VertecFeed feed, object exchangeCredentials, bool doNotSyncPast, params object[] additionalExpressions) => JObject.FromObject(new
+        {
+            VertecCredentials = new { Username = "admin", Password = "vertec-test-api-token", VertecOfficeConnectorUrl = feed.Url },
+            ExchangeCredentials = exchangeCredentials,
+            SyncConfigs = new[] { new { SyncType = 2, SmtpMailTargetExchangePostbox = "alice@mail.test", SourceVertecFolderBoldId = 103, DoNotSyncPast = doNotSyncPast, AdditionalExpressions = additionalExpressions } }
+        });
+
+        static IEnumerable<long> CalendarVertecIds(SyncProgram program) => program.Mailbox("alice@mail.test", "Calendar")
+            .Select(i => (long)i["ExtendedProperties"].First(p => (string)p["PropertyDefinition"]["Name"] == "VertecBoldId")["Value"]).OrderBy(id => id);
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void With_DoNotSyncPast_an_absence_that_began_before_today_is_written_once_over_two_runs(bool online)
+        {
+            var state = Path.Combine(Path.GetTempPath(), "exsync-cloud-" + Guid.NewGuid().ToString("N"));
+            using (var cloud = online ? new CloudServices.CloudServer(state).Start() : null)
+            using (var feed = new VertecFeed())
+            using (var program = new SyncProgram())
+            {
+                feed.Vertec.Store.Get(90).Values["datum"] = DateTime.Today.AddDays(-1);
+                feed.Vertec.Store.Get(90).Values["bisDatum"] = DateTime.Today.AddDays(1);
+                if (online)
+                    program.Trust(cloud.HttpsUrl);
+                program.Config = online
+                    ? AbsenceConfig(feed, new { IsExchangeOnline = true, TenantId = "talrivel.onmicrosoft.com", Username = "exchangesync-graph", Password = "secret", GraphApiUrl = cloud.GraphUrl, AuthorityHost = cloud.HttpsUrl }, true)
+                    : AbsenceConfig(feed, program, true);
+
+                Assert.Contains("Testrun finished.", program.Run("--testrun"));
+                Assert.Contains("Testrun finished.", program.Run("--testrun"));
+
+                Assert.Equal(new long[] { 90 }, online
+                    ? Directory.GetFiles(Path.Combine(state, "calendars", "alice@mail.test"), "*.json").Select(file => long.Parse((string)JObject.Parse(File.ReadAllText(file))["singleValueExtendedProperties"][0]["value"]))
+                    : CalendarVertecIds(program));
+            }
+        }
+
+        [Fact]
+        public void An_absence_that_fails_is_logged_and_the_sync_still_deletes_what_Vertec_no_longer_holds()
+        {
+            using (var feed = new VertecFeed())
+            using (var program = new SyncProgram())
+            {
+                program.Config = AbsenceConfig(feed, program, false);
+                program.Run("--testrun");
+                Assert.Equal(new long[] { 90, 91 }, CalendarVertecIds(program));
+                feed.Vertec.Store.Get(91).Values["aktiv"] = false;
+                program.Config = AbsenceConfig(feed, program, false, new { OclExpression = "'Nowhere/Atlantis'", ExchangeFieldTypeId = 999 });
+
+                var output = program.Run("--testrun");
+
+                Assert.Contains("Exception while creating/updating absence in Exchange", output);
+                Assert.Equal(new long[] { 90 }, CalendarVertecIds(program));
+            }
+        }
+
         [Fact]
         public void In_Exchange_Online_the_sync_writes_contacts_appointments_and_absences_then_only_what_changed_and_with_force_all()
         {

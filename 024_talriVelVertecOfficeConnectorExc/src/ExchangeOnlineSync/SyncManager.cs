@@ -201,7 +201,7 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.ExchangeOnlineSync
 
         /// <summary>
         /// Same match, update and delete flow as the calendar sync, but it needs no separate
-        /// content fetch and has no past-appointment recheck before creating.
+        /// content fetch.
         /// </summary>
         private async Task<SyncResult> SyncAbsencesFromVertecToExchangeAsync(ExchangeOnlineConnector exchangeOnlineConnector, OfficeConnectorConnector officeConnectorConnector, SyncConfig syncConfig, bool createItems, bool modifyItems, bool deleteItems)
         {
@@ -230,6 +230,21 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.ExchangeOnlineSync
                     }
                     else if (createItems)
                     {
+                        // With DoNotSyncPast Vertec still returns an absence that began before today,
+                        // which the first fetch left out, so it is looked up again on its own with the
+                        // past filter off before a new one is created.
+                        if (syncConfig.DoNotSyncPast)
+                        {
+                            var existingAppointments = await exchangeOnlineConnector.FetchAppointmentsFromExchangeAsync(syncConfig, syncConfig.SyncType, false, vtcAbsence.Id);
+                            if (existingAppointments.Count() > 0)
+                            {
+                                var existingAppointment = existingAppointments.Values.First();
+                                if (modifyItems && ((existingAppointment.Hash != vtcAbsence.GetSHA1Hash()) || _forceMode)
+                                    && await exchangeOnlineConnector.ModifyAbsenceAppointmentInExchangeAsync(existingAppointment, vtcAbsence, syncConfig, _forceMode))
+                                    syncResult.ItemsChanged++;
+                                continue;
+                            }
+                        }
                         // create new item
                         await exchangeOnlineConnector.CreateAbsenceInExchangeAsync(vtcAbsence, syncConfig);
                         syncResult.ItemsCreated++;

@@ -322,8 +322,8 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.Sync
         }
 
         /// <summary>
-        /// Same scheme for absences. The Vertec fetch ignores DoNotSyncPast, while the Exchange
-        /// fetch still applies it.
+        /// Same scheme for absences. DoNotSyncPast keeps the Vertec absences that end today or
+        /// later, while the Exchange fetch keeps the appointments that start today or later.
         /// </summary>
         SyncResult SyncAbsencesFromVertecToExchange(ExchangeOnPremConnector exchangeConnector, OfficeConnectorConnector officeConnectorConnector,
             SyncConfig syncConfig, bool createItems, bool modifyItems, bool deleteItems, Configuration configuration)
@@ -346,33 +346,62 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.Sync
             // Absences from Vertec are created in Exchange or, if they already exist there, updated.
             foreach (MailConnector.SharedDTOs.Absence p in absenceList)
             {
-                Microsoft.Exchange.WebServices.Data.Item appointmentItem = null;
-
-                // Hint: We are searching for the Vertec-Id in the ItemId-List
-                if (exchangeAppointmentItems.ContainsKey(p.Id))
+                try
                 {
-                    appointmentItem = exchangeAppointmentItems[p.Id];
-                }
+                    Microsoft.Exchange.WebServices.Data.Item appointmentItem = null;
 
-                if (appointmentItem != null)
-                {
-                    // Appointment was found
-                    if (modifyItems == true)
+                    // Hint: We are searching for the Vertec-Id in the ItemId-List
+                    if (exchangeAppointmentItems.ContainsKey(p.Id))
                     {
-                        if (exchangeConnector.ModifyAppointmentAbsenceInExchange(appointmentItem, p, exchangeCalendarItems, syncConfig, configuration) == true)
+                        appointmentItem = exchangeAppointmentItems[p.Id];
+                    }
+
+                    if (appointmentItem != null)
+                    {
+                        // Appointment was found
+                        if (modifyItems == true)
                         {
-                            // --> Changes applied.
-                            syncResult.ItemsChanged++;
+                            if (exchangeConnector.ModifyAppointmentAbsenceInExchange(appointmentItem, p, exchangeCalendarItems, syncConfig, configuration) == true)
+                            {
+                                // --> Changes applied.
+                                syncResult.ItemsChanged++;
+                            }
+                        }
+                    }
+                    else
+                    {
+                        if (createItems == true)
+                        {
+                            // With DoNotSyncPast, Vertec still returns an absence that began before
+                            // today, but the Exchange fetch leaves out its appointment. A search by Id
+                            // before creating stops a duplicate from being made.
+                            if (syncConfig.DoNotSyncPast == true)
+                            {
+                                ExchangeInfoBlock<Microsoft.Exchange.WebServices.Data.Appointment> appointmentListSearch = exchangeConnector.FetchAppointmentFromExchange(p.Id, syncConfig);
+
+                                if (appointmentListSearch.ExchangeItems.Count > 0)
+                                {
+                                    if (modifyItems == true)
+                                    {
+                                        if (exchangeConnector.ModifyAppointmentAbsenceInExchange(appointmentListSearch.ExchangeItems[0], p, exchangeCalendarItems, syncConfig, configuration) == true)
+                                        {
+                                            // --> Changes applied.
+                                            syncResult.ItemsChanged++;
+                                        }
+                                    }
+
+                                    continue;
+                                }
+                            }
+
+                            exchangeConnector.CreateAppointmentAbsenceInExchange(p, syncConfig, configuration);
+                            syncResult.ItemsCreated++;
                         }
                     }
                 }
-                else
+                catch (Exception ex)
                 {
-                    if (createItems == true)
-                    {
-                        exchangeConnector.CreateAppointmentAbsenceInExchange(p, syncConfig, configuration);
-                        syncResult.ItemsCreated++;
-                    }
+                    this._loggingService.LogObject(LogSeverity.Error, string.Format("Exception while creating/updating absence in Exchange. Exception: {0}", ex), p);
                 }
             }
 
