@@ -226,6 +226,8 @@ namespace Microsoft.Exchange.WebServices.Data
 
     public class Contact : Item
     {
+        [JsonProperty] byte[] _contactPicture;
+
         Contact() { }
         public Contact(ExchangeService service) : base(service) { }
 
@@ -242,6 +244,9 @@ namespace Microsoft.Exchange.WebServices.Data
         [JsonProperty] public PhysicalAddressDictionary PhysicalAddresses { get; private set; } = new PhysicalAddressDictionary();
 
         public void Save() => Create(WellKnownFolderName.Contacts);
+
+        /// <summary>The picture is kept with the contact (the real API saves it as its picture attachment).</summary>
+        public void SetContactPicture(byte[] content) => _contactPicture = content;
 
         public void Update(ConflictResolutionMode conflictResolutionMode) => Update();
     }

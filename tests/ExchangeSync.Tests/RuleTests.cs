@@ -9,13 +9,14 @@ using talriVel.VertecOfficeConnector.ExchangeSync.Dtos;
 using talriVel.VertecOfficeConnector.ExchangeSync.Logging;
 using talriVel.VertecOfficeConnector.ExchangeSync.Sync;
 using Xunit;
+using Ews = Microsoft.Exchange.WebServices.Data;
 
 namespace ExchangeSync.Tests
 {
     /// <summary>The on-premises connector fed with Vertec entries directly, its result read from the EWS stand-in.</summary>
     public class RuleTests
     {
-        static JObject CreateInCalendar(SyncProgram program, Action<ExchangeOnPremConnector, SyncConfig, Configuration> create, SyncConfig syncConfig)
+        static JObject CreateInMailbox(SyncProgram program, Action<ExchangeOnPremConnector, SyncConfig, Configuration> create, SyncConfig syncConfig, string folder = "Calendar")
         {
             var configuration = new Configuration
             {
@@ -26,7 +27,7 @@ namespace ExchangeSync.Tests
             var connector = new ExchangeOnPremConnector(new LoggingService(), configuration, false);
             connector.FetchAppointmentsFromExchange(syncConfig);
             create(connector, syncConfig, configuration);
-            return (JObject)program.Mailbox("alice@mail.test", "Calendar").Single();
+            return (JObject)program.Mailbox("alice@mail.test", folder).Single();
         }
 
         [Fact]
@@ -43,7 +44,7 @@ namespace ExchangeSync.Tests
                     AdditionalExpressions = new List<string> { "Europe/Zurich", "America/New_York" }
                 };
 
-                var appointment = CreateInCalendar(program, (c, s, conf) => c.CreateAppointmentInExchange(activity, s, conf), syncConfig);
+                var appointment = CreateInMailbox(program, (c, s, conf) => c.CreateAppointmentInExchange(activity, s, conf), syncConfig);
 
                 Assert.Equal(new DateTime(2030, 1, 15, 3, 0, 0), (DateTime)appointment["Start"]);
                 Assert.Equal(new DateTime(2030, 1, 15, 4, 0, 0), (DateTime)appointment["End"]);
@@ -67,11 +68,77 @@ namespace ExchangeSync.Tests
                     MinutenAbwesend = minuten, AdditionalExpressions = new List<string>()
                 };
 
-                var appointment = CreateInCalendar(program, (c, s, conf) => c.CreateAppointmentAbsenceInExchange(absence, s, conf), new SyncConfig());
+                var appointment = CreateInMailbox(program, (c, s, conf) => c.CreateAppointmentAbsenceInExchange(absence, s, conf), new SyncConfig());
 
                 Assert.Equal(DateTime.Parse(start), (DateTime)appointment["Start"]);
                 Assert.Equal(DateTime.Parse(end), (DateTime)appointment["End"]);
                 Assert.Equal((int)Microsoft.Exchange.WebServices.Data.LegacyFreeBusyStatus.OOF, (int)appointment["LegacyFreeBusyStatus"]);
+            }
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void An_unknown_free_busy_status_is_left_out_and_the_entry_is_saved(bool absence)
+        {
+            using (var program = new SyncProgram())
+            {
+                var syncConfig = new SyncConfig();
+                syncConfig.AdditionalExpressions.Add(new AdditionalExpression { ExchangeFieldTypeId = (int)OutlookField.FreeBusyVertec });
+                var expressions = new List<string> { "away" };
+
+                var appointment = CreateInMailbox(program, (c, s, conf) =>
+                {
+                    if (absence)
+                        c.CreateAppointmentAbsenceInExchange(new Absence { Id = 9, Typ = "Ferien", Datum = new DateTime(2030, 3, 4), AdditionalExpressions = expressions }, s, conf);
+                    else
+                        c.CreateAppointmentInExchange(new Activity { Id = 7, Titel = "Call", Datum = new DateTime(2030, 1, 15), AdditionalExpressions = expressions }, s, conf);
+                }, syncConfig);
+
+                var status = absence ? Ews.LegacyFreeBusyStatus.OOF : Ews.LegacyFreeBusyStatus.Free;
+                Assert.Equal((int)status, (int)appointment["LegacyFreeBusyStatus"]);
+            }
+        }
+
+        [Fact]
+        public void A_contact_picture_expression_becomes_the_picture_of_the_contact()
+        {
+            using (var program = new SyncProgram())
+            {
+                var syncConfig = new SyncConfig();
+                syncConfig.AdditionalExpressions.Add(new AdditionalExpression { ExchangeFieldTypeId = (int)OutlookField.Picture });
+                var contact = new Contact { Id = 31, Name = "Berger", AdditionalExpressions = new List<string> { "GIF89a" } };
+
+                var item = CreateInMailbox(program, (c, s, conf) => c.CreateContactInExchange(contact, s), syncConfig, "Contacts");
+
+                Assert.Equal("GIF89a", System.Text.Encoding.ASCII.GetString((byte[])item["_contactPicture"]));
+            }
+        }
+
+        [Fact]
+        public void A_calendar_of_one_full_page_and_one_item_more_is_fetched_whole()
+        {
+            using (var program = new SyncProgram())
+            {
+                var service = new Ews.ExchangeService(Ews.ExchangeVersion.Exchange2013_SP1)
+                {
+                    Url = new Uri(program.EwsUrl),
+                    ImpersonatedUserId = new Ews.ImpersonatedUserId(Ews.ConnectingIdType.SmtpAddress, "alice@mail.test")
+                };
+                var vertecId = new Ews.ExtendedPropertyDefinition(Ews.DefaultExtendedPropertySet.PublicStrings,
+                    "VertecBoldId", Ews.MapiPropertyType.Integer);
+                for (int id = 1; id <= 101; id++)
+                {
+                    var appointment = new Ews.Appointment(service) { Subject = "Call " + id, Start = new DateTime(2030, 1, 15) };
+                    appointment.SetExtendedProperty(vertecId, id);
+                    appointment.Save(Ews.SendInvitationsMode.SendToNone);
+                }
+                var configuration = new Configuration { ExchangeCredentials = new ExchangeCredentials { ExchangeEwsApiUrl = program.EwsUrl } };
+
+                var fetched = new ExchangeOnPremConnector(new LoggingService(), configuration, false)
+                    .FetchAppointmentsFromExchange(new SyncConfig { SmtpMailTargetExchangePostbox = "alice@mail.test" });
+
+                Assert.Equal(101, fetched.ExchangeItems.Count);
             }
         }
 

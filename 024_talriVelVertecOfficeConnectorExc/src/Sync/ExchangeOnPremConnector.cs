@@ -264,7 +264,7 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.Sync
 
             // Each page asks for one item more than it keeps (101 for a page size of 100); the
             // extra item is the first item of the next page and is used to detect that the
-            // calendar changed between calls.
+            // calendar changed between calls. Only the last page keeps it, as there is no next page.
             var view = new ItemView(pageSize + 1, offset);
             view.PropertySet = GetMinimumPropertySet();
             view.OrderBy.Add(ItemSchema.Id, SortDirection.Ascending);
@@ -305,8 +305,8 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.Sync
                     last = folderItems.Items.Last().Id.UniqueId;
                 }
 
-                //Get the number of items to iterate through.
-                var itemCount = folderItems.Items.Count <= pageSize
+                //Get the number of items to iterate through; the last page keeps its extra item.
+                var itemCount = folderItems.Items.Count <= pageSize || !moreItemsAvailable
                     ? folderItems.Items.Count
                     : pageSize;
 
@@ -448,8 +448,8 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.Sync
                     last = folderItems.Items.Last().Id.UniqueId;
                 }
 
-                //Get the number of items to iterate through.
-                var itemCount = folderItems.Items.Count <= pageSize
+                //Get the number of items to iterate through; the last page keeps its extra item.
+                var itemCount = folderItems.Items.Count <= pageSize || !moreItemsAvailable
                     ? folderItems.Items.Count
                     : pageSize;
 
@@ -851,12 +851,11 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.Sync
 
                                 case "workingelsewhere":
                                     legacyFreeBusyStatus = LegacyFreeBusyStatus.WorkingElsewhere;
-                                    // An unknown status is logged, and then the null status is
-                                    // cast below. For an existing item this cast throws when the
-                                    // current status differs.
                                     break;
 
                                 default:
+                                    // An unknown status is logged and leaves the item's status as
+                                    // it is.
                                     _loggingService.Log(LogSeverity.Warning, $"Unknown configured freebusy status of '{exp}'.");
                                     break;
                             }
@@ -872,7 +871,7 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.Sync
                                 isToSet = true;
                             }
 
-                            if (isToSet == true)
+                            if (isToSet == true && legacyFreeBusyStatus != null)
                             {
                                 appointment.LegacyFreeBusyStatus = (LegacyFreeBusyStatus)legacyFreeBusyStatus;
                                 isAppointmentInExchangeChanged = true;
@@ -1140,15 +1139,10 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.Sync
 
                         if (additionalExpression.ExchangeFieldTypeId == (int)OutlookField.Picture)
                         {
-                            // The photo bytes go to a temporary file, but nothing attaches it to
-                            // the contact and the file is not deleted here.
-                            var tempPicturePath = System.IO.Path.GetTempFileName();
+                            // The photo bytes replace the contact's picture.
                             var photoBytes = GetBytes(exp);
 
-                            using (System.IO.FileStream f = new FileStream(tempPicturePath, FileMode.Create))
-                            {
-                                f.Write(photoBytes, 0, photoBytes.Length);
-                            }
+                            exchangeContact.SetContactPicture(photoBytes);
                             isContactInExchangeChanged = true;
                         }
 
@@ -1696,7 +1690,7 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.Sync
                                 isToSet = true;
                             }
 
-                            if (isToSet == true)
+                            if (isToSet == true && legacyFreeBusyStatus != null)
                             {
                                 appointment.LegacyFreeBusyStatus = (LegacyFreeBusyStatus)legacyFreeBusyStatus;
                                 isAppointmentInExchangeChanged = true;
@@ -1885,7 +1879,7 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.Sync
                 if (moreItemsAvailable)
                 {
                     //if there are more items than our paging view, then check that the last matches the initial last.
-                    if (last != null && folderItems.Items.First().Id != last)
+                    if (last != null && folderItems.Items.First().Id.UniqueId != last.UniqueId)
                     {
                         //if not, then throw exception.
                         throw new Exception(
@@ -1905,8 +1899,8 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.Sync
                     last = folderItems.Items.Last().Id;
                 }
 
-                //Get the number of items to iterate through.
-                var itemCount = folderItems.Items.Count <= pageSize
+                //Get the number of items to iterate through; the last page keeps its extra item.
+                var itemCount = folderItems.Items.Count <= pageSize || !moreItemsAvailable
                     ? folderItems.Items.Count
                     : pageSize;
 
