@@ -61,15 +61,18 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync
 
 		public List<MailConnector.SharedDTOs.Activity> FetchActivitiesFromVertec(SyncConfig syncConfig, bool doNotSyncPast = false)
 		{
+			// Only the requests to the VertecOfficeConnector accept its self-signed certificate, not the whole process.
+			System.Net.Security.RemoteCertificateValidationCallback certificateValidationCallback = null;
 			if (_configuration.VertecCredentials.AcceptSelfSignedCerts)
 			{
-				ServicePointManager.ServerCertificateValidationCallback = delegate (Object obj, System.Security.Cryptography.X509Certificates.X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors errors)
+				certificateValidationCallback = delegate (Object obj, System.Security.Cryptography.X509Certificates.X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors errors)
 				{
 					return errors == System.Net.Security.SslPolicyErrors.None || errors == System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors;
 				};
 			}
 
             var request = (HttpWebRequest)WebRequest.Create(new Uri(new Uri(_configuration.VertecCredentials.VertecOfficeConnectorUrl), "activities/getactivities"));
+            request.ServerCertificateValidationCallback = certificateValidationCallback;
 
 			request.ContentType = "application/json";
             request.Method = "POST";
@@ -187,15 +190,17 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync
             if (String.IsNullOrEmpty(FileNameExpression) || String.IsNullOrEmpty(FileContentExpression))
                 return;
 
+            System.Net.Security.RemoteCertificateValidationCallback certificateValidationCallback = null;
             if (_configuration.VertecCredentials.AcceptSelfSignedCerts)
             {
-                ServicePointManager.ServerCertificateValidationCallback = delegate (Object obj, System.Security.Cryptography.X509Certificates.X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors errors)
+                certificateValidationCallback = delegate (Object obj, System.Security.Cryptography.X509Certificates.X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors errors)
                 {
                     return errors == System.Net.Security.SslPolicyErrors.None || errors == System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors;
                 };
             }
 
             var request = (HttpWebRequest)WebRequest.Create(new Uri(new Uri(_configuration.VertecCredentials.VertecOfficeConnectorUrl), "activities/getactivitycontent"));
+            request.ServerCertificateValidationCallback = certificateValidationCallback;
 
             request.ContentType = "application/json";
             request.Method = "POST";
@@ -294,15 +299,17 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync
 
         public List<MailConnector.SharedDTOs.Absence> FetchAbsencesFromVertec(SyncConfig syncConfig)
         {
+            System.Net.Security.RemoteCertificateValidationCallback certificateValidationCallback = null;
             if (_configuration.VertecCredentials.AcceptSelfSignedCerts)
             {
-                ServicePointManager.ServerCertificateValidationCallback = delegate (Object obj, System.Security.Cryptography.X509Certificates.X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors errors)
+                certificateValidationCallback = delegate (Object obj, System.Security.Cryptography.X509Certificates.X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors errors)
                 {
                     return errors == System.Net.Security.SslPolicyErrors.None || errors == System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors;
                 };
             }
 
             var request = (HttpWebRequest)WebRequest.Create(new Uri(new Uri(_configuration.VertecCredentials.VertecOfficeConnectorUrl), "activities/getabsences"));
+            request.ServerCertificateValidationCallback = certificateValidationCallback;
 
             request.ContentType = "application/json";
             request.Method = "POST";
@@ -374,9 +381,10 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync
 
         internal List<Contact> FetchContactsFromVertec(SyncConfig syncConfig, bool doNotSyncPast)
         {
+            System.Net.Security.RemoteCertificateValidationCallback certificateValidationCallback = null;
             if (_configuration.VertecCredentials.AcceptSelfSignedCerts)
             {
-                ServicePointManager.ServerCertificateValidationCallback = delegate (Object obj, System.Security.Cryptography.X509Certificates.X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors errors)
+                certificateValidationCallback = delegate (Object obj, System.Security.Cryptography.X509Certificates.X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors errors)
                 {
                     return errors == System.Net.Security.SslPolicyErrors.None || errors == System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors;
                 };
@@ -390,6 +398,7 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync
 			while (hasMorePages)
 			{
                 var request = (HttpWebRequest)WebRequest.Create(new Uri(new Uri(_configuration.VertecCredentials.VertecOfficeConnectorUrl), "contacts/getcontacts"));
+                request.ServerCertificateValidationCallback = certificateValidationCallback;
 
 				request.ContentType = "application/json";
                 request.Method = "POST";
