@@ -328,7 +328,7 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync
 
             SearchFilter sfFolderSearchFilter = new SearchFilter.IsEqualTo(FolderSchema.Id, folderId);
 
-            foreach (Folder match in folder.FindFolders(new FolderView(100)))
+            foreach (Folder match in folder.FindFolders(sfFolderSearchFilter, view))
                 Console.WriteLine($"\nName: {match.DisplayName}\n  Id: {match.Id?.ToString()}");
         }
 
@@ -375,7 +375,7 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync
                     // were added or removed between the two calls.
                     if (more && lastId != null)
                     {
-                        if (findResults.Items.First().Id != lastId)
+                        if (findResults.Items.First().Id.UniqueId != lastId.UniqueId)
                         {
                             Console.WriteLine("The collection has changed while paging. Some results may be missed.");
                         }
@@ -385,11 +385,11 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync
                         view.Offset += pageSize;
                     }
 
-                    lastId = findResults.Items.Last().Id;
+                    lastId = findResults.Items.LastOrDefault()?.Id;
 
                     // Caps output at pageSize so the extra item is printed only once, on the next
-                    // page.
-                    int numItemsToShow = (findResults.Items.Count > pageSize) ? pageSize : findResults.Items.Count;
+                    // page; the last page prints it too.
+                    int numItemsToShow = (findResults.Items.Count > pageSize && more) ? pageSize : findResults.Items.Count;
 
                     for (int i = 0; i < numItemsToShow; i++)
                     {
@@ -405,6 +405,7 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync
                 catch (Exception ex)
                 {
                     Console.WriteLine("Exception while paging results: {0}", ex.Message);
+                    more = false;
                 }
             }
         }
@@ -425,14 +426,14 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync
         }
 
         /// <summary>
-        /// Named property "VertecBoldId" in the PublicStrings set, typed as an integer array. Set,
+        /// Named property "VertecBoldId" in the PublicStrings set, typed as an integer. Set,
         /// name and type must match wherever the property is read or written, or Exchange treats it
         /// as a different property.
         /// </summary>
         private static ExtendedPropertyDefinition GetVertecIdUserProperty()
         {
             ExtendedPropertyDefinition vertecIdProp = new ExtendedPropertyDefinition(DefaultExtendedPropertySet.PublicStrings,
-                                                                   "VertecBoldId", MapiPropertyType.IntegerArray);
+                                                                   "VertecBoldId", MapiPropertyType.Integer);
             return vertecIdProp;
         }
 

@@ -165,6 +165,10 @@ namespace Microsoft.Exchange.WebServices.Data
             Id.FolderName != WellKnownFolderName.Root ? new List<Folder>()
             : _service.Read("FindFolders").Keys.Take(view.PageSize)
                 .Select(name => Bind(_service, (WellKnownFolderName)Enum.Parse(typeof(WellKnownFolderName), name))).ToList();
+
+        /// <summary>The folders below the root that the filter matches; a folder's id is its name.</summary>
+        public List<Folder> FindFolders(SearchFilter searchFilter, FolderView view) =>
+            FindFolders(new FolderView(int.MaxValue)).Where(f => searchFilter.Matches(Item.OfFolder(f.Id))).Take(view.PageSize).ToList();
     }
 
     public class FolderView

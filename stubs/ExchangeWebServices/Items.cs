@@ -155,6 +155,9 @@ namespace Microsoft.Exchange.WebServices.Data
             Service.Write(mailbox);
         }
 
+        /// <summary>An item that shows a search filter the folder's id as its own.</summary>
+        internal static Item OfFolder(FolderId folderId) => new Item { Id = new ItemId(folderId.ToString()) };
+
         /// <summary>The value a search filter or sort order sees for a property, null when the item lacks it.</summary>
         internal object ValueOf(PropertyDefinitionBase definition)
         {
