@@ -155,6 +155,9 @@ namespace Microsoft.Exchange.WebServices.Data
             Service.Write(mailbox);
         }
 
+        /// <summary>An item that shows a search filter the folder's id as its own.</summary>
+        internal static Item OfFolder(FolderId folderId) => new Item { Id = new ItemId(folderId.ToString()) };
+
         /// <summary>The value a search filter or sort order sees for a property, null when the item lacks it.</summary>
         internal object ValueOf(PropertyDefinitionBase definition)
         {
@@ -226,6 +229,8 @@ namespace Microsoft.Exchange.WebServices.Data
 
     public class Contact : Item
     {
+        [JsonProperty] byte[] _contactPicture;
+
         Contact() { }
         public Contact(ExchangeService service) : base(service) { }
 
@@ -242,6 +247,9 @@ namespace Microsoft.Exchange.WebServices.Data
         [JsonProperty] public PhysicalAddressDictionary PhysicalAddresses { get; private set; } = new PhysicalAddressDictionary();
 
         public void Save() => Create(WellKnownFolderName.Contacts);
+
+        /// <summary>The picture is kept with the contact (the real API saves it as its picture attachment).</summary>
+        public void SetContactPicture(byte[] content) => _contactPicture = content;
 
         public void Update(ConflictResolutionMode conflictResolutionMode) => Update();
     }
