@@ -247,6 +247,15 @@ namespace talriVel.ImapDropBox.VertecConnectionImpl
 				return normalFolder.Results.OrderBy(x => x.ObjectId).Select(x => x.ObjectId.Value).ToList();
 			}
 
+			// a folder without entries
+			if (connector.Query()
+					.SetOcl($"Ordner.allInstances->select(boldid={folderId})")
+					.AcceptAllVertecTypesInResult()
+					.Execute().Results.Count > 0)
+			{
+				return new List<long>();
+			}
+
 			throw new GeneralVertecException("Unknown folder type supplied.");
 		}
 
@@ -438,9 +447,12 @@ namespace talriVel.ImapDropBox.VertecConnectionImpl
 
 		public (string fileName, string content) GetActivityContent(string username, string password, bool useApiToken, long activityId, string restApiUrl, string fileNameExpression, string fileContentExpression)
 		{
-			var query = $@"{restApiUrl}/objects/activity/{activityId}?result_ocl:exp0={fileNameExpression}&result_ocl:exp1={fileContentExpression}";
-			_httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", password);
-			var response = _httpClient.GetAsync(query).GetAwaiter().GetResult();
+			var query = $@"{restApiUrl}/objects/activity/{activityId}?result_ocl:exp0={Uri.EscapeDataString(fileNameExpression)}&result_ocl:exp1={Uri.EscapeDataString(fileContentExpression)}";
+			var request = new HttpRequestMessage(HttpMethod.Get, query);
+			request.Headers.Authorization = useApiToken
+				? new AuthenticationHeaderValue("Bearer", password)
+				: new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes($"{username}:{password}")));
+			var response = _httpClient.SendAsync(request).GetAwaiter().GetResult();
 			response.EnsureSuccessStatusCode();
 			dynamic json = JsonConvert.DeserializeObject(response.Content.ReadAsStringAsync().GetAwaiter().GetResult());
 			if (json == null)
@@ -449,7 +461,7 @@ namespace talriVel.ImapDropBox.VertecConnectionImpl
 			}
 			var fileName = (string)(json.exp0 ?? string.Empty);
 			var fileContent = (string)(json.exp1 ?? string.Empty);
-			return (fileContent, fileName);
+			return (fileName, fileContent);
 		}
 
 		private static StringBuilder GetBoldIdInClause(List<long> objectIds)

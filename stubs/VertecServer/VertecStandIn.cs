@@ -122,7 +122,8 @@ namespace VertecServer
                     else if (request.HttpMethod == "GET" && (path.StartsWith("/api/objects/") || path == "/webservice/exchangesync/configuration"))
                     {
                         var auth = request.Headers["Authorization"] ?? "";
-                        var user = auth.StartsWith("Bearer ") ? Store.User(null, null, auth.Substring(7)) : null;
+                        var basic = auth.StartsWith("Basic ") ? Encoding.UTF8.GetString(Convert.FromBase64String(auth.Substring(6))).Split(new[] { ':' }, 2) : null;
+                        var user = auth.StartsWith("Bearer ") ? Store.User(null, null, auth.Substring(7)) : basic?.Length == 2 ? Store.User(basic[0], basic[1]) : null;
                         answer = user == null ? null : path.StartsWith("/api/") ? RestObject(path, request.Url.Query, user) : Configuration();
                         status = user == null ? 401 : answer == null ? 404 : 200;
                     }
@@ -329,9 +330,9 @@ namespace VertecServer
             var json = new JObject();
             foreach (var pair in query.TrimStart('?').Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
             {
-                var key = Uri.UnescapeDataString(pair.Split('=')[0]);
+                var key = HttpUtility.UrlDecode(pair.Split('=')[0]);
                 if (!key.StartsWith("result_ocl:")) continue;
-                var v = new Ocl(Store, user).Compile(Uri.UnescapeDataString(pair.Substring(pair.IndexOf('=') + 1)))(o);
+                var v = new Ocl(Store, user).Compile(HttpUtility.UrlDecode(pair.Substring(pair.IndexOf('=') + 1)))(o);
                 json[key.Substring(11)] = v is Blob b ? PythonBytes(b.Data) : Ocl.IsNull(v) ? JValue.CreateNull()
                     : v is VObject r ? r.Id : v is List<object> l ? new JArray(l.OfType<VObject>().Select(x => x.Id))
                     : v is DateTime d ? d.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture) : JToken.FromObject(v);

@@ -88,8 +88,14 @@ namespace MailConnector.Tests
             Assert.Equal("Arzt", absences[1].Typ);
 
             var content = vertec.GetActivityContent("admin", "vertec-test-api-token", true, 80, _service.Vertec.ApiUrl, "documentFullName", "content");
-            Assert.StartsWith("b'Subject: Offerte", content.Item1);
-            Assert.Equal("offerte.eml", content.Item2);
+            Assert.StartsWith("b'Subject: Offerte", content.content);
+            Assert.Equal("offerte.eml", content.fileName);
+            var byPassword = vertec.GetActivityContent("admin", "secret", false, 80, _service.Vertec.ApiUrl, "titel + '.eml'", "content");
+            Assert.Equal("Offerte besprochen.eml", byPassword.fileName);
+
+            var emptyFolder = new VertecServer.VObject { Class = _service.Vertec.Store.GetClass("Ordner") };
+            lock (_service.Vertec.Store) _service.Vertec.Store.Add(emptyFolder);
+            Assert.Empty(vertec.GetActivities("admin", "secret", false, emptyFolder.Id, Stellung.Take(0).ToList()));
         }
 
         [Fact]

@@ -304,8 +304,8 @@ namespace talriVel.ImapDropBox.WebUI.Modules
                         try
                         {
                             var activityContent = vertecConnection.GetActivityContent(model.Username, model.Password, configData.IsPost66LoginUsed(), model.ActivityId, model.RestApiUrl, model.FileNameExpression, model.FileContentExpression);
-                            result.Content = activityContent.Item1;
-                            result.DocumentFileName = activityContent.Item2;
+                            result.Content = activityContent.content;
+                            result.DocumentFileName = activityContent.fileName;
                             result.Successful = true;
                         }
                         catch (Exception ex)
