@@ -124,8 +124,14 @@ namespace MailConnector.Tests
             Assert.Equal("Hallo", download.Content.ReadAsStringAsync().Result);
             Assert.Equal("upload.txt", download.Content.Headers.ContentDisposition.FileName.Trim('"'));
 
+            using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                Assert.Equal("Hallo", Send("uploaddownload/downloadfile", new { Username = "upload", Password = "secret", Filename = file }).Content.ReadAsStringAsync().Result);
+            }
+
             Assert.Equal(HttpStatusCode.Forbidden, Send("uploaddownload/downloadfile", new { Username = "upload", Password = "wrong", Filename = file }).StatusCode);
             Assert.Equal(HttpStatusCode.Forbidden, Send("uploaddownload/uploadfile", new { Username = "upload", Password = "secret", Filename = "/tmp/elsewhere.txt", ContentB64 = "SGFsbG8=" }).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, Send("uploaddownload/uploadfile", new { Username = "upload", Password = "secret", Filename = Service.Files + "../elsewhere.txt", ContentB64 = "SGFsbG8=" }).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, Send("uploaddownload/downloadfile", new { Username = "upload", Password = "secret", Filename = Service.Files + "none.txt" }).StatusCode);
         }
     }

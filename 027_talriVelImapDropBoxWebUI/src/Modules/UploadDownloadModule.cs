@@ -38,7 +38,7 @@ namespace talriVel.ImapDropBox.WebUI.Modules
                         return HttpStatusCode.NotFound;
                     }
 
-                    var fileStream = new FileStream(model.Filename, FileMode.Open);
+                    var fileStream = new FileStream(model.Filename, FileMode.Open, FileAccess.Read);
                     string name = Path.GetFileName(model.Filename);
 
                     StreamResponse result = new StreamResponse(() => fileStream, MimeTypes.GetMimeType(name));
@@ -100,9 +100,11 @@ namespace talriVel.ImapDropBox.WebUI.Modules
 
             string[] folders = System.Configuration.ConfigurationManager.AppSettings["UploadDownloadFolders"].Split(',');
             bool andAFolderMatch = false;
+            // The full path, so that ".." segments cannot lead out of an allowed folder.
+            string filename = Path.GetFullPath(uploadDownloadFileViewModelBase.Filename);
             foreach (string folder in folders)
             {
-                if (uploadDownloadFileViewModelBase.Filename.ToLower().StartsWith(folder.ToLower()))
+                if (filename.ToLower().StartsWith(folder.ToLower()))
                 {
                     andAFolderMatch = true;
                 }
