@@ -89,8 +89,8 @@ public class MailBoxConnectorGraph : MailBoxConnectorBase
             // Content returns the raw MIME source. It is parsed by MimeKit and re-serialized, so
             // the stream receives MimeKit's output rather than the downloaded bytes.
             var task = client.Users[targetPostbox].Messages[mail.GraphId].Content.GetAsync();
-            var src = task.Result;
 
+            using(var src = task.Result)
             using(var mem = new MemoryStream())
             {
                 src.CopyTo(mem);
@@ -282,7 +282,7 @@ public class MailBoxConnectorGraph : MailBoxConnectorBase
 
     }
 
-    public override async void SendMessage(string recipient, string sender, string subject, string bodytext)
+    public override void SendMessage(string recipient, string sender, string subject, string bodytext)
     {
         try
         {
@@ -315,7 +315,7 @@ public class MailBoxConnectorGraph : MailBoxConnectorBase
 
                 var content = new StringContent(bytes, Encoding.UTF8, "text/plain");
 
-                // send request async 
+                // send request, waiting for it so that a failure reaches the caller
                 var requestInformation =
                     graphClient.Users[sender].SendMail.ToPostRequestInformation(
                         new SendMailPostRequestBody(), requestConfiguration: null);
@@ -330,9 +330,9 @@ public class MailBoxConnectorGraph : MailBoxConnectorBase
                     requestInformation.SetStreamContent(base64Stream, "text/plain");
 
                     var message1 =
-                        await graphClient.RequestAdapter.SendAsync<global::Microsoft.Graph.Models.Message>(
+                        graphClient.RequestAdapter.SendAsync<global::Microsoft.Graph.Models.Message>(
                             requestInformation,
-                            global::Microsoft.Graph.Models.Message.CreateFromDiscriminatorValue);
+                            global::Microsoft.Graph.Models.Message.CreateFromDiscriminatorValue).GetAwaiter().GetResult();
                 }
 
             }

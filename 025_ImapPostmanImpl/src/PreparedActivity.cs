@@ -265,7 +265,7 @@ namespace ImapPostmanImpl
                 return validResult;
             }
 
-            var suffIdx = textToParse.IndexOf(config.RecognizeSuffixMarkerChars, prefIdx);
+            var suffIdx = textToParse.IndexOf(config.RecognizeSuffixMarkerChars, prefIdx + config.RecognizePrefixMarkerChars.Length);
 
             if (suffIdx == -1)
             {
@@ -282,7 +282,8 @@ namespace ImapPostmanImpl
             {
                 var partTrimmed = part.Trim();
 
-                if (i < config.Recognizer.Count)
+                // A slot left at "keine Auswahl" (0) recognizes nothing.
+                if (i < config.Recognizer.Count && config.Recognizer[i].RecognizerField != 0)
                 {
                     var recog = config.Recognizer[i];
                     invalids.AddRange(RecognizeRecognizerBlock(partTrimmed, recog, vertecConnector, loggingService));

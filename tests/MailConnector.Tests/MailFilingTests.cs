@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Autofac;
 using MimeKit;
 using talriVel.ImapDropBox.Shared;
@@ -104,12 +103,9 @@ namespace MailConnector.Tests
             Assert.True(System.IO.File.Exists(Path.Combine(Folder(Mail.Connector, "Fehlerhaft"), refused + ".eml")));
             string Notification(string user, string token)
             {
-                for (var i = 0; i < 100; i++, Thread.Sleep(100))
-                {
-                    var found = Directory.Exists(Folder(user, "Inbox")) ? Directory.GetFiles(Folder(user, "Inbox")).Select(f => MimeMessage.Load(f)).FirstOrDefault(m => m.HtmlBody.Contains(token)) : null;
-                    if (found != null) return found.Subject;
-                }
-                return null;
+                // Sent before the delivery run returns.
+                var found = Directory.Exists(Folder(user, "Inbox")) ? Directory.GetFiles(Folder(user, "Inbox")).Select(f => MimeMessage.Load(f)).FirstOrDefault(m => m.HtmlBody.Contains(token)) : null;
+                return found?.Subject;
             }
             Assert.Contains("erfolgreich als Aktivität abgelegt", Notification("alice@mail.test", filed));
             Assert.Contains("konnte leider nicht erfolgreich", Notification("bob@mail.test", refused));
@@ -160,6 +156,16 @@ namespace MailConnector.Tests
             Assert.Equal(51L, activity.Values["projekt"]);
             Assert.Equal(57L, activity.Values["phase"]);
             Assert.Equal(11L, activity.Values["zustaendig"]);
+
+            // The same marker before and after the block; a slot left at "keine Auswahl" as the web admin saves it.
+            var same = Mail.NewToken();
+            var marked = File($"Besprechung {same} ##ERP/KONZEPT##", same, c =>
+            {
+                c.RecognizeInSubject = true;
+                c.RecognizePrefixMarkerChars = c.RecognizeSuffixMarkerChars = "##";
+                c.Recognizer = new List<Recognizer> { Recognizer(RecognizerField.ProjectCode), Recognizer(0) };
+            });
+            Assert.Equal(51L, marked.Values["projekt"]);
         }
 
         [Fact]
