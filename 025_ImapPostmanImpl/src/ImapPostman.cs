@@ -535,10 +535,11 @@ namespace ImapPostmanImpl
 							};
 
 							scriptProcess.Start();
-							// Standard output is read to the end before standard error; a command
-							// that fills the error pipe first could block here.
+							// Standard error is read alongside standard output, so that a command
+							// that fills the error pipe first cannot block here.
+							var stdErrTask = scriptProcess.StandardError.ReadToEndAsync();
 							string stdOut = scriptProcess.StandardOutput.ReadToEnd();
-							string stdErr = scriptProcess.StandardError.ReadToEnd();
+							string stdErr = stdErrTask.Result;
 
 							if (!string.IsNullOrEmpty(stdErr))
 							{

@@ -94,9 +94,8 @@ namespace talriVel.ImapDropBox.Shared
             // Only the first two dot-separated parts count, so "6.7.2" is read as 6.7 and is
             // treated as the newer login.
             var parts = VertecVersion.Split('.');
-            // A version with no dot, such as "7", gives one part and so returns false even though
-            // 7 is above 6.
-            if (parts.Count() < 2) { return false; }
+            // A version with no dot, such as "7", counts by its major number alone.
+            if (parts.Count() < 2) { return int.TryParse(parts[0], out int major) && major > 6; }
             if (!int.TryParse(parts[0], out int mainVersion)) { return false; }
             if (!int.TryParse(parts[1], out int subVersion)) { return false; }
             // 6.7 and later under major 6 qualify, while 6.6 and earlier do not; "6.x" fails the
