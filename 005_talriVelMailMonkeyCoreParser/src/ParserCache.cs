@@ -52,10 +52,16 @@ namespace talriVel.MailMonkey.Core.Parser
 
         /// <summary>
         /// Builds fresh MemoryCache instances instead of removing entries, so everything stored
-        /// before this call can no longer be found, whether or not the cache is on.
+        /// before this call can no longer be found, whether or not the cache is on. The previous
+        /// instances are disposed.
         /// </summary>
         internal ParserCache Invalidate()
         {
+            _booleanExpressionCache?.Dispose();
+            _ExpressionCache?.Dispose();
+            _ListExpressionCache?.Dispose();
+            _FolderCache?.Dispose();
+            _SqlExpressionCache?.Dispose();
             _booleanExpressionCache = new MemoryCache("BooleanExpressionCache", null, true);
             _ExpressionCache = new MemoryCache("ExpressionCache", null, true);
             _ListExpressionCache = new MemoryCache("ListExpressionCache", null, true);

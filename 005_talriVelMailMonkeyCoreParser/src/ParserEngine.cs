@@ -47,6 +47,8 @@ namespace talriVel.MailMonkey.Core.Parser
         SharePointOnlineDocumentStore _sharePointDocStore;
         AnzenDocumentStore _anzenDocumentStore;
         HtmlParserInputBlock _htmlParserInputBlock = null;
+        // Set while the values of an SQL where clause are filled in, so each becomes a valid SQL string literal.
+        bool _quoteValuesForSql = false;
 
         public ParserEngine(
             ILoggingService loggingService,
@@ -123,7 +125,9 @@ namespace talriVel.MailMonkey.Core.Parser
                 // After each tag the scan resumes at openBracketsPosition plus the length of the
                 // inserted text. Substituted values are therefore never parsed again. Command
                 // handlers leave expressionResult empty, so the scan restarts at the command's own
-                // position and reads the text that replaced it.
+                // position and reads the text that replaced it. A command tag that no handler
+                // replaced (an unknown command, or a loop or condition without its end tag) stays
+                // in the text, and the scan goes on after it.
                 while ((openBracketsPosition > -1) && (openBracketsPosition + 1 < returnHtmlTemp.Length))
                 {
                     int closingBracketsPosition = returnHtmlTemp.IndexOf(_closingBrackets, openBracketsPosition + 1);
@@ -134,6 +138,7 @@ namespace talriVel.MailMonkey.Core.Parser
 
                         if (brackInnerContent.ToLowerInvariant().StartsWith(_mailMonkeyCommandPrefix))
                         {
+                            string htmlBeforeCommand = returnHtmlTemp;
                             if (brackInnerContent.ToLowerInvariant().StartsWith(_mailMonkeyCommandForEachFolderEntry))
                             {
                                 // The nested ParseHtml calls made for each loop item replace
@@ -141,7 +146,9 @@ namespace talriVel.MailMonkey.Core.Parser
                                 // saved and restored so later expressions in this template resolve
                                 // against the original object.
                                 long currentBaseObjectId = _htmlParserInputBlock.BaseObjectId;
-                                returnHtmlTemp = ForEachFolderEntryExpression(returnHtmlTemp, openBracketsPosition, closingBracketsPosition, brackInnerContent);
+                                HtmlParserOutputBlock htmlParserOutputBlock = ForEachFolderEntryExpression(returnHtmlTemp, openBracketsPosition, closingBracketsPosition, brackInnerContent);
+                                returnHtmlTemp = htmlParserOutputBlock.ParsedHtml;
+                                returnAttachFileList.AddRange(htmlParserOutputBlock.AttachedFiles);
                                 _htmlParserInputBlock.SetBaseObjectId(currentBaseObjectId);
                             }
                             else if (brackInnerContent.ToLowerInvariant().StartsWith(_mailMonkeyCommandForEach))
@@ -175,6 +182,10 @@ namespace talriVel.MailMonkey.Core.Parser
                                 returnHtmlTemp = ret.HtmlOutput;
                                 returnAttachFileList.AddRange(ret.AttachedFiles);
                             }
+                            if (returnHtmlTemp == htmlBeforeCommand)
+                            {
+                                expressionResult = returnHtmlTemp.Substring(openBracketsPosition, closingBracketsPosition + _closingBracketsLength - openBracketsPosition);
+                            }
                         }
                         else
                         {
@@ -182,6 +193,10 @@ namespace talriVel.MailMonkey.Core.Parser
                             if (expressionResult == null)
                             {
                                 expressionResult = String.Empty;
+                            }
+                            if (_quoteValuesForSql)
+                            {
+                                expressionResult = expressionResult.Replace("'", "''");
                             }
                             // An expression result of null counts as empty text, so an unknown
                             // placeholder disappears from the output rather than failing.
@@ -440,10 +455,10 @@ namespace talriVel.MailMonkey.Core.Parser
             List<string> retList = new List<string>();
 
             int firstIdx = parameterString.IndexOf("\"");//Param1 kommt zwischen " 
-            if (firstIdx >= -1)
+            if (firstIdx > -1)
             {
                 int secondIdx = parameterString.IndexOf("\"", firstIdx + 1);
-                if (secondIdx >= -1)
+                if (secondIdx > -1)
                 {
                     string p1 = parameterString.Substring(firstIdx + 1, secondIdx - firstIdx - 1);
                     retList.Add(p1);
@@ -489,8 +504,19 @@ namespace talriVel.MailMonkey.Core.Parser
                                 sqlExpParts.WhereClause = sqlExpParts.WhereClause.Replace("{", _openBrackets);
                                 sqlExpParts.WhereClause = sqlExpParts.WhereClause.Replace("}", _closingBrackets);
                                 HtmlParserInputBlock htmlParserInputBlock = new HtmlParserInputBlock(_htmlParserInputBlock.BaseObjectId, _htmlParserInputBlock.Connection, sqlExpParts.WhereClause);
-                                var htmlBlock = ParseHtml(htmlParserInputBlock);
-                                sqlExpParts.WhereClause = htmlBlock.ParsedHtml;
+                                // The Vertec query takes the where clause as text only, with no
+                                // parameters: each value's quotes are doubled, so a value written
+                                // between quotes stays one string literal.
+                                _quoteValuesForSql = true;
+                                try
+                                {
+                                    var htmlBlock = ParseHtml(htmlParserInputBlock);
+                                    sqlExpParts.WhereClause = htmlBlock.ParsedHtml;
+                                }
+                                finally
+                                {
+                                    _quoteValuesForSql = false;
+                                }
                             }
 
                             baseObjectIdList = GetVertecSqlExpressionObjects(sqlExpParts);
@@ -503,7 +529,7 @@ namespace talriVel.MailMonkey.Core.Parser
                             }
                             catch (VertecException vex)
                             {
-                                int closingForLoopPosition = htmlTemp.LastIndexOf("{{@endforeach}}");
+                                int closingForLoopPosition = searchEndForEachPosition(htmlTemp, posOfClosingBracket);
                                 htmlTemp = htmlTemp.Substring(0, posOfOpenBracket) + htmlTemp.Substring(closingForLoopPosition + _mailMonkeyCommandForEachEnd.Length + 4);
                                 int insertPosition = posOfOpenBracket;
 
@@ -552,6 +578,11 @@ namespace talriVel.MailMonkey.Core.Parser
                 int nextEndForEachPosition = htmlBlock.IndexOf("{{@endforeach}}", startposition + 1);
                 //find another start foreach pos
                 int anotherStartForEachPosition = htmlBlock.IndexOf("{{@foreach", startposition + 1);
+                // A folder-entry loop starts with the same text but closes with its own end tag.
+                while (anotherStartForEachPosition != -1 && String.CompareOrdinal(htmlBlock, anotherStartForEachPosition, "{{" + _mailMonkeyCommandForEachFolderEntry, 0, _mailMonkeyCommandForEachFolderEntry.Length + 2) == 0)
+                {
+                    anotherStartForEachPosition = htmlBlock.IndexOf("{{@foreach", anotherStartForEachPosition + 1);
+                }
                 //no endforeach and no foreach found, return
                 if (nextEndForEachPosition == -1 && anotherStartForEachPosition == -1)
                 {
@@ -627,8 +658,9 @@ namespace talriVel.MailMonkey.Core.Parser
             return ret;
         }
 
-        private string ForEachFolderEntryExpression(string htmlTemp, int posOfOpenBracket, int posOfClosingBracket, string brackContent)
+        private HtmlParserOutputBlock ForEachFolderEntryExpression(string htmlTemp, int posOfOpenBracket, int posOfClosingBracket, string brackContent)
         {
+            List<AttachedFile> attachedFileList = new List<AttachedFile>();
             List<long> baseObjectIdList = new List<long>();
             if (brackContent.ToLowerInvariant().StartsWith(_mailMonkeyCommandForEachFolderEntry))
             {
@@ -667,10 +699,15 @@ namespace talriVel.MailMonkey.Core.Parser
                     }
                 }
             }
-            // Unlike @foreach, the end tag is the last one in the whole remaining text, not a
-            // matched pair. A second folder loop later in the same template therefore makes the
-            // body swallow everything up to the final end tag.
-            int forLoopClosingBracketsPosition = htmlTemp.LastIndexOf("{{@endforeachfolderentry}}");
+            // The end tag is the one that pairs with this tag: each folder loop opened inside the
+            // body moves the search on past one more end tag.
+            int forLoopClosingBracketsPosition = htmlTemp.IndexOf("{{@endforeachfolderentry}}", posOfClosingBracket);
+            int nestedStartPosition = htmlTemp.IndexOf("{{@foreachfolderentry", posOfClosingBracket);
+            while (nestedStartPosition > -1 && forLoopClosingBracketsPosition > nestedStartPosition)
+            {
+                nestedStartPosition = htmlTemp.IndexOf("{{@foreachfolderentry", nestedStartPosition + 1);
+                forLoopClosingBracketsPosition = htmlTemp.IndexOf("{{@endforeachfolderentry}}", forLoopClosingBracketsPosition + 1);
+            }
 
             if (forLoopClosingBracketsPosition > -1)
             {
@@ -681,11 +718,12 @@ namespace talriVel.MailMonkey.Core.Parser
                 {
                     HtmlParserInputBlock htmlParserInputBlock = new HtmlParserInputBlock(baseObjectId, _htmlParserInputBlock.Connection, forLoopHtml);
                     HtmlParserOutputBlock htmlParserOutputBlock = this.ParseHtml(htmlParserInputBlock);
+                    attachedFileList.AddRange(htmlParserOutputBlock.AttachedFiles);
                     htmlTemp = htmlTemp.Substring(0, currentInsertPosition) + htmlParserOutputBlock.ParsedHtml + htmlTemp.Substring(currentInsertPosition);
                     currentInsertPosition += htmlParserOutputBlock.ParsedHtml.Length;
                 }
             }
-            return htmlTemp;
+            return new HtmlParserOutputBlock(htmlTemp, attachedFileList);
         }
 
         /// <summary>

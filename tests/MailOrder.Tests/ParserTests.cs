@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using talriVel.MailMonkey.Core.Parser;
 using talriVel.MailMonkey.Data.DocumentStoreExtensions;
 using talriVel.MailMonkey.Infrastructure.Shared;
@@ -79,11 +80,47 @@ namespace MailOrder.Tests
 
         [Theory]
         [InlineData(31, "a{{@foreach(Unbekannt.allInstances)}}x{{@endforeach}}b", "a!!! ERROR IN EXPRESSION !!!b")]
+        [InlineData(31, "a{{@foreach(Unbekannt.allInstances)}}x{{@endforeach}}b{{@foreach(Projekt.allInstances->orderby(code))}}{{code}}{{@endforeach}}", "a!!! ERROR IN EXPRESSION !!!bERPWEB")]
         [InlineData(55, "{{@foreach(sql:\"ProjektPhase\",\"code='{code}'\",\"bold_id\")}}{{projekt.code}};{{@endforeach}}", "WEB;ERP;")]
         [InlineData(31, "{{@foreach(Projekt.allInstances->orderby(code))}}{{code}}:{{@foreach(sql:\"ProjektPhase\",\"projekt={boldid}\")}}{{code}},{{@endforeach}};{{@endforeach}}", "ERP:KONZEPT,;WEB:KONZEPT,UMSETZUNG,;")]
         public void Loops_show_expression_errors_fill_sql_parameters_from_the_object_and_nest(long baseObjectId, string template, string expected)
         {
             Assert.Equal(expected, Render(baseObjectId, template).ParsedHtml);
+        }
+
+        [Theory]
+        [InlineData("a{{@if(isMale)}}b{{@unbekannt}}{{name}}", "a{{@if(isMale)}}b{{@unbekannt}}Berger")]
+        [InlineData("{{@foreach(Projekt.allInstances->orderby(code))}}{{code}}:{{@foreachfolderentry(102)}}{{titel}},{{@endforeachfolderentry}};{{@endforeach}}", "ERP:Offerte besprochen,Projektstart ERP,;WEB:Offerte besprochen,Projektstart ERP,;")]
+        [InlineData("{{@foreachfolderentry(102)}}{{titel}};{{@endforeachfolderentry}}|{{@foreachfolderentry(102)}}{{kalenderdauer[integer:0]}};{{@endforeachfolderentry}}", "Offerte besprochen;Projektstart ERP;|60;90;")]
+        public void Open_tags_stay_and_folder_loops_close_with_their_own_end_tag(string template, string expected)
+        {
+            var rendering = Task.Run(() => Render(31, template).ParsedHtml);
+
+            Assert.True(rendering.Wait(30000), "The parse does not end.");
+            Assert.Equal(expected, rendering.Result);
+        }
+
+        [Fact]
+        public void Files_attached_in_a_folder_loop_and_sql_values_with_quotes_reach_the_mail()
+        {
+            Directory.CreateDirectory(Path.Combine(_f.Vertec.Store.DocumentRoot, "Aktivitaet", "82"));
+            var dokPfad = Path.Combine(_f.Vertec.Store.DocumentRoot, "Aktivitaet", "80");
+            Directory.CreateDirectory(dokPfad);
+            File.WriteAllText(Path.Combine(dokPfad, "Protokoll.txt"), "Protokoll");
+            var person = _f.Vertec.Store.Get(34).Values;
+            var name = person["name"];
+            person["name"] = "D'Amico";
+            try
+            {
+                var output = Render(34, "{{@foreachfolderentry(102)}}{{@attachfile(\"self\",\"'*.txt'\")}}{{@endforeachfolderentry}}{{@foreach(sql:\"Person\",\"name='{name}'\")}}{{vorname}}{{@endforeach}}");
+
+                Assert.Equal("Zora", output.ParsedHtml);
+                Assert.Equal("Protokoll.txt", output.AttachedFiles.Single().FileName);
+            }
+            finally
+            {
+                person["name"] = name;
+            }
         }
 
         [Fact]
