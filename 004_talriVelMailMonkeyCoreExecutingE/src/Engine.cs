@@ -525,6 +525,7 @@ namespace talriVel.MailMonkey.Core.ExecutingEngine
                 string message = $"Exception while executing Order with Id '{id}': {ex}";
                 _loggingService.Log(LogSeverity.Error, message);
                 SetOrderStatus(id, OrderStatus.Error);
+                order.OrderStatus = OrderStatus.Error;
 
                 if (order != null && order.SendMsgToUserOnJobFailure)
                 {
@@ -639,7 +640,8 @@ namespace talriVel.MailMonkey.Core.ExecutingEngine
 
         /// <summary>
         /// Runs each non-empty line of the configured shell command as its own cmd.exe /C call, in
-        /// order. Stdout is read to the end before stderr, and both are logged.
+        /// order. Stderr is read alongside stdout, so neither pipe fills and blocks the command,
+        /// and both are logged.
         /// </summary>
         private void ExecuteShellCommand()
         {
@@ -665,8 +667,9 @@ namespace talriVel.MailMonkey.Core.ExecutingEngine
                                 StartInfo = psi
                             };
                             process.Start();
+                            var errorReading = process.StandardError.ReadToEndAsync();
                             var output = process.StandardOutput.ReadToEnd();
-                            var error = process.StandardError.ReadToEnd();
+                            var error = errorReading.Result;
                             if (!String.IsNullOrEmpty(error))
                             {
                                 _loggingService.Log(LogSeverity.Warning, "The shell command had the following error output: " + error + ".");

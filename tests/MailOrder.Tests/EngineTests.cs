@@ -44,5 +44,20 @@ namespace MailOrder.Tests
             Assert.Null(_f.DataStore.GetLicenseConfig());
             Assert.Contains("License is not valid. Executing of order stopped.", _f.Logging.GetLatestLogs());
         }
+
+        [Fact]
+        public void An_order_run_that_fails_is_logged_as_terminated()
+        {
+            var order = new Order { Id = Guid.NewGuid(), Name = "Order of a removed user", CreatedBy = Guid.NewGuid(), SendConfig = _f.DataStore.GetSendConfig().Id, DataSourceType = DataSourceType.OCL, DataSourceOcl = "Projektbearbeiter.allInstances" };
+            _f.DataStore.StoreOrder(order);
+
+            using (var scheduler = new MailMonkeyScheduler(_f.DataStore, _f.Logging, new ContainerBuilder().Build()))
+            {
+                var engine = new Engine(_f.Logging, _f.DataStore, new TemplateManager(_f.Logging, _f.DataStore), new ParserEngine(_f.Logging, new SharePointOnlineDocumentStore(), new AnzenDocumentStore()), scheduler, new SharePointOnlineDocumentStore(), new AnzenDocumentStore());
+                Assert.True(engine.ExecuteOrder(order.Id).ExceptionWhileGenerating);
+            }
+            Assert.Equal(OrderStatus.Error, _f.DataStore.GetOrder(order.Id).OrderStatus);
+            Assert.Equal(OrderStatus.Error, _f.DataStore.GetOrderLogs(order.Id).OrderLogs.Single().OrderStatus);
+        }
     }
 }
