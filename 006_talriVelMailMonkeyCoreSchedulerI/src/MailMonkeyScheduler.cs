@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
+using System.Threading.Tasks;
 using talriVel.MailMonkey.Infrastructure.Shared.DataObjects;
 
 namespace talriVel.MailMonkey.Core.SchedulerImpl
@@ -21,6 +22,7 @@ namespace talriVel.MailMonkey.Core.SchedulerImpl
         /// </summary>
         internal static IComponentContext _componentContext = null;
         private IScheduler _scheduler = null;
+        private Task _initialization;
         #endregion
 
         #region Constructor
@@ -31,17 +33,17 @@ namespace talriVel.MailMonkey.Core.SchedulerImpl
 
             _componentContext = componentContext;
 
-            Initialize();
+            _initialization = Initialize();
         }
 
         #endregion
 
         #region Public Methods
         /// <summary>
-        /// Async void, so the constructor returns before the scheduler exists. Until the awaits
-        /// finish, _scheduler stays null and Reload would fail on it.
+        /// The constructor may return before the scheduler exists. Reload and
+        /// CalculateNextFireTimeForJob wait for this task until _scheduler is set.
         /// </summary>
-        private async void Initialize()
+        private async Task Initialize()
         {
             NameValueCollection properties = new NameValueCollection();
             // The in-memory job store keeps nothing across restarts, so orders must be reloaded
@@ -62,11 +64,11 @@ namespace talriVel.MailMonkey.Core.SchedulerImpl
 
         public void Reload()
         {
+            _initialization.Wait();
             // Clear everything
             _loggingService.Log(LogSeverity.Information, $"Scheduler: clearing all orders.");
-            // Clear is not awaited, so its removals may still be running while new jobs are added
-            // below.
-            _scheduler.Clear();
+            // Clear finishes before new jobs are added below.
+            _scheduler.Clear().Wait();
 
             // Reload all orders
             _loggingService.Log(LogSeverity.Information, $"Scheduler: reloading orders.");
@@ -162,16 +164,16 @@ namespace talriVel.MailMonkey.Core.SchedulerImpl
 
                     if (scheduleJob == true)
                     {
-                        scheduled++;
-
                         ITrigger trigger = triggerBuilder.Build();
 
-                        // ScheduleJob is not awaited, so an error it raises never reaches the
-                        // catch below, and the counter has already been incremented.
-                        _scheduler.ScheduleJob(job, trigger);
+                        // ScheduleJob is awaited, so an error it raises, such as a duplicate name
+                        // or a trigger that never fires, reaches the catch below and the order is
+                        // not counted.
+                        _scheduler.ScheduleJob(job, trigger).Wait();
+                        scheduled++;
 
                         // The next run time is read back from the scheduler and written to the
-                        // stored order. It may run before the unawaited ScheduleJob has finished.
+                        // stored order.
                         CalculateNextFireTimeForJob(order);
                     }
                 }
@@ -190,6 +192,7 @@ namespace talriVel.MailMonkey.Core.SchedulerImpl
         /// </summary>
         public void CalculateNextFireTimeForJob(Order order)
         {
+            _initialization.Wait();
             Order innerOrder = _dataStore.GetOrder(order.Id);
 
             if (innerOrder != null)

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Autofac;
 using talriVel.MailMonkey.Core.SchedulerImpl;
 using talriVel.MailMonkey.Infrastructure.Shared.DataObjects;
@@ -53,6 +54,22 @@ namespace MailOrder.Tests
                 Assert.Equal(DayOfWeek.Monday, nextRun.Value.DayOfWeek);
                 Assert.Equal(6, nextRun.Value.Hour);
             }
+        }
+
+        [Fact]
+        public void Of_two_orders_with_one_name_only_the_scheduled_one_gets_a_next_run()
+        {
+            var name = "Twin " + Guid.NewGuid();
+            var orders = new[] { 3, 4 }.Select(days => new Order { Id = Guid.NewGuid(), Name = name, IsScheduled = true, IsValid = true, SchedulerType = SchedulerType.SimpleIntervall, SchedulerIntervalType = SchedulerIntervalType.Days, SchedulerIntervalValue = 1, SchedulerStartDateTime = DateTime.Today.AddDays(days) }).ToList();
+            orders.ForEach(_f.DataStore.StoreOrder);
+            using (var scheduler = new MailMonkeyScheduler(_f.DataStore, _f.Logging, new ContainerBuilder().Build()))
+            {
+                scheduler.Reload();
+            }
+            var nextRuns = orders.Select(o => _f.DataStore.GetOrder(o.Id).CalculatedNextRunDateTime).ToList();
+            orders.ForEach(o => { o.IsScheduled = false; _f.DataStore.StoreOrder(o); });
+
+            Assert.Single(nextRuns, n => n.HasValue);
         }
     }
 }
