@@ -214,8 +214,9 @@ namespace talriVel.Anzen.Clients.AnzenClient
                 }
             }
 
-            // A path starting with '/' replaces any path part of the server URL.
-            HttpWebRequest http = (HttpWebRequest)WebRequest.Create(new Uri(new Uri(_serverUrl), path));
+            // The path is appended to the server URL, so a base path in it (a virtual directory)
+            // stays, as in Login.
+            HttpWebRequest http = (HttpWebRequest)WebRequest.Create(new Uri(_serverUrl.TrimEnd('/') + "/" + path.TrimStart('/')));
             http.ContentType = "application/json";
             http.Method = method;
             http.Timeout = _timeoutInSecs * 1000;
@@ -270,7 +271,7 @@ namespace talriVel.Anzen.Clients.AnzenClient
                 }
             }
 
-            HttpWebRequest http = (HttpWebRequest)WebRequest.Create(new Uri(new Uri(_serverUrl), path));
+            HttpWebRequest http = (HttpWebRequest)WebRequest.Create(new Uri(_serverUrl.TrimEnd('/') + "/" + path.TrimStart('/')));
             http.ContentType = "application/json";
             http.Method = "GET";
             http.Timeout = _timeoutInSecs * 1000;

@@ -163,7 +163,14 @@ namespace talriVel.SharePointOnlineConnector
       var driveItem = GetBaseDrive(graphClient);
 
       
-      var driveItemCollection = graphClient.Drives[driveItem.Id].Root.ItemWithPath(folder).Children.GetAsync().Result.Value;
+      var driveItemPage = graphClient.Drives[driveItem.Id].Root.ItemWithPath(folder).Children.GetAsync().Result;
+      var driveItemCollection = driveItemPage.Value;
+      // Graph returns the children in pages; each next link is followed up to the last page.
+      while (driveItemPage.OdataNextLink != null)
+      {
+        driveItemPage = graphClient.Drives[driveItem.Id].Root.ItemWithPath(folder).Children.WithUrl(driveItemPage.OdataNextLink).GetAsync().Result;
+        driveItemCollection.AddRange(driveItemPage.Value);
+      }
 
       List<SharePointDocument> res = new List<SharePointDocument>();
 

@@ -224,7 +224,7 @@ namespace CloudServices
                 return SendGrid(r);
             if (r.Path.StartsWith("/api/license/"))
                 return new Reply { Status = 403, ContentType = "text/plain", Body = Encoding.UTF8.GetBytes("licence refused") };
-            if (r.Path.StartsWith("/api/"))
+            if (r.Path.StartsWith("/api/") || r.Path.StartsWith("/anzen/api/"))
                 return Anzen(r);
             if ((m = Regex.Match(r.Path, "^/webhook/([^/]+)$")).Success && r.Method == "POST")
                 return Webhook(r, m.Groups[1].Value);
@@ -349,6 +349,9 @@ namespace CloudServices
 
         private Reply Anzen(Request r)
         {
+            // Also served below the base path /anzen (a virtual directory), whose tokens hold only there.
+            var basePath = r.Path.StartsWith("/anzen/") ? "/anzen" : "";
+            r.Path = r.Path.Substring(basePath.Length);
             if (r.Path == "/api/auth/login" && r.Method == "POST")
             {
                 var login = ParseJson(r.Text);
@@ -356,10 +359,10 @@ namespace CloudServices
                 if (user == null)
                     return Json(200, new JObject { ["Successful"] = false });
                 var token = NewId();
-                _anzenTokens[token] = DateTime.UtcNow.AddHours(1);
-                return Json(200, new JObject { ["Successful"] = true, ["UserId"] = PathId("user:" + user["username"]), ["Token"] = token, ["ValidUntil"] = _anzenTokens[token] });
+                _anzenTokens[basePath + token] = DateTime.UtcNow.AddHours(1);
+                return Json(200, new JObject { ["Successful"] = true, ["UserId"] = PathId("user:" + user["username"]), ["Token"] = token, ["ValidUntil"] = _anzenTokens[basePath + token] });
             }
-            if (!_anzenTokens.TryGetValue(r.Headers["Authorization"] ?? "", out var until) || until < DateTime.UtcNow)
+            if (!_anzenTokens.TryGetValue(basePath + (r.Headers["Authorization"] ?? ""), out var until) || until < DateTime.UtcNow)
                 return Json(401, new JObject { ["Successful"] = false });
             if (r.Path == "/api/browse/getfolderbypath")
             {

@@ -124,6 +124,26 @@ namespace MailOrder.Tests
         }
 
         [Fact]
+        public void The_document_stores_list_past_the_first_page_and_reach_anzen_below_a_base_path()
+        {
+            var library = Path.Combine(_f.Folder, "cloud", "drives", "dms", "Archiv");
+            Directory.CreateDirectory(library);
+            for (int i = 0; i < 12; i++)
+            {
+                File.WriteAllText(Path.Combine(library, $"Beleg{i:00}.pdf"), "Beleg");
+            }
+            Directory.CreateDirectory(Path.Combine(_f.Folder, "cloud", "anzen", "Archiv"));
+            File.WriteAllText(Path.Combine(_f.Folder, "cloud", "anzen", "Archiv", "Beleg.pdf"), "Anzen");
+            var sharePoint = new SharePointOnlineDocumentStore();
+            sharePoint.SetCredentials("mailorder-sharepoint", "secret", "https://talrivel.sharepoint.com/sites/dms/Dokumente");
+            var anzen = new AnzenDocumentStore();
+            anzen.SetCredentials("anzen", "secret", _f.Cloud.Url + "anzen");
+
+            Assert.Equal(12, sharePoint.EnumerateDocuments(@"sharepoint:\Archiv").Count());
+            Assert.Equal("Anzen", Encoding.UTF8.GetString(anzen.SearchDocuments(@"anzen:\Archiv", "Beleg.pdf").Single().Content.ToArray()));
+        }
+
+        [Fact]
         public void An_attachment_count_other_than_the_expected_one_stops_the_mail()
         {
             Directory.CreateDirectory(Path.Combine(_f.Vertec.Store.DocumentRoot, "Kontakt", "32"));
