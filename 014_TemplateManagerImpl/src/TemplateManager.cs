@@ -179,11 +179,12 @@ namespace TemplateManagerImpl
         private Template GetTemplateFromDataStore(string filename)
         {
             var template = _dataStore.GetTemplate(filename);
-            FileInfo fi = new FileInfo(filename);
+            var currentAssemblyFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            FileInfo fi = new FileInfo(CombineWithinTemplateFolder(currentAssemblyFolder, filename));
 
             // File system times win only when they are later than the stored ones, so a copied or
-            // touched file shows its newest date. The file info comes from the relative name, so
-            // it resolves against the current directory, not the template folder.
+            // touched file shows its newest date. The relative name is resolved in the template
+            // folder.
             if (fi.CreationTime > template.CreatedAt)
             {
                 template.CreatedAt = fi.CreationTime;
