@@ -109,12 +109,12 @@ namespace OutlookAddIn.Tests
         public void CalendarTimesFollowTheVertecDatesAndDurations()
         {
             var day = new DateTime(2024, 3, 4);
-            var absences = new[] { (240, (DateTime?)null), (0, null), (480, day.AddDays(4)), (240, day.AddDays(-3)) }
+            var absences = new[] { (240, (DateTime?)null), (0, null), (480, day.AddDays(4)), (240, day.AddDays(-3)), (960, null) }
                 .Select((a, i) => new Absence { Id = i + 1, Typ = "Ferien", Datum = day, MinutenAbwesend = a.Item1, BisDatum = a.Item2, AdditionalExpressions = new List<string>() })
                 .ToList();
             var folder = _session.AddFolder("Kalender");
             new AbsencesToCalendarSynchronizer(absences, folder, Job()).Synchronize();
-            Assert.Equal(new[] { day.AddHours(12), day.AddHours(17), day.AddDays(4).AddHours(16), day.AddHours(12) },
+            Assert.Equal(new[] { day.AddHours(12), day.AddHours(17), day.AddDays(4).AddHours(16), day.AddHours(12), day.AddDays(1) },
                 Items<AppointmentItem>(folder).OrderBy(a => VertecId(a)).Select(a => a.End));
 
             var activities = new List<Activity>

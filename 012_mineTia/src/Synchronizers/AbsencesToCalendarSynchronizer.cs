@@ -80,7 +80,7 @@ namespace mineTia.Synchronizers
                 }
             }
             // Releases the COM references to every item collected, including deleted ones. Items
-            // created in this run are not in this dictionary.
+            // created in this run are not in this dictionary; they are released when created.
             foreach (var outlookItemPair in outlookItems)
             {
                 try
@@ -293,16 +293,14 @@ namespace mineTia.Synchronizers
                 modified = true;
             }
 
-            int minutenAbwesend = 9; // 9 hours by default
+            int minutenAbwesend = 9 * 60; // 9 hours by default
 
             if (vertecAbsence.MinutenAbwesend != null)
             {
                 if (vertecAbsence.MinutenAbwesend > 0)
                 {
-                    // Despite its name, this holds whole hours, not minutes. Integer division
-                    // drops partial hours, so 240 minutes gives 4 and 90 minutes gives 1. Zero or
-                    // negative values keep the default of 9.
-                    minutenAbwesend = (int)vertecAbsence.MinutenAbwesend / 60;
+                    // Zero or negative values keep the default of 9 hours.
+                    minutenAbwesend = (int)vertecAbsence.MinutenAbwesend;
                 }
             }
 
@@ -310,22 +308,21 @@ namespace mineTia.Synchronizers
 
             if (vertecAbsence.BisDatum == null)
             {
-                // Every absence starts at 08:00, so the end hour is 8 plus the hours absent. With
-                // the default of 9 it ends at 17:00, and 240 minutes ends at 12:00. A value of 16
-                // hours or more (960 minutes and up) gives an hour of 24 or above, and the
-                // DateTime constructor throws.
-                outlookEnd = new DateTime(vertecAbsence.Datum.Year, vertecAbsence.Datum.Month, vertecAbsence.Datum.Day, (8 + minutenAbwesend), 0, 0);
+                // Every absence starts at 08:00, so the end is 08:00 plus the minutes absent. With
+                // the default of 9 hours it ends at 17:00, 240 minutes ends at 12:00 and 90 minutes
+                // at 09:30; 960 minutes and more run past midnight into the next day.
+                outlookEnd = new DateTime(vertecAbsence.Datum.Year, vertecAbsence.Datum.Month, vertecAbsence.Datum.Day, 8, 0, 0).AddMinutes(minutenAbwesend);
             }
             else
             {
-                outlookEnd = new DateTime(vertecAbsence.BisDatum.Value.Year, vertecAbsence.BisDatum.Value.Month, vertecAbsence.BisDatum.Value.Day, (8 + minutenAbwesend), 0, 0);
+                outlookEnd = new DateTime(vertecAbsence.BisDatum.Value.Year, vertecAbsence.BisDatum.Value.Month, vertecAbsence.BisDatum.Value.Day, 8, 0, 0).AddMinutes(minutenAbwesend);
             }
             // When BisDatum lies before Datum, the end computed from it falls before the start, so
             // the end is moved back onto the start day. Example: Datum 10th, BisDatum 9th, 4 hours
             // gives an end of 10th 12:00 rather than 9th 12:00.
             if (outlookEnd < outlookStart) // ist kleiner Anfang als start (weil "bis" neuer Tag), dann setze bis auf den gleichen wenn nicht hätte man drei Tage im Kalender
             {
-                outlookEnd = new DateTime(vertecAbsence.Datum.Year, vertecAbsence.Datum.Month, vertecAbsence.Datum.Day, (8 + minutenAbwesend), 0, 0);
+                outlookEnd = new DateTime(vertecAbsence.Datum.Year, vertecAbsence.Datum.Month, vertecAbsence.Datum.Day, 8, 0, 0).AddMinutes(minutenAbwesend);
             }
             if (item.End != outlookEnd)
             {
@@ -395,6 +392,11 @@ namespace mineTia.Synchronizers
             // PrepareOutlookAppointmentAbsencesItems finds it on later runs.
             SetUserProperty(item, Constants.UserPropertiesVertecSyncType, OlUserPropertyType.olInteger, 2);
             MapAbsenceFromVertecToOutlookAppointment(vertecAbsence, item);
+            try
+            {
+                Marshal.ReleaseComObject(item);
+            }
+            catch (Exception) {}
         }
 
         private Dictionary<long, AppointmentItem> PrepareOutlookAppointmentItems()
