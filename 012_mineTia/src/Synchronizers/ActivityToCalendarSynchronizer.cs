@@ -242,6 +242,12 @@ namespace mineTia.Synchronizers
             SetUserProperty(item, Constants.UserPropertiesVertecId, OlUserPropertyType.olInteger, vertecActivity.Id);
 
             MapActivityFromVertecToOutlookAppointment(vertecActivity, item);
+            try
+            {
+                Marshal.ReleaseComObject(item);
+            }
+            catch (System.Exception)
+            { }
         }
 
         private Dictionary<long, AppointmentItem> PrepareOutlookAppointmentItems()

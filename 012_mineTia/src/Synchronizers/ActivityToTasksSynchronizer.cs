@@ -156,6 +156,7 @@ namespace mineTia.Synchronizers
             if (item.Complete != vertecActivity.Erledigt)
             {
                 item.Complete = vertecActivity.Erledigt;
+                hasChanged = true;
                 if (vertecActivity.ErledigtDatum != null && item.DateCompleted != vertecActivity.ErledigtDatum)
                 {
                     item.DateCompleted = vertecActivity.ErledigtDatum.Value;
@@ -296,6 +297,13 @@ namespace mineTia.Synchronizers
             SetUserProperty(taskItem, Constants.UserPropertiesVertecId, OlUserPropertyType.olInteger, vertecActivity.Id);
 
             MapActivityFromVertecToOutlookTask(vertecActivity, taskItem);
+            try
+            {
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(taskItem);
+            }
+            catch (Exception)
+            {
+            }
         }
 
         /// <summary>

@@ -318,6 +318,7 @@ namespace mineTia.Synchronizers
                             fs.Write(fileContent, 0, fileContent.Length);
                         }
                         item.AddPicture(tempFilename);
+                        System.IO.File.Delete(tempFilename);
 
                         changed = true;
                     }
@@ -330,6 +331,7 @@ namespace mineTia.Synchronizers
                             fs.Write(fileContent, 0, fileContent.Length);
                         }
                         item.AddBusinessCardLogoPicture(tempFilename);
+                        System.IO.File.Delete(tempFilename);
                         changed = true;
                     }
 
