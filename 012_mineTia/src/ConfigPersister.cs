@@ -110,6 +110,7 @@ namespace mineTia
             if (rk != null)
             {
                 object value = rk.GetValue(registryKeyUserName);
+                rk.Close();
                 if (value != null)
                 {
                     if (!encrypt)
@@ -162,6 +163,7 @@ namespace mineTia
                 {
                     rk.SetValue(registryKeyUserName, encryptedValue);
                 }
+                rk.Close();
             }
         }
     }

@@ -94,6 +94,7 @@ namespace mineTia
                     {
                         List<ConfigObjectHumanReadable> configObjects = JsonConvert.DeserializeObject<List<ConfigObjectHumanReadable>>(response.Configuration);
                         _configForm.SetConfig(configObjects);
+                        this.DialogResult = DialogResult.OK;
                         this.Close();
 
                         return;
@@ -286,7 +287,7 @@ namespace mineTia
             // btConfig
             //
             this.btConfig.BackColor               = Color.FromArgb(61, 78, 93);
-            this.btConfig.DialogResult            = DialogResult.OK;
+            this.btConfig.DialogResult            = DialogResult.None;
             this.btConfig.Font                    = new Font("Calibri", 9F, FontStyle.Regular, GraphicsUnit.Point, ((byte) (0)));
             this.btConfig.ForeColor               = Color.White;
             this.btConfig.Location                = new Point(9, 9);
