@@ -525,7 +525,10 @@ namespace talriVel.MailMonkey.Core.ExecutingEngine
                 string message = $"Exception while executing Order with Id '{id}': {ex}";
                 _loggingService.Log(LogSeverity.Error, message);
                 SetOrderStatus(id, OrderStatus.Error);
-                order.OrderStatus = OrderStatus.Error;
+                if (order != null)
+                {
+                    order.OrderStatus = OrderStatus.Error;
+                }
 
                 if (order != null && order.SendMsgToUserOnJobFailure)
                 {

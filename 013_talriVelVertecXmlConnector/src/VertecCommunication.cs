@@ -7,7 +7,7 @@ namespace talriVel.VertecXmlConnector
 	{
 		internal static string GetResponseFromVertec(Connector connector, string soapMessage)
 		{
-			var client = new ConnectorWebClient(connector._timeoutInSecs, connector.GetCertificateValidationCallback());
+			var client = new ConnectorWebClient(connector._timeoutInSecs);
 			// Set Headers when using API tokens
 			if (connector.UseBearerTokenHeader())
 			{
