@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Globalization;
@@ -36,7 +37,8 @@ namespace talriVel.VertecXmlConnector
 		private HashSet<long> _loadedVertecObjects = new HashSet<long>();
 		private CultureInfo _xmlServerCultureInfo = CultureInfo.GetCultureInfo("de-DE");
 		private readonly object _authenticateLock = new object();
-		private RemoteCertificateValidationCallback _certificateValidationCallback;
+		// Hosts of the Vertec servers whose certificates are accepted without checks.
+		private static readonly ConcurrentDictionary<string, bool> _unsafeSslCertificateHosts = new ConcurrentDictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
 
 		// Minimum retries is 1, as one retry equals one attempt.
 		private int _maxRetries = 10;
@@ -316,7 +318,7 @@ namespace talriVel.VertecXmlConnector
 					}
 
 					// We need a new authentication..
-					var client = new ConnectorWebClient(null, _certificateValidationCallback);
+					var client = new WebClient();
 					var data = new NameValueCollection
 					{
 						{"vertec_username", _authUsername },
@@ -400,18 +402,19 @@ namespace talriVel.VertecXmlConnector
 		}
 
 		/// <summary>
-		/// Accepts and trusts all server certificates in this connector's requests, since Vertec servers use self-signed certificates only.
+		/// Accepts and trusts all server certificates of this connector's Vertec server hosts, since Vertec servers use self-signed certificates only.
+		/// Requests to other hosts keep the normal certificate check.
 		/// </summary>
 		/// <returns>Connector</returns>
 		public Connector AcceptUnsafeSslCertificate()
 		{
-			_certificateValidationCallback = delegate (object a, System.Security.Cryptography.X509Certificates.X509Certificate b, System.Security.Cryptography.X509Certificates.X509Chain c, SslPolicyErrors d) { return true; };
+			foreach (var url in new[] { _vertecXmlServerUrl, _vertecXmlServerAuthUrl })
+			{
+				if (Uri.TryCreate(url, UriKind.Absolute, out var uri))
+					_unsafeSslCertificateHosts[uri.Host] = true;
+			}
+			ServicePointManager.ServerCertificateValidationCallback = delegate (object a, System.Security.Cryptography.X509Certificates.X509Certificate b, System.Security.Cryptography.X509Certificates.X509Chain c, SslPolicyErrors d) { return d == SslPolicyErrors.None || a is WebRequest request && _unsafeSslCertificateHosts.ContainsKey(request.RequestUri.Host); };
 			return this;
-		}
-
-		internal RemoteCertificateValidationCallback GetCertificateValidationCallback()
-		{
-			return _certificateValidationCallback;
 		}
 
 		internal bool GetSettingConvertResponseToUnicode()

@@ -668,7 +668,7 @@ namespace talriVel.VertecXmlConnector
 
         private string GetResponseFromVertec(int _timeoutInSecs, string soapMessage)
         {
-            var webClient = new ConnectorWebClient(_timeoutInSecs, _connector.GetCertificateValidationCallback());
+            var webClient = new ConnectorWebClient(_timeoutInSecs);
 
             if (_connector.UseBearerTokenHeader())
             {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
@@ -147,11 +148,13 @@ namespace VertecXmlConnector.Tests
         }
 
         [Fact]
-        public void AcceptingUnsafeCertificatesLeavesOtherConnectionsChecked()
+        public void AcceptingUnsafeCertificatesLeavesOtherHostsChecked()
         {
             var login = WithPassword().AcceptUnsafeSslCertificate().Query("TimSession.allInstances->first.login").AcceptAllVertecTypesInResult().Execute();
             Assert.Equal(10L, login.Results.Single().ObjectId);
-            Assert.Null(ServicePointManager.ServerCertificateValidationCallback);
+            var check = ServicePointManager.ServerCertificateValidationCallback;
+            Assert.True(check(WebRequest.Create(new Uri(new Uri(_server.XmlUrl), "/api")), null, null, SslPolicyErrors.RemoteCertificateChainErrors));
+            Assert.False(check(WebRequest.Create("https://mail.test/"), null, null, SslPolicyErrors.RemoteCertificateChainErrors));
         }
 
         [Fact]
