@@ -43,7 +43,7 @@ namespace talriVel.ImapDropBox.WebUI
             {
                 opt.Urls.Add(address);
             }
-            _webApp = WebApp.Start<Startup>(opt);
+            _webApp = WebApp.Start(opt, Configuration);
             _loggingService.Log(LogSeverity.Information, $"Eingebauten Webserver auf {string.Join(" ,", addresses)} gestartet.");
             _containerFromWindowsService = containerFromWindowsService;
         }

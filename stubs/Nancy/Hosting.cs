@@ -1,12 +1,9 @@
 // Stand-in for Nancy's Autofac bootstrapper and for OWIN self-hosting (Nancy, Owin and Microsoft.Owin.Hosting are
 // not served here): only the members that the web UIs of parts 010 and 027 call, serving over HttpListener.
-// WebApp.Start<TStartup>(options) builds TStartup with its constructor of fewest parameters, passing null (or the
-// default value) for each: both Startup classes take only an ILoggingService that Configuration doesn't use, so
-// the program's start needs no extra call (WebApp.Start(options, startup) runs the given configuration instead, e.g.
-// the Configuration of a Startup already built). It then calls Configuration(IAppBuilder), where UseNancy() finds the
-// program's one AutofacNancyBootstrapper subclass in TStartup's assembly and sets up its container, and listens
-// on every URL of options.Urls. The routes are collected on the first request (each module built once in a scope
-// of its own), so nothing the start sets after WebApp.Start returns is needed before then.
+// WebApp.Start(options, startup) runs the given configuration, the Configuration(IAppBuilder) of the program's Startup,
+// where UseNancy() finds the program's one AutofacNancyBootstrapper subclass in the Startup's assembly and sets up
+// its container, and listens on every URL of options.Urls. The routes are collected on the first request (each
+// module built once in a scope of its own), so nothing the start sets after WebApp.Start returns is needed before then.
 // A request: static content conventions (files below the program's directory), else a child lifetime scope,
 // RequestStartup, the pipelines' before hooks, the module's own checks, the route, the after hooks.
 using System;
@@ -261,16 +258,7 @@ namespace Microsoft.Owin.Hosting
             public Func<NancyContext, Response> Handler { get; set; }
         }
 
-        public static IDisposable Start<TStartup>(StartOptions options)
-        {
-            var app = new AppBuilder { StartupType = typeof(TStartup) };
-            var constructor = typeof(TStartup).GetConstructors().OrderBy(c => c.GetParameters().Length).First();
-            var startup = constructor.Invoke(constructor.GetParameters().Select(p => p.ParameterType.IsValueType ? Activator.CreateInstance(p.ParameterType) : null).ToArray());
-            typeof(TStartup).GetMethod("Configuration").Invoke(startup, new object[] { app });
-            return new NancyHost(app.Handler, options.Urls);
-        }
-
-        /// <summary>Runs the given configuration (e.g. a Startup's own Configuration) and listens on options.Urls.</summary>
+        /// <summary>Runs the given configuration (a Startup's own Configuration) and listens on options.Urls.</summary>
         public static IDisposable Start(StartOptions options, Action<global::Owin.IAppBuilder> startup)
         {
             var app = new AppBuilder { StartupType = startup.Method.DeclaringType };

@@ -131,11 +131,12 @@ namespace talriVel.ImapDropBox.WebUI.Modules
 
         /// <summary>
         /// Only "\n" becomes "&lt;br&gt;" and "\r" is dropped, so "a\r\nb" and "a\nb" both give
-        /// "a&lt;br&gt;b"; a lone "\r" separator vanishes without a break. The text is not
-        /// HTML-encoded here.
+        /// "a&lt;br&gt;b"; a lone "\r" separator vanishes without a break. The text is
+        /// HTML-encoded first.
         /// </summary>
         private string ReplaceLineBreaksForHtml(string input)
         {
+            input = System.Net.WebUtility.HtmlEncode(input);
             input = input.Replace("\n", "<br>");
             input = input.Replace("\r", string.Empty);
             return input;
