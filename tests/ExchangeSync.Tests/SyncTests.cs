@@ -69,7 +69,7 @@ namespace ExchangeSync.Tests
                 program.Config = Config(feed, feed.Url, new { ExchangeEwsApiUrl = program.EwsUrl });
 
                 var runs = SyncThreeTimes(program, feed, () => program.Mailbox("alice@mail.test", "Contacts").Concat(program.Mailbox("alice@mail.test", "Calendar"))
-                    .ToDictionary(i => (long)i["ExtendedProperties"].First(p => (string)p["PropertyDefinition"]["Name"] == "VertecBoldId")["Value"], i => (string)i["LastModifiedTime"]));
+                    .ToDictionary(i => (long)i["ExtendedProperties"].First(p => (string)p["PropertyDefinition"]["Name"] == "VertecBoldId")["Value"], i => ((DateTime)i["LastModifiedTime"]).ToString("o")));
 
                 AssertOnlyChangedThenAllWritten(runs);
                 var contact = program.Mailbox("alice@mail.test", "Contacts").Single(i => (string)i["Surname"] == "Keller-Meier");
@@ -155,7 +155,7 @@ namespace ExchangeSync.Tests
                 var runs = SyncThreeTimes(program, feed, () => new[] { "contacts", "calendars" }
                     .SelectMany(kind => Directory.GetFiles(Path.Combine(state, kind, "alice@mail.test")))
                     .Select(file => JObject.Parse(File.ReadAllText(file)))
-                    .ToDictionary(i => long.Parse((string)i["singleValueExtendedProperties"][0]["value"]), i => (string)i["lastModifiedDateTime"]));
+                    .ToDictionary(i => long.Parse((string)i["singleValueExtendedProperties"][0]["value"]), i => ((DateTime)i["lastModifiedDateTime"]).ToString("o")));
 
                 AssertOnlyChangedThenAllWritten(runs);
                 var attachments = Directory.GetDirectories(Path.Combine(state, "calendars", "alice@mail.test"), "*.attachments").SelectMany(Directory.GetFiles);
