@@ -101,9 +101,11 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
 
             // get orders
             var orderResult = dataStore.GetOrders(assignedTo, searchString, formModel.CurrentPage, 5);
+            // Ceiling division by the page size of five: 11 rows give 3 pages, 0 rows give 0.
+            var pageCount = (orderResult.RowsTotal + 5 - 1) / 5;
             // A page beyond the last (e.g. after a narrower search) is fetched as the last page.
-            if (formModel.CurrentPage > (orderResult.RowsTotal + 5 - 1) / 5)
-                orderResult = dataStore.GetOrders(assignedTo, searchString, (orderResult.RowsTotal + 5 - 1) / 5, 5);
+            if (formModel.CurrentPage > pageCount)
+                orderResult = dataStore.GetOrders(assignedTo, searchString, pageCount, 5);
 
             var orders = AutoMapper.Mapper.Instance.Map<List<ViewModels.OrderViewModel>>(orderResult.Orders);
 
@@ -155,9 +157,6 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
                 if (user != null)
                     order.OwnerHumanReadable = user.Login;
             }
-
-            // Ceiling division by the page size of five: 11 rows give 3 pages, 0 rows give 0.
-            var pageCount = (orderResult.RowsTotal + 5 - 1) / 5;
 
             // With no rows pageCount is 0, so CurrentPage ends as 0 and no page is marked active.
             if (formModel.CurrentPage > pageCount)
