@@ -84,7 +84,7 @@ public class BounceRecognizer : IBounceRecognizer
                                         // truncates, for example 37 * 100 / 120 = 30. When the
                                         // inbox is empty the loop does not run, so the count is
                                         // never 0 here.
-                                        int progress = Convert.ToInt32(processed * 100 / count);
+                                        int progress = processed * 100 / count;
                                         // Rounds down to whole tens, for example 37 becomes 30.
                                         // This way the status is written and logged at most once
                                         // per ten percent.
