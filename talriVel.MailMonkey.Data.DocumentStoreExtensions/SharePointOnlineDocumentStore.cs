@@ -106,9 +106,9 @@ namespace talriVel.MailMonkey.Data.DocumentStoreExtensions
         /// <summary>
         /// The value passed is used as a document id, not a path.
         /// </summary>
-        public Stream GetDocumentByIdAsStream(string documentPath)
+        public Stream GetDocumentByIdAsStream(string documentId)
         {
-            return _connector.GetDocumentByIdAsStream(documentPath);
+            return _connector.GetDocumentByIdAsStream(documentId);
         }
 
         public Stream GetDocumentAsStream(string documentPath)
