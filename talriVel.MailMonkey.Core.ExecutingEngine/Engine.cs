@@ -25,7 +25,7 @@ namespace talriVel.MailMonkey.Core.ExecutingEngine
         private ITemplateManager _templateManager;
         private IHtmlParser _parser;
         private IMailMonkeyScheduler _scheduler;
-        private SharePointOnlineDocumentStore _sharePointLineDocumentStore;
+        private SharePointOnlineDocumentStore _sharePointOnlineDocumentStore;
         private AnzenDocumentStore _anzenDocumentStore;
 
         public Engine(ILoggingService loggingService, IDataStore dataStore, ITemplateManager templateManager, IHtmlParser parser, IMailMonkeyScheduler scheduler, SharePointOnlineDocumentStore sharepointDocStore, AnzenDocumentStore anzenDocumentStore)
@@ -35,10 +35,10 @@ namespace talriVel.MailMonkey.Core.ExecutingEngine
             _templateManager = templateManager;
             _parser = parser;
             _scheduler = scheduler;
-            _sharePointLineDocumentStore = sharepointDocStore;
+            _sharePointOnlineDocumentStore = sharepointDocStore;
             // The document stores are injected and may be shared. Their cached credentials are
             // cleared so this engine starts without login state left from earlier use.
-            _sharePointLineDocumentStore.ClearCredentials();
+            _sharePointOnlineDocumentStore.ClearCredentials();
             _anzenDocumentStore = anzenDocumentStore;
             _anzenDocumentStore.ClearCredentials();
         }
@@ -223,7 +223,7 @@ namespace talriVel.MailMonkey.Core.ExecutingEngine
                     objectsToSend = vertecConnection.GetVertecListExpression(0, order.DataSourceOcl);
                 }
 
-                int vertecCounterSince100ms = 0;
+                int mailsSinceLastPause = 0;
                 if (objectsToSend.Count < 1)
                 {
                     _loggingService.Log(LogSeverity.Warning, $"Order with the Id '{id} and Name '{order.Name}' has an empty Object-Set (folder or OCL-Condition did not deliver entries).");
@@ -375,7 +375,7 @@ namespace talriVel.MailMonkey.Core.ExecutingEngine
                             // SentMsgsCount is the number of generated mails, not delivered ones,
                             // and the status, report and statistics all show that figure.
                             SentMsgsCount = SentMsgsCount + 1;
-                            vertecCounterSince100ms = vertecCounterSince100ms + 1;
+                            mailsSinceLastPause = mailsSinceLastPause + 1;
 
                             // The send engine is called even when shallToSend is false, with that
                             // flag passed inverted as the last argument. That way the EML file
@@ -425,9 +425,9 @@ namespace talriVel.MailMonkey.Core.ExecutingEngine
                                 // SendingPauseAfterXMessages = 50 and SendingPauseXSeconds = 10,
                                 // the thread sleeps 10 s after every 50th send. A value of 0 for
                                 // either setting disables the pause.
-                                if (sendConfig.SendingPauseAfterXMessages > 0 && sendConfig.SendingPauseAfterXMessages <= vertecCounterSince100ms)
+                                if (sendConfig.SendingPauseAfterXMessages > 0 && sendConfig.SendingPauseAfterXMessages <= mailsSinceLastPause)
                                 {
-                                    vertecCounterSince100ms = 0;
+                                    mailsSinceLastPause = 0;
                                     if (sendConfig.SendingPauseXSeconds > 0)
                                     {
                                         System.Threading.Thread.Sleep(new TimeSpan(0, 0, sendConfig.SendingPauseXSeconds));
@@ -455,11 +455,11 @@ namespace talriVel.MailMonkey.Core.ExecutingEngine
                         // A row exists only if the failure happened after the recipient was added
                         // to allRecipients. Earlier failures, such as OCL errors or parser errors,
                         // leave no row in the order report.
-                        var worked = allRecipients.FirstOrDefault(x => x.Boldid == objectId);
-                        if (worked != null)
+                        var failedRecipient = allRecipients.FirstOrDefault(x => x.Boldid == objectId);
+                        if (failedRecipient != null)
                         {
-                            worked.SendOk = false;
-                            worked.ErrorMessage = ex.ToString();
+                            failedRecipient.SendOk = false;
+                            failedRecipient.ErrorMessage = ex.ToString();
                         }
 
                     }
