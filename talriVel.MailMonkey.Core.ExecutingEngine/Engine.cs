@@ -381,7 +381,7 @@ namespace talriVel.MailMonkey.Core.ExecutingEngine
                             // flag passed inverted as the last argument. That way the EML file
                             // name and message id still come back for the mail log on render-only,
                             // list-only and duplicate-recipient runs.
-                            var sentMessageReply = sendEngine.SendMessage(sender, senderName, subject, new string[] { recipient }, recipientCc, recipientBcc, output.ParsedHtml, path, output.AttachedFiles, (Guid?)order.SendConfig, order.SaveEml, !shallToSend);
+                            var sentMessageReply = sendEngine.SendMessage(sender, senderName, subject, new string[] { recipient }, recipientCc, recipientBcc, output.ParsedHtml, path, output.AttachedFiles, order.SendConfig, order.SaveEml, !shallToSend);
 
                             var builder = new StringBuilder();
                             builder.Append("Sent Email to recipient '" + recipient);
