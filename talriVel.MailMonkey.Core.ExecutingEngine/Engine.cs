@@ -251,7 +251,7 @@ namespace talriVel.MailMonkey.Core.ExecutingEngine
 
                     if (objectsToSend.Count != 0 && testMode == TestMode.SingleTestEmail)
                     {
-                        // Only TestWithOldRecipientsOnly narrows the run to one object.
+                        // Only SingleTestEmail narrows the run to one object.
                         // WhichEmailToTest is 1-based, so test number 3 picks objectsToSend[2].
                         // The count check guards the index on an empty set, and the clamps above
                         // keep the number at 1 or more and no higher than the count.
