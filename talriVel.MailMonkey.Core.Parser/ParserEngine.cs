@@ -335,9 +335,9 @@ namespace talriVel.MailMonkey.Core.Parser
                                     // closes at once. The caller owns the MemoryStream and must
                                     // dispose it.
                                     MemoryStream memoryStream = new MemoryStream();
-                                    using (FileStream fluss = System.IO.File.OpenRead(filename))
+                                    using (FileStream fileStream = System.IO.File.OpenRead(filename))
                                     {
-                                        fluss.CopyTo(memoryStream);
+                                        fileStream.CopyTo(memoryStream);
                                     }
 
                                     attFile.Content = memoryStream;
@@ -843,25 +843,25 @@ namespace talriVel.MailMonkey.Core.Parser
                                     }
                                 }
                             }
-                            string s1 = String.Empty;
+                            string sortParameters = String.Empty;
                             if (orderIdx != null && oclSortOrder != null)
                             {
                                 // The generated command leaves the first option empty and passes
                                 // the column expression as the second. GetCommandParameter's
                                 // positions map it as: index 0 is orderIdx, index 1 is
                                 // oclSortOrder, index 2 is oclSortDir.
-                                s1 = ",\"\",\"" + orderIdx + "\",";
+                                sortParameters = ",\"\",\"" + orderIdx + "\",";
                                 if (oclSortOrder == "A")
                                 {
-                                    s1 = s1 + "\"A\"";
+                                    sortParameters = sortParameters + "\"A\"";
                                 }
                                 else
                                 {
-                                    s1 = s1 + "\"D\"";
+                                    sortParameters = sortParameters + "\"D\"";
                                 }
                             }
                             //folder entry line
-                            sb.Append("{{@foreachfolderentry(" + String.Format("{0}", folderId) + s1 + ")}}");
+                            sb.Append("{{@foreachfolderentry(" + String.Format("{0}", folderId) + sortParameters + ")}}");
 
                             sb.Append("<tr>");
                             foreach (var col in folderGridDef.Columns.OrderBy(x => x.OrderIdx))
@@ -1011,23 +1011,23 @@ namespace talriVel.MailMonkey.Core.Parser
                 if ((formatInfoPos > -1) && (formatInfoPos + 1 < expression.Length))
                 {
                     format = expression.Substring(formatInfoPos + 1, expression.Length - formatInfoPos - 2);
-                    string[] s1 = format.Split(':');
-                    if (s1.Length > 1)
+                    string[] formatParts = format.Split(':');
+                    if (formatParts.Length > 1)
                     {
-                        if (s1[0].ToLowerInvariant() == "currency")
+                        if (formatParts[0].ToLowerInvariant() == "currency")
                         {
                             retType = VertecConnectionDataType.Currency;
-                            format = s1[1];
+                            format = formatParts[1];
                         }
-                        if (s1[0].ToLowerInvariant() == "datetime")
+                        if (formatParts[0].ToLowerInvariant() == "datetime")
                         {
                             retType = VertecConnectionDataType.DateTime;
-                            format = s1[1];
+                            format = formatParts[1];
                         }
-                        if (s1[0].ToLowerInvariant() == "integer")
+                        if (formatParts[0].ToLowerInvariant() == "integer")
                         {
                             retType = VertecConnectionDataType.Integer;
-                            format = s1[1];
+                            format = formatParts[1];
                         }
                     }
                     expression = expression.Substring(0, formatInfoPos);
