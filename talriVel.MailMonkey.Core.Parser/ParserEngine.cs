@@ -133,7 +133,7 @@ namespace talriVel.MailMonkey.Core.Parser
                     int closingBracketsPosition = returnHtmlTemp.IndexOf(_closingBrackets, openBracketsPosition + 1);
                     if (closingBracketsPosition > -1)
                     {
-                        string brackInnerContent = returnHtmlTemp.Substring(openBracketsPosition + 2, closingBracketsPosition - openBracketsPosition - 2);
+                        string brackInnerContent = returnHtmlTemp.Substring(openBracketsPosition + _openBracketsLength, closingBracketsPosition - openBracketsPosition - _openBracketsLength);
                         string expressionResult = String.Empty;
 
                         if (brackInnerContent.ToLowerInvariant().StartsWith(_mailMonkeyCommandPrefix))
@@ -200,7 +200,7 @@ namespace talriVel.MailMonkey.Core.Parser
                             }
                             // An expression result of null counts as empty text, so an unknown
                             // placeholder disappears from the output rather than failing.
-                            returnHtmlTemp = returnHtmlTemp.Substring(0, openBracketsPosition) + expressionResult + returnHtmlTemp.Substring(closingBracketsPosition + 2);
+                            returnHtmlTemp = returnHtmlTemp.Substring(0, openBracketsPosition) + expressionResult + returnHtmlTemp.Substring(closingBracketsPosition + _closingBracketsLength);
                         }
                         returnAnalyzedIndex = openBracketsPosition + expressionResult.Length;
                         openBracketsPosition = returnHtmlTemp.IndexOf(_openBrackets, returnAnalyzedIndex);
@@ -367,7 +367,7 @@ namespace talriVel.MailMonkey.Core.Parser
                 }
             }
             // The tag is always removed from the HTML, whether or not it had parameters or files.
-            htmlTemp = htmlTemp.Substring(0, posOfOpenBracket) + htmlTemp.Substring(posOfClosingBracket + 2);
+            htmlTemp = htmlTemp.Substring(0, posOfOpenBracket) + htmlTemp.Substring(posOfClosingBracket + _closingBracketsLength);
             ret.HtmlOutput = htmlTemp;
             return ret;
         }
@@ -427,7 +427,7 @@ namespace talriVel.MailMonkey.Core.Parser
                     }
                 }
             }
-            htmlTemp = htmlTemp.Substring(0, posOfOpenBracket) + htmlTemp.Substring(posOfClosingBracket + 2);
+            htmlTemp = htmlTemp.Substring(0, posOfOpenBracket) + htmlTemp.Substring(posOfClosingBracket + _closingBracketsLength);
             ret.HtmlOutput = htmlTemp;
             return ret;
         }
@@ -579,7 +579,7 @@ namespace talriVel.MailMonkey.Core.Parser
                 //find another start foreach pos
                 int anotherStartForEachPosition = htmlBlock.IndexOf("{{@foreach", startposition + 1);
                 // A folder-entry loop starts with the same text but closes with its own end tag.
-                while (anotherStartForEachPosition != -1 && String.CompareOrdinal(htmlBlock, anotherStartForEachPosition, "{{" + _mailMonkeyCommandForEachFolderEntry, 0, _mailMonkeyCommandForEachFolderEntry.Length + 2) == 0)
+                while (anotherStartForEachPosition != -1 && String.CompareOrdinal(htmlBlock, anotherStartForEachPosition, "{{" + _mailMonkeyCommandForEachFolderEntry, 0, _mailMonkeyCommandForEachFolderEntry.Length + _openBracketsLength) == 0)
                 {
                     anotherStartForEachPosition = htmlBlock.IndexOf("{{@foreach", anotherStartForEachPosition + 1);
                 }
@@ -875,7 +875,7 @@ namespace talriVel.MailMonkey.Core.Parser
                             sb.Append("</table>");
 
                             string p1 = htmlTemp.Substring(0, posOfOpenBracket);
-                            string p2 = htmlTemp.Substring(posOfClosingBracket + 2);
+                            string p2 = htmlTemp.Substring(posOfClosingBracket + _closingBracketsLength);
                             htmlTemp = p1 + sb.ToString() + p2;
                         }
                         else
