@@ -93,9 +93,9 @@ namespace TemplateManagerImpl
 
                 if (Directory.Exists(filePath))
                 {
-                    var directory1Files = Directory.GetFiles(filePath).Select(f => Path.GetFileName(f));
+                    var ownTemplateFiles = Directory.GetFiles(filePath).Select(f => Path.GetFileName(f));
 
-                    foreach(var filename in directory1Files)
+                    foreach(var filename in ownTemplateFiles)
                     {
                         FileInfo fi = new FileInfo(Path.Combine(filePath, filename));
                         var ti = new TemplateInfo()
