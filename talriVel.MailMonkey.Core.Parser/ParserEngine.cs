@@ -133,7 +133,7 @@ namespace talriVel.MailMonkey.Core.Parser
                     int closingBracketsPosition = returnHtmlTemp.IndexOf(_closingBrackets, openBracketsPosition + 1);
                     if (closingBracketsPosition > -1)
                     {
-                        string brackInnerContent = returnHtmlTemp.Substring(openBracketsPosition + 2, closingBracketsPosition - openBracketsPosition - 2);
+                        string brackInnerContent = returnHtmlTemp.Substring(openBracketsPosition + _openBracketsLength, closingBracketsPosition - openBracketsPosition - _openBracketsLength);
                         string expressionResult = String.Empty;
 
                         if (brackInnerContent.ToLowerInvariant().StartsWith(_mailMonkeyCommandPrefix))
@@ -200,7 +200,7 @@ namespace talriVel.MailMonkey.Core.Parser
                             }
                             // An expression result of null counts as empty text, so an unknown
                             // placeholder disappears from the output rather than failing.
-                            returnHtmlTemp = returnHtmlTemp.Substring(0, openBracketsPosition) + expressionResult + returnHtmlTemp.Substring(closingBracketsPosition + 2);
+                            returnHtmlTemp = returnHtmlTemp.Substring(0, openBracketsPosition) + expressionResult + returnHtmlTemp.Substring(closingBracketsPosition + _closingBracketsLength);
                         }
                         returnAnalyzedIndex = openBracketsPosition + expressionResult.Length;
                         openBracketsPosition = returnHtmlTemp.IndexOf(_openBrackets, returnAnalyzedIndex);
@@ -335,9 +335,9 @@ namespace talriVel.MailMonkey.Core.Parser
                                     // closes at once. The caller owns the MemoryStream and must
                                     // dispose it.
                                     MemoryStream memoryStream = new MemoryStream();
-                                    using (FileStream fluss = System.IO.File.OpenRead(filename))
+                                    using (FileStream fileStream = System.IO.File.OpenRead(filename))
                                     {
-                                        fluss.CopyTo(memoryStream);
+                                        fileStream.CopyTo(memoryStream);
                                     }
 
                                     attFile.Content = memoryStream;
@@ -367,7 +367,7 @@ namespace talriVel.MailMonkey.Core.Parser
                 }
             }
             // The tag is always removed from the HTML, whether or not it had parameters or files.
-            htmlTemp = htmlTemp.Substring(0, posOfOpenBracket) + htmlTemp.Substring(posOfClosingBracket + 2);
+            htmlTemp = htmlTemp.Substring(0, posOfOpenBracket) + htmlTemp.Substring(posOfClosingBracket + _closingBracketsLength);
             ret.HtmlOutput = htmlTemp;
             return ret;
         }
@@ -427,7 +427,7 @@ namespace talriVel.MailMonkey.Core.Parser
                     }
                 }
             }
-            htmlTemp = htmlTemp.Substring(0, posOfOpenBracket) + htmlTemp.Substring(posOfClosingBracket + 2);
+            htmlTemp = htmlTemp.Substring(0, posOfOpenBracket) + htmlTemp.Substring(posOfClosingBracket + _closingBracketsLength);
             ret.HtmlOutput = htmlTemp;
             return ret;
         }
@@ -579,7 +579,7 @@ namespace talriVel.MailMonkey.Core.Parser
                 //find another start foreach pos
                 int anotherStartForEachPosition = htmlBlock.IndexOf("{{@foreach", startposition + 1);
                 // A folder-entry loop starts with the same text but closes with its own end tag.
-                while (anotherStartForEachPosition != -1 && String.CompareOrdinal(htmlBlock, anotherStartForEachPosition, "{{" + _mailMonkeyCommandForEachFolderEntry, 0, _mailMonkeyCommandForEachFolderEntry.Length + 2) == 0)
+                while (anotherStartForEachPosition != -1 && String.CompareOrdinal(htmlBlock, anotherStartForEachPosition, "{{" + _mailMonkeyCommandForEachFolderEntry, 0, _mailMonkeyCommandForEachFolderEntry.Length + _openBracketsLength) == 0)
                 {
                     anotherStartForEachPosition = htmlBlock.IndexOf("{{@foreach", anotherStartForEachPosition + 1);
                 }
@@ -843,25 +843,25 @@ namespace talriVel.MailMonkey.Core.Parser
                                     }
                                 }
                             }
-                            string s1 = String.Empty;
+                            string sortParameters = String.Empty;
                             if (orderIdx != null && oclSortOrder != null)
                             {
                                 // The generated command leaves the first option empty and passes
                                 // the column expression as the second. GetCommandParameter's
                                 // positions map it as: index 0 is orderIdx, index 1 is
                                 // oclSortOrder, index 2 is oclSortDir.
-                                s1 = ",\"\",\"" + orderIdx + "\",";
+                                sortParameters = ",\"\",\"" + orderIdx + "\",";
                                 if (oclSortOrder == "A")
                                 {
-                                    s1 = s1 + "\"A\"";
+                                    sortParameters = sortParameters + "\"A\"";
                                 }
                                 else
                                 {
-                                    s1 = s1 + "\"D\"";
+                                    sortParameters = sortParameters + "\"D\"";
                                 }
                             }
                             //folder entry line
-                            sb.Append("{{@foreachfolderentry(" + String.Format("{0}", folderId) + s1 + ")}}");
+                            sb.Append("{{@foreachfolderentry(" + String.Format("{0}", folderId) + sortParameters + ")}}");
 
                             sb.Append("<tr>");
                             foreach (var col in folderGridDef.Columns.OrderBy(x => x.OrderIdx))
@@ -875,7 +875,7 @@ namespace talriVel.MailMonkey.Core.Parser
                             sb.Append("</table>");
 
                             string p1 = htmlTemp.Substring(0, posOfOpenBracket);
-                            string p2 = htmlTemp.Substring(posOfClosingBracket + 2);
+                            string p2 = htmlTemp.Substring(posOfClosingBracket + _closingBracketsLength);
                             htmlTemp = p1 + sb.ToString() + p2;
                         }
                         else
@@ -1011,23 +1011,23 @@ namespace talriVel.MailMonkey.Core.Parser
                 if ((formatInfoPos > -1) && (formatInfoPos + 1 < expression.Length))
                 {
                     format = expression.Substring(formatInfoPos + 1, expression.Length - formatInfoPos - 2);
-                    string[] s1 = format.Split(':');
-                    if (s1.Length > 1)
+                    string[] formatParts = format.Split(':');
+                    if (formatParts.Length > 1)
                     {
-                        if (s1[0].ToLowerInvariant() == "currency")
+                        if (formatParts[0].ToLowerInvariant() == "currency")
                         {
                             retType = VertecConnectionDataType.Currency;
-                            format = s1[1];
+                            format = formatParts[1];
                         }
-                        if (s1[0].ToLowerInvariant() == "datetime")
+                        if (formatParts[0].ToLowerInvariant() == "datetime")
                         {
                             retType = VertecConnectionDataType.DateTime;
-                            format = s1[1];
+                            format = formatParts[1];
                         }
-                        if (s1[0].ToLowerInvariant() == "integer")
+                        if (formatParts[0].ToLowerInvariant() == "integer")
                         {
                             retType = VertecConnectionDataType.Integer;
-                            format = s1[1];
+                            format = formatParts[1];
                         }
                     }
                     expression = expression.Substring(0, formatInfoPos);
