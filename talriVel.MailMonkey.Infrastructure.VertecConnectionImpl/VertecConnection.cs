@@ -951,7 +951,7 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
         /// </summary>
         public DocumentStoreCredentials GetSharePointOnlinecredentials()
         {
-            DocumentStoreCredentials castDocumentStoreCredentials = new DocumentStoreCredentials();
+            DocumentStoreCredentials credentials = new DocumentStoreCredentials();
 
             var vertecResultAppId = _connector.Query()
                 .SetOcl("StringProperty.allInstances->select(propertyname='DmsSharePointApplicationId')->first")
@@ -962,7 +962,7 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
             {
                 throw new MailMonkeyException("Vertec-Property 'DmsSharePointApplicationId' not found.");
             }
-            castDocumentStoreCredentials.ApplicationId = vertecResultAppId.Results[0]["propertyvalue"];
+            credentials.ApplicationId = vertecResultAppId.Results[0]["propertyvalue"];
 
             var vertecResultPw = _connector.Query()
                 .SetOcl("StringProperty.allInstances->select(propertyname='DmsSharePointApplicationSecret')->first")
@@ -973,7 +973,7 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
             {
                 throw new MailMonkeyException("Vertec-Property 'DmsSharePointApplicationSecret' not found.");
             }
-            castDocumentStoreCredentials.ApplicationSecret = vertecResultPw.Results[0]["propertyvalue"];
+            credentials.ApplicationSecret = vertecResultPw.Results[0]["propertyvalue"];
 
             var vertecResultUrl = _connector.Query()
                 .SetOcl("StringProperty.allInstances->select(propertyname='DmsSharePointLibraryUrl')->first")
@@ -984,9 +984,9 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
             {
                 throw new MailMonkeyException("Vertec-Property 'DmsSharePointLibraryUrl' not found.");
             }
-            castDocumentStoreCredentials.DocumentLibraryUrl = vertecResultUrl.Results[0]["propertyvalue"];
+            credentials.DocumentLibraryUrl = vertecResultUrl.Results[0]["propertyvalue"];
 
-            return castDocumentStoreCredentials;
+            return credentials;
         }
 
         /// <summary>
@@ -995,7 +995,7 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
         /// </summary>
         public DocumentStoreCredentials GetAnzenCredentials()
         {
-            DocumentStoreCredentials castDocumentStoreCredentials = new DocumentStoreCredentials();
+            DocumentStoreCredentials credentials = new DocumentStoreCredentials();
 
             var vertecResultAppId = _connector.Query()
                 .SetOcl("StringProperty.allInstances->select(propertyname='AnzenGlobalUsername')->first")
@@ -1006,7 +1006,7 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
             {
                 throw new MailMonkeyException("Vertec-Property 'AnzenGlobalUsername' not found.");
             }
-            castDocumentStoreCredentials.ApplicationId = vertecResultAppId.Results[0]["propertyvalue"];
+            credentials.ApplicationId = vertecResultAppId.Results[0]["propertyvalue"];
 
             var vertecResultPw = _connector.Query()
                 .SetOcl("StringProperty.allInstances->select(propertyname='AnzenGlobalPassword')->first")
@@ -1017,7 +1017,7 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
             {
                 throw new MailMonkeyException("Vertec-Property 'AnzenGlobalPassword' not found.");
             }
-            castDocumentStoreCredentials.ApplicationSecret = vertecResultPw.Results[0]["propertyvalue"];
+            credentials.ApplicationSecret = vertecResultPw.Results[0]["propertyvalue"];
 
             var vertecResultUrl = _connector.Query()
                 .SetOcl("StringProperty.allInstances->select(propertyname='AnzenUrl')->first")
@@ -1028,9 +1028,9 @@ namespace talriVel.MailMonkey.Infrastructure.VertecConnectionImpl
             {
                 throw new MailMonkeyException("Vertec-Property 'AnzenUrl' not found.");
             }
-            castDocumentStoreCredentials.DocumentLibraryUrl = vertecResultUrl.Results[0]["propertyvalue"];
+            credentials.DocumentLibraryUrl = vertecResultUrl.Results[0]["propertyvalue"];
 
-            return castDocumentStoreCredentials;
+            return credentials;
         }
     }
 }
