@@ -70,11 +70,11 @@ namespace talriVel.MailMonkey.Data.SendEngines
                     // Graph's sendMail also accepts a base64-encoded MIME message in a text/plain
                     // body. This keeps the attachments and headers exactly as MimeKit built them.
                     StringContent content = new StringContent(Convert.ToBase64String(stream.ToArray()), Encoding.UTF8, "text/plain");
-                    var encodedMessage = new Message();
+                    var emptyMessage = new Message();
 
                     // The SDK is used only to build the sendMail URL and headers. The empty
                     // Message is thrown away when the content is replaced below.
-                    HttpRequestMessage myGraphMessage = GraphClient.RequestAdapter.ConvertToNativeRequestAsync<HttpRequestMessage>(GraphClient.Users[senderEmail].SendMail.ToPostRequestInformation(new SendMailPostRequestBody { Message = encodedMessage, SaveToSentItems = true })).Result;
+                    HttpRequestMessage myGraphMessage = GraphClient.RequestAdapter.ConvertToNativeRequestAsync<HttpRequestMessage>(GraphClient.Users[senderEmail].SendMail.ToPostRequestInformation(new SendMailPostRequestBody { Message = emptyMessage, SaveToSentItems = true })).Result;
                     myGraphMessage.Content = content;
                     myGraphMessage.Method = HttpMethod.Post;
                     
