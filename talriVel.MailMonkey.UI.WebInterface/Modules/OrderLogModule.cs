@@ -177,17 +177,17 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
 
             var thisUser = NancyHelpers.GetLoggedInUserId(this.Context);
 
-            var userName = new Guid?(thisUser);
+            var userId = new Guid?(thisUser);
             if (currentUser.HasClaim(x => x.Value == "OrderAdmin"))
             {
-                userName = null;
+                userId = null;
             }
 
-            var logContent = dataStore.GetOrderLogLogContent(viewModel.OrderId, viewModel.Id, userName);
+            var logContent = dataStore.GetOrderLogLogContent(viewModel.OrderId, viewModel.Id, userId);
             var logContentString = string.Join("<br/>", logContent.Select(System.Net.WebUtility.HtmlEncode));
 
             var order = _dataStore.GetOrder(viewModel.OrderId);
-            var orderLog = _dataStore.GetOrderLog(viewModel.OrderId, viewModel.Id, userName);
+            var orderLog = _dataStore.GetOrderLog(viewModel.OrderId, viewModel.Id, userId);
 
             var model = new OrderLogLogContentViewModel()
             {
@@ -237,13 +237,13 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
 
             var thisUser = NancyHelpers.GetLoggedInUserId(this.Context);
 
-            var userName = new Guid?(thisUser);
+            var userId = new Guid?(thisUser);
             if (currentUser.HasClaim(x => x.Value == "OrderAdmin"))
             {
-                userName = null;
+                userId = null;
             }
                       
-            var result = dataStore.GetOrderLogs(indexViewModel.OrderId, userName, search, indexViewModel.CurrentPage, 5);
+            var result = dataStore.GetOrderLogs(indexViewModel.OrderId, userId, search, indexViewModel.CurrentPage, 5);
             var orderLogs = Mapper.Map<List<OrderLogViewModel>>(result.OrderLogs);
 
             var pages = (result.RowsTotal + 5 - 1) / 5;
@@ -251,7 +251,7 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
             if (indexViewModel.CurrentPage > pages)
             {
                 indexViewModel.CurrentPage = pages;
-                orderLogs = Mapper.Map<List<OrderLogViewModel>>(dataStore.GetOrderLogs(indexViewModel.OrderId, userName, search, indexViewModel.CurrentPage, 5).OrderLogs);
+                orderLogs = Mapper.Map<List<OrderLogViewModel>>(dataStore.GetOrderLogs(indexViewModel.OrderId, userId, search, indexViewModel.CurrentPage, 5).OrderLogs);
             }
 
             var availablePages = PageHelper.GenerateAvailablePages(pages, indexViewModel.CurrentPage);
@@ -285,13 +285,13 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
 
             var thisUser = NancyHelpers.GetLoggedInUserId(this.Context);
 
-            var userName = new Guid?(thisUser);
+            var userId = new Guid?(thisUser);
             if (currentUser.HasClaim(x => x.Value == "OrderAdmin"))
             {
-                userName = null;
+                userId = null;
             }
 
-            var mailFileStream = dataStore.GetOrderLogMail(viewModel.OrderId, viewModel.OrderLogId, viewModel.Id, userName);
+            var mailFileStream = dataStore.GetOrderLogMail(viewModel.OrderId, viewModel.OrderLogId, viewModel.Id, userId);
 
             return new Nancy.Responses.StreamResponse(() => mailFileStream.Stream, MimeTypes.GetMimeType(mailFileStream.FileName)).AsAttachment(mailFileStream.FileName); 
         }
@@ -331,13 +331,13 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
 
             var thisUser = NancyHelpers.GetLoggedInUserId(this.Context);
 
-            var userName = new Guid?(thisUser);
+            var userId = new Guid?(thisUser);
             if (currentUser.HasClaim(x => x.Value == "OrderAdmin"))
             {
-                userName = null;
+                userId = null;
             }
 
-            var result = dataStore.GetOrderLogMails(indexViewModel.OrderId, indexViewModel.OrderLogId, userName, search, indexViewModel.CurrentPage, 5);
+            var result = dataStore.GetOrderLogMails(indexViewModel.OrderId, indexViewModel.OrderLogId, userId, search, indexViewModel.CurrentPage, 5);
             var orderLogMails = Mapper.Map<List<OrderLogMailViewModel>>(result.OrderLogMails);
 
             var pages = (result.RowsTotal + 5 - 1) / 5;
@@ -345,7 +345,7 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
             if (indexViewModel.CurrentPage > pages)
             {
                 indexViewModel.CurrentPage = pages;
-                orderLogMails = Mapper.Map<List<OrderLogMailViewModel>>(dataStore.GetOrderLogMails(indexViewModel.OrderId, indexViewModel.OrderLogId, userName, search, indexViewModel.CurrentPage, 5).OrderLogMails);
+                orderLogMails = Mapper.Map<List<OrderLogMailViewModel>>(dataStore.GetOrderLogMails(indexViewModel.OrderId, indexViewModel.OrderLogId, userId, search, indexViewModel.CurrentPage, 5).OrderLogMails);
             }
 
             var availablePages = PageHelper.GenerateAvailablePages(pages, indexViewModel.CurrentPage);
