@@ -104,8 +104,8 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
                 else
                 {
                     // Create mode...
-                    var sessionid = NancyHelpers.GetLoggedInUserId(Context);
-                    model.NewFileName = sessionid + @"\" + "NewTemplate.html";
+                    var loggedInUserId = NancyHelpers.GetLoggedInUserId(Context);
+                    model.NewFileName = loggedInUserId + @"\" + "NewTemplate.html";
                     model.CreationMode = true;
                 }
                 model.FillUserProperties(Context);
@@ -140,8 +140,8 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
                         template.IsPublic = model.IsPublic;
                         template.Content = model.Content;
                         var loggedInUserId = NancyHelpers.GetLoggedInUserId(Context);
-                        var t = templateManager.SaveTemplateExtended(template, loggedInUserId, model.CreationMode);
-                        model.NewFileName = t.FileName;
+                        var savedTemplate = templateManager.SaveTemplateExtended(template, loggedInUserId, model.CreationMode);
+                        model.NewFileName = savedTemplate.FileName;
                         model.CreationMode = false;
                         model.SuccessfulSaved = true;
                     }
