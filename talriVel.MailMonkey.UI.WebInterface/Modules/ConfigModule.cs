@@ -361,19 +361,19 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
                                                       return View["Integration.html", data];
                                                   }
 
-                                                  IntegrationConfig licenseConfig =
+                                                  IntegrationConfig integrationConfig =
                                                       this._dataStore.GetIntegrationConfig();
 
-                                                  if (licenseConfig == null)
+                                                  if (integrationConfig == null)
                                                   {
-                                                      licenseConfig = new IntegrationConfig();
+                                                      integrationConfig = new IntegrationConfig();
                                                   }
 
                                                   // The URL is stored before any button is handled. It
                                                   // therefore stays saved even if the install or
                                                   // uninstall fails.
-                                                  licenseConfig.MonkeyUrl = data.MonkeyUrl;
-                                                  this._dataStore.StoreIntegrationConfig(licenseConfig);
+                                                  integrationConfig.MonkeyUrl = data.MonkeyUrl;
+                                                  this._dataStore.StoreIntegrationConfig(integrationConfig);
 
                                                   // Only the first button set, in the order install,
                                                   // deinstall, update, is acted on. Each branch
