@@ -424,11 +424,11 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
 
                                                   // This is reached when the URL was saved but no
                                                   // action button was set.
-                                                  IntegrationConfigViewModel model2 =
+                                                  IntegrationConfigViewModel noActionModel =
                                                       new IntegrationConfigViewModel();
-                                                  model2.InstalledVersion = GetInstalledIntegrationVersion();
-                                                  model2.FillUserProperties(Context);
-                                                  return View["Integration.html", model2];
+                                                  noActionModel.InstalledVersion = GetInstalledIntegrationVersion();
+                                                  noActionModel.FillUserProperties(Context);
+                                                  return View["Integration.html", noActionModel];
                                               });
         }
 
