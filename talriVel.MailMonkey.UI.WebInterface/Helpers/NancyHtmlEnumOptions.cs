@@ -13,27 +13,27 @@ namespace talriVel.MailMonkey.UI.WebInterface.Helpers
         public static List<NancyHtmlEnumOption> FromEnum(int value, Type enumType, IList<string> translations = null)
         {
             var options = new List<NancyHtmlEnumOption>();
-            var num = 0;
+            var position = 0;
 
             foreach (var enumValue in Enum.GetValues(enumType))
             {
                 var option = new NancyHtmlEnumOption();
-                option.IsSelected = num == value;
+                option.IsSelected = position == value;
 
                 // Falls back to the member name where translations are absent or too short.
-                if (translations == null || translations.Count < num + 1)
+                if (translations == null || translations.Count < position + 1)
                 {
                     option.Name = enumValue.ToString();
                 }
                 else
                 {
-                    option.Name = translations[num];
+                    option.Name = translations[position];
                 }
 
-                option.Value = num;
+                option.Value = position;
 
                 options.Add(option);
-                num++;
+                position++;
             }
 
             return options;

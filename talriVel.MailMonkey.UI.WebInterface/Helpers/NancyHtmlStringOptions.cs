@@ -17,7 +17,7 @@ namespace talriVel.MailMonkey.UI.WebInterface.Helpers
             bool addEmptySelection = false)
         {
             var options = new List<NancyHtmlStringOption>();
-            var num = 0;
+            var index = 0;
 
             // The empty option comes first and is selected only when value is null or empty.
             if (addEmptySelection)
@@ -42,19 +42,19 @@ namespace talriVel.MailMonkey.UI.WebInterface.Helpers
 
                 // Missing or too few translations fall back to the raw name for the remaining
                 // entries.
-                if (translations == null || translations.Length < num + 1)
+                if (translations == null || translations.Length < index + 1)
                 {
                     option.Name = name;
                 }
                 else
                 {
-                    option.Name = translations[num];
+                    option.Name = translations[index];
                 }
 
                 option.Value = name;
 
                 options.Add(option);
-                num++;
+                index++;
             }
 
             return options;
