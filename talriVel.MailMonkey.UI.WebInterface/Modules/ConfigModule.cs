@@ -758,7 +758,7 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
                                                       Guid userID = NancyHelpers.GetLoggedInUserId(Context);
                                                       // This overview shows 6 rows per page, while the
                                                       // user overview uses 5.
-                                                      int pageSize = 6; //sendConfig overview specific
+                                                      int pageSize = Constants.PageSizeSendConfigs; //sendConfig overview specific
                                                       SendConfigsResult res = _dataStore.GetSendConfigs(userID,
                                                                                                        searchText,
                                                                                                        viewModel

@@ -100,12 +100,12 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
             }
 
             // get orders
-            var orderResult = dataStore.GetOrders(assignedTo, searchString, formModel.CurrentPage, 5);
+            var orderResult = dataStore.GetOrders(assignedTo, searchString, formModel.CurrentPage, Constants.PageSizeOrders);
             // Ceiling division by the page size of five: 11 rows give 3 pages, 0 rows give 0.
-            var pageCount = (orderResult.RowsTotal + 5 - 1) / 5;
+            var pageCount = (orderResult.RowsTotal + Constants.PageSizeOrders - 1) / Constants.PageSizeOrders;
             // A page beyond the last (e.g. after a narrower search) is fetched as the last page.
             if (formModel.CurrentPage > pageCount)
-                orderResult = dataStore.GetOrders(assignedTo, searchString, pageCount, 5);
+                orderResult = dataStore.GetOrders(assignedTo, searchString, pageCount, Constants.PageSizeOrders);
 
             var orders = AutoMapper.Mapper.Instance.Map<List<ViewModels.OrderViewModel>>(orderResult.Orders);
 

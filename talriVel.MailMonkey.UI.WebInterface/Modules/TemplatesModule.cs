@@ -198,16 +198,16 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
             }
             var loggedInUserId = NancyHelpers.GetLoggedInUserId(Context);
 
-            var templateResult = templateManager.GetTemplates(loggedInUserId, searchText, model.CurrentPage, 6);
+            var templateResult = templateManager.GetTemplates(loggedInUserId, searchText, model.CurrentPage, Constants.PageSizeTemplates);
 
             var templates = Mapper.Instance.Map<List<TemplateViewModel>>(templateResult.Templates).ToList();
 
-            var maxPages = (templateResult.RowsTotal + 6 - 1) / 6;
+            var maxPages = (templateResult.RowsTotal + Constants.PageSizeTemplates - 1) / Constants.PageSizeTemplates;
 
             if (model.CurrentPage > maxPages)
             {
                 model.CurrentPage = maxPages;
-                templates = Mapper.Instance.Map<List<TemplateViewModel>>(templateManager.GetTemplates(loggedInUserId, searchText, model.CurrentPage, 6).Templates).ToList();
+                templates = Mapper.Instance.Map<List<TemplateViewModel>>(templateManager.GetTemplates(loggedInUserId, searchText, model.CurrentPage, Constants.PageSizeTemplates).Templates).ToList();
             }
 
             var availablePages = PageHelper.GenerateAvailablePages(maxPages, model.CurrentPage);
