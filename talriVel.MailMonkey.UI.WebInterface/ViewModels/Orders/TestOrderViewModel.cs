@@ -1,5 +1,4 @@
 using talriVel.MailMonkey.Infrastructure.Shared.DataObjects;
-using talriVel.MailMonkey.Infrastructure.Shared.Helpers;
 using talriVel.MailMonkey.UI.WebInterface.Helpers;
 using System;
 using System.Collections.Generic;
