@@ -1,4 +1,4 @@
-// The start of the mail-order service (missing from the first commit): configures logging, creates the real classes
+// The start of the mail-order service: configures logging, creates the real classes
 // into one container, migrates the data store, loads the scheduler's jobs and serves the web UI on AppSettings
 // WebUIUrl until Ctrl+C, then stops all of it.
 using System;
