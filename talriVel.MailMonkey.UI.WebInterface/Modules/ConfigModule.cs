@@ -361,19 +361,19 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
                                                       return View["Integration.html", data];
                                                   }
 
-                                                  IntegrationConfig licenseConfig =
+                                                  IntegrationConfig integrationConfig =
                                                       this._dataStore.GetIntegrationConfig();
 
-                                                  if (licenseConfig == null)
+                                                  if (integrationConfig == null)
                                                   {
-                                                      licenseConfig = new IntegrationConfig();
+                                                      integrationConfig = new IntegrationConfig();
                                                   }
 
                                                   // The URL is stored before any button is handled. It
                                                   // therefore stays saved even if the install or
                                                   // uninstall fails.
-                                                  licenseConfig.MonkeyUrl = data.MonkeyUrl;
-                                                  this._dataStore.StoreIntegrationConfig(licenseConfig);
+                                                  integrationConfig.MonkeyUrl = data.MonkeyUrl;
+                                                  this._dataStore.StoreIntegrationConfig(integrationConfig);
 
                                                   // Only the first button set, in the order install,
                                                   // deinstall, update, is acted on. Each branch
@@ -424,11 +424,11 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
 
                                                   // This is reached when the URL was saved but no
                                                   // action button was set.
-                                                  IntegrationConfigViewModel model2 =
+                                                  IntegrationConfigViewModel noActionModel =
                                                       new IntegrationConfigViewModel();
-                                                  model2.InstalledVersion = GetInstalledIntegrationVersion();
-                                                  model2.FillUserProperties(Context);
-                                                  return View["Integration.html", model2];
+                                                  noActionModel.InstalledVersion = GetInstalledIntegrationVersion();
+                                                  noActionModel.FillUserProperties(Context);
+                                                  return View["Integration.html", noActionModel];
                                               });
         }
 
@@ -758,7 +758,7 @@ namespace talriVel.MailMonkey.UI.WebInterface.Modules
                                                       Guid userID = NancyHelpers.GetLoggedInUserId(Context);
                                                       // This overview shows 6 rows per page, while the
                                                       // user overview uses 5.
-                                                      int pageSize = 6; //sendConfig overview specific
+                                                      int pageSize = Constants.PageSizeSendConfigs; //sendConfig overview specific
                                                       SendConfigsResult res = _dataStore.GetSendConfigs(userID,
                                                                                                        searchText,
                                                                                                        viewModel
