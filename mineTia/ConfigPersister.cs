@@ -102,14 +102,14 @@ namespace mineTia
         /// With encrypt set, the stored value must be a byte array written by PersistValue with
         /// encrypt set, or the cast fails. Returns null if the key or value is absent.
         /// </summary>
-        internal static string RestoreValue(string registryKeyUserName, bool encrypt)
+        internal static string RestoreValue(string registryKey, bool encrypt)
         {
             // Opens the key writable although it only reads.
             RegistryKey rk = Registry.CurrentUser.OpenSubKey(Constants.RegistryFolderName, true);
             
             if (rk != null)
             {
-                object value = rk.GetValue(registryKeyUserName);
+                object value = rk.GetValue(registryKey);
                 rk.Close();
                 if (value != null)
                 {
@@ -139,7 +139,7 @@ namespace mineTia
         /// Creates the registry key on first use; plain values are stored as strings, encrypted
         /// ones as binary.
         /// </summary>
-        internal static void PersistValue(string value, string registryKeyUserName, bool encrypt)
+        internal static void PersistValue(string value, string registryKey, bool encrypt)
         {
             RegistryKey rk = Registry.CurrentUser.OpenSubKey(Constants.RegistryFolderName, true);
             if (rk == null)
@@ -157,11 +157,11 @@ namespace mineTia
             {
                 if (!encrypt)
                 {
-                    rk.SetValue(registryKeyUserName, value);
+                    rk.SetValue(registryKey, value);
                 }
                 else
                 {
-                    rk.SetValue(registryKeyUserName, encryptedValue);
+                    rk.SetValue(registryKey, encryptedValue);
                 }
                 rk.Close();
             }
