@@ -14,10 +14,10 @@ namespace mineTia.Synchronizers
         private readonly ConfigObject _config;
         private readonly List<Absence> _vertecAbsences;
 
-        public AbsencesToCalendarSynchronizer(List<Absence> absences, MAPIFolder tasksFolder, ConfigObject config)
+        public AbsencesToCalendarSynchronizer(List<Absence> absences, MAPIFolder calendarFolder, ConfigObject config)
         {
-            // The folder passed as tasksFolder is the calendar where absences are written.
-            _calendar = tasksFolder;
+            // The folder passed as calendarFolder is the calendar where absences are written.
+            _calendar = calendarFolder;
             _vertecAbsences = absences;
             _config = config;
         }

@@ -17,11 +17,11 @@ namespace mineTia.Synchronizers
         private static DateTime MinimumDate = new DateTime(1900, 1, 1);
 
         /// <summary>
-        /// The folder passed as tasksFolder is used as the calendar.
+        /// The folder passed as calendarFolder is used as the calendar.
         /// </summary>
-        public ActivityToCalendarSynchronizer(List<Activity> activities, MAPIFolder tasksFolder, ConfigObject config)
+        public ActivityToCalendarSynchronizer(List<Activity> activities, MAPIFolder calendarFolder, ConfigObject config)
         {
-            _calendar = tasksFolder;
+            _calendar = calendarFolder;
             _vertecActivitites = activities;
             _config = config;
         }
