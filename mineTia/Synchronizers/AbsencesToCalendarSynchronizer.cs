@@ -470,11 +470,11 @@ namespace mineTia.Synchronizers
             return result;
         }
 
-        private static void SetUserProperty(AppointmentItem taskItem, string userPropertyName, OlUserPropertyType type, object value)
+        private static void SetUserProperty(AppointmentItem appointmentItem, string userPropertyName, OlUserPropertyType type, object value)
         {
             // Add with AddToFolderFields true also creates the field on the folder.
-            var uppVertecId = taskItem.UserProperties.Add(userPropertyName, type, true);
-            uppVertecId.Value = value;
+            var userProperty = appointmentItem.UserProperties.Add(userPropertyName, type, true);
+            userProperty.Value = value;
         }
 
         private static DateTime MinimumDate = new DateTime(1900, 1, 1);

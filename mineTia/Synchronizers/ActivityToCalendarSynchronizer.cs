@@ -293,12 +293,12 @@ namespace mineTia.Synchronizers
             return output;
         }
 
-        private static void SetUserProperty(AppointmentItem taskItem, string userPropertyName, OlUserPropertyType type, object value)
+        private static void SetUserProperty(AppointmentItem appointmentItem, string userPropertyName, OlUserPropertyType type, object value)
         {
             // Add is called with AddToFolderFields set, which also registers the field on the
             // folder, and its result is used to set the value.
-            var up = taskItem.UserProperties.Add(userPropertyName, type, AddToFolderFields: true);
-            up.Value = value;
+            var userProperty = appointmentItem.UserProperties.Add(userPropertyName, type, AddToFolderFields: true);
+            userProperty.Value = value;
         }
     }
 }
