@@ -186,9 +186,9 @@ namespace mineTia.Synchronizers
             {
                 // The property value comes back through COM as an object, so dynamic comparison is
                 // used against the int hash.
-                dynamic h = itemVertecHashProp.Value;
-                int h2 = vertecContact.GetHashCode();
-                if (h == h2)
+                dynamic storedHash = itemVertecHashProp.Value;
+                int contactHash = vertecContact.GetHashCode();
+                if (storedHash == contactHash)
                     return changed; //stop processing because contact is unchanged
             }
 
