@@ -551,8 +551,8 @@ namespace mineTia
             //Setting up the web request
             //setting up URL
             Uri baseUrl = new Uri(MailConnectorUrl);
-            Uri getContactUri = new Uri(baseUrl, "activities/getactivities");
-            var request = (HttpWebRequest)WebRequest.Create(getContactUri);
+            Uri getActivitiesUri = new Uri(baseUrl, "activities/getactivities");
+            var request = (HttpWebRequest)WebRequest.Create(getActivitiesUri);
             request.Timeout = (int)new TimeSpan(0, 0, 15, 0, 0).TotalMilliseconds;
             request.ContentType = "application/json";
             request.Method = "POST";
@@ -619,8 +619,8 @@ namespace mineTia
             //Setting up the web request
             //setting up URL
             Uri baseUrl = new Uri(MailConnectorUrl);
-            Uri getContactUri = new Uri(baseUrl, "activities/getactivities");
-            var request = (HttpWebRequest)WebRequest.Create(getContactUri);
+            Uri getActivitiesUri = new Uri(baseUrl, "activities/getactivities");
+            var request = (HttpWebRequest)WebRequest.Create(getActivitiesUri);
             request.Timeout = (int)new TimeSpan(0, 0, 15, 0, 0).TotalMilliseconds;
             request.ContentType = "application/json";
             request.Method = "POST";
@@ -688,8 +688,8 @@ namespace mineTia
             //Setting up the web request
             //setting up URL
             Uri baseUrl = new Uri(MailConnectorUrl);
-            Uri getContactUri = new Uri(baseUrl, "activities/getabsences");
-            var request = (HttpWebRequest)WebRequest.Create(getContactUri);
+            Uri getAbsencesUri = new Uri(baseUrl, "activities/getabsences");
+            var request = (HttpWebRequest)WebRequest.Create(getAbsencesUri);
             request.Timeout = (int)new TimeSpan(0, 0, 15, 0, 0).TotalMilliseconds;
             request.ContentType = "application/json";
             request.Method = "POST";
