@@ -59,9 +59,9 @@ namespace mineTia
                 if (this._configForm.AcceptSelfSignedCerts == true)
                 {
                     httpWebRequest.ServerCertificateValidationCallback =
-                        (RemoteCertificateValidationCallback) ((sender, certificate, chain, errors) =>
+                        (sender, certificate, chain, errors) =>
                                                                errors == SslPolicyErrors.None ||
-                                                               errors == SslPolicyErrors.RemoteCertificateChainErrors);
+                                                               errors == SslPolicyErrors.RemoteCertificateChainErrors;
                 }
 
                 httpWebRequest.ContentType = "application/json";
@@ -138,9 +138,9 @@ namespace mineTia
                 if (this._configForm.AcceptSelfSignedCerts == true)
                 {
                     httpWebRequest.ServerCertificateValidationCallback =
-                        (RemoteCertificateValidationCallback) ((sender, certificate, chain, errors) =>
+                        (sender, certificate, chain, errors) =>
                                                                errors == SslPolicyErrors.None ||
-                                                               errors == SslPolicyErrors.RemoteCertificateChainErrors);
+                                                               errors == SslPolicyErrors.RemoteCertificateChainErrors;
                 }
 
                 httpWebRequest.ContentType = "application/json";

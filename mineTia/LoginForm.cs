@@ -81,9 +81,9 @@ namespace mineTia
                 if (GetAcceptSelfSignedCerts() == true)
                 {
                     httpWebRequest.ServerCertificateValidationCallback =
-                        (RemoteCertificateValidationCallback) ((sender, certificate, chain, errors) =>
+                        (sender, certificate, chain, errors) =>
                                                                errors == SslPolicyErrors.None ||
-                                                               errors == SslPolicyErrors.RemoteCertificateChainErrors);
+                                                               errors == SslPolicyErrors.RemoteCertificateChainErrors;
                 }
 
                 httpWebRequest.ContentType = "application/json";
