@@ -34,7 +34,7 @@ namespace mineTia
         private Button btAddExpression;
         private Button btAddExampleExpression;
         private Button btDeleteExpression;
-        private Panel panel4;
+        private Panel panelButtons;
         private Button btOk;
         private Button btCancel;
 
@@ -192,7 +192,7 @@ namespace mineTia
             this.btAddExpression         = new Button();
             this.btAddExampleExpression  = new Button();
             this.btDeleteExpression      = new Button();
-            this.panel4                  = new Panel();
+            this.panelButtons            = new Panel();
             this.btOk                    = new Button();
             this.btCancel                = new Button();
             this.SuspendLayout();
@@ -354,13 +354,13 @@ namespace mineTia
             this.btDeleteExpression.Text     = "Ausdruck löschen";
             this.btDeleteExpression.Click   += new EventHandler(this.btDeleteExpression_Click);
             //
-            // panel4
+            // panelButtons
             //
-            this.panel4.Controls.Add(this.btOk);
-            this.panel4.Controls.Add(this.btCancel);
-            this.panel4.Dock = DockStyle.Bottom;
-            this.panel4.Name = "panel4";
-            this.panel4.Size = new Size(860, 49);
+            this.panelButtons.Controls.Add(this.btOk);
+            this.panelButtons.Controls.Add(this.btCancel);
+            this.panelButtons.Dock = DockStyle.Bottom;
+            this.panelButtons.Name = "panelButtons";
+            this.panelButtons.Size = new Size(860, 49);
             //
             // btOk
             //
@@ -389,7 +389,7 @@ namespace mineTia
             this.Controls.Add(this.panelJob);
             this.Controls.Add(this.dgvExpressions);
             this.Controls.Add(this.panelExpressions);
-            this.Controls.Add(this.panel4);
+            this.Controls.Add(this.panelButtons);
             this.Name          = "ConfigForm";
             this.StartPosition = FormStartPosition.CenterScreen;
             this.Text          = "Synchronisations-Konfiguration";

@@ -18,8 +18,8 @@ namespace mineTia
 
         private Panel panelMain;
         private Label lblName;
-        private Panel panel4;
-        private Button button1;
+        private Panel panelButtons;
+        private Button btClose;
         private CheckBox cbLogging;
         private Button btConfig;
         private Button btCancel;
@@ -216,14 +216,14 @@ namespace mineTia
         {
             this.panelMain     = new Panel();
             this.lblName       = new Label();
-            this.panel4        = new Panel();
-            this.button1       = new Button();
+            this.panelButtons  = new Panel();
+            this.btClose       = new Button();
             this.cbLogging     = new CheckBox();
             this.btConfig      = new Button();
             this.btCancel      = new Button();
             this.cbConfigNames = new ComboBox();
             this.panelMain.SuspendLayout();
-            this.panel4.SuspendLayout();
+            this.panelButtons.SuspendLayout();
             this.SuspendLayout();
             //
             // panelMain
@@ -246,32 +246,32 @@ namespace mineTia
             this.lblName.TabIndex = 0;
             this.lblName.Text     = "Konfiguration:";
             //
-            // panel4
+            // panelButtons
             //
-            this.panel4.BackColor   = Color.FromArgb(101, 95, 170);
-            this.panel4.BorderStyle = BorderStyle.FixedSingle;
-            this.panel4.Controls.Add(this.button1);
-            this.panel4.Controls.Add(this.cbLogging);
-            this.panel4.Controls.Add(this.btConfig);
-            this.panel4.Controls.Add(this.btCancel);
-            this.panel4.Dock     = DockStyle.Bottom;
-            this.panel4.Location = new Point(0, 56);
-            this.panel4.Name     = "panel4";
-            this.panel4.Size     = new Size(418, 49);
-            this.panel4.TabIndex = 7;
+            this.panelButtons.BackColor   = Color.FromArgb(101, 95, 170);
+            this.panelButtons.BorderStyle = BorderStyle.FixedSingle;
+            this.panelButtons.Controls.Add(this.btClose);
+            this.panelButtons.Controls.Add(this.cbLogging);
+            this.panelButtons.Controls.Add(this.btConfig);
+            this.panelButtons.Controls.Add(this.btCancel);
+            this.panelButtons.Dock     = DockStyle.Bottom;
+            this.panelButtons.Location = new Point(0, 56);
+            this.panelButtons.Name     = "panelButtons";
+            this.panelButtons.Size     = new Size(418, 49);
+            this.panelButtons.TabIndex = 7;
             //
-            // button1
+            // btClose
             //
-            this.button1.BackColor               = Color.FromArgb(61, 78, 93);
-            this.button1.DialogResult            = DialogResult.Cancel;
-            this.button1.Font                    = new Font("Calibri", 9F, FontStyle.Regular, GraphicsUnit.Point, ((byte) (0)));
-            this.button1.ForeColor               = Color.White;
-            this.button1.Location                = new Point(310, 9);
-            this.button1.Name                    = "button1";
-            this.button1.Size                    = new Size(95, 31);
-            this.button1.TabIndex                = 5;
-            this.button1.Text                    = "Abbrechen";
-            this.button1.UseVisualStyleBackColor = false;
+            this.btClose.BackColor               = Color.FromArgb(61, 78, 93);
+            this.btClose.DialogResult            = DialogResult.Cancel;
+            this.btClose.Font                    = new Font("Calibri", 9F, FontStyle.Regular, GraphicsUnit.Point, ((byte) (0)));
+            this.btClose.ForeColor               = Color.White;
+            this.btClose.Location                = new Point(310, 9);
+            this.btClose.Name                    = "btClose";
+            this.btClose.Size                    = new Size(95, 31);
+            this.btClose.TabIndex                = 5;
+            this.btClose.Text                    = "Abbrechen";
+            this.btClose.UseVisualStyleBackColor = false;
             //
             // cbLogging
             //
@@ -323,7 +323,7 @@ namespace mineTia
             //
             this.AutoScaleMode = AutoScaleMode.None;
             this.ClientSize    = new Size(418, 105);
-            this.Controls.Add(this.panel4);
+            this.Controls.Add(this.panelButtons);
             this.Controls.Add(this.panelMain);
             this.FormBorderStyle = FormBorderStyle.SizableToolWindow;
             this.Name            = "LoadConfigFromServer";
@@ -331,8 +331,8 @@ namespace mineTia
             this.Text            = "Konfiguration vom Server holen";
             this.panelMain.ResumeLayout(false);
             this.panelMain.PerformLayout();
-            this.panel4.ResumeLayout(false);
-            this.panel4.PerformLayout();
+            this.panelButtons.ResumeLayout(false);
+            this.panelButtons.PerformLayout();
             this.ResumeLayout(false);
         }
     }
