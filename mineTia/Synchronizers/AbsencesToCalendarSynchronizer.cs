@@ -14,10 +14,10 @@ namespace mineTia.Synchronizers
         private readonly ConfigObject _config;
         private readonly List<Absence> _vertecAbsences;
 
-        public AbsencesToCalendarSynchronizer(List<Absence> absences, MAPIFolder tasksFolder, ConfigObject config)
+        public AbsencesToCalendarSynchronizer(List<Absence> absences, MAPIFolder calendarFolder, ConfigObject config)
         {
-            // The folder passed as tasksFolder is the calendar where absences are written.
-            _calendar = tasksFolder;
+            // The folder passed as calendarFolder is the calendar where absences are written.
+            _calendar = calendarFolder;
             _vertecAbsences = absences;
             _config = config;
         }
@@ -470,11 +470,11 @@ namespace mineTia.Synchronizers
             return result;
         }
 
-        private static void SetUserProperty(AppointmentItem taskItem, string userPropertyName, OlUserPropertyType type, object value)
+        private static void SetUserProperty(AppointmentItem appointmentItem, string userPropertyName, OlUserPropertyType type, object value)
         {
             // Add with AddToFolderFields true also creates the field on the folder.
-            var uppVertecId = taskItem.UserProperties.Add(userPropertyName, type, true);
-            uppVertecId.Value = value;
+            var userProperty = appointmentItem.UserProperties.Add(userPropertyName, type, true);
+            userProperty.Value = value;
         }
 
         private static DateTime MinimumDate = new DateTime(1900, 1, 1);

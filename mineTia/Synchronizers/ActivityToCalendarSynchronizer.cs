@@ -17,11 +17,11 @@ namespace mineTia.Synchronizers
         private static DateTime MinimumDate = new DateTime(1900, 1, 1);
 
         /// <summary>
-        /// The folder passed as tasksFolder is used as the calendar.
+        /// The folder passed as calendarFolder is used as the calendar.
         /// </summary>
-        public ActivityToCalendarSynchronizer(List<Activity> activities, MAPIFolder tasksFolder, ConfigObject config)
+        public ActivityToCalendarSynchronizer(List<Activity> activities, MAPIFolder calendarFolder, ConfigObject config)
         {
-            _calendar = tasksFolder;
+            _calendar = calendarFolder;
             _vertecActivitites = activities;
             _config = config;
         }
@@ -293,12 +293,12 @@ namespace mineTia.Synchronizers
             return output;
         }
 
-        private static void SetUserProperty(AppointmentItem taskItem, string userPropertyName, OlUserPropertyType type, object value)
+        private static void SetUserProperty(AppointmentItem appointmentItem, string userPropertyName, OlUserPropertyType type, object value)
         {
             // Add is called with AddToFolderFields set, which also registers the field on the
             // folder, and its result is used to set the value.
-            var up = taskItem.UserProperties.Add(userPropertyName, type, AddToFolderFields: true);
-            up.Value = value;
+            var userProperty = appointmentItem.UserProperties.Add(userPropertyName, type, AddToFolderFields: true);
+            userProperty.Value = value;
         }
     }
 }
