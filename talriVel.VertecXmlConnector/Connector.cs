@@ -413,7 +413,7 @@ namespace talriVel.VertecXmlConnector
 				if (Uri.TryCreate(url, UriKind.Absolute, out var uri))
 					_unsafeSslCertificateHosts[uri.Host] = true;
 			}
-			ServicePointManager.ServerCertificateValidationCallback = delegate (object a, System.Security.Cryptography.X509Certificates.X509Certificate b, System.Security.Cryptography.X509Certificates.X509Chain c, SslPolicyErrors d) { return d == SslPolicyErrors.None || a is WebRequest request && _unsafeSslCertificateHosts.ContainsKey(request.RequestUri.Host); };
+			ServicePointManager.ServerCertificateValidationCallback = delegate (object sender, System.Security.Cryptography.X509Certificates.X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, SslPolicyErrors sslPolicyErrors) { return sslPolicyErrors == SslPolicyErrors.None || sender is WebRequest request && _unsafeSslCertificateHosts.ContainsKey(request.RequestUri.Host); };
 			return this;
 		}
 

@@ -14,12 +14,12 @@ namespace talriVel.VertecXmlConnector
 				client.Headers.Add("Authorization", "Bearer " + connector.GetAuthToken());
 				client.Headers.Add("VertecSessionTag", $"{connector.GetSessionTag()}");
 			}
-			var responseBytes = client.UploadString(new Uri(connector.GetVertecXmlServerUrl()), soapMessage);
+			var response = client.UploadString(new Uri(connector.GetVertecXmlServerUrl()), soapMessage);
 
 			// When we support Vertec versions prior to 7.x then Vertec still queries in ISO8859-1 and responds with ISO8859-1 so we need to force this to UTF8 to be processed in YaXLib
 			// Later on however versions of Vertec respond with UTF-8 and we need ot leave this alone!
-			responseBytes = ChangeVertecEncodingToUtf8Encoding(connector, responseBytes);
-			return responseBytes;
+			response = ChangeVertecEncodingToUtf8Encoding(connector, response);
+			return response;
 		}
 
 		internal static string ChangeVertecEncodingToUtf8Encoding(Connector connector, string response)

@@ -189,8 +189,8 @@ namespace talriVel.VertecXmlConnector
 				toAppendAfter = "<Update>";
 			}
 
-			YAXSerializer keysSerializer = new YAXSerializer(typeof(SoapEnvelope));
-			string soapXml = keysSerializer.Serialize(soap);
+			YAXSerializer serializer = new YAXSerializer(typeof(SoapEnvelope));
+			string soapXml = serializer.Serialize(soap);
 
 			var appendindex = soapXml.IndexOf(toAppendAfter);
 			if (appendindex > 0)

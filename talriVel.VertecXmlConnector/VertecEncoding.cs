@@ -33,8 +33,8 @@ namespace talriVel.VertecXmlConnector
 
                 // UTF32 is little-endian, so these four bytes give the code point as an int, for
                 // example "😀" reads as 0x1F600.
-                var toInt = BitConverter.ToInt32(chars, 0);
-                if (toInt > 0xffff)
+                var codePoint = BitConverter.ToInt32(chars, 0);
+                if (codePoint > 0xffff)
                 {
                     // The four bytes are rewritten to little-endian 0x3F, so the whole
                     // supplementary character becomes a single "?" and is not split into two

@@ -666,9 +666,9 @@ namespace talriVel.VertecXmlConnector
             return result;
         }
 
-        private string GetResponseFromVertec(int _timeoutInSecs, string soapMessage)
+        private string GetResponseFromVertec(int timeoutInSecs, string soapMessage)
         {
-            var webClient = new ConnectorWebClient(_timeoutInSecs);
+            var webClient = new ConnectorWebClient(timeoutInSecs);
 
             if (_connector.UseBearerTokenHeader())
             {
