@@ -106,8 +106,8 @@ namespace talriVel.ImapDropBox.VertecConnectionImpl
 					}
                 }
 
-				var offset2 = (pageNo.Value - 1) * pageSize;
-				var idsFirstPlusOne = ids.Skip(offset2).Take(pageSize + 1).ToList();
+				var pageStart = (pageNo.Value - 1) * pageSize;
+				var idsFirstPlusOne = ids.Skip(pageStart).Take(pageSize + 1).ToList();
 				if (idsFirstPlusOne.Any())
 				{
 					StringBuilder boldIdInClause = GetBoldIdInClause(idsFirstPlusOne);
@@ -303,7 +303,7 @@ namespace talriVel.ImapDropBox.VertecConnectionImpl
 					StringBuilder boldIdInClause = GetBoldIdInClause(idsPage);
 
 					//Absence
-					VertecQuery query2 = connector.Query()
+					VertecQuery query = connector.Query()
 						.SetOcl("Abwesenheit")
 						.UseSqlWhere(boldIdInClause.ToString())
 						.UseSqlOrderBy("bold_id")
@@ -318,43 +318,43 @@ namespace talriVel.ImapDropBox.VertecConnectionImpl
 					var i = 1;
 					foreach (var additionalExpressionDto in additionalExpressionDtos)
 					{
-						query2.AddExpression($"expression_{i}", VertecFieldType.String, additionalExpressionDto.Expression);
+						query.AddExpression($"expression_{i}", VertecFieldType.String, additionalExpressionDto.Expression);
 						i++;
 					}
 
-					var result2 = query2.Execute();
+					var queryResult = query.Execute();
 
-					foreach (VertecObject o2 in result2.Results)
+					foreach (VertecObject o in queryResult.Results)
 					{
-						var c2 = new Absence
+						var absence = new Absence
 						{
-							Id = o2.ObjectId.Value,
-							Aktiv = o2["Aktiv"],
-							Beschreibung = o2["Beschreibung"],
-							BisDatum = o2["BisDatum"],
-							Datum = o2["Datum"]
+							Id = o.ObjectId.Value,
+							Aktiv = o["Aktiv"],
+							Beschreibung = o["Beschreibung"],
+							BisDatum = o["BisDatum"],
+							Datum = o["Datum"]
 						};
 
-						var minutenAbwesend = o2["MinutenAbwesend"];
+						var minutenAbwesend = o["MinutenAbwesend"];
 						if (string.IsNullOrEmpty(minutenAbwesend))
 						{
-							c2.MinutenAbwesend = null;
+							absence.MinutenAbwesend = null;
 						}
 						else if (int.TryParse(minutenAbwesend, out int minuten))
 						{
-							c2.MinutenAbwesend = minuten;
+							absence.MinutenAbwesend = minuten;
 						}
-						c2.Typ = o2["TypExpr"];
+						absence.Typ = o["TypExpr"];
 
 						i = 1;
-						c2.AdditionalExpressions = new List<string>();
+						absence.AdditionalExpressions = new List<string>();
 						foreach (var additionalExpressionDto in additionalExpressionDtos)
 						{
-							c2.AdditionalExpressions.Add(o2[$"expression_{i}"]);
+							absence.AdditionalExpressions.Add(o[$"expression_{i}"]);
 							i++;
 						}
 
-						result.Add(c2);
+						result.Add(absence);
 					}
 				}
 			}
@@ -380,7 +380,7 @@ namespace talriVel.ImapDropBox.VertecConnectionImpl
 					StringBuilder boldIdInClause = GetBoldIdInClause(idsPage);
 
 					//Activity
-					VertecQuery query2 = connector.Query()
+					VertecQuery query = connector.Query()
 						.SetOcl("Aktivitaet")
 						.UseSqlWhere(boldIdInClause.ToString())
 						.UseSqlOrderBy("bold_id")
@@ -399,46 +399,46 @@ namespace talriVel.ImapDropBox.VertecConnectionImpl
 					var i = 1;
 					foreach (var additionalExpressionDto in additionalExpressionDtos)
 					{
-						query2.AddExpression($"expression_{i}", VertecFieldType.String, additionalExpressionDto.Expression);
+						query.AddExpression($"expression_{i}", VertecFieldType.String, additionalExpressionDto.Expression);
 						i++;
 					}
 
-					var result2 = query2.Execute();
+					var queryResult = query.Execute();
 
-					foreach (VertecObject o2 in result2.Results)
+					foreach (VertecObject o in queryResult.Results)
 					{
-						var c2 = new Activity
+						var activity = new Activity
 						{
-							Datum = o2["Datum"],
-							Erledigt = o2["Erledigt"],
-							ErledigtDatum = o2["ErledigtDatum"],
-							Pendent = o2["Pendent"],
-							Termin = o2["Termin"],
-							Titel = o2["Titel"],
-							Id = o2.ObjectId.Value,
-							Text = o2["Text"],
-							KalenderVon = (!string.IsNullOrEmpty(o2["KalenderVon"])) ? DateTime.Parse(o2["KalenderVon"], null, DateTimeStyles.RoundtripKind) : (DateTime?)null
+							Datum = o["Datum"],
+							Erledigt = o["Erledigt"],
+							ErledigtDatum = o["ErledigtDatum"],
+							Pendent = o["Pendent"],
+							Termin = o["Termin"],
+							Titel = o["Titel"],
+							Id = o.ObjectId.Value,
+							Text = o["Text"],
+							KalenderVon = (!string.IsNullOrEmpty(o["KalenderVon"])) ? DateTime.Parse(o["KalenderVon"], null, DateTimeStyles.RoundtripKind) : (DateTime?)null
 						};
 
-						var kalenderDauer = o2["KalenderDauer"];
+						var kalenderDauer = o["KalenderDauer"];
 						if (string.IsNullOrEmpty(kalenderDauer))
 						{
-							c2.KalenderDauer = null;
+							activity.KalenderDauer = null;
 						}
 						else if (int.TryParse(kalenderDauer, out int dauer))
 						{
-							c2.KalenderDauer = dauer;
+							activity.KalenderDauer = dauer;
 						}
 
 						i = 1;
-						c2.AdditionalExpressions = new List<string>();
+						activity.AdditionalExpressions = new List<string>();
 						foreach (var additionalExpressionDto in additionalExpressionDtos)
 						{
-							c2.AdditionalExpressions.Add(o2[$"expression_{i}"]);
+							activity.AdditionalExpressions.Add(o[$"expression_{i}"]);
 							i++;
 						}
 
-						result.Add(c2);
+						result.Add(activity);
 					}
 				}
 			}
