@@ -133,8 +133,8 @@ public abstract class MailBoxConnectorBase : IMailBoxConnector, IDisposable
     /// </summary>
     protected string GetHtmlWithoutComments(string inputString)
     {
-        var r = true;
-        while(r)
+        var searchMore = true;
+        while(searchMore)
         {
             // This always restarts at the first remaining "<!--". An opening without a closing
             // "-->" ends the loop and leaves the rest of the text as it is.
@@ -145,10 +145,10 @@ public abstract class MailBoxConnectorBase : IMailBoxConnector, IDisposable
                 if (indexend != -1)                
                     inputString = inputString.Substring(0, indexstart) +inputString.Substring(indexend + 3);                
                 else
-                    r = false;
+                    searchMore = false;
             }
             else
-                r = false;
+                searchMore = false;
 
         }
 

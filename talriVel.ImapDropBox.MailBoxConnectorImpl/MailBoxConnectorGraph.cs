@@ -153,7 +153,7 @@ public class MailBoxConnectorGraph : MailBoxConnectorBase
                 var originalRecippient = GetOriginalRecipientsFromBodyText(config, mail.Body.Content);
                 // These are the addresses on the message itself, kept alongside the ones guessed
                 // from the body.
-                var rec = mail.ToRecipients.Select(x => x.EmailAddress.Address).ToList<string>();
+                var recipients = mail.ToRecipients.Select(x => x.EmailAddress.Address).ToList<string>();
 
                 string plainText = null;
                 // convert html body to plaintext
@@ -170,8 +170,8 @@ public class MailBoxConnectorGraph : MailBoxConnectorBase
                 // and keeps the clock time.
                 var dt = mail.CreatedDateTime.HasValue ? mail.CreatedDateTime.Value.DateTime : DateTime.Now;
 
-                var mm = new MailBoxMail(mail.Id, mail.InternetMessageId, mail.ConversationId, mail.Subject, mail.Sender.EmailAddress.Address, originalRecippient, rec, plainText, dt);
-                mailBoxMails.Add(mm);
+                var mailBoxMail = new MailBoxMail(mail.Id, mail.InternetMessageId, mail.ConversationId, mail.Subject, mail.Sender.EmailAddress.Address, originalRecippient, recipients, plainText, dt);
+                mailBoxMails.Add(mailBoxMail);
                 // Returning true lets iteration continue to the next item.
                 return true;
             });
@@ -311,9 +311,9 @@ public class MailBoxConnectorGraph : MailBoxConnectorBase
 
 
                 // Converting the mime message to a Base64 string
-                var bytes = Convert.ToBase64String(stream.ToArray());
+                var base64Message = Convert.ToBase64String(stream.ToArray());
 
-                var content = new StringContent(bytes, Encoding.UTF8, "text/plain");
+                var content = new StringContent(base64Message, Encoding.UTF8, "text/plain");
 
                 // send request, waiting for it so that a failure reaches the caller
                 var requestInformation =
@@ -325,11 +325,11 @@ public class MailBoxConnectorGraph : MailBoxConnectorBase
                 // the JSON content type from that builder does not clash with the text/plain
                 // stream set below.
                 requestInformation.Headers.Clear();
-                using (var base64Stream = new MemoryStream(Encoding.UTF8.GetBytes(bytes)))
+                using (var base64Stream = new MemoryStream(Encoding.UTF8.GetBytes(base64Message)))
                 {
                     requestInformation.SetStreamContent(base64Stream, "text/plain");
 
-                    var message1 =
+                    var response =
                         graphClient.RequestAdapter.SendAsync<global::Microsoft.Graph.Models.Message>(
                             requestInformation,
                             global::Microsoft.Graph.Models.Message.CreateFromDiscriminatorValue).GetAwaiter().GetResult();
