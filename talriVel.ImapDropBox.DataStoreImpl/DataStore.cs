@@ -36,8 +36,8 @@ namespace talriVel.ImapDropBox.DataStoreImpl
             {
                 // The path is built by string concatenation with backslashes, so it assumes a
                 // Windows path layout under the local application data folder.
-                string folder = AppDataFolder + @"\talriVel\VertecMailConnector\VertecMailConnector.db";
-                return folder;
+                string path = AppDataFolder + @"\talriVel\VertecMailConnector\VertecMailConnector.db";
+                return path;
             }
         }
 
@@ -112,8 +112,8 @@ namespace talriVel.ImapDropBox.DataStoreImpl
 
                         if (found.Any())
                         {
-                            ConfigData setting = found.First();
-                            return setting;
+                            ConfigData configuration = found.First();
+                            return configuration;
                         }
                         else
                         {
