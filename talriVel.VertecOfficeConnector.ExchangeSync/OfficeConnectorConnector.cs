@@ -83,7 +83,7 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync
                 foreach (var additionalExpression in syncConfig.AdditionalExpressions)
                 {
                     string expression = String.Empty;
-                    if (additionalExpression.ExchangeFieldTypeId == 992 || additionalExpression.ExchangeFieldTypeId == 993)
+                    if (additionalExpression.ExchangeFieldTypeId == (int)OutlookField.AttachmentName || additionalExpression.ExchangeFieldTypeId == (int)OutlookField.AttachmentData)
 
                     {
                         expression = "''";
@@ -173,12 +173,12 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync
 
                         var conf = syncConfig.AdditionalExpressions[index];
 
-                        if (conf.ExchangeFieldTypeId == 992)
+                        if (conf.ExchangeFieldTypeId == (int)OutlookField.AttachmentName)
                         {
                             FileNameExpression = addExpression.OclExpression;
                             FileNameExpressionIndex = index;
                         }
-                        else if (conf.ExchangeFieldTypeId == 993)
+                        else if (conf.ExchangeFieldTypeId == (int)OutlookField.AttachmentData)
                         {
                             FileContentExpression = addExpression.OclExpression;
                             FileContentExpressionIndex = index;

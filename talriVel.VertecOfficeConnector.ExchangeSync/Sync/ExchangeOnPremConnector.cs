@@ -227,9 +227,8 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.Sync
             if (syncType == null)
             {
                 // With no sync type given, items marked with sync type 2 are left out. Absences
-                // are saved with SyncType.Absences in this property, so this fetch excludes them
-                // only if that enum member has the value 2.
-                syncTypeFilter = new SearchFilter.IsNotEqualTo(vertecSyncTypeProp, 2);
+                // are saved with SyncType.Absences in this property, so this fetch excludes them.
+                syncTypeFilter = new SearchFilter.IsNotEqualTo(vertecSyncTypeProp, (int)SyncType.Absences);
             }
             else
             {
@@ -565,7 +564,7 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.Sync
             {
                 // If an additional expression targets field id 79, the subject of an existing
                 // appointment is left to that expression and only new appointments take the title.
-                if (syncConfig.AdditionalExpressions.Any(x => x.ExchangeFieldTypeId == 79) == false || isNewAppointment)
+                if (syncConfig.AdditionalExpressions.Any(x => x.ExchangeFieldTypeId == (int)OutlookField.Subject) == false || isNewAppointment)
                 {
                     appointment.Subject = vertecActivity.Titel;
                     isAppointmentInExchangeChanged = true;
@@ -1203,85 +1202,85 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.Sync
                             }
                         }
 
-                        // The numbers are configured field type ids matched against the
+                        // The OutlookField values are field type ids matched against the
                         // expression's field id. Each call changes a phone slot only when the id
                         // matches.
-                        if (UpsertConfiguredPhoneNumber(additionalExpression.ExchangeFieldTypeId, 7, PhoneNumberKey.BusinessPhone2, isNew, exchangeContact, exp))
+                        if (UpsertConfiguredPhoneNumber(additionalExpression.ExchangeFieldTypeId, (int)OutlookField.Business2TelephoneNumber, PhoneNumberKey.BusinessPhone2, isNew, exchangeContact, exp))
                         {
                             isContactInExchangeChanged = true;
                         }
 
-                        if (UpsertConfiguredPhoneNumber(additionalExpression.ExchangeFieldTypeId, 8, PhoneNumberKey.Callback, isNew, exchangeContact, exp))
+                        if (UpsertConfiguredPhoneNumber(additionalExpression.ExchangeFieldTypeId, (int)OutlookField.CallbackTelephoneNumber, PhoneNumberKey.Callback, isNew, exchangeContact, exp))
                         {
                             isContactInExchangeChanged = true;
                         }
 
-                        if (UpsertConfiguredPhoneNumber(additionalExpression.ExchangeFieldTypeId, 35, PhoneNumberKey.OtherTelephone, isNew, exchangeContact, exp))
+                        if (UpsertConfiguredPhoneNumber(additionalExpression.ExchangeFieldTypeId, (int)OutlookField.OtherTelephoneNumber, PhoneNumberKey.OtherTelephone, isNew, exchangeContact, exp))
                         {
                             isContactInExchangeChanged = true;
                         }
 
-                        if (UpsertConfiguredPhoneNumber(additionalExpression.ExchangeFieldTypeId, 9, PhoneNumberKey.CarPhone, isNew, exchangeContact, exp))
+                        if (UpsertConfiguredPhoneNumber(additionalExpression.ExchangeFieldTypeId, (int)OutlookField.CarTelephoneNumber, PhoneNumberKey.CarPhone, isNew, exchangeContact, exp))
                         {
                             isContactInExchangeChanged = true;
                         }
 
-                        if (UpsertConfiguredPhoneNumber(additionalExpression.ExchangeFieldTypeId, 23, PhoneNumberKey.HomeFax, isNew, exchangeContact, exp))
+                        if (UpsertConfiguredPhoneNumber(additionalExpression.ExchangeFieldTypeId, (int)OutlookField.HomeFaxNumber, PhoneNumberKey.HomeFax, isNew, exchangeContact, exp))
                         {
                             isContactInExchangeChanged = true;
                         }
 
-                        if (UpsertConfiguredPhoneNumber(additionalExpression.ExchangeFieldTypeId, 22, PhoneNumberKey.HomePhone, isNew, exchangeContact, exp))
+                        if (UpsertConfiguredPhoneNumber(additionalExpression.ExchangeFieldTypeId, (int)OutlookField.HomeTelephoneNumber, PhoneNumberKey.HomePhone, isNew, exchangeContact, exp))
                         {
                             isContactInExchangeChanged = true;
                         }
 
-                        if (UpsertConfiguredPhoneNumber(additionalExpression.ExchangeFieldTypeId, 24, PhoneNumberKey.HomePhone2, isNew, exchangeContact, exp))
+                        if (UpsertConfiguredPhoneNumber(additionalExpression.ExchangeFieldTypeId, (int)OutlookField.Home2TelephoneNumber, PhoneNumberKey.HomePhone2, isNew, exchangeContact, exp))
                         {
                             isContactInExchangeChanged = true;
                         }
 
-                        if (UpsertConfiguredPhoneNumber(additionalExpression.ExchangeFieldTypeId, 25, PhoneNumberKey.Isdn, isNew, exchangeContact, exp))
+                        if (UpsertConfiguredPhoneNumber(additionalExpression.ExchangeFieldTypeId, (int)OutlookField.ISDNNumber, PhoneNumberKey.Isdn, isNew, exchangeContact, exp))
                         {
                             isContactInExchangeChanged = true;
                         }
 
-                        if (UpsertConfiguredPhoneNumber(additionalExpression.ExchangeFieldTypeId, 34, PhoneNumberKey.OtherFax, isNew, exchangeContact, exp))
+                        if (UpsertConfiguredPhoneNumber(additionalExpression.ExchangeFieldTypeId, (int)OutlookField.OtherFaxNumber, PhoneNumberKey.OtherFax, isNew, exchangeContact, exp))
                         {
                             isContactInExchangeChanged = true;
                         }
 
-                        if (UpsertConfiguredPhoneNumber(additionalExpression.ExchangeFieldTypeId, 36, PhoneNumberKey.Pager, isNew, exchangeContact, exp))
+                        if (UpsertConfiguredPhoneNumber(additionalExpression.ExchangeFieldTypeId, (int)OutlookField.PagerNumber, PhoneNumberKey.Pager, isNew, exchangeContact, exp))
                         {
                             isContactInExchangeChanged = true;
                         }
 
-                        if (UpsertConfiguredPhoneNumber(additionalExpression.ExchangeFieldTypeId, 40, PhoneNumberKey.RadioPhone, isNew, exchangeContact, exp))
+                        if (UpsertConfiguredPhoneNumber(additionalExpression.ExchangeFieldTypeId, (int)OutlookField.RadioTelephoneNumber, PhoneNumberKey.RadioPhone, isNew, exchangeContact, exp))
                         {
                             isContactInExchangeChanged = true;
                         }
 
-                        if (UpsertConfiguredPhoneNumber(additionalExpression.ExchangeFieldTypeId, 40, PhoneNumberKey.RadioPhone, isNew, exchangeContact, exp))
+                        if (UpsertConfiguredPhoneNumber(additionalExpression.ExchangeFieldTypeId, (int)OutlookField.RadioTelephoneNumber, PhoneNumberKey.RadioPhone, isNew, exchangeContact, exp))
                         {
                             isContactInExchangeChanged = true;
                         }
 
-                        if (UpsertConfiguredPhoneNumber(additionalExpression.ExchangeFieldTypeId, 38, PhoneNumberKey.PrimaryPhone, isNew, exchangeContact, exp))
+                        if (UpsertConfiguredPhoneNumber(additionalExpression.ExchangeFieldTypeId, (int)OutlookField.PrimaryTelephoneNumber, PhoneNumberKey.PrimaryPhone, isNew, exchangeContact, exp))
                         {
                             isContactInExchangeChanged = true;
                         }
 
-                        if (UpsertConfiguredPhoneNumber(additionalExpression.ExchangeFieldTypeId, 38, PhoneNumberKey.PrimaryPhone, isNew, exchangeContact, exp))
+                        if (UpsertConfiguredPhoneNumber(additionalExpression.ExchangeFieldTypeId, (int)OutlookField.PrimaryTelephoneNumber, PhoneNumberKey.PrimaryPhone, isNew, exchangeContact, exp))
                         {
                             isContactInExchangeChanged = true;
                         }
 
-                        if (UpsertConfiguredPhoneNumber(additionalExpression.ExchangeFieldTypeId, 42, PhoneNumberKey.Telex, isNew, exchangeContact, exp))
+                        if (UpsertConfiguredPhoneNumber(additionalExpression.ExchangeFieldTypeId, (int)OutlookField.TelexNumber, PhoneNumberKey.Telex, isNew, exchangeContact, exp))
                         {
                             isContactInExchangeChanged = true;
                         }
 
-                        if (UpsertConfiguredPhoneNumber(additionalExpression.ExchangeFieldTypeId, 994, PhoneNumberKey.CompanyMainPhone, isNew, exchangeContact, exp))
+                        if (UpsertConfiguredPhoneNumber(additionalExpression.ExchangeFieldTypeId, (int)OutlookField.CompanyMainPhone, PhoneNumberKey.CompanyMainPhone, isNew, exchangeContact, exp))
                         {
                             isContactInExchangeChanged = true;
                         }
