@@ -236,18 +236,18 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync
             using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))
             {
                 string jsonString = streamReader.ReadToEnd();
-                MailConnector.SharedDTOs.GetActivityContentResponse activityContentRequest = JsonConvert.DeserializeObject<MailConnector.SharedDTOs.GetActivityContentResponse>(jsonString);
+                MailConnector.SharedDTOs.GetActivityContentResponse activityContentResponse = JsonConvert.DeserializeObject<MailConnector.SharedDTOs.GetActivityContentResponse>(jsonString);
 
-                if (activityContentRequest.Successful)
+                if (activityContentResponse.Successful)
                 {
-                    vtcActivity.AdditionalExpressions[FileNameExpressionIndex] = activityContentRequest.DocumentFileName;
+                    vtcActivity.AdditionalExpressions[FileNameExpressionIndex] = activityContentResponse.DocumentFileName;
 
-                    vtcActivity.Content = DecodePythonBytesLiteral(activityContentRequest.Content);
+                    vtcActivity.Content = DecodePythonBytesLiteral(activityContentResponse.Content);
                     vtcActivity.AdditionalExpressions[FileContentExpressionIndex] = GetSHA1Hash(vtcActivity.Content);
 
                 }
                 else
-                    throw new Exception($"Fetching the Activity content from Vertec for Activity '{vtcActivity.Id}' ended with message: '{activityContentRequest.ErrorMessage}'");
+                    throw new Exception($"Fetching the Activity content from Vertec for Activity '{vtcActivity.Id}' ended with message: '{activityContentResponse.ErrorMessage}'");
             }
 
         }

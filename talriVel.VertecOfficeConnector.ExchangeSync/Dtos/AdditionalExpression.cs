@@ -65,16 +65,16 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.Dtos
         /// such as with an empty list.
         /// </summary>
         public System.Nullable<int> GetAdditionalExpressionNumberByOutlookFieldId(OutlookField outlookField) {
-            System.Nullable<int> count = null;
+            System.Nullable<int> lastMatchIndex = null;
             var i = 0;
             foreach (var a in AdditionalExpressions) {
 
                 if (a.ExchangeFieldTypeId == ((int)outlookField)) {
-                    count = i;
+                    lastMatchIndex = i;
                 }
                 i += 1;
             }
-            return count;
+            return lastMatchIndex;
         }
     
     }

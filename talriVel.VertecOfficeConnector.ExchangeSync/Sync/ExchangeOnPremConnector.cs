@@ -1341,9 +1341,9 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.Sync
 
             // The string is encoded as UTF-16 and converted to code page 1252. Characters outside
             // that code page are replaced by the encoder's fallback character.
-            byte[] utf8 = System.Text.Encoding.Unicode.GetBytes(sourceString);
+            byte[] utf16 = System.Text.Encoding.Unicode.GetBytes(sourceString);
 
-            return System.Text.Encoding.Convert(System.Text.Encoding.Unicode, System.Text.Encoding.GetEncoding(1252), utf8);
+            return System.Text.Encoding.Convert(System.Text.Encoding.Unicode, System.Text.Encoding.GetEncoding(1252), utf16);
         }
 
         private bool MapAbsenceFromVertecToExchangeAppointment(talriVel.MailConnector.SharedDTOs.Absence vertecAbsence, Appointment appointment, bool isNewAppointment, SyncConfig syncConfig, Configuration configuration)
@@ -1440,8 +1440,8 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.Sync
                 {
                     // These are the hours of the last day, 8 h per day; e.g. 20 hours give 4, so the
                     // end is BisDatum 08:00 + 4 h = 12:00, and 24 hours a full last day until 16:00.
-                    int wholeDaysOfAbsence = (durationInHours - 1) % 8 + 1; // 8 h per day are a day
-                    absenceEndTimeVertec = ((DateTime)vertecAbsence.BisDatum).AddHours(8).AddHours(wholeDaysOfAbsence);
+                    int hoursOfLastDay = (durationInHours - 1) % 8 + 1; // 8 h per day are a day
+                    absenceEndTimeVertec = ((DateTime)vertecAbsence.BisDatum).AddHours(8).AddHours(hoursOfLastDay);
                 }
                 else
                 {
@@ -1802,20 +1802,20 @@ namespace talriVel.VertecOfficeConnector.ExchangeSync.Sync
             Dictionary<Int64, Contact> result = new Dictionary<Int64, Contact>();
             var vertecIdProp = GetVertecIdUserProperty();
 
-            foreach (Contact app in exchangeContacts)
+            foreach (Contact contact in exchangeContacts)
             {
                 //load extended properties = VertecId.
 
                 //Read in the extended property value from the item.
-                if (app.ExtendedProperties.Any(x =>
+                if (contact.ExtendedProperties.Any(x =>
                         x.PropertyDefinition.Name == vertecIdProp.Name))
                 {
                     int vertecId =
-                        (int)app.ExtendedProperties.First(x => x.PropertyDefinition.Name == vertecIdProp.Name).Value;
+                        (int)contact.ExtendedProperties.First(x => x.PropertyDefinition.Name == vertecIdProp.Name).Value;
 
                     if (result.ContainsKey(vertecId) == false)
                     {
-                        result.Add(vertecId, app);
+                        result.Add(vertecId, contact);
                     }
                     else
                     {
