@@ -504,9 +504,9 @@ namespace ImapPostmanImpl
 
             if (allTokens.Length >= 1)
             {
-                var x = allTokens[0].Trim();
+                var projectNumber = allTokens[0].Trim();
 
-                var preparedActivityProjectId = GetProjectIdByProjectNumber(vertecConnector, x);
+                var preparedActivityProjectId = GetProjectIdByProjectNumber(vertecConnector, projectNumber);
 
                 if (preparedActivityProjectId != null)
                 {
@@ -517,9 +517,9 @@ namespace ImapPostmanImpl
 
             if (allTokens.Length >= 2)
             {
-                var x = allTokens[1].Trim();
+                var userName = allTokens[1].Trim();
 
-                var preparedUserId = GetUserBySubstring(vertecConnector, x);
+                var preparedUserId = GetUserBySubstring(vertecConnector, userName);
 
                 if (preparedUserId != null)
                 {
@@ -530,10 +530,10 @@ namespace ImapPostmanImpl
 
             if (allTokens.Length >= 3)
             {
-                var x = allTokens[2].Trim();
+                var durationText = allTokens[2].Trim();
 
                 long durationDays;
-                if (Int64.TryParse(x, out durationDays))
+                if (Int64.TryParse(durationText, out durationDays))
                 {
                     ActivityDoneUntil = DateTime.Now.AddDays(durationDays);
                     ActivityDone = false;
