@@ -20,30 +20,30 @@ namespace talriVel.ImapDropBox.WebUI.Helpers
             {
                 listOfValuesToIterate.Add("keine Auswahl");
             }
-            foreach (var emuValue in enumValues)
+            foreach (var enumValue in enumValues)
             {
-                listOfValuesToIterate.Add(emuValue.ToString());
+                listOfValuesToIterate.Add(enumValue.ToString());
             }
             int i = 0;
-            foreach (var o in listOfValuesToIterate)
+            foreach (var valueName in listOfValuesToIterate)
             {
 
-                NancyHtmlEnumOption o2 = new NancyHtmlEnumOption();
-                o2.IsSelected = i == value;
+                NancyHtmlEnumOption option = new NancyHtmlEnumOption();
+                option.IsSelected = i == value;
 
                 // Translations are matched by position, including the empty entry; any position
                 // past the end of the list falls back to the enum name.
                 if (translations == null || translations.Count < i + 1)
                 {
-                    o2.Name = o.ToString();
+                    option.Name = valueName.ToString();
                 }
                 else
                 {
-                    o2.Name = translations[i];
+                    option.Name = translations[i];
                 }
 
-                o2.Value = i;
-                retVal.Add(o2);
+                option.Value = i;
+                retVal.Add(option);
                 i++;
             }
             return retVal;
